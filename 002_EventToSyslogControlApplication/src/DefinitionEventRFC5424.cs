@@ -1,0 +1,327 @@
+using System;
+using System.Collections;
+using System.Threading;
+
+namespace EventToSyslogControlApplication
+{
+    public static class DefinitionEventRFC5424
+    {
+        [Serializable]
+        public class EventRFC5424List : System.Collections.ICollection
+        {
+            private Queue _messages;
+
+            public EventRFC5424List()
+            {
+                _messages = new Queue(1024);
+            }
+            
+            /// <summary>
+            /// Add message to list, the specified parameters will be converted to an EventRFC5424Object. 
+            /// </summary>
+            public void AddMessage(DateTime EventDateTime, byte EventFacility, byte EventLevel, byte EventVersion, string EventHostName, string EventAppName, string EventProgID, string EventMsgID, string EventUser, string EventMessage, string EventSDtimeQuality, string EventSDorigin, string EventSDmeta, string EventSDother, string EventURL, string EventHash)
+            {
+                lock (_messages.SyncRoot)
+                {
+                    EventRFC5424Object msg = new EventRFC5424Object(EventDateTime, EventFacility, EventLevel, EventVersion, EventHostName, EventAppName, EventProgID, EventMsgID, EventUser, EventMessage, EventSDtimeQuality, EventSDorigin, EventSDmeta, EventSDother, EventURL, EventHash);
+                    _messages.Enqueue(msg);
+                    Monitor.Pulse(_messages.SyncRoot);
+
+                }
+            }
+           
+            /// <summary>
+            /// Add message to list. 
+            /// </summary>
+            /// <param name="m"> an EventRFC5424Object
+            /// </param>
+            public void AddMessage(EventRFC5424Object m)
+            {
+                lock (_messages.SyncRoot)
+                {
+                    EventRFC5424Object msg = new EventRFC5424Object(m.EventDateTime, m.EventFacility, m.EventLevel, m.EventVersion, m.EventHostName, m.EventAppName, m.EventProgID, m.EventMsgID, m.EventUser, m.EventMessage, m.EventSDtimeQuality, m.EventSDorigin, m.EventSDmeta, m.EventSDother, m.EventURL, m.EventHash);
+                    _messages.Enqueue((object)msg);
+                    Monitor.Pulse(_messages.SyncRoot);
+
+                }
+            }
+            
+        
+            /// <summary>
+            /// Retrieve a message from the top of the list. If a message is not available, this method will block until a message is available.
+            /// </summary>
+            /// <returns>EventRFC5424Object message
+            /// </returns>
+            public EventRFC5424Object GetMessage()
+            {
+                EventRFC5424Object msg;
+                lock (_messages.SyncRoot)
+                {
+                    if (_messages.Count == 0)
+                    {
+                        Monitor.Wait(_messages.SyncRoot);
+                    }
+                    msg = (EventRFC5424Object)_messages.Dequeue();
+                }
+                return msg;
+            }
+
+            /// <summary>
+            /// Clear the entire list.
+            /// </summary>
+            public void ClearMessages()
+            {
+                object syncObject = _messages.SyncRoot;
+                lock (syncObject)
+                {
+                    _messages.Clear();
+                }
+            }
+
+            public void CopyTo(Array array, int index)
+            {
+                throw new Exception("The method or operation is not implemented.");
+            }
+
+            public int Count
+            {
+                get { return _messages.Count; }
+            }
+
+            public bool IsSynchronized
+            {
+                get { return _messages.IsSynchronized; }
+            }
+
+            public object SyncRoot
+            {
+                get { return _messages.SyncRoot; }
+            }
+
+            public IEnumerator GetEnumerator()
+            {
+                return new EventRFC5424ObjectEnumerator(_messages);
+            }
+
+            /// <summary>
+            /// Discard and remove a specified number of messages from the top of the list. If a message is not available, this method will block until a message is available.
+            /// </summary>
+            public void RemoveMessages(int count)
+            {               
+                lock (_messages.SyncRoot)
+                {                    
+                    if (_messages.Count == 0)
+                    {
+                        Monitor.Wait(_messages.SyncRoot);
+                    }
+                    for (int i = 0; i < count; i++)
+                    {
+                        _messages.Dequeue();
+                    }
+                }                
+            }
+        }
+
+
+        [Serializable]
+        public class EventRFC5424Object
+        {
+            private DateTime _EventDateTime;
+            private byte _EventFacility;
+            private byte _EventLevel;
+            private byte _EventVersion;
+            private string _EventHostName;
+            private string _EventAppName;
+            private string _EventProgID;
+            private string _EventMsgID;
+            private string _EventUser;
+            private string _EventMessage;
+            private string _EventSDtimeQuality;
+            private string _EventSDorigin;
+            private string _EventSDmeta;
+            private string _EventSDother;
+            private string _EventURL;
+            private string _EventHash;
+            public EventRFC5424Object(DateTime EventDateTime, byte EventFacility, byte EventLevel, byte EventVersion, string EventHostName, string EventAppName, string EventProgID, string EventMsgID, string EventUser, string EventMessage, string EventSDtimeQuality, string EventSDorigin, string EventSDmeta, string EventSDother, string EventURL, string EventHash)
+            {
+                _EventDateTime = EventDateTime;
+                _EventFacility = EventFacility;
+                _EventLevel = EventLevel;
+                _EventVersion = EventVersion;
+                _EventHostName = EventHostName;
+                _EventAppName = EventAppName;
+                _EventProgID = EventProgID;
+                _EventMsgID = EventMsgID;
+                _EventUser = EventUser;
+                _EventMessage = EventMessage;
+                _EventSDtimeQuality = EventSDtimeQuality;
+                _EventSDorigin = EventSDorigin;
+                _EventSDmeta = EventSDmeta;
+                _EventSDother = EventSDother;
+                _EventURL = EventURL;
+                _EventHash = EventHash;
+            }
+            
+            public EventRFC5424Object()
+            {
+                _EventDateTime = DateTime.UtcNow;
+                _EventFacility = 0;
+                _EventLevel = 0;
+                _EventVersion = 0;
+                _EventHostName = "";
+                _EventAppName = "";
+                _EventProgID = "";
+                _EventMsgID = "";
+                _EventUser = "";
+                _EventMessage = "";
+                _EventSDtimeQuality = "";
+                _EventSDorigin = "";
+                _EventSDmeta = "";
+                _EventSDother = "";
+                _EventURL = "";
+                _EventHash = "";
+            }
+
+
+            public DateTime EventDateTime
+            {
+                get { return _EventDateTime; }
+                set { _EventDateTime = value; }
+            }
+
+            public byte EventFacility
+            {
+                get { return _EventFacility; }
+                set { _EventFacility = value; }
+            }
+
+            public byte EventLevel
+            {
+                get { return _EventLevel; }
+                set { _EventLevel = value; }
+            }
+
+            public byte EventVersion
+            {
+                get { return _EventVersion; }
+                set { _EventVersion = value; }
+            }
+
+            public string EventHostName
+            {
+                get { return _EventHostName; }
+                set { _EventHostName = value; }
+            }
+
+            public string EventAppName
+            {
+                get { return _EventAppName; }
+                set { _EventAppName = value; }
+            }
+
+            public string EventProgID
+            {
+                get { return _EventProgID; }
+                set { _EventProgID = value; }
+            }
+
+            public string EventMsgID
+            {
+                get { return _EventMsgID; }
+                set { _EventMsgID = value; }
+            }
+
+            public string EventUser
+            {
+                get { return _EventUser; }
+                set { _EventUser = value; }
+            }
+
+
+            public string EventMessage
+            {
+                get { return _EventMessage; }
+                set { _EventMessage = value; }
+            }
+
+            public string EventSDtimeQuality
+            {
+                get { return _EventSDtimeQuality; }
+                set { _EventSDtimeQuality = value; }
+            }
+
+            public string EventSDorigin
+            {
+                get { return _EventSDorigin; }
+                set { _EventSDorigin = value; }
+            }
+
+            public string EventSDmeta
+            {
+                get { return _EventSDmeta; }
+                set { _EventSDmeta = value; }
+            }
+
+            public string EventSDother
+            {
+                get { return _EventSDother; }
+                set { _EventSDother = value; }
+            }
+
+            public string EventURL
+            {
+                get { return _EventURL; }
+                set { _EventURL = value; }
+            }
+
+            public string EventHash
+            {
+                get { return _EventHash; }
+                set { _EventHash = value; }
+            }
+        }
+
+        public class EventRFC5424ObjectEnumerator : System.Collections.IEnumerator
+        {
+            public EventRFC5424Object[] _messages;
+
+            // Enumerators are positioned before the first element
+            // until the first MoveNext() call.
+            int position = -1;
+
+            public EventRFC5424ObjectEnumerator(Queue messages)
+            {
+                Object[] tmp = messages.ToArray() as Object[];
+                _messages = new EventRFC5424Object[tmp.Length];
+                for(int i = 0; i < tmp.Length; i++)
+                {
+                    _messages[i] = (EventRFC5424Object)tmp[i];
+                }
+            }
+            public bool MoveNext()
+            {
+                position++;
+                return (position < _messages.Length);
+            }
+
+            public void Reset()
+            {
+                position = -1;
+            }
+            public object Current
+            {
+                get
+                {
+                    try
+                    {
+                        return _messages[position];
+                    }
+                    catch (IndexOutOfRangeException)
+                    {
+                        throw new InvalidOperationException();
+                    }
+                }
+            }
+        }
+    }
+}

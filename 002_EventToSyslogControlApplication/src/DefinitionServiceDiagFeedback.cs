@@ -1,0 +1,4 @@
+namespace EventToSyslogControlApplication
+{
+    public delegate void DelegateServiceDiagFeedback(string m);
+}

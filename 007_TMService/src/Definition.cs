@@ -1,0 +1,10 @@
+namespace TMService
+{
+  class Definition
+  {
+  }
+}
+namespace TMService
+{
+  public delegate void OneMinuteDelegate();
+}

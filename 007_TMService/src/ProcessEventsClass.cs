@@ -1,0 +1,338 @@
+namespace TMService
+{
+    using Messages;
+    using System;
+    using System.Collections;
+    using System.Data;
+    using System.Data.SqlClient;
+    using System.Threading;
+
+    internal class ProcessEventsClass
+    {
+        public bool StopThreadProcessEventsLoop;
+        public bool isRunningThreadProcessEvents;
+        private static SortedList TLPPGroupFilterIDIndex = new SortedList();
+        private static DataSet TLPPGroupFilterIDs;
+        private static DataSet RTVFilterDefinitions;
+        private SqlConnection SqlDataConnection;
+        private string previousChainHash = "";
+        private bool reconnectToSQLServer = true;
+
+        public void startThreadProcessEventsLoop()
+        {
+            this.insertTMStartupMessage();
+            AppProperties.EventBufferForActionFilter.ClearMessages();
+            for (int i = 0; i < 0x10; i++)
+            {
+                AppProperties.EventBufferForRTV[i].ClearMessages();
+            }
+            AppProperties.BlockRTVMessagesOneMinute = false;
+            AppProperties.BlockActionMessagesOneMinute = false;
+            updateEventProcessRelatedTables();
+            this.isRunningThreadProcessEvents = true;
+            try
+            {
+                while (!this.StopThreadProcessEventsLoop && AppProperties.SaveEventsToDBSQLConnectionSatus)
+                {
+                    this.SqlDataConnection = new SqlConnection();
+                    this.SqlDataConnection.ConnectionString = AppProperties.ConnectionString;
+                    this.SqlDataConnection.Open();
+                    this.reconnectToSQLServer = false;
+                    Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.TMModuleNames.ProcessEvents, "Connected to SQL server, starting now process loop.");
+                    while ((!this.StopThreadProcessEventsLoop && AppProperties.SaveEventsToDBSQLConnectionSatus) && !this.reconnectToSQLServer)
+                    {
+                        if (AppProperties.EventBuffer.Count == 0)
+                        {
+                            Thread.Sleep(50);
+                        }
+                        else
+                        {
+                            this.ProcessEvents();
+                        }
+                    }
+                }
+                try
+                {
+                    this.SqlDataConnection.Close();
+                }
+                catch
+                {
+                }
+            }
+            catch (Exception exception)
+            {
+                Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.ProcessEvents, "General error in in processing events (filter or sql-db): " + exception.Message);
+                AppProperties.SaveEventsToDBSQLConnectionSatus = false;
+                AppProperties.eventRescueMode = true;
+                TM.requestedRunLevelDown(0);
+            }
+            this.isRunningThreadProcessEvents = false;
+        }
+
+        public static void updateEventProcessRelatedTables()
+        {
+            try
+            {
+                string SQLComm = "SELECT TLPPs.TLPPID AS exp1, TLPPGroups.FilterDetails AS exp2 FROM TLPPs INNER JOIN TLPPGroups ON TLPPs.TLPPGroup = TLPPGroups.TLPPGroupID ";
+                TLPPGroupFilterIDs = Common.FillDataSet(SQLComm);
+                TLPPGroupFilterIDIndex = new SortedList();
+                TLPPGroupFilterIDIndex.Clear();
+                foreach (DataRow row in TLPPGroupFilterIDs.Tables[0].Rows)
+                {
+                    TLPPGroupFilterIDIndex.Add((int)row["exp1"], (int)row["exp2"]);
+                }
+                SQLComm = "SELECT * FROM RTVFilterDefinitions ";
+                RTVFilterDefinitions = Common.FillDataSet(SQLComm);
+            }
+            catch (Exception exception)
+            {
+                Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.ProcessEvents, "Error in getting Filter IDs for the TLPP-Group or RTVs: " + exception.Message);
+            }
+        }
+
+        public void ProcessEvents()
+        {
+            bool flag = false;
+            try
+            {
+                if (AppProperties.SaveEventsToDBSQLConnectionSatus)
+                {
+                    DefinitionEventMessageList.EventMessageObject message = AppProperties.EventBuffer.GetMessage();
+                    if (message.EventMessageHash.Length > 0)
+                    {
+                        try
+                        {
+                            if (message.EventMessageHash == DESEncryption.GetMd5Sum(message.EventHostName + message.EventFacility.ToString() + message.EventLevel.ToString() + message.EventMessage))
+                            {
+                                flag = true;
+                            }
+                            else
+                            {
+                                flag = false;
+                                ActionExecute.actionShowTextInQVP6("Compare", "Emergency", message.EventHostName, message.EventMessage, "Message has invalid hash value! ");
+                            }
+                        }
+                        catch
+                        {
+                            flag = false;
+                            ActionExecute.actionShowTextInQVP6("DESEncryt", "Emergency", message.EventHostName, message.EventMessage, "Message has invalid hash value! ");
+                        }
+                    }
+                    if ((message.EventTLPPNo == 0) || FilterThreads.runMessageAgainFilterObject((int)TLPPGroupFilterIDIndex[message.EventTLPPNo], ref message))
+                    {
+                        if (flag)
+                        {
+                            message.EventMessageHash = DESEncryption.GetMd5Sum(message.EventHostName + message.EventFacility.ToString() + message.EventLevel.ToString() + message.EventMessage);
+                            if (this.previousChainHash.Length == 0)
+                            {
+                                message.EventMessageChainHash = DESEncryption.GetMd5Sum(message.EventMessageHash + "filtering");
+                            }
+                            else
+                            {
+                                message.EventMessageChainHash = DESEncryption.GetMd5Sum(message.EventMessageHash + this.previousChainHash);
+                            }
+                            this.previousChainHash = message.EventMessageChainHash;
+                        }
+                        if (AppProperties.enableProcessingEvents || (DateTime.Now.Minute % 2) == 1)
+                        {
+                            if (!this.saveMessagesInDB(message))
+                            {
+                                Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 1st time - will retry again!");
+                                Thread.Sleep(0x3e8);
+                                if (!this.saveMessagesInDB(message))
+                                {
+                                    Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 2nd time - will retry again!");
+                                    Thread.Sleep(0x1388);
+                                    if (!this.saveMessagesInDB(message))
+                                    {
+                                        Logging.logMessage(Logging.SyslogSeverityTypes.Notice, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 3rd time - will retry again!");
+                                        Thread.Sleep(0x2710);
+                                        if (!this.saveMessagesInDB(message))
+                                        {
+                                            Logging.logMessage(Logging.SyslogSeverityTypes.Warning, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 4th time - will retry again!");
+                                            Thread.Sleep(0xea60);
+                                            if (!this.saveMessagesInDB(message))
+                                            {
+                                                Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 5th time - giving up! Going down to run level 0 to restart service.");
+                                                AppProperties.EventBuffer.AddMessage(message);
+                                                AppProperties.SaveEventsToDBSQLConnectionSatus = false;
+                                                TM.requestedRunLevelDown(0);
+                                                AppProperties.eventRescueMode = true;
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        if (!AppProperties.BlockActionMessagesOneMinute)
+                        {
+                            if (AppProperties.EventBufferForActionFilter.Count < 0x200)
+                            {
+                                AppProperties.EventBufferForActionFilter.AddMessage(message);
+                            }
+                            else
+                            {
+                                Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.ProcessEvents, "Limit of message queue (" + 0x200 + " waiting messages) for action filtering reached. Incoming messages to be checked for an action will be dropped, thread for one minute suppended!");
+                                AppProperties.BlockActionMessagesOneMinute = true;
+                            }
+                        }
+                        if (!AppProperties.BlockRTVMessagesOneMinute)
+                        {
+                            for (int i = 0; i <= 15; i++)
+                            {
+                                if (AppProperties.RTVConfigBlock[i].SessionStatus)
+                                {
+                                    this.saveMessageInOutgoingRTVBuffer(i, message);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.ProcessEvents, "Error in processing events. " + exception.ToString());
+                AppProperties.SaveEventsToDBSQLConnectionSatus = false;
+                TM.requestedRunLevelDown(0);
+                AppProperties.eventRescueMode = true;
+            }
+        }
+
+        public bool saveMessagesInDB(DefinitionEventMessageList.EventMessageObject msg)
+        {
+            string cmdText = "INSERT INTO Events (EventDateTime, EventFacility, EventLevel, EventVersion, EventHostName, EventAppName, EventProgID, EventMsgID, EventUser, EventMessage, EventSDtimeQuality, EventSDorigin, EventSDmeta, EventSDother, EventURL, FWEvent, FWSourceIP, FWSourcePort, FWProtocol, FWDestinationIP, FWDestinationPort, EventTLPPNo, EventDeletionDate, EventMessageHash, EventMessageChainHash, EventManipulationBits) VALUES (@EventDateTime,@EventFacility,@EventLevel,@EventVersion,@EventHostName,@EventAppName,@EventProgID,@EventMsgID,@EventUser,@EventMessage,@EventSDtimeQuality,@EventSDorigin,@EventSDmeta,@EventSDother,@EventURL,@FWEvent,@FWSourceIP,@FWSourcePort,@FWProtocol,@FWDestinationIP,@FWDestinationPort,@EventTLPPNo,@EventDeletionDate,@EventMessageHash,@EventMessageChainHash,@EventManipulationBits) ";
+            if (msg.EventMessage.Length > 0xfa0)
+            {
+                msg.EventMessage = msg.EventMessage.Substring(0, 0xfa0);
+            }
+            try
+            {
+                SqlCommand command = new SqlCommand(cmdText, this.SqlDataConnection) {
+                    CommandTimeout = 15
+                };
+                command.Parameters.Add("@EventDateTime", System.Data.SqlDbType.DateTime).Value = msg.EventDateTime;
+                command.Parameters.Add("@EventFacility", System.Data.SqlDbType.TinyInt).Value = msg.EventFacility;
+                command.Parameters.Add("@EventLevel", System.Data.SqlDbType.TinyInt).Value = msg.EventLevel;
+                command.Parameters.Add("@EventVersion", System.Data.SqlDbType.TinyInt).Value = msg.EventVersion;
+                command.Parameters.Add("@EventHostName", System.Data.SqlDbType.NVarChar, 0xff).Value = msg.EventHostName;
+                command.Parameters.Add("@EventAppName", System.Data.SqlDbType.NVarChar, 0x30).Value = msg.EventAppName;
+                command.Parameters.Add("@EventProgID", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventProgID;
+                command.Parameters.Add("@EventMsgID", System.Data.SqlDbType.NVarChar, 0x20).Value = msg.EventMsgID;
+                command.Parameters.Add("@EventUser", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.EventUser;
+                command.Parameters.Add("@EventMessage", System.Data.SqlDbType.NVarChar, 0xfa0).Value = msg.EventMessage;
+                command.Parameters.Add("@EventSDtimeQuality", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDtimeQuality;
+                command.Parameters.Add("@EventSDorigin", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDorigin;
+                command.Parameters.Add("@EventSDmeta", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDmeta;
+                command.Parameters.Add("@EventSDother", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDother;
+                command.Parameters.Add("@EventURL", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventURL;
+                command.Parameters.Add("@FWEvent", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.FWEvent;
+                command.Parameters.Add("@FWSourceIP", System.Data.SqlDbType.BigInt).Value = msg.FWSourceIP;
+                command.Parameters.Add("@FWSourcePort", System.Data.SqlDbType.Int).Value = msg.FWSourcePort;
+                command.Parameters.Add("@FWProtocol", System.Data.SqlDbType.SmallInt).Value = msg.FWProtocol;
+                command.Parameters.Add("@FWDestinationIP", System.Data.SqlDbType.BigInt).Value = msg.FWDestinationIP;
+                command.Parameters.Add("@FWDestinationPort", System.Data.SqlDbType.Int).Value = msg.FWDestinationPort;
+                command.Parameters.Add("@EventTLPPNo", System.Data.SqlDbType.Int).Value = msg.EventTLPPNo;
+                command.Parameters.Add("@EventDeletionDate", System.Data.SqlDbType.DateTime).Value = msg.EventDeletionDate;
+                command.Parameters.Add("@EventMessageHash", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.EventMessageHash;
+                command.Parameters.Add("@EventMessageChainHash", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.EventMessageChainHash;
+                command.Parameters.Add("@EventManipulationBits", System.Data.SqlDbType.Int).Value = msg.EventManipulationBits;
+                command.ExecuteNonQuery();
+                AppProperties.TMStatictics.TMEventsStoredLastMin++;
+                return true;
+            }
+            catch
+            {
+                AppProperties.ErrorCountStoringEventsInDB++;
+                return false;
+            }
+        }
+
+        private void saveMessageInOutgoingRTVBuffer(int RTVsessionID, DefinitionEventMessageList.EventMessageObject msg)
+        {
+            DateTime time = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFromDateTime"]) ? DateTime.Parse("2000-01-01 00:00:00") : ((DateTime)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFromDateTime"]);
+            DateTime time2 = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVToDateTime"]) ? DateTime.Parse("2099-12-31 00:00:00") : ((DateTime)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVToDateTime"]);
+            if ((time < DateTime.UtcNow) && (time2 > DateTime.UtcNow))
+            {
+                int num = 0;
+                if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails1Active"])
+                {
+                    num++;
+                }
+                if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails2Active"])
+                {
+                    num++;
+                }
+                if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails3Active"])
+                {
+                    num++;
+                }
+                if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails4Active"])
+                {
+                    num++;
+                }
+                if (num > 0)
+                {
+                    bool[] filterReturns = new bool[num];
+                    bool[] filterAndOr = new bool[num - 1];
+                    int index = 0;
+                    for (int i = 0; i < 4; i++)
+                    {
+                        string str = Convert.ToString((int)(i + 1));
+                        if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str + "Active"])
+                        {
+                            if (index < (num - 1))
+                            {
+                                filterAndOr[index] = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str + "Active"]) || ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str + "Active"]);
+                            }
+                            while (FilterThreads.filterLangObjRunning)
+                            {
+                                Thread.Sleep(50);
+                            }
+                            int lStorageID = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str]) ? -1 : ((int)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str]);
+                            filterReturns[index] = FilterThreads.runMessageAgainFilterObject(lStorageID, ref msg);
+                            index++;
+                        }
+                    }
+                    if (this.checkBooleanChain(filterReturns, filterAndOr))
+                    {
+                        if (AppProperties.EventBufferForRTV[RTVsessionID].Count < 0x200)
+                        {
+                            AppProperties.EventBufferForRTV[RTVsessionID].AddMessage(msg);
+                        }
+                        else
+                        {
+                            Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.TMModuleNames.ProcessEvents, "Limit of RTV message sending queue no. " + RTVsessionID.ToString() + " reached! New messages for all RTV session will be dropped, thread for one minute suppended!");
+                            AppProperties.BlockRTVMessagesOneMinute = true;
+                        }
+                    }
+                }
+            }
+        }
+
+        private bool checkBooleanChain(bool[] filterReturns, bool[] filterAndOr)
+        {
+            if (filterAndOr.Length > 0)
+            {
+                bool flag2 = filterReturns[0];
+                for (int i = 0; i < filterAndOr.Length; i++)
+                {
+                    if (filterAndOr[i])
+                    {
+                        flag2 &= filterReturns[i + 1];
+                    }
+                    flag2 |= filterReturns[i + 1];
+                }
+                return flag2;
+            }
+            return filterReturns[0];
+        }
+
+        private void insertTMStartupMessage()
+        {
+            DefinitionEventMessageList.EventMessageObject obj2 = new DefinitionEventMessageList.EventMessageObject(DateTime.UtcNow, 1, 4, 1, "localhost", "TM-Service", "", "", "System", "Thread Process Events started, ", "", "", "", "", "", "", 0L, 0, 0, 0L, 0, 1, DateTime.UtcNow.AddDays(10.0), "", "", 0);
+            obj2.EventMessageHash = DESEncryption.GetMd5Sum(obj2.EventHostName + obj2.EventFacility.ToString() + obj2.EventLevel.ToString() + obj2.EventMessage);
+            obj2.EventMessageChainHash = "";
+            AppProperties.EventBuffer.AddMessage(obj2);
+        }
+    }
+}
