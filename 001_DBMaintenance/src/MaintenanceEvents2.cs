@@ -118,7 +118,7 @@ namespace DBMaintenance
 
             TimeSpan duration = DateTime.UtcNow.Subtract(start);
 
-            Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.DBMModuleNames.MaintenanceEvents, 
+            Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.DBMModuleNames.MaintenanceEvents2, 
                                 "Finished purging events according tag event-deletion-date in " + duration.TotalSeconds.ToString("#.000")
                                 + " sec. Delay factor is " + eventDeletionDelayFactor + " sec, " + eventDeletionSum + " events deleted with one deletion query.");
         }

@@ -31,7 +31,7 @@ namespace DBMaintenance
             return false;
         }
 
-        public static string getMegaLogDBVersion()
+        public static string getDalleTraDBVersion()
         {
             string ActVersion = "";
             DataSet ds = new DataSet();
@@ -69,7 +69,7 @@ namespace DBMaintenance
 
                 if (executeSQLScripts(strSQLScriptPath, strScriptlist, AppProperties.ConnectionString))
                 {
-                    AppProperties.databaseVersion = getMegaLogDBVersion();
+                    AppProperties.databaseVersion = getDalleTraDBVersion();
                     Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.DBMModuleNames.SQLConnect, "MegaLog database is updated now to " + AppProperties.databaseVersion);
                     return true;
                 }
@@ -83,7 +83,7 @@ namespace DBMaintenance
             return false;
         }
 
-        public static bool createMegaLogDB()
+        public static bool createDalleTraDB()
         {
             Logging.logMessage(Logging.SyslogSeverityTypes.Warning, Logging.DBMModuleNames.SQLConnect, "Database not found, start to create a new database!");
 
