@@ -60,7 +60,7 @@ namespace DBMaintenance
             Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.DBMModuleNames.SQLConnect, "Check for updates for MegaLog database version " + AppProperties.databaseVersion);
 
             string strFileName = "update.for." + AppProperties.databaseVersion + ".sql";
-            string strSQLScriptPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\updates\\MSSQL\\";
+            string strSQLScriptPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "updates" + Path.DirectorySeparatorChar + "MSSQL" + Path.DirectorySeparatorChar;
 
             if (File.Exists(strSQLScriptPath + strFileName))
             {
@@ -91,7 +91,7 @@ namespace DBMaintenance
                                        "Actions.sql","Hosts.sql","ModulInfo.sql","Ports.sql","Protocols.sql","FilterDetails.sql","ActionFilterDefinitions.sql","TLPPFilterDefinitions.sql","RTVFilterDefinitions.sql","TLPPGroups.sql","TLPPs.sql","Users.sql"
                                        };
 
-            string strSQLScriptPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\scripts\\MSSQL\\";
+            string strSQLScriptPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "scripts" + Path.DirectorySeparatorChar + "MSSQL" + Path.DirectorySeparatorChar;
 
             string strConnectionString = AppProperties.ConnectionString.Replace("MegaLog", "Master");
         
