@@ -324,7 +324,7 @@ namespace DBMaintenance
             StreamWriter sw1 = null;
             string FehlerNachricht;
 
-            fileName = AppProperties.DBMExportToTXTPath.TrimEnd(' ', '\\') + "\\test.log";
+            fileName = AppProperties.DBMExportToTXTPath.TrimEnd(' ', '\\') + Path.DirectorySeparatorChar + "test.log";
             if (AppProperties.DBMExportToTxtPastYear || AppProperties.DBMExportToTxtPastMonth || AppProperties.DBMExportToTxtPastDay)
             {
                 if (AppProperties.DBMExportToTXTPath.Length > 0)
@@ -379,7 +379,7 @@ namespace DBMaintenance
 
 
             // filename with path...
-            string fileNameWithPath = AppProperties.DBMExportToTXTPath.TrimEnd(' ', '\\') + "\\" + fileName + ".log";
+            string fileNameWithPath = AppProperties.DBMExportToTXTPath.TrimEnd(' ', '\\') + Path.DirectorySeparatorChar + fileName + ".log";
             System.IO.StreamWriter sw1 = null;
 
             int countDeleted = 0;
