@@ -234,7 +234,7 @@ namespace SqlServer
 
         public static string FormatDate(DateTime d)
         {
-            return d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+            return d.ToString(d.Millisecond == 0 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
         }
 
         /// <summary>Runs the statements of a batch (or of sp_executesql) and writes their results.</summary>
@@ -291,7 +291,7 @@ namespace SqlServer
             {
                 using (SqliteCommand cmd = new SqliteCommand(query, con))
                 {
-                    foreach (Match p in Regex.Matches(query, @"@\w+"))
+                    foreach (Match p in Regex.Matches(Regex.Replace(query, "'(?:[^']|'')*'", ""), @"@\w+"))
                     {
                         object v;
                         if (values == null || !values.TryGetValue(p.Value, out v)) throw new ServerError(137, 15, "Must declare the scalar variable \"" + p.Value + "\".");
