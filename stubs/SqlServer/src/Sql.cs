@@ -72,14 +72,26 @@ namespace SqlServer
             }
             if (Regex.IsMatch(sql, @"^\s*create\s+table\b", I))
             {
-                // IDENTITY(1,1) -> INTEGER PRIMARY KEY AUTOINCREMENT, the table's own primary key then dropped
-                string t = Regex.Replace(sql, @"\b(?:big|small|tiny)?int\s+identity\s*(?:\(\s*\d+\s*,\s*\d+\s*\))?(\s+not\s+null)?(\s+primary\s+key)?(\s+(non)?clustered)?",
-                    "INTEGER PRIMARY KEY AUTOINCREMENT", I);
-                if (t != sql) t = Regex.Replace(t, @",\s*(constraint\s+\S+\s+)?primary\s+key\s*(non)?clustered\s*\([^)]*\)", "", I);
+                // int IDENTITY(1,1) -> INTEGER PRIMARY KEY AUTOINCREMENT; bigint/smallint/tinyint IDENTITY keep their
+                // type (for the result's column type), UNIQUE, numbered from the rowid by a trigger; the table's own
+                // primary key is then dropped
+                string trigger = "";
+                Match id = Regex.Match(sql, @"(""?\w+""?)\s+((big|small|tiny)?int)\s+identity\s*(?:\(\s*\d+\s*,\s*\d+\s*\))?(\s+not\s+null)?(\s+primary\s+key)?(\s+(non)?clustered)?", I);
+                string t = sql;
+                if (id.Success)
+                {
+                    t = sql.Substring(0, id.Index) + id.Groups[1].Value + (id.Groups[3].Success ? " " + id.Groups[2].Value + " UNIQUE" : " INTEGER PRIMARY KEY AUTOINCREMENT")
+                        + sql.Substring(id.Index + id.Length);
+                    t = Regex.Replace(t, @",\s*(constraint\s+\S+\s+)?primary\s+key\s*((non)?clustered)?\s*\([^)]*\)", "", I);
+                    string table = Regex.Match(sql, @"^\s*create\s+table\s+(""?\w+""?)", I).Groups[1].Value, column = id.Groups[1].Value;
+                    if (id.Groups[3].Success)
+                        trigger = "; CREATE TRIGGER \"" + table.Trim('"') + "_identity\" AFTER INSERT ON " + table + " WHEN NEW." + column + " IS NULL BEGIN UPDATE "
+                            + table + " SET " + column + " = NEW.rowid WHERE rowid = NEW.rowid; END";
+                }
                 t = Regex.Replace(t, @"\b(non)?clustered\b", "", I);
                 t = Regex.Replace(t, @"\bwith\s*\(\s*\w+\s*=[^)]*\)", "", I);
                 t = Regex.Replace(t, @"\b(textimage_)?on\s+""?primary""?", "", I);
-                sql = t;
+                sql = t + trigger;
             }
             return Regex.Replace(sql, "\u0001(\\d+)\u0002", m => literals[int.Parse(m.Groups[1].Value)]);
         }
