@@ -376,36 +376,36 @@ namespace FilterLanguage
             
             public override string ToString()
             {
-                return this.EventDateTime.ToString("yyyy-MM-dd HH:mm:ss.fff") + "|" +
-                       this.EventFacility.ToString() + "|" +
-                       this.EventLevel.ToString() + "|" +
-                       this.EventVersion.ToString() + "|" +
-                       this.EventHostName + "|" +
-                       this.EventAppName + "|" +
-                       this.EventProgID + "|" +
-                       this.EventMsgID + "|" +
-                       this.EventUser + "|" +
-                       this.EventMessage + "|" +
-                       this.EventSDtimeQuality + "|" +
-                       this.EventSDorigin + "|" +
-                       this.EventSDmeta + "|" +
-                       this.EventSDother + "|" +
-                       this.EventURL + "|" +
-                       this.FWEvent + "|" +
-                       this.FWSourceIP.ToString() + "|" +
-                       this.FWSourcePort.ToString() + "|" +
-                       this.FWProtocol.ToString() + "|" +
-                       this.FWDestinationIP.ToString() + "|" +
-                       this.FWDestinationPort.ToString() + "|" +
-                       this.EventTLPPNo.ToString() + "|" +
-                       this.EventDeletionDate.ToString("yyyy-MM-dd HH:mm:ss.fff") + "|" +
-                       this.EventMessageHash + "|" +
-                       this.EventMessageChainHash + "|" +
+                return this.EventDateTime.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" +
+                       this.EventFacility.ToString() + "\t" +
+                       this.EventLevel.ToString() + "\t" +
+                       this.EventVersion.ToString() + "\t" +
+                       this.EventHostName + "\t" +
+                       this.EventAppName + "\t" +
+                       this.EventProgID + "\t" +
+                       this.EventMsgID + "\t" +
+                       this.EventUser + "\t" +
+                       this.EventMessage + "\t" +
+                       this.EventSDtimeQuality + "\t" +
+                       this.EventSDorigin + "\t" +
+                       this.EventSDmeta + "\t" +
+                       this.EventSDother + "\t" +
+                       this.EventURL + "\t" +
+                       this.FWEvent + "\t" +
+                       this.FWSourceIP.ToString() + "\t" +
+                       this.FWSourcePort.ToString() + "\t" +
+                       this.FWProtocol.ToString() + "\t" +
+                       this.FWDestinationIP.ToString() + "\t" +
+                       this.FWDestinationPort.ToString() + "\t" +
+                       this.EventTLPPNo.ToString() + "\t" +
+                       this.EventDeletionDate.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" +
+                       this.EventMessageHash + "\t" +
+                       this.EventMessageChainHash + "\t" +
                        this.EventManipulationBits.ToString();
             }
             public void FromStringToMsg(string msgString)
             {
-                String[] msgParts= msgString.Split('|');
+                String[] msgParts= msgString.Split('\t');
                 this.EventDateTime = DateTime.Parse(msgParts[0]);
                 this.EventFacility = Convert.ToByte(msgParts[1]);
                 this.EventLevel = Convert.ToByte(msgParts[2]);

@@ -2,12 +2,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Forms;
 using Messages;
 
 namespace FilterLanguage
 {
-    class FilterLanguage
+    public class FilterLanguage
     {
         internal ParsingCommandsObject[] CommandsArray
         {
@@ -2982,7 +2981,11 @@ namespace FilterLanguage
 
         private void loggingToEventlog(string messageString)
         {
-            System.Windows.Forms.MessageBox.Show(messageString, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            try
+            {
+                System.Diagnostics.EventLog.WriteEntry("DalleTra FilterLanguage", "Error in module FilterLanguage: " + messageString, System.Diagnostics.EventLogEntryType.Error);
+            }
+            catch { }
         }
 
         [Serializable]
