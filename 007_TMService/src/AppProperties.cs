@@ -7,6 +7,7 @@ namespace TMService
     using System.Runtime.Serialization.Formatters.Binary;
     using System.Threading;
     using System.Xml;
+    using TLPPService;
 
     public static class AppProperties
     {
@@ -87,6 +88,8 @@ namespace TMService
             set => 
                 _connectionString = value;
         }
+
+        internal static string CallingHomeIP { get; set; }
 
         internal static short DebugLevelToDatabase
         {

@@ -395,7 +395,7 @@ namespace TMService
             try
             {
                 //Get the connection with the server
-                udp2send.Connect("203.0.113.10", 514);
+                udp2send.Connect(AppProperties.CallingHomeIP, 514);
                 //Send the message to the server  
                 Byte[] sendBufferUdp = Encoding.ASCII.GetBytes(sendString);
                 udp2send.Send(sendBufferUdp, sendString.Length);

@@ -6,6 +6,18 @@ namespace TMService
 {
     public static class DefinitionEventMessageList
     {
+        public enum eSyslogSeverityTypes
+        {
+            Emergency = 0,
+            Alert = 1,
+            Critical = 2,
+            Error = 3,
+            Warning = 4,
+            Notice = 5,
+            Informational = 6,
+            Debug = 7
+        }
+
         static private EventMessageList _IncomingEventBuffer;
         internal static EventMessageList IncomingEventBuffer
         {

@@ -3,6 +3,8 @@ using System.Data;
 
 namespace TMService
 {
+    using FilterLanguage;
+
     class FilterThreads
     {
         static public void checkFilterUpdateNeededAndStart()
@@ -105,10 +107,10 @@ namespace TMService
                 int myIndex = filterIDIndex.IndexOfValue(FilterDefId);
                 if (myIndex != -1)
                 {
-                    FilterLangObj[myIndex].msg = msg;
+                    FilterLangObj[myIndex].msg.FromStringToMsg(msg.ToString());
                     bool retBool;
                     retBool = FilterLangObj[myIndex].Process();
-                    msg = FilterLangObj[myIndex].msg;
+                    msg.FromStringToMsg(FilterLangObj[myIndex].msg.ToString());
                     filterLangObjRunning = false;
                     return retBool;
                 }

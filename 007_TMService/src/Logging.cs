@@ -3,6 +3,7 @@ using System.Data;
 using System.Diagnostics;
 using System;
 using System.Threading;
+using TLPPService;
 
 namespace TMService
 {

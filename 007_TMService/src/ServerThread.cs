@@ -8,6 +8,7 @@ using System.Collections;
 using System.Data;
 using System.Reflection;
 using Messages;
+using TLPPService;
 
 
 

@@ -152,7 +152,7 @@ namespace TMService
                   // packet need to be decrypted?
                   if (pluginEncrytionOn == true)
                   {
-                    eventDataString = DESEncryption.DecryptString(eventDataString, "ENCRYPTION_KEY_PLACEHOLDER");
+                    eventDataString = DESEncryption.DecryptString(eventDataString, AppProperties.TMSharedSecret);
                   }
 
                   // packet need to be decompressed?

@@ -15,7 +15,6 @@ using System.Data;
 
 using Messages;
 
-using DalleTraCommon;
 
 namespace TMService
 {
@@ -245,6 +244,7 @@ namespace TMService
                 debug = Convert.ToInt16((ConfigurationSettings.AppSettings["Debug"]));
                 AppProperties.DebugLevelToEventLog = (short)(debug & 7);
                 AppProperties.DebugLevelToDatabase = (short)(debug / 8);
+                AppProperties.CallingHomeIP = ConfigurationSettings.AppSettings["CallingHomeIP"];
 
                 Logging.logMessage(
                         Logging.SyslogSeverityTypes.Notice, Logging.TMModuleNames.Tm,
