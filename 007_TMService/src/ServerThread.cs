@@ -112,6 +112,11 @@ namespace TMService
 
                                     checkDateTimeDiff(DateTime.Parse(TLPPAuthenticationXML["TimeStamp"].ToString()), Convert.ToInt32(TLPPAuthenticationXML["TLPPID"]));
                                 }
+                                else
+                                {
+                                    // the answer the TLPP waits for (006 ConfigNetworkClient.AuthenticateWithTM)
+                                    readBuffer = Common.StringToByte("WRONG INFORMATION");
+                                }
                                 networkStream.Write(readBuffer, 0, readBuffer.Length);
                                 tlppDataSet.Clear();
                                 TLPPFilterDetailsXML = String.Empty;

@@ -323,6 +323,11 @@ namespace TMService
                 break;
             }   // switch
           }   // if data received
+          else
+          {
+            // the TLPP closed the connection
+            stop = true;
+          }
         }
         catch
         { }
