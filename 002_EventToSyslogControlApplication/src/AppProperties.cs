@@ -64,7 +64,7 @@ namespace EventToSyslogControlApplication
 				string ret = regBaseKey.GetValue(key, null).ToString();
 				return ret;
 			} catch {
-				regBaseKey.SetValue(key, defaultValue, RegistryValueKind.String);
+				regBaseKey.SetValue(key, defaultValue.ToString(), RegistryValueKind.String);
 				regBaseKey.Close();
 				return defaultValue.ToString();
 			}

@@ -24,7 +24,9 @@ namespace EventToSyslogService
         public static string RetrivedFromRegistry(string baseKey, string key)
         {
             RegistryKey rkey = RegKey.OpenSubKey(baseKey, false);
-            return rkey.GetValue(key, null).ToString();
+            string val = rkey.GetValue(key, null).ToString();
+            rkey.Close();
+            return val;
         }
 
         //Read from registry, write and return the default value when the value is missing
@@ -34,6 +36,7 @@ namespace EventToSyslogService
             try
             {
                 String val = rkey.GetValue(key, null).ToString();
+                rkey.Close();
                 return val;
             }
             catch
@@ -50,6 +53,7 @@ namespace EventToSyslogService
             try
             {
                 String val = rkey.GetValue(key, null).ToString();
+                rkey.Close();
                 return val;
             }
             catch
@@ -67,11 +71,12 @@ namespace EventToSyslogService
             try
             {
                 String val = rkey.GetValue(key, null).ToString();
+                rkey.Close();
                 return val;
             }
             catch
             {
-                rkey.SetValue(key, defaultValue, RegistryValueKind.String);
+                rkey.SetValue(key, defaultValue.ToString(), RegistryValueKind.String);
                 rkey.Close();
                 return defaultValue.ToString();
             }
@@ -124,7 +129,7 @@ namespace EventToSyslogService
             {
                 try
                 {
-                    rkey.CreateSubKey(key);
+                    rkey.CreateSubKey(key).Close();
                     rkey.Close();
                     return true;
                 }
