@@ -118,8 +118,10 @@ namespace EventToSyslogService
 
             objectEventThreadCollector.StopThreadEventCollector = true;
             objectSyslogSender.StopThreadSyslogSender = true;
-            threadEventThreadCollector.Join();
-            threadSyslogSender.Join();
+            if (!threadEventThreadCollector.Join(5000))
+                threadEventThreadCollector.Abort();
+            if (!threadSyslogSender.Join(5000))
+                threadSyslogSender.Abort();
         }
 
         // Reads the settings written by the EventToSyslogControlApplication, missing values are created with defaults
