@@ -35,6 +35,7 @@ namespace Tests.EventToSyslog
         public void Dispose()
         {
             Registry.CurrentUser.DeleteSubKeyTree(testKey);
+            EventLog.Delete(logName);
         }
 
         private static void timerEvent()
