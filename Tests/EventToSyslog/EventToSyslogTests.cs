@@ -27,8 +27,7 @@ namespace Tests.EventToSyslog
             root.CreateSubKey("SOFTWARE").Close();
             CA.RegistryOperation.RegKey = root;
             SV.RegistryOperation.RegKey = root;
-            if (!(Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE") ?? "").StartsWith("local:"))
-                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), "DalleTraTests-eventlog"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), "DalleTraTests-eventlog"));
             EventLog.CreateEventSource(logName + "Src", logName);
         }
 
