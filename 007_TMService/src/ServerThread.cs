@@ -8,6 +8,7 @@ using System.Collections;
 using System.Data;
 using System.Reflection;
 using Messages;
+using TLPPService;
 
 
 
@@ -110,6 +111,11 @@ namespace TMService
                                     Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TMModuleNames.ServerThreadConfig, "New TLPP client authenticated (Config Session) from " + remoteEndPoint.Address + ":" + remoteEndPoint.Port + ".");
 
                                     checkDateTimeDiff(DateTime.Parse(TLPPAuthenticationXML["TimeStamp"].ToString()), Convert.ToInt32(TLPPAuthenticationXML["TLPPID"]));
+                                }
+                                else
+                                {
+                                    // the answer the TLPP waits for (006 ConfigNetworkClient.AuthenticateWithTM)
+                                    readBuffer = Common.StringToByte("WRONG INFORMATION");
                                 }
                                 networkStream.Write(readBuffer, 0, readBuffer.Length);
                                 tlppDataSet.Clear();
