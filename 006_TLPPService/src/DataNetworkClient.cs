@@ -5,6 +5,8 @@ using System.Net.Sockets;
 
 namespace TLPPService
 {
+    using FilterLanguage;
+
     internal class DataNetworkClient
     {
         public bool isRunningThreadDataClientLoop = false;
@@ -174,7 +176,7 @@ namespace TLPPService
                     currentMessageString = StringCompressor.CompressString(currentMessageString);
                 // encrypt message
                 if (TLPPProperties.TLPPTransmitEncrytionOn)
-                    currentMessageString = DESEncryption.EncryptString(currentMessageString, "DES_KEY_PLACEHOLDER");
+                    currentMessageString = DESEncryption.EncryptString(currentMessageString, TLPPProperties.TMSharedSecret);
 
                 byte[] buffer;
                 byte[] headerByte = System.Text.Encoding.ASCII.GetBytes("EVNT:");

@@ -4,6 +4,8 @@ using System.IO;
 
 namespace TLPPService
 {
+    using FilterLanguage;
+
     internal class EventRescue
     {
         public bool StopThreadEventRescueLoop = false;

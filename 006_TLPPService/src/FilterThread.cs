@@ -3,6 +3,8 @@ using System.Collections;
 
 namespace TLPPService
 {
+    using FilterLanguage;
+
     class FilterThread
     {
         static public bool jobExecutingEventFilter = false;

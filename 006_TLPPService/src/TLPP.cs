@@ -8,6 +8,8 @@ using System.Collections;
 
 namespace TLPPService
 {
+	using TMService;
+
 	public class TLPP : ServiceBase
 	{
 		#region commmon
@@ -308,6 +310,13 @@ namespace TLPPService
 		#endregion
 		
 		#region Run Level Control
+
+		// run levels as goUpToRunLevel describes them
+		public static class RunLevel
+		{
+			public const short LossyStartup = 0;
+			public const short GettingTLPPConfig = 3;
+		}
 
 		public static void requestedRunLevelDown(short levelDownTo)
 		{

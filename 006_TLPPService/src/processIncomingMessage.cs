@@ -4,6 +4,8 @@ using System.Text;
 
 namespace TLPPService
 {
+    using FilterLanguage;
+
     class processIncomingMessage
     {
         private static int incomingEventBufferOverflowCount = 0;
