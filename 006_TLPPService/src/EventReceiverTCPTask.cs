@@ -160,7 +160,7 @@ namespace TLPPService
             message.Append("\r\nSSL Negotiation Summary:\r\n\r\n");
 
             message.Append("Cipher: " + stream.CipherAlgorithm + " strength " + stream.CipherStrength + "\r\n");
-            message.Append("Hash: " + stream.HashAlgorithm + " strength " + stream.HashStrength + "\r\n");
+            message.Append("Hash: " + stream.HashAlgorithm + "\r\n"); // Mono throws on HashStrength
             message.Append("Key exchange: " + stream.KeyExchangeAlgorithm + " strength " + stream.KeyExchangeStrength + "\r\n");
             message.Append("Protocol: " + stream.SslProtocol + "\r\n\r\n");
 
@@ -171,7 +171,7 @@ namespace TLPPService
             message.Append("Can read: " + stream.CanRead + ", write " + stream.CanWrite + "\r\n");
             message.Append("Can timeout: " + stream.CanTimeout + "\r\n\r\n");
 
-            message.Append("Certificate revocation list checked: " + stream.CheckCertRevocationStatus + "\r\n");
+            message.Append("Certificate revocation list checked: " + TLPPProperties.TLPPtcpTLSClientCertCheckRevocation + "\r\n"); // Mono: CheckCertRevocationStatus not implemented
 
             X509Certificate localCertificate = stream.LocalCertificate;
             if (stream.LocalCertificate != null)

@@ -1,0 +1,261 @@
+extern alias tlpp;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Authentication;
+using System.Text;
+using System.Threading;
+using Xunit;
+using tlpp::TLPPService;
+
+namespace Tests
+{
+    using FilterLanguage;
+
+    // the TLPP keeps its state in static TLPPProperties: its tests run one after another
+    [CollectionDefinition("TLPP", DisableParallelization = true)]
+    public class TLPPCollection { }
+
+    [Collection("TLPP")]
+    public class TLPPServiceTests
+    {
+        public TLPPServiceTests()
+        {
+            TLPPProperties.IncomingEventBuffer.ClearMessages();
+            TLPPProperties.OutgoingEventBuffer.ClearMessages();
+            TLPPProperties.TLPPStatictics = new Messages.TLPPStaticticsObject();
+            TLPPProperties.ddosDetected = false;
+            TLPPProperties.TLPPId = 1;
+            TLPPProperties.TLPPSyslogFormatAuto = true;
+            TLPPProperties.TLPPSyslogFormatRfc5424only = false;
+            TLPPProperties.InterfaceBindTo = IPAddress.Loopback;
+            typeof(TLPP).GetMethod("prepareDNSNamesCache", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        }
+
+        internal static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        internal static bool WaitFor(Func<bool> condition, int seconds = 10)
+        {
+            for (int i = 0; i < seconds * 20 && !condition(); i++)
+                Thread.Sleep(50);
+            return condition();
+        }
+
+        static DefinitionEventMessageList.EventMessageObject Received(string line)
+        {
+            processIncomingMessage.processIncomingMsg(line, "127.0.0.1");
+            Assert.Equal(1, TLPPProperties.IncomingEventBuffer.Count);
+            return TLPPProperties.IncomingEventBuffer.GetMessage();
+        }
+
+        [Fact]
+        public void Rfc5424LineGivesHeaderFieldsStructuredDataAndMessage()
+        {
+            var m = Received("<165>1 2003-10-11T22:14:15.003Z mymachine.example.com evntslog 1234 ID47 [exampleSDID@32473 iut=\"3\" eventSource=\"Application\"] An application\tevent");
+            Assert.Equal(new object[] { (byte)20, (byte)5, (byte)1, "mymachine.example.com", "evntslog", "1234", "ID47", "exampleSDID@32473 iut=\"3\" eventSource=\"Application\"", "An application event", 1 },
+                new object[] { m.EventFacility, m.EventLevel, m.EventVersion, m.EventHostName, m.EventAppName, m.EventProgID, m.EventMsgID, m.EventSDother, m.EventMessage, m.EventTLPPNo });
+            Assert.Equal(new DateTime(2003, 10, 11, 22, 14, 15, 3), m.EventDateTime);
+
+            m = Received("<34>1 2003-10-11T22:14:15.003Z mymachine.example.com su - ID47 - 'su root' failed for lonvick on /dev/pts/8");
+            Assert.Equal(new object[] { (byte)4, (byte)2, "su", "-", "", "'su root' failed for lonvick on /dev/pts/8" },
+                new object[] { m.EventFacility, m.EventLevel, m.EventAppName, m.EventProgID, m.EventSDother, m.EventMessage });
+        }
+
+        [Fact]
+        public void Rfc3164LineKeepsTheWholeMessageAndTakesTheHostFromTheSender()
+        {
+            var m = Received("<13>Oct 11 22:14:15 mymachine su: 'su root' failed");
+            Assert.Equal(new object[] { (byte)1, (byte)5, (byte)0, "localhost", "Oct 11 22:14:15 mymachine su: 'su root' failed" },
+                new object[] { m.EventFacility, m.EventLevel, m.EventVersion, m.EventHostName, m.EventMessage });
+
+            // set to RFC 3164 only, a RFC 5424 line is not taken apart either
+            TLPPProperties.TLPPSyslogFormatAuto = false;
+            m = Received("<13>1 2003-10-11T22:14:15.003Z host app - - - text");
+            Assert.Equal("2003-10-11T22:14:15.003Z host app - - - text", m.EventMessage);
+        }
+
+        // filters as FLTR delivers them, chained left to right by FilterDetailsAnd; the filter thread forwards or drops
+        [Theory]
+        [InlineData(true, false, 3, "good", true)]    // level below 4 AND host good
+        [InlineData(true, false, 3, "bad", false)]
+        [InlineData(true, false, 5, "good", false)]
+        [InlineData(false, false, 5, "good", true)]   // level below 4 OR host good
+        [InlineData(false, false, 5, "bad", false)]
+        [InlineData(false, true, 7, "good", false)]   // (level below 4 OR host good) AND not debug
+        [InlineData(false, true, 6, "good", true)]
+        public void FilterChainForwardsOrDrops(bool firstAnd, bool threeFilters, byte level, string host, bool forwarded)
+        {
+            string[] code = {
+                "if(level, >, \"3\")\r\n{\r\nexit(false)\r\n}\r\nexit(true)\r\n",
+                "if(hostname, =, \"good\")\r\n{\r\nexit(true)\r\n}\r\nexit(false)\r\n",
+                "if(level, =, \"7\")\r\n{\r\nexit(false)\r\n}\r\nexit(true)\r\n" };
+            bool[] and = { firstAnd, true, false };
+            TLPPProperties.TLPPFilterDetailsObject = new Messages.FilterDetailsObject[threeFilters ? 3 : 2];
+            for (int i = 0; i < TLPPProperties.TLPPFilterDetailsObject.Length; i++)
+            {
+                TLPPProperties.TLPPFilterDetailsObject[i].FilterDetailsName = "f" + i;
+                TLPPProperties.TLPPFilterDetailsObject[i].FilterDetailsAnd = and[i];
+                TLPPProperties.TLPPFilterDetailsObject[i].FilterProgCode = code[i];
+            }
+            FilterThread.setupFilterObjects();
+            FilterThread filter = new FilterThread();
+            new Thread(filter.startThreadFilterLoop).Start();
+            try
+            {
+                TLPPProperties.IncomingEventBuffer.AddMessage(DateTime.UtcNow, 1, level, 0, host, "", "", "", "", "text", "", "", "", "", "", "", 0, 0, 0, 0, 0, 1, DateTime.UtcNow, "", "", 0);
+                Assert.True(WaitFor(() => TLPPProperties.IncomingEventBuffer.Count == 0 && !FilterThread.jobExecutingEventFilter));
+                Thread.Sleep(100);
+                Assert.Equal(forwarded ? 1 : 0, TLPPProperties.OutgoingEventBuffer.Count);
+                Assert.Equal(forwarded ? 0 : 1, TLPPProperties.TLPPStatictics.TLPPEventsDroppedLastMin);
+            }
+            finally
+            {
+                filter.StopThreadEventFilter = true;
+            }
+        }
+
+        static void OneMinute(StatisticTimer timer)
+        {
+            typeof(StatisticTimer).GetMethod("oneMinuteTimerEvent", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(timer, new object[] { null, null });
+        }
+
+        [Fact]
+        public void StatisticsMinuteHandsOverCountersAndDosAlarmDropsEventsForAMinute()
+        {
+            StatisticTimer timer = new StatisticTimer();
+            TLPPProperties.TLPPEventMinAlarm = 1;
+            TLPPProperties.TLPPEventMaxAlarm = 2;
+            TLPPProperties.TLPPEventDOSAttack = 3;
+            for (int i = 0; i < 4; i++)
+                processIncomingMessage.processIncomingMsg("<12>warning " + i, "127.0.0.1");
+            TLPPProperties.TLPPStatictics.TLPPWarningEventsReceivedLastMin = 4;
+            OneMinute(timer);
+            Assert.Equal(4, TLPPProperties.TLPPStaticticsToSend.TLPPEventsReceivedLastMin);
+            Assert.Equal(4, TLPPProperties.TLPPStaticticsToSend.TLPPWarningEventsReceivedLastMin);
+            Assert.Equal(0, TLPPProperties.TLPPStatictics.TLPPEventsReceivedLastMin);
+            Assert.True(TLPPProperties.ddosDetected);
+
+            // while (D)DOS is detected, incoming events are dropped; the next minute lifts it
+            processIncomingMessage.processIncomingMsg("<12>dropped", "127.0.0.1");
+            Assert.Equal(4, TLPPProperties.IncomingEventBuffer.Count);
+            OneMinute(timer);
+            Assert.False(TLPPProperties.ddosDetected);
+            Assert.Equal(0, TLPPProperties.TLPPStaticticsToSend.TLPPEventsReceivedLastMin);
+            TLPPProperties.TLPPEventMinAlarm = TLPPProperties.TLPPEventMaxAlarm = TLPPProperties.TLPPEventDOSAttack = 0;
+        }
+
+        [Fact]
+        public void UdpReceiverTakesSyslogDatagrams()
+        {
+            TLPPProperties.TLPPupdReceiverPort = FreePort();
+            EventReceiverUDP receiver = new EventReceiverUDP();
+            new Thread(receiver.startThreadServerUPDMesssagesLoop).Start();
+            try
+            {
+                Assert.True(WaitFor(() => receiver.isRunningThreadEventReceiverClient));
+                using (UdpClient client = new UdpClient())
+                {
+                    byte[] data = Encoding.UTF8.GetBytes("<14>1 2024-01-02T03:04:05Z host1 app1 42 M1 - over udp\n<11>second line");
+                    client.Send(data, data.Length, "127.0.0.1", TLPPProperties.TLPPupdReceiverPort);
+                }
+                Assert.True(WaitFor(() => TLPPProperties.IncomingEventBuffer.Count == 2));
+                Assert.Equal("over udp", TLPPProperties.IncomingEventBuffer.GetMessage().EventMessage);
+                Assert.Equal("second line", TLPPProperties.IncomingEventBuffer.GetMessage().EventMessage);
+            }
+            finally
+            {
+                receiver.StopThreadEventReceiverClient = true;
+                WaitFor(() => !receiver.isRunningThreadEventReceiverClient);
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TcpReceiverTakesSyslogLinesAlsoOverTlsWithSelfSignedCertificate(bool tls)
+        {
+            TLPPProperties.TLPPtcpReceiverPort = FreePort();
+            TLPPProperties.TLPPtcpTLSOn = tls;
+            TLPPProperties.TLPPtcpTLSCertSelfSigned = tls;
+            EventReceiverTCP receiver = new EventReceiverTCP();
+            new Thread(receiver.startThreadServerTCPMesssagesLoop).Start();
+            try
+            {
+                Assert.True(WaitFor(() => receiver.isRunningThreadEventReceiverClient, 60));
+                using (TcpClient client = new TcpClient("127.0.0.1", TLPPProperties.TLPPtcpReceiverPort))
+                {
+                    Stream stream = client.GetStream();
+                    if (tls)
+                    {
+                        SslStream ssl = new SslStream(stream, false, (s, c, ch, e) => true);
+                        ssl.AuthenticateAsClient("localhost", null, SslProtocols.Tls, false);
+                        Assert.Equal(TLPPProperties.SSLCertificate.Thumbprint, new System.Security.Cryptography.X509Certificates.X509Certificate2(ssl.RemoteCertificate).Thumbprint);
+                        stream = ssl;
+                    }
+                    byte[] data = Encoding.UTF8.GetBytes("<13>1 2024-01-02T03:04:05Z host2 app2 7 M2 [origin ip=\"10.0.0.1\"] over tcp\n");
+                    stream.Write(data, 0, data.Length);
+                    stream.Flush();
+                    Assert.True(WaitFor(() => TLPPProperties.IncomingEventBuffer.Count == 1));
+                }
+                var m = TLPPProperties.IncomingEventBuffer.GetMessage();
+                Assert.Equal(new[] { "host2", "app2", "over tcp" }, new[] { m.EventHostName, m.EventAppName, m.EventMessage });
+            }
+            finally
+            {
+                receiver.StopThreadEventReceiverClient = true;
+                WaitFor(() => !receiver.isRunningThreadEventReceiverClient);
+            }
+        }
+
+        [Fact]
+        public void EventRescueWritesTheOutgoingBufferToFileAndReadsItBack()
+        {
+            string folder = Environment.GetFolderPath(Environment.SpecialFolder.System) + Path.DirectorySeparatorChar + "LogFiles";
+            string file = folder + Path.DirectorySeparatorChar + "TLPPRescuedEvents.txt";
+            Directory.CreateDirectory(folder);
+            File.Delete(file);
+            short runLevel = TLPP.currentRunLevel;
+            for (int i = 0; i < 3; i++)
+                TLPPProperties.OutgoingEventBuffer.AddMessage(DateTime.UtcNow, 1, 5, 0, "host", "", "", "", "", "rescued " + i, "", "", "", "", "", "", 0, 0, 0, 0, 0, 1, DateTime.UtcNow, "", "", 0);
+
+            // TM away: rescue mode writes the buffer to the rescue file
+            TLPPProperties.eventRescueMode = true;
+            TLPPProperties.lostDataConnectionToTM = true;
+            EventRescue rescue = new EventRescue();
+            new Thread(rescue.startThreadEventRescueLoop).Start();
+            Assert.True(WaitFor(() => TLPPProperties.OutgoingEventBuffer.Count == 0));
+            rescue.StopThreadEventRescueLoop = true;
+            Assert.True(WaitFor(() => !rescue.isRunningThreadEventRescue));
+            Assert.Equal(3, File.ReadAllLines(file).Length);
+
+            // TM back and run level 5: the file goes back into the outgoing buffer and is deleted
+            TLPPProperties.lostDataConnectionToTM = false;
+            TLPP.currentRunLevel = 5;
+            try
+            {
+                rescue = new EventRescue();
+                new Thread(rescue.startThreadEventRescueLoop).Start();
+                Assert.True(WaitFor(() => !File.Exists(file)));
+                rescue.StopThreadEventRescueLoop = true;
+            }
+            finally
+            {
+                TLPP.currentRunLevel = runLevel;
+            }
+            Assert.False(TLPPProperties.eventRescueMode);
+            Assert.Equal(3, TLPPProperties.OutgoingEventBuffer.Count);
+            Assert.Equal("rescued 0", TLPPProperties.OutgoingEventBuffer.GetMessage().EventMessage);
+            WaitFor(() => !rescue.isRunningThreadEventRescue);
+        }
+    }
+}
