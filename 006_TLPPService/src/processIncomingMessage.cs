@@ -81,9 +81,9 @@ namespace TLPPService
                         {
                             switch (stringMsg.Substring(startCut + 1, 4))
                             {
-                                case "time": metaTime = stringMsg.Substring(startCut + 14, endCut - startCut - 14); break;
-                                case "orig": metaOrigin = stringMsg.Substring(startCut + 7, endCut - startCut - 7); break;
-                                case "meta": metaMeta = stringMsg.Substring(startCut + 5, endCut - startCut - 5); break;
+                                case "time": metaTime = stringMsg.Substring(startCut + 13, endCut - startCut - 13); break;
+                                case "orig": metaOrigin = stringMsg.Substring(startCut + 8, endCut - startCut - 8); break;
+                                case "meta": metaMeta = stringMsg.Substring(startCut + 6, endCut - startCut - 6); break;
                                 default:
                                    // store custom tags or unknown meta and orig tags in tag
                                     metaTag = stringMsg.Substring(startCut + 1, endCut - startCut - 1);

@@ -69,6 +69,11 @@ namespace Tests
             m = Received("<34>1 2003-10-11T22:14:15.003Z mymachine.example.com su - ID47 - 'su root' failed for lonvick on /dev/pts/8");
             Assert.Equal(new object[] { (byte)4, (byte)2, "su", "-", "", "'su root' failed for lonvick on /dev/pts/8" },
                 new object[] { m.EventFacility, m.EventLevel, m.EventAppName, m.EventProgID, m.EventSDother, m.EventMessage });
+
+            // the SD elements timeQuality, origin and meta go to their own fields, their parameters without the name
+            m = Received("<14>1 2003-10-11T22:14:15Z host app - - [timeQuality tzKnown=\"1\"][origin ip=\"192.0.2.7\"][meta sequenceId=\"29\"] text");
+            Assert.Equal(new[] { "tzKnown=\"1\"", "ip=\"192.0.2.7\"", "sequenceId=\"29\"", "text" },
+                new[] { m.EventSDtimeQuality, m.EventSDorigin, m.EventSDmeta, m.EventMessage });
         }
 
         [Fact]
