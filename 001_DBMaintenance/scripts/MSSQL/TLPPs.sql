@@ -8,7 +8,7 @@ INSERT INTO TLPPs (TLPPID, TLPPName, TLPPGroup, TLPPFilterDetails, TLPPSessionPa
     TLPPEventMinAlarm, TLPPEventMaxAlarm, TLPPEventDOSAttack, TLPPAutomaticDeletionOffset, TLPPStatus, TLPPLastStaticticalUpdate,
     TLPPEventsReceivedLastMin, TLPPEventsDroppedLastMin, TLPPEventsForwardedLastMin, TLPPDebugEventsReceivedLastMin, TLPPInfoEventsReceivedLastMin, TLPPNoticeEventsReceivedLastMin,
     TLPPWarningEventsReceivedLastMin, TLPPErrorEventsReceivedLastMin, TLPPCriticalEventsReceivedLastMin, TLPPAlertEventsReceivedLastMin, TLPPEmergEventsReceivedLastMin)
-    VALUES (1, 'TLPP1', 1, 1, 'DalleTraTLPP', '2000-01-01 00:00:00',
+    VALUES (1, 'TLPP1', 1, 1, 'DalleTraTLPP', GETDATE(),
     0, 0, 1, 0, 0, 0,
     1, '127.0.0.1', 11514, 1, '127.0.0.1', 11514,
     0, 0, 1, 0, 0,
