@@ -40,7 +40,7 @@ namespace Tests
                         if (batch.Trim().Length > 0)
                             Query("MegaLog", batch);
             }
-            Query("MegaLog", "UPDATE TLPPs SET TLPPChangeInTLPPConfig = GETDATE(), TLPPupdReceiverPort = " + TLPPServiceTests.FreePort() + ", TLPPtcpActive = 0, " +
+            Query("MegaLog", "UPDATE TLPPs SET TLPPupdReceiverPort = " + TLPPServiceTests.FreePort() + ", TLPPtcpActive = 0, " +
                 "TLPPTransmitHashOn = 1, TLPPTransmitCompressOn = 1, TLPPTransmitEncrytionOn = 1 WHERE TLPPID = 1");
 
             AppProperties.ConnectionString = sql.ConnectionString("MegaLog");
