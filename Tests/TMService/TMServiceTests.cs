@@ -331,6 +331,8 @@ namespace Tests
             StringBuilder mail = new StringBuilder();
             smtp.OutputDataReceived += (o, e) => { lock (mail) mail.AppendLine(e.Data); };
             smtp.BeginOutputReadLine();
+            // the mail is lost when the TM sends it before the SMTP server listens
+            Assert.True(RunningTM.Wait(() => { try { new TcpClient("127.0.0.1", tm.SmtpPort).Close(); return true; } catch (SocketException) { return false; } }, 20));
             string marker = Path.Combine(Path.GetTempPath(), "dalletra-action-" + Guid.NewGuid().ToString("N"));
             using (UdpClient syslog = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.78"), 514)))
             try
