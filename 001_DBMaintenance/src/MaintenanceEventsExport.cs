@@ -518,6 +518,7 @@ namespace DBMaintenance
             {
                 Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.DBMModuleNames.MaintenanceEventsExport,
                         "Your MegaLog license does not allow to export events to file.");
+                return false;
             }
 
 

@@ -222,7 +222,7 @@ namespace Tests
             string exportDir = Path.Combine(Path.GetTempPath(), "dalletra-export-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(exportDir);
             InsertEvent(Date(DateTime.UtcNow.Date.AddHours(-12)), 6, "yesterday", "NULL");
-            Sql("UPDATE DBMaintanance SET DBMExportToTXTPath = '" + exportDir + "', DBMExportToTxtPastDay = 1, DBMExportToTxtDeleteAfterExport = 0,"
+            Sql("UPDATE DBMaintanance SET DBMExportToTXTPath = '" + exportDir + "', DBMExportToTxtPastDay = 1, DBMExportToTxtDeleteAfterExport = 1,"
                 + " DBMDailyPurgeTime = '" + DateTime.UtcNow.ToString("HH:mm") + "' WHERE DBMID = 1");
             Assert.True(DBMConfig.readProperiesFromDB());
             try
@@ -235,7 +235,7 @@ namespace Tests
             finally
             {
                 Directory.Delete(exportDir, true);
-                Sql("UPDATE DBMaintanance SET DBMExportToTXTPath = '/tmp/DalleTraExport', DBMDailyPurgeTime = '02:00' WHERE DBMID = 1");
+                Sql("UPDATE DBMaintanance SET DBMExportToTXTPath = '/tmp/DalleTraExport', DBMExportToTxtDeleteAfterExport = 0, DBMDailyPurgeTime = '02:00' WHERE DBMID = 1");
             }
         }
 
