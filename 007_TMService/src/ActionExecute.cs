@@ -24,7 +24,7 @@ namespace TMService
 
           MailMessage mail = new MailMessage();
 
-          mail.From = new MailAddress(AppProperties.SMTPAuthUsername);
+          mail.From = new MailAddress(AppProperties.SMTPSenderAdr);
           mail.To.Add(EMailRecipent);
 
           mail.Subject = "Alert Action from MegaLog TM Service";

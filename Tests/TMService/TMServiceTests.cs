@@ -43,7 +43,7 @@ namespace Tests
                     File.Move(bak, bak.Substring(0, bak.Length - "-bak".Length));
             }
             Sql("UPDATE TMConfig SET TMConfigPort = " + ConfigPort + ", TMEventPort = " + EventPort + ", TMRTVConfigPort = " + RTVPort +
-                ", TMSMTPServerAdr = '127.0.0.1', TMSMTPServerPort = " + SmtpPort + ", TMSMTPAuthUsername = 'tm@localhost'");
+                ", TMSMTPServerAdr = '127.0.0.1', TMSMTPServerPort = " + SmtpPort);
             Sql("UPDATE TLPPs SET TLPPTransmitHashOn = 'true', TLPPTransmitEncrytionOn = 'true', TLPPTransmitCompressOn = 'true' WHERE TLPPID = 1");
             AppProperties.ConnectionString = ConnectionString("MegaLog");
             AppProperties.CallingHomeIP = "127.0.0.77";
@@ -364,6 +364,7 @@ namespace Tests
                 Assert.False(File.Exists(marker));
                 Assert.True(RunningTM.Wait(() => { lock (mail) return mail.ToString().Contains("Message: action: power supply failed"); }, 10));
                 Assert.Contains("To: ops@localhost", mail.ToString());
+                Assert.Contains("From: " + tm.Sql("SELECT TMSMTPSenderAdr FROM TMConfig WHERE TMConfigID = 1"), mail.ToString());
                 Assert.DoesNotContain("only info", mail.ToString());
             }
             finally
