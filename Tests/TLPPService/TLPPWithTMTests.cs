@@ -49,6 +49,10 @@ namespace Tests
             AppProperties.TMEventPort = TLPPServiceTests.FreePort();
             AppProperties.TMSharedSecret = "shared secret";
             AppProperties.EventBuffer.ClearMessages();
+            // host and TLPP limits as an unlicensed TM (function code 17) starts, no host seen, no TLPP connected: the TM's tests leave theirs
+            RunningTM.Call(typeof(Core), "setCoreVariables", 17);
+            RunningTM.Call(new TimerOneMinute(), "prepareDeleteHostStatisticBlock");
+            ServerThreadData.connectedTLPPs = 0;
             new Thread(configListener.startThreadConfigListenerLoop).Start();
             new Thread(dataListener.startThreadDataListenerLoop).Start();
             Assert.True(TLPPServiceTests.WaitFor(() => configListener.isRunningThreadConfig && dataListener.isRunningThreadData));

@@ -18,7 +18,7 @@ namespace Tests
 {
     // the stand-in with MegaLog created by DBMaintenance's scripts, and the TM run as its service runs it
     // (workingThreadLoop up to run level 9), its listeners on free loopback ports
-    public class RunningTM : SqlServerFixture
+    public class RunningTM : SqlServerFixture, IDisposable
     {
         public readonly TM Tm = new TM();
         public readonly string EventLogDir = Path.Combine(Path.GetTempPath(), "dalletra-tm-" + Guid.NewGuid().ToString("N"));
