@@ -57,7 +57,7 @@ namespace EventToSyslogControlApplication
                 EventRFC5424Object msg;
                 lock (_messages.SyncRoot)
                 {
-                    if (_messages.Count == 0)
+                    while (_messages.Count == 0)
                     {
                         Monitor.Wait(_messages.SyncRoot);
                     }
@@ -104,13 +104,13 @@ namespace EventToSyslogControlApplication
             }
 
             /// <summary>
-            /// Discard and remove a specified number of messages from the top of the list. If a message is not available, this method will block until a message is available.
+            /// Discard and remove a specified number of messages from the top of the list. If fewer messages are available, this method will block until they are.
             /// </summary>
             public void RemoveMessages(int count)
             {               
                 lock (_messages.SyncRoot)
                 {                    
-                    if (_messages.Count == 0)
+                    while (_messages.Count < count)
                     {
                         Monitor.Wait(_messages.SyncRoot);
                     }

@@ -70,7 +70,7 @@ namespace FilterLanguage
                 EventMessageObject item;
                 lock (_messages.SyncRoot)
                 {
-                    if (_messages.Count == 0)
+                    while (_messages.Count == 0)
                         System.Threading.Monitor.Wait(_messages.SyncRoot);
                     item = (EventMessageObject)_messages.Dequeue();
                 }
@@ -114,7 +114,7 @@ namespace FilterLanguage
             {
                 lock (_messages.SyncRoot)
                 {
-                    if (_messages.Count == 0)
+                    while (_messages.Count < count)
                         System.Threading.Monitor.Wait(_messages.SyncRoot);
                     for (int i = 0; i < count; i++)
                     {

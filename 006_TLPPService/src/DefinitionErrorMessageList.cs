@@ -46,7 +46,7 @@ namespace TLPPService
             {
                 lock (_errors.SyncRoot)
                 {
-                    if (_errors.Count == 0)
+                    while (_errors.Count == 0)
                     {
                         Monitor.Wait(_errors.SyncRoot);
                     }
@@ -103,7 +103,7 @@ namespace TLPPService
                 int i;
                 lock (_errors.SyncRoot)
                 {
-                    if (_errors.Count == 0)
+                    while (_errors.Count < count)
                     {
                         Monitor.Wait(_errors.SyncRoot);
                     }

@@ -89,7 +89,7 @@ namespace TMService
                 EventMessageObject message;
                 lock (_messages.SyncRoot)
                 {
-                    if (_messages.Count == 0)
+                    while (_messages.Count == 0)
                         Monitor.Wait(_messages.SyncRoot);
                     message = (EventMessageObject)_messages.Dequeue();
                 }
@@ -135,7 +135,7 @@ namespace TMService
             {
                 lock (_messages.SyncRoot)
                 {
-                    if (_messages.Count == 0)
+                    while (_messages.Count < count)
                         Monitor.Wait(_messages.SyncRoot);
                     for (int a = 0; a < count; a++)
                         _messages.Dequeue();
