@@ -380,18 +380,18 @@ namespace FilterLanguage
                        this.EventFacility.ToString() + "\t" +
                        this.EventLevel.ToString() + "\t" +
                        this.EventVersion.ToString() + "\t" +
-                       this.EventHostName + "\t" +
-                       this.EventAppName + "\t" +
-                       this.EventProgID + "\t" +
-                       this.EventMsgID + "\t" +
-                       this.EventUser + "\t" +
-                       this.EventMessage + "\t" +
-                       this.EventSDtimeQuality + "\t" +
-                       this.EventSDorigin + "\t" +
-                       this.EventSDmeta + "\t" +
-                       this.EventSDother + "\t" +
-                       this.EventURL + "\t" +
-                       this.FWEvent + "\t" +
+                       this.EventHostName.Replace('\t', ' ') + "\t" +
+                       this.EventAppName.Replace('\t', ' ') + "\t" +
+                       this.EventProgID.Replace('\t', ' ') + "\t" +
+                       this.EventMsgID.Replace('\t', ' ') + "\t" +
+                       this.EventUser.Replace('\t', ' ') + "\t" +
+                       this.EventMessage.Replace('\t', ' ') + "\t" +
+                       this.EventSDtimeQuality.Replace('\t', ' ') + "\t" +
+                       this.EventSDorigin.Replace('\t', ' ') + "\t" +
+                       this.EventSDmeta.Replace('\t', ' ') + "\t" +
+                       this.EventSDother.Replace('\t', ' ') + "\t" +
+                       this.EventURL.Replace('\t', ' ') + "\t" +
+                       this.FWEvent.Replace('\t', ' ') + "\t" +
                        this.FWSourceIP.ToString() + "\t" +
                        this.FWSourcePort.ToString() + "\t" +
                        this.FWProtocol.ToString() + "\t" +

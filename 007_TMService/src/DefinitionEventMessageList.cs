@@ -273,9 +273,9 @@ namespace TMService
             {
                 return _EventDateTime.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" +
                         _EventFacility.ToString() + "\t" + _EventLevel.ToString() + "\t" + _EventVersion + "\t" +
-                        _EventHostName + "\t" + _EventAppName + "\t" + _EventProgID + "\t" + _EventMsgID + "\t" + _EventUser + "\t" +
-                        _EventMessage + "\t" + _EventSDtimeQuality + "\t" + _EventSDorigin + "\t" + _EventSDmeta + "\t" + _EventSDother + "\t" + _EventURL + "\t" +
-                        _FWEvent + "\t" + _FWSourceIP.ToString() + "\t" + _FWSourcePort.ToString() + "\t" + _FWProtocol.ToString() + "\t" +
+                        _EventHostName.Replace('\t', ' ') + "\t" + _EventAppName.Replace('\t', ' ') + "\t" + _EventProgID.Replace('\t', ' ') + "\t" + _EventMsgID.Replace('\t', ' ') + "\t" + _EventUser.Replace('\t', ' ') + "\t" +
+                        _EventMessage.Replace('\t', ' ') + "\t" + _EventSDtimeQuality.Replace('\t', ' ') + "\t" + _EventSDorigin.Replace('\t', ' ') + "\t" + _EventSDmeta.Replace('\t', ' ') + "\t" + _EventSDother.Replace('\t', ' ') + "\t" + _EventURL.Replace('\t', ' ') + "\t" +
+                        _FWEvent.Replace('\t', ' ') + "\t" + _FWSourceIP.ToString() + "\t" + _FWSourcePort.ToString() + "\t" + _FWProtocol.ToString() + "\t" +
                         _FWDestinationIP.ToString() + "\t" + _FWDestinationPort.ToString() + "\t" +
                         _EventTLPPNo.ToString() + "\t" + _EventDeletionDate.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" +
                         _EventMessageHash + "\t" + _EventMessageChainHash + "\t" + _EventManipulationBits.ToString();
