@@ -216,6 +216,11 @@ namespace FilterLanguage
                     {
                         someProblemsFound = !anaylseIfConstruction(iCommand);
                     }
+                    else if ((CommandsArray[iCommand].Command == "{" || CommandsArray[iCommand].Command == "else") && CommandsArray[iCommand].JumpTrue == 0)
+                    {
+                        loggingToEventlog("Syntax error in line " + CommandsArray[iCommand].LineNr.ToString() + ". Missing if before { or else!");
+                        someProblemsFound = true;
+                    }
                     iCommand = iCommand + 1;
                 }
             }
@@ -375,7 +380,7 @@ namespace FilterLanguage
                             }
                             else
                             {
-                                continue;
+                                break;
                             }
                     }
 
