@@ -2800,70 +2800,70 @@ namespace FilterLanguage
             switch (bitNo)
             {
                 case 0:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 1;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 1;
                     break;
                 case 1:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 2;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 2;
                     break;
                 case 2:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 4;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 4;
                     break;
                 case 3:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 8;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 8;
                     break;
                 case 4:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 16;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 16;
                     break;
                 case 5:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 32;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 32;
                     break;
                 case 6:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 64;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 64;
                     break;
                 case 7:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 128;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 128;
                     break;
                 case 8:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 256;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 256;
                     break;
                 case 9:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 512;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 512;
                     break;
                 case 10:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 1024;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 1024;
                     break;
                 case 11:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 2048;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 2048;
                     break;
                 case 12:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 4096;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 4096;
                     break;
                 case 13:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 8192;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 8192;
                     break;
                 case 14:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 16384;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 16384;
                     break;
                 case 15:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 32768;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 32768;
                     break;
                 case 16:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 65536;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 65536;
                     break;
                 case 17:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 131072;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 131072;
                     break;
                 case 18:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 262144;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 262144;
                     break;
                 case 19:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 524288;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 524288;
                     break;
                 case 20:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 1048576;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 1048576;
                     break;
                 case 21:
-                    msg.EventManipulationBits = msg.EventManipulationBits ^ 2097152;
+                    msg.EventManipulationBits = msg.EventManipulationBits | 2097152;
                     break;
                 default:
                     break;
