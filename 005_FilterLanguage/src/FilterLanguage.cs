@@ -1261,7 +1261,7 @@ namespace FilterLanguage
                                     {
                                         int FoundAfterPosition = source.IndexOf(findString) + findString.Length;
 
-                                        if (FoundAfterPosition + 15 > source.Length)
+                                        if (FoundAfterPosition >= source.Length)
                                         {
                                             switch (moveValueToVariable(CommandsArray[arrayPos].Para3, "0.0.0.0"))
                                             {
@@ -1277,7 +1277,7 @@ namespace FilterLanguage
                                         }
                                         else
                                         {
-                                            string ref1 = source.Substring(FoundAfterPosition, 15);
+                                            string ref1 = source.PadRight(FoundAfterPosition + 15).Substring(FoundAfterPosition, 15);
                                             string ref2 = "";
 
                                             for (int pos = 0; pos < 15; pos++)
@@ -1513,7 +1513,7 @@ namespace FilterLanguage
                                     {
                                         int FoundAfterPosition = source.IndexOf(findString) + findString.Length;
 
-                                        if (FoundAfterPosition + 5 > source.Length)
+                                        if (FoundAfterPosition >= source.Length)
                                         {
                                             switch (moveValueToVariable(CommandsArray[arrayPos].Para3, "0"))
                                             {
@@ -1529,7 +1529,7 @@ namespace FilterLanguage
                                         }
                                         else
                                         {
-                                            string ref1 = source.Substring(FoundAfterPosition, 5);
+                                            string ref1 = source.PadRight(FoundAfterPosition + 5).Substring(FoundAfterPosition, 5);
                                             string ref2 = "";
 
                                             for (int pos = 0; pos < 5; pos++)
