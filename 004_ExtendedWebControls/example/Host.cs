@@ -57,7 +57,7 @@ namespace HoverButtonExample
         // Serves the folder above bin/ (or the one given) as /demo: shows the page, then clicks its HoverButton.
         static void Main(string[] args)
         {
-            string dir = args.Length > 0 ? args[0] : Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
+            string dir = args.Length > 0 ? args[0] : Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             Host host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/demo", Path.GetFullPath(dir));
             string page = host.Get("Default.aspx");
             Console.WriteLine(page);
