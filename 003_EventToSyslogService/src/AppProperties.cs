@@ -12,7 +12,7 @@ namespace EventToSyslogService
         internal static bool initiateRestart { get { return _initiateRestart; } set { _initiateRestart = value; } }
 
         // Events collected from the event logs, waiting for the syslog sender
-        private static DefinitionEventRFC5424.EventRFC5424List _EventBuffer;
+        private static DefinitionEventRFC5424.EventRFC5424List _EventBuffer = new DefinitionEventRFC5424.EventRFC5424List();
         internal static DefinitionEventRFC5424.EventRFC5424List EventBuffer
         {
             get
