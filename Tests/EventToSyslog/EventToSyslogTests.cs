@@ -187,5 +187,40 @@ namespace Tests.EventToSyslog
             SV.AppProperties.SyslogRFC5424 = false;
             Assert.Equal("<11>Jan  2 " + local.ToString("HH:mm:ss") + " host_one app: line1 line2 ä", SV.SyslogSender.formatMessage(m));
         }
+
+        [Fact]
+        public void ControlApplicationQueueBlocksUntilMessagesAreThere()
+        {
+            var list = new CA.DefinitionEventRFC5424.EventRFC5424List();
+            Func<string, CA.DefinitionEventRFC5424.EventRFC5424Object> entry = text => new CA.DefinitionEventRFC5424.EventRFC5424Object(DateTime.UtcNow, 1, 3, 1, "h", "app", "", "", "", text, "", "", "", "", "", "");
+            Exception error = null;
+            CA.DefinitionEventRFC5424.EventRFC5424Object got = null;
+
+            // a waiting consumer is woken, but another consumer takes the message before it runs
+            Thread consumer = new Thread(() => { try { got = list.GetMessage(); } catch (Exception e) { error = e; } });
+            consumer.Start();
+            while ((consumer.ThreadState & System.Threading.ThreadState.WaitSleepJoin) == 0)
+                Thread.Sleep(10);
+            lock (list.SyncRoot)
+            {
+                list.AddMessage(entry("first"));
+                list.GetMessage();
+            }
+            Thread.Sleep(200);
+            list.AddMessage(entry("second"));
+            Assert.True(consumer.Join(5000));
+            Assert.Null(error);
+            Assert.Equal("second", got.EventMessage);
+
+            // removing two of one message waits for the second
+            list.AddMessage(entry("third"));
+            Thread remover = new Thread(() => { try { list.RemoveMessages(2); } catch (Exception e) { error = e; } });
+            remover.Start();
+            Assert.False(remover.Join(500));
+            list.AddMessage(entry("fourth"));
+            Assert.True(remover.Join(5000));
+            Assert.Null(error);
+            Assert.Equal(0, list.Count);
+        }
     }
 }
