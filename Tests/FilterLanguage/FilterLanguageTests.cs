@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -149,6 +150,112 @@ namespace Tests
             Assert.Equal("a|b c", received.EventMessage);
             Assert.Equal(167772161, received.FWSourceIP);
             Assert.Equal(line, received.ToString());
+        }
+
+        [Fact]
+        public void ATabInATextFieldShiftsNoFieldBetweenTLPPAndTM()
+        {
+            DefinitionEventMessageList.EventMessageObject sent = Event(4, "host\t1", "a\tb");
+            sent.EventURL = "url";
+            string line = sent.ToString();
+            Assert.Equal(26, line.Split('\t').Length);
+
+            global::TMService.DefinitionEventMessageList.EventMessageObject received = new global::TMService.DefinitionEventMessageList.EventMessageObject();
+            received.FromStringToMsg(line);
+            Assert.Equal("host 1", received.EventHostName);
+            Assert.Equal("a b", received.EventMessage);
+            Assert.Equal("url", received.EventURL);
+
+            // and back from the TM to its filter
+            received.EventMessage = "c\td";
+            DefinitionEventMessageList.EventMessageObject filtered = new DefinitionEventMessageList.EventMessageObject();
+            filtered.FromStringToMsg(received.ToString());
+            Assert.Equal("c d", filtered.EventMessage);
+            Assert.Equal("url", filtered.EventURL);
+        }
+
+        [Theory]
+        [InlineData("{\r\nmove(message, \"x\")\r\n}\r\nexit(true)\r\n", 1)]
+        [InlineData("if(level, =, \"7\")\r\n{\r\nexit(false)\r\n}\r\nelse\r\nmove(message, \"x\")\r\nexit(true)\r\n", 5)]
+        public void ABlockOrElseWithoutIfIsASyntaxError(string program, int line)
+        {
+            FilterLanguage filter = new FilterLanguage();
+            filter.programCode = program;
+            bool compiled = true;
+            string log = EventLogText(() => compiled = filter.PreProcessMain());
+            Assert.False(compiled);
+            Assert.Contains("Syntax error in line " + line + ". Missing if before { or else!", log);
+        }
+
+        [Fact]
+        public void AnExitWithAnotherArgumentEndsTheProgramWithAnError()
+        {
+            FilterLanguage filter = new FilterLanguage();
+            filter.programCode = "move(message, \"x\")\r\nexit(False)\r\n";
+            Assert.True(filter.PreProcessMain());
+            filter.msg = Event(3, "h", "m");
+            bool passed = false;
+            Thread run = new Thread(() => passed = filter.Process());
+            run.IsBackground = true;
+            string log = EventLogText(() => { run.Start(); Assert.True(run.Join(5000)); });
+            Assert.True(passed);
+            Assert.Contains("Syntax error in line 2. Command not found!", log);
+        }
+
+        [Fact]
+        public void AFieldWrittenTwiceStaysMarkedAsChanged()
+        {
+            DefinitionEventMessageList.EventMessageObject msg = Event(3, "h", "m");
+            Assert.True(Run("move(hostname, \"a\")\r\nmove(hostname, \"b\")\r\nexit(true)\r\n", msg));
+            Assert.Equal("b", msg.EventHostName);
+            Assert.Equal(8, msg.EventManipulationBits);
+        }
+
+        [Fact]
+        public void FindIPStringAndFindPortTakeAShortValueAtTheEnd()
+        {
+            DefinitionEventMessageList.EventMessageObject msg = Event(3, "deny port 80", "deny from 10.1.2.3");
+            Assert.True(Run(
+                "var(string, ip)\r\nvar(string, port)\r\n" +
+                "findipstring(message, \"from \", ip)\r\n" +
+                "findport(hostname, \"port \", port)\r\n" +
+                "move(message, ip)\r\nmove(hostname, port)\r\nexit(true)\r\n", msg));
+            Assert.Equal("10.1.2.3", msg.EventMessage);
+            Assert.Equal("80", msg.EventHostName);
+        }
+
+        [Fact]
+        public void FilterQueueWaitsForMessagesInsteadOfThrowing()
+        {
+            DefinitionEventMessageList.EventMessageList list = new DefinitionEventMessageList.EventMessageList();
+            Exception error = null;
+            DefinitionEventMessageList.EventMessageObject got = null;
+
+            // a waiting consumer is woken, but another consumer takes the message before it runs
+            Thread consumer = new Thread(() => { try { got = list.GetMessage(); } catch (Exception e) { error = e; } });
+            consumer.Start();
+            while ((consumer.ThreadState & ThreadState.WaitSleepJoin) == 0)
+                Thread.Sleep(10);
+            lock (list.SyncRoot)
+            {
+                list.AddMessage(Event(3, "h", "first"));
+                list.GetMessage();
+            }
+            Thread.Sleep(200);
+            list.AddMessage(Event(3, "h", "second"));
+            Assert.True(consumer.Join(5000));
+            Assert.Null(error);
+            Assert.Equal("second", got.EventMessage);
+
+            // removing two of one message waits for the second
+            list.AddMessage(Event(3, "h", "third"));
+            Thread remover = new Thread(() => { try { list.RemoveMessages(2); } catch (Exception e) { error = e; } });
+            remover.Start();
+            Assert.False(remover.Join(500));
+            list.AddMessage(Event(3, "h", "fourth"));
+            Assert.True(remover.Join(5000));
+            Assert.Null(error);
+            Assert.Equal(0, list.Count);
         }
     }
 }
