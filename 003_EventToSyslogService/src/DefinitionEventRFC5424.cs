@@ -75,7 +75,7 @@ namespace EventToSyslogService
                 EventRFC5424Object gMessage;
                 lock (_messages.SyncRoot)
                 {
-                    if (_messages.Count == 0)
+                    while (_messages.Count == 0)
                         Monitor.Wait(_messages.SyncRoot);
 
                     gMessage = (EventRFC5424Object)_messages.Dequeue();
@@ -123,7 +123,7 @@ namespace EventToSyslogService
             {
                 lock (_messages.SyncRoot)
                 {
-                    if (_messages.Count == 0)
+                    while (_messages.Count < count)
                         Monitor.Wait(_messages.SyncRoot);
 
                     for (int i = 0; i < count; i++)
