@@ -7,11 +7,11 @@ namespace TLPPService
 {
     public class DESEncryption
     {
-        private static readonly DES des;
+        private static readonly Aes des;
 
         static DESEncryption()
         {
-            des = DES.Create();
+            des = Aes.Create();
         }
 
         public static byte[] Decrypt(byte[] dataToDecrypt, byte[] key)
@@ -20,12 +20,15 @@ namespace TLPPService
             byte[] passBytes = key;
             PasswordDeriveBytes secret = new PasswordDeriveBytes(key, passBytes);
 
-            ICryptoTransform decryptor = des.CreateDecryptor();
+            ICryptoTransform decryptor = des.CreateDecryptor(secret.GetBytes(32), secret.GetBytes(16));
             MemoryStream memStreamIn = new MemoryStream(originalBuffer);
             CryptoStream decStream = new CryptoStream(memStreamIn, decryptor, CryptoStreamMode.Read);
 
             byte[] resultBuffer = new byte[originalBuffer.Length];
-            decStream.Read(resultBuffer, 0, resultBuffer.Length);
+            int bytesRead = 0, n;
+            while ((n = decStream.Read(resultBuffer, bytesRead, resultBuffer.Length - bytesRead)) > 0)
+                bytesRead += n;
+            Array.Resize(ref resultBuffer, bytesRead);
 
             memStreamIn.Close();
             decStream.Close();
@@ -39,7 +42,7 @@ namespace TLPPService
             byte[] passBytes = key;
             PasswordDeriveBytes secret = new PasswordDeriveBytes(key, passBytes);
 
-            ICryptoTransform encryptor = des.CreateEncryptor();
+            ICryptoTransform encryptor = des.CreateEncryptor(secret.GetBytes(32), secret.GetBytes(16));
             MemoryStream memStreamOut = new MemoryStream();
             CryptoStream encStream = new CryptoStream(memStreamOut, encryptor, CryptoStreamMode.Write);
 

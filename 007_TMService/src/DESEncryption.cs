@@ -8,11 +8,11 @@ namespace TMService
 	public class DESEncryption
 	{
 
-		private static readonly DES des;
+		private static readonly Aes des;
 
 		static DESEncryption()
 		{
-         des = DES.Create();
+         des = Aes.Create();
 		}
 
 		public static byte[] Decrypt(byte[] dataToDecrypt, byte[] key)
@@ -21,13 +21,16 @@ namespace TMService
 			byte[] salt = key;
 			PasswordDeriveBytes pdb= new PasswordDeriveBytes(key, salt);
 
-			ICryptoTransform decryptor= des.CreateDecryptor();
+			ICryptoTransform decryptor= des.CreateDecryptor(pdb.GetBytes(32), pdb.GetBytes(16));
 
 			MemoryStream inS = new MemoryStream(database);
 			CryptoStream cs= new CryptoStream(inS, decryptor, 
 				CryptoStreamMode.Read);
 			byte[] output = new byte[database.Length];
-			int bytesRead= cs.Read(output, 0, output.Length);
+			int bytesRead= 0, n;
+			while ((n = cs.Read(output, bytesRead, output.Length - bytesRead)) > 0)
+				bytesRead += n;
+			Array.Resize(ref output, bytesRead);
 
 			inS.Close();
 			cs.Close();
@@ -40,7 +43,7 @@ namespace TMService
 			byte[] salt = key;
 			PasswordDeriveBytes pdb= new PasswordDeriveBytes(key, salt);
 
-			ICryptoTransform encryptor= des.CreateEncryptor();
+			ICryptoTransform encryptor= des.CreateEncryptor(pdb.GetBytes(32), pdb.GetBytes(16));
 
 			MemoryStream inS = new MemoryStream();
 			CryptoStream cs= new CryptoStream(inS, encryptor, 

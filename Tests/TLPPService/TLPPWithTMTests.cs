@@ -106,6 +106,15 @@ namespace Tests
         }
 
         [Fact]
+        public void BytesEncryptedWithAKeyOnOneSideAreDecryptedWithThatKeyOnTheOther()
+        {
+            byte[] data = Encoding.UTF8.GetBytes("event of host9"), key = Encoding.UTF8.GetBytes("shared secret");
+            Assert.Equal(data, TMService.DESEncryption.Decrypt(tlpp::TLPPService.DESEncryption.Encrypt(data, key), key));
+            Assert.Equal(data, tlpp::TLPPService.DESEncryption.Decrypt(TMService.DESEncryption.Encrypt(data, key), key));
+            Assert.NotEqual(TMService.DESEncryption.Encrypt(data, key), TMService.DESEncryption.Encrypt(data, Encoding.UTF8.GetBytes("another secret")));
+        }
+
+        [Fact]
         public void StartGoesUpToRunLevel5ForwardsEncryptedAndStopSendsEndc()
         {
             Query("MegaLog", "INSERT INTO FilterDetails (FilterDetailsName, FilterProgCode, FilterLastChange) VALUES ('Drop debug', 'if(level, =, \"7\")\r\n{\r\nexit(false)\r\n}\r\nexit(true)\r\n', GETDATE())");
