@@ -52,14 +52,16 @@ namespace TLPPService
                 memoryStream.Write(gZipBuffer, 4, gZipBuffer.Length - 4);
 
                 var buffer = new byte[dataLength];
+                int bytesRead = 0, n;
 
                 memoryStream.Position = 0;
                 using (var gZipStream = new GZipStream(memoryStream, CompressionMode.Decompress))
                 {
-                    gZipStream.Read(buffer, 0, buffer.Length);
+                    while (bytesRead < buffer.Length && (n = gZipStream.Read(buffer, bytesRead, buffer.Length - bytesRead)) > 0)
+                        bytesRead += n;
                 }
 
-                return Encoding.UTF8.GetString(buffer);
+                return Encoding.UTF8.GetString(buffer, 0, bytesRead);
             }
         }
     }

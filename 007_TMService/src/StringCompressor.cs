@@ -33,14 +33,16 @@ namespace TMService
         ms.Write(gzBuffer, 4, gzBuffer.Length - 4);
 
         byte[] buffer = new byte[msgLength];
+        int bytesRead = 0, n;
 
         ms.Position = 0;
         using (GZipStream zip = new GZipStream(ms, CompressionMode.Decompress))
         {
-          zip.Read(buffer, 0, buffer.Length);
+          while (bytesRead < buffer.Length && (n = zip.Read(buffer, bytesRead, buffer.Length - bytesRead)) > 0)
+            bytesRead += n;
         }
 
-        return Encoding.UTF8.GetString(buffer);
+        return Encoding.UTF8.GetString(buffer, 0, bytesRead);
       }
     }
   }
