@@ -129,7 +129,7 @@ namespace TLPPService
         {
             lock (byteData)
             {
-                return new BinaryFormatter().Deserialize(new MemoryStream(byteData));
+                return new BinaryFormatter { Binder = new Messages.MessagesBinder() }.Deserialize(new MemoryStream(byteData));
             }
         }
     }

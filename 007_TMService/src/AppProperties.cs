@@ -862,6 +862,7 @@ namespace TMService
             {
                 Monitor.Enter(byteData, ref lockTaken);
                 BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new Messages.MessagesBinder();
                 MemoryStream serializationStream = new MemoryStream(byteData);
                 obj2 = formatter.Deserialize(serializationStream);
             }
