@@ -22,11 +22,13 @@ namespace TMService
                 DataSet data = new DataSet();
                 try
                 {
-                    SqlConnection DBConnection = new SqlConnection(AppProperties.ConnectionString);
-                    DBConnection.Open();                    
-                    SqlDataAdapter da = new SqlDataAdapter(query, DBConnection);
-                    da.Fill(data);
-                    return data;
+                    using (SqlConnection DBConnection = new SqlConnection(AppProperties.ConnectionString))
+                    {
+                        DBConnection.Open();                    
+                        SqlDataAdapter da = new SqlDataAdapter(query, DBConnection);
+                        da.Fill(data);
+                        return data;
+                    }
                 } 
                 catch (SqlException e)
                 {
@@ -269,21 +271,23 @@ namespace TMService
 
             try
             {
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
-                myCommand.Parameters.Add("@TLPPStatus", SqlDbType.NVarChar, 32).Value = TLPPStatus;
-                myCommand.Parameters.Add("TLPPLastStaticticalUpdate", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                myCommand.Parameters.Add("@TLPPID", SqlDbType.Int).Value = TLPPId;
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
+                    myCommand.Parameters.Add("@TLPPStatus", SqlDbType.NVarChar, 32).Value = TLPPStatus;
+                    myCommand.Parameters.Add("TLPPLastStaticticalUpdate", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                    myCommand.Parameters.Add("@TLPPID", SqlDbType.Int).Value = TLPPId;
 
-                if (myCommand.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (myCommand.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception e)
@@ -302,18 +306,20 @@ namespace TMService
 
             try
             {
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
 
-                if (myCommand.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (myCommand.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception e)
@@ -332,20 +338,22 @@ namespace TMService
 
             try
             {
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
-                myCommand.Parameters.Add("TLPPLastStaticticalUpdate", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                myCommand.Parameters.Add("@TLPPID", SqlDbType.Int).Value = logSource;
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
+                    myCommand.Parameters.Add("TLPPLastStaticticalUpdate", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                    myCommand.Parameters.Add("@TLPPID", SqlDbType.Int).Value = logSource;
 
-                if (myCommand.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (myCommand.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception e)
@@ -371,21 +379,23 @@ namespace TMService
 
             try
             {
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
-                myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 256).Value = dbmStatus;
-                myCommand.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = logSource;
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
+                    myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 256).Value = dbmStatus;
+                    myCommand.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                    myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = logSource;
 
-                if (myCommand.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (myCommand.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
 
             }
@@ -413,22 +423,24 @@ namespace TMService
 
             try
             {
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
-                myCommand.Parameters.Add("@ModuleInfoVersionInstalled", SqlDbType.NVarChar, 265).Value = version;               
-                myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 32).Value = dbmStatus;
-                myCommand.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = logSource;
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
+                    myCommand.Parameters.Add("@ModuleInfoVersionInstalled", SqlDbType.NVarChar, 265).Value = version;               
+                    myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 32).Value = dbmStatus;
+                    myCommand.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                    myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = logSource;
 
-                if (myCommand.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (myCommand.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
 
             }
@@ -606,22 +618,24 @@ namespace TMService
 
             try
             {
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
-                myCommand.Parameters.Add("@ModuleInfoVersionInstalled", SqlDbType.NVarChar, 256).Value = version;
-                myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 256).Value = dbmStatus;
-                myCommand.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = tmString;
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
+                    myCommand.Parameters.Add("@ModuleInfoVersionInstalled", SqlDbType.NVarChar, 256).Value = version;
+                    myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 256).Value = dbmStatus;
+                    myCommand.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                    myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = tmString;
 
-                if (myCommand.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (myCommand.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
 
             }
@@ -647,20 +661,22 @@ namespace TMService
 
             try
             {
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
-                myCommand.Parameters.Add("@TMStartuptime", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                myCommand.Parameters.Add("@TMStatus", SqlDbType.NVarChar, 32).Value = TMStatus;
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
+                    myCommand.Parameters.Add("@TMStartuptime", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                    myCommand.Parameters.Add("@TMStatus", SqlDbType.NVarChar, 32).Value = TMStatus;
 
-                if (myCommand.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (myCommand.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception e)
@@ -679,19 +695,21 @@ namespace TMService
 
             try
             {
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
-                myCommand.Parameters.Add("@TMRTVBindToIPReal", SqlDbType.NVarChar, 15).Value = TMRTVConfigRealIP;
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
+                    myCommand.Parameters.Add("@TMRTVBindToIPReal", SqlDbType.NVarChar, 15).Value = TMRTVConfigRealIP;
 
-                if (myCommand.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (myCommand.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception e)
@@ -710,19 +728,21 @@ namespace TMService
 
             try
             {
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
-                myCommand.Parameters.Add("@TMRTVConfigSessionPW", SqlDbType.NVarChar, 128).Value = getRandomPWString(16);
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
+                    myCommand.Parameters.Add("@TMRTVConfigSessionPW", SqlDbType.NVarChar, 128).Value = getRandomPWString(16);
 
-                if (myCommand.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (myCommand.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception e)
@@ -750,18 +770,20 @@ namespace TMService
                         "TMSessionE='false',TMMulicastSessionE='false',TMSessionF='false',TMMulicastSessionF='false'"+
                         " WHERE TMConfigID = 1 ";
 
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
 
-                if (myCommand.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (myCommand.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception e)
@@ -805,24 +827,26 @@ namespace TMService
                     return false;
                 }
 
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
-                SqlParameter paramSessionSatus = new SqlParameter();
-                paramSessionSatus = myCommand.Parameters.Add("@" + FieldSessionStatus, SqlDbType.Bit);
-                paramSessionSatus.Value = SessionStatus;
-                SqlParameter paramMCStatus = new SqlParameter();
-                paramMCStatus = myCommand.Parameters.Add("@" + FilesMCStatus, SqlDbType.Bit);
-                paramMCStatus.Value = MCStatus;
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
+                    SqlParameter paramSessionSatus = new SqlParameter();
+                    paramSessionSatus = myCommand.Parameters.Add("@" + FieldSessionStatus, SqlDbType.Bit);
+                    paramSessionSatus.Value = SessionStatus;
+                    SqlParameter paramMCStatus = new SqlParameter();
+                    paramMCStatus = myCommand.Parameters.Add("@" + FilesMCStatus, SqlDbType.Bit);
+                    paramMCStatus.Value = MCStatus;
 
-                if (myCommand.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (myCommand.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception e)
@@ -935,13 +959,15 @@ namespace TMService
             {
                 string query = "INSERT INTO QVP6 (QVP6InfoDate, QVP6Acknowlege, QVP6Info, QVP6Sound) VALUES (@QVP6InfoDate, 'false', @QVP6Info, '0')";
 
-                SqlConnection DBConnection = new SqlConnection();
-                DBConnection.ConnectionString = AppProperties.ConnectionString;
-                DBConnection.Open();
-                SqlCommand myCommand = new SqlCommand(query, DBConnection);
-                myCommand.Parameters.Add("@QVP6InfoDate", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                myCommand.Parameters.Add("@QVP6Info", SqlDbType.NVarChar, 2048).Value = noteString;
-                myCommand.ExecuteNonQuery();
+                using (SqlConnection DBConnection = new SqlConnection())
+                {
+                    DBConnection.ConnectionString = AppProperties.ConnectionString;
+                    DBConnection.Open();
+                    SqlCommand myCommand = new SqlCommand(query, DBConnection);
+                    myCommand.Parameters.Add("@QVP6InfoDate", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                    myCommand.Parameters.Add("@QVP6Info", SqlDbType.NVarChar, 2048).Value = noteString;
+                    myCommand.ExecuteNonQuery();
+                }
             }
             catch (Exception e)
             {

@@ -120,15 +120,17 @@ namespace TMService
 
                 try
                 {
-                    SqlConnection conn = new SqlConnection();
-                    conn.ConnectionString = AppProperties.ConnectionString;
-                    conn.Open();
-                    SqlCommand cmd = new SqlCommand(queryString, conn);
-                    cmd.Parameters.Add("@ModuleErrorSource", SqlDbType.NVarChar, 256).Value = eventSource;
-                    cmd.Parameters.Add("@ModuleErrorDateTime", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                    cmd.Parameters.Add("@ModuleErrorSeverity", SqlDbType.TinyInt).Value = (byte)severityType;
-                    cmd.Parameters.Add("@ModuleErrorText", SqlDbType.NVarChar, 256).Value = severityMsg + " in module " + moduleMsg + ": " + logMsg;
-                    cmd.ExecuteNonQuery();
+                    using (SqlConnection conn = new SqlConnection())
+                    {
+                        conn.ConnectionString = AppProperties.ConnectionString;
+                        conn.Open();
+                        SqlCommand cmd = new SqlCommand(queryString, conn);
+                        cmd.Parameters.Add("@ModuleErrorSource", SqlDbType.NVarChar, 256).Value = eventSource;
+                        cmd.Parameters.Add("@ModuleErrorDateTime", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                        cmd.Parameters.Add("@ModuleErrorSeverity", SqlDbType.TinyInt).Value = (byte)severityType;
+                        cmd.Parameters.Add("@ModuleErrorText", SqlDbType.NVarChar, 256).Value = severityMsg + " in module " + moduleMsg + ": " + logMsg;
+                        cmd.ExecuteNonQuery();
+                    }
                 }
                 catch
                 {
@@ -208,15 +210,17 @@ namespace TMService
 
                 try
                 {
-                    SqlConnection conn = new SqlConnection();
-                    conn.ConnectionString = AppProperties.ConnectionString;
-                    conn.Open();
-                    SqlCommand cmd = new SqlCommand(queryString, conn);
-                    cmd.Parameters.Add("@ModuleErrorSource", SqlDbType.NVarChar, 256).Value = e.ModuleErrorSource;
-                    cmd.Parameters.Add("@ModuleErrorDateTime", SqlDbType.DateTime).Value = e.ModuleErrorDateTime;
-                    cmd.Parameters.Add("@ModuleErrorSeverity", SqlDbType.TinyInt).Value = (byte)e.ModuleErrorSeverity;
-                    cmd.Parameters.Add("@ModuleErrorText", SqlDbType.NVarChar, 256).Value = e.ModuleErrorText;
-                    cmd.ExecuteNonQuery();
+                    using (SqlConnection conn = new SqlConnection())
+                    {
+                        conn.ConnectionString = AppProperties.ConnectionString;
+                        conn.Open();
+                        SqlCommand cmd = new SqlCommand(queryString, conn);
+                        cmd.Parameters.Add("@ModuleErrorSource", SqlDbType.NVarChar, 256).Value = e.ModuleErrorSource;
+                        cmd.Parameters.Add("@ModuleErrorDateTime", SqlDbType.DateTime).Value = e.ModuleErrorDateTime;
+                        cmd.Parameters.Add("@ModuleErrorSeverity", SqlDbType.TinyInt).Value = (byte)e.ModuleErrorSeverity;
+                        cmd.Parameters.Add("@ModuleErrorText", SqlDbType.NVarChar, 256).Value = e.ModuleErrorText;
+                        cmd.ExecuteNonQuery();
+                    }
                 }
                 catch
                 {

@@ -263,22 +263,24 @@ namespace TMService
                                             + "CriticalSinceMidnight = @CriticalSinceMidnight, ErrorSinceMidnight = @ErrorSinceMidnight, WanringSinceMidnight = @WanringSinceMidnight, "
                                             + "NoticeSinceMidnight = @NoticeSinceMidnight, InfoSinceMidnight = @InfoSinceMidnight, DebugSinceMidnight = @DebugSinceMidnight "
                                             + "WHERE HostName = @HostName ";
-                            SqlConnection conn = new SqlConnection();
-                            conn.ConnectionString = AppProperties.ConnectionString;
-                            conn.Open();
-                            SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
-                            cmd.Parameters.Add("@HostLastContact", SqlDbType.DateTime).Value = AppProperties.TMHostsObject[i].HostLastContact;
-                            cmd.Parameters.Add("@TotalSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].TotalSinceMidnight + (int)lDS.Tables[0].Rows[0]["TotalSinceMidnight"];
-                            cmd.Parameters.Add("@EmergSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].EmergSinceMidnight + (int)lDS.Tables[0].Rows[0]["EmergSinceMidnight"];
-                            cmd.Parameters.Add("@AlertSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].AlertSinceMidnight + (int)lDS.Tables[0].Rows[0]["AlertSinceMidnight"];
-                            cmd.Parameters.Add("@CriticalSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].CriticalSinceMidnight + (int)lDS.Tables[0].Rows[0]["CriticalSinceMidnight"];
-                            cmd.Parameters.Add("@ErrorSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].ErrorSinceMidnight + (int)lDS.Tables[0].Rows[0]["ErrorSinceMidnight"];
-                            cmd.Parameters.Add("@WanringSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].WanringSinceMidnight + (int)lDS.Tables[0].Rows[0]["WanringSinceMidnight"];
-                            cmd.Parameters.Add("@NoticeSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].NoticeSinceMidnight + (int)lDS.Tables[0].Rows[0]["NoticeSinceMidnight"];
-                            cmd.Parameters.Add("@InfoSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].InfoSinceMidnight + (int)lDS.Tables[0].Rows[0]["InfoSinceMidnight"];
-                            cmd.Parameters.Add("@DebugSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].DebugSinceMidnight + (int)lDS.Tables[0].Rows[0]["DebugSinceMidnight"];
-                            cmd.Parameters.Add("@HostName", SqlDbType.NVarChar, 256).Value = AppProperties.TMHostsObject[i].HostName;
-                            cmd.ExecuteNonQuery();
+                            using (SqlConnection conn = new SqlConnection())
+                            {
+                                conn.ConnectionString = AppProperties.ConnectionString;
+                                conn.Open();
+                                SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
+                                cmd.Parameters.Add("@HostLastContact", SqlDbType.DateTime).Value = AppProperties.TMHostsObject[i].HostLastContact;
+                                cmd.Parameters.Add("@TotalSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].TotalSinceMidnight + (int)lDS.Tables[0].Rows[0]["TotalSinceMidnight"];
+                                cmd.Parameters.Add("@EmergSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].EmergSinceMidnight + (int)lDS.Tables[0].Rows[0]["EmergSinceMidnight"];
+                                cmd.Parameters.Add("@AlertSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].AlertSinceMidnight + (int)lDS.Tables[0].Rows[0]["AlertSinceMidnight"];
+                                cmd.Parameters.Add("@CriticalSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].CriticalSinceMidnight + (int)lDS.Tables[0].Rows[0]["CriticalSinceMidnight"];
+                                cmd.Parameters.Add("@ErrorSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].ErrorSinceMidnight + (int)lDS.Tables[0].Rows[0]["ErrorSinceMidnight"];
+                                cmd.Parameters.Add("@WanringSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].WanringSinceMidnight + (int)lDS.Tables[0].Rows[0]["WanringSinceMidnight"];
+                                cmd.Parameters.Add("@NoticeSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].NoticeSinceMidnight + (int)lDS.Tables[0].Rows[0]["NoticeSinceMidnight"];
+                                cmd.Parameters.Add("@InfoSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].InfoSinceMidnight + (int)lDS.Tables[0].Rows[0]["InfoSinceMidnight"];
+                                cmd.Parameters.Add("@DebugSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].DebugSinceMidnight + (int)lDS.Tables[0].Rows[0]["DebugSinceMidnight"];
+                                cmd.Parameters.Add("@HostName", SqlDbType.NVarChar, 256).Value = AppProperties.TMHostsObject[i].HostName;
+                                cmd.ExecuteNonQuery();
+                            }
                         }
                         else
                         {
@@ -288,25 +290,27 @@ namespace TMService
                                                                     + "ErrorSinceMidnight, WanringSinceMidnight, NoticeSinceMidnight, InfoSinceMidnight, DebugSinceMidnight) "
                                                                     + "VALUES (@HostIP, @HostName, @DNSName, @MyName, @HostLastContact, @TotalSinceMidnight, @EmergSinceMidnight, @AlertSinceMidnight, @CriticalSinceMidnight, "
                                                                     + "@ErrorSinceMidnight, @WanringSinceMidnight, @NoticeSinceMidnight, @InfoSinceMidnight, @DebugSinceMidnight) ";
-                            SqlConnection conn = new SqlConnection();
-                            conn.ConnectionString = AppProperties.ConnectionString;
-                            conn.Open();
-                            SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
-                            cmd.Parameters.Add("@HostIP", SqlDbType.BigInt).Value = AppProperties.TMHostsObject[i].HostIP;
-                            cmd.Parameters.Add("@HostName", SqlDbType.NVarChar, 256).Value = AppProperties.TMHostsObject[i].HostName;
-                            cmd.Parameters.Add("@DNSName", SqlDbType.NVarChar, 256).Value = AppProperties.TMHostsObject[i].DNSName;
-                            cmd.Parameters.Add("@MyName", SqlDbType.NVarChar, 256).Value = AppProperties.TMHostsObject[i].MyName;
-                            cmd.Parameters.Add("@HostLastContact", SqlDbType.DateTime).Value = AppProperties.TMHostsObject[i].HostLastContact;
-                            cmd.Parameters.Add("@TotalSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].TotalSinceMidnight;
-                            cmd.Parameters.Add("@EmergSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].EmergSinceMidnight;
-                            cmd.Parameters.Add("@AlertSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].AlertSinceMidnight;
-                            cmd.Parameters.Add("@CriticalSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].CriticalSinceMidnight;
-                            cmd.Parameters.Add("@ErrorSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].ErrorSinceMidnight;
-                            cmd.Parameters.Add("@WanringSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].WanringSinceMidnight;
-                            cmd.Parameters.Add("@NoticeSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].NoticeSinceMidnight;
-                            cmd.Parameters.Add("@InfoSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].InfoSinceMidnight;
-                            cmd.Parameters.Add("@DebugSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].DebugSinceMidnight;
-                            cmd.ExecuteNonQuery();
+                            using (SqlConnection conn = new SqlConnection())
+                            {
+                                conn.ConnectionString = AppProperties.ConnectionString;
+                                conn.Open();
+                                SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
+                                cmd.Parameters.Add("@HostIP", SqlDbType.BigInt).Value = AppProperties.TMHostsObject[i].HostIP;
+                                cmd.Parameters.Add("@HostName", SqlDbType.NVarChar, 256).Value = AppProperties.TMHostsObject[i].HostName;
+                                cmd.Parameters.Add("@DNSName", SqlDbType.NVarChar, 256).Value = AppProperties.TMHostsObject[i].DNSName;
+                                cmd.Parameters.Add("@MyName", SqlDbType.NVarChar, 256).Value = AppProperties.TMHostsObject[i].MyName;
+                                cmd.Parameters.Add("@HostLastContact", SqlDbType.DateTime).Value = AppProperties.TMHostsObject[i].HostLastContact;
+                                cmd.Parameters.Add("@TotalSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].TotalSinceMidnight;
+                                cmd.Parameters.Add("@EmergSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].EmergSinceMidnight;
+                                cmd.Parameters.Add("@AlertSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].AlertSinceMidnight;
+                                cmd.Parameters.Add("@CriticalSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].CriticalSinceMidnight;
+                                cmd.Parameters.Add("@ErrorSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].ErrorSinceMidnight;
+                                cmd.Parameters.Add("@WanringSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].WanringSinceMidnight;
+                                cmd.Parameters.Add("@NoticeSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].NoticeSinceMidnight;
+                                cmd.Parameters.Add("@InfoSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].InfoSinceMidnight;
+                                cmd.Parameters.Add("@DebugSinceMidnight", SqlDbType.Int).Value = AppProperties.TMHostsObject[i].DebugSinceMidnight;
+                                cmd.ExecuteNonQuery();
+                            }
                         }
                     }
                     /////////// immer
@@ -335,20 +339,22 @@ namespace TMService
                                                                 + "(@EventStatisticTimeStamp, @EventsEmerg, @EventsAlert, @EventsCritical, @EventsError, @EventsWarning, @EventsNotice, @EventsInfo, @EventsDebug) ";
             try
             {
-                SqlConnection conn = new SqlConnection();
-                conn.ConnectionString = AppProperties.ConnectionString;
-                conn.Open();
-                SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
-                cmd.Parameters.Add("@EventStatisticTimeStamp", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                cmd.Parameters.Add("@EventsEmerg", SqlDbType.Int).Value = AppProperties.TMStatictics.TMEmergEventsReceivedLastMin;
-                cmd.Parameters.Add("@EventsAlert", SqlDbType.Int).Value = AppProperties.TMStatictics.TMAlertEventsReceivedLastMin;
-                cmd.Parameters.Add("@EventsCritical", SqlDbType.Int).Value = AppProperties.TMStatictics.TMCriticalEventsReceivedLastMin;
-                cmd.Parameters.Add("@EventsError", SqlDbType.Int).Value = AppProperties.TMStatictics.TMErrorEventsReceivedLastMin;
-                cmd.Parameters.Add("@EventsWarning", SqlDbType.Int).Value = AppProperties.TMStatictics.TMWarningEventsReceivedLastMin;
-                cmd.Parameters.Add("@EventsNotice", SqlDbType.Int).Value = AppProperties.TMStatictics.TMNoticeEventsReceivedLastMin;
-                cmd.Parameters.Add("@EventsInfo", SqlDbType.Int).Value = AppProperties.TMStatictics.TMInfoEventsReceivedLastMin;
-                cmd.Parameters.Add("@EventsDebug", SqlDbType.Int).Value = AppProperties.TMStatictics.TMDebugEventsReceivedLastMin;
-                cmd.ExecuteNonQuery();
+                using (SqlConnection conn = new SqlConnection())
+                {
+                    conn.ConnectionString = AppProperties.ConnectionString;
+                    conn.Open();
+                    SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
+                    cmd.Parameters.Add("@EventStatisticTimeStamp", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                    cmd.Parameters.Add("@EventsEmerg", SqlDbType.Int).Value = AppProperties.TMStatictics.TMEmergEventsReceivedLastMin;
+                    cmd.Parameters.Add("@EventsAlert", SqlDbType.Int).Value = AppProperties.TMStatictics.TMAlertEventsReceivedLastMin;
+                    cmd.Parameters.Add("@EventsCritical", SqlDbType.Int).Value = AppProperties.TMStatictics.TMCriticalEventsReceivedLastMin;
+                    cmd.Parameters.Add("@EventsError", SqlDbType.Int).Value = AppProperties.TMStatictics.TMErrorEventsReceivedLastMin;
+                    cmd.Parameters.Add("@EventsWarning", SqlDbType.Int).Value = AppProperties.TMStatictics.TMWarningEventsReceivedLastMin;
+                    cmd.Parameters.Add("@EventsNotice", SqlDbType.Int).Value = AppProperties.TMStatictics.TMNoticeEventsReceivedLastMin;
+                    cmd.Parameters.Add("@EventsInfo", SqlDbType.Int).Value = AppProperties.TMStatictics.TMInfoEventsReceivedLastMin;
+                    cmd.Parameters.Add("@EventsDebug", SqlDbType.Int).Value = AppProperties.TMStatictics.TMDebugEventsReceivedLastMin;
+                    cmd.ExecuteNonQuery();
+                }
 
 
                 // hacking timer: Precautionary Warning severity type for hanging sql connection if too many events in Queue (too many!)
@@ -378,12 +384,14 @@ namespace TMService
             string sqlStmt = "DELETE FROM EventStatisticsByMin WHERE EventStatisticTimeStamp < @EventStatisticTimeStamp ";
             try
             {
-                SqlConnection conn = new SqlConnection();
-                conn.ConnectionString = AppProperties.ConnectionString;
-                conn.Open();
-                SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
-                cmd.Parameters.Add("@EventStatisticTimeStamp", SqlDbType.DateTime).Value = DateTime.UtcNow.AddDays(-2);
-                cmd.ExecuteNonQuery();
+                using (SqlConnection conn = new SqlConnection())
+                {
+                    conn.ConnectionString = AppProperties.ConnectionString;
+                    conn.Open();
+                    SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
+                    cmd.Parameters.Add("@EventStatisticTimeStamp", SqlDbType.DateTime).Value = DateTime.UtcNow.AddDays(-2);
+                    cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception e)
             {
@@ -398,12 +406,14 @@ namespace TMService
             string sqlStmt = "DELETE FROM EventStatisticsByHour WHERE EventStatisticTimeStamp < @EventStatisticTimeStamp ";
             try
             {
-                SqlConnection conn = new SqlConnection();
-                conn.ConnectionString = AppProperties.ConnectionString;
-                conn.Open();
-                SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
-                cmd.Parameters.Add("@EventStatisticTimeStamp", SqlDbType.DateTime).Value = DateTime.UtcNow.AddDays(-32);
-                cmd.ExecuteNonQuery();
+                using (SqlConnection conn = new SqlConnection())
+                {
+                    conn.ConnectionString = AppProperties.ConnectionString;
+                    conn.Open();
+                    SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
+                    cmd.Parameters.Add("@EventStatisticTimeStamp", SqlDbType.DateTime).Value = DateTime.UtcNow.AddDays(-32);
+                    cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception e)
             {
@@ -419,11 +429,13 @@ namespace TMService
                                             + "ErrorSinceMidnight = '0', WanringSinceMidnight = '0', NoticeSinceMidnight = '0', InfoSinceMidnight = '0', DebugSinceMidnight = '0' ";
             try
             {
-                SqlConnection conn = new SqlConnection();
-                conn.ConnectionString = AppProperties.ConnectionString;
-                conn.Open();
-                SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
-                cmd.ExecuteNonQuery();
+                using (SqlConnection conn = new SqlConnection())
+                {
+                    conn.ConnectionString = AppProperties.ConnectionString;
+                    conn.Open();
+                    SqlCommand cmd = new SqlCommand(@sqlStmt, conn);
+                    cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception e)
             {
@@ -454,20 +466,22 @@ namespace TMService
                 myDA.Fill(myDS);
                 if (myDS.Tables[0].Rows.Count == 1)
                 {
-                    SqlConnection conn = new SqlConnection();
-                    conn.ConnectionString = AppProperties.ConnectionString;
-                    conn.Open();
-                    SqlCommand cmd = new SqlCommand(@tableStmt, conn);
-                    cmd.Parameters.Add("@EventStatisticTimeStamp", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                    cmd.Parameters.Add("@EventsEmerg", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr1"];
-                    cmd.Parameters.Add("@EventsAlert", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr2"];
-                    cmd.Parameters.Add("@EventsCritical", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr3"];
-                    cmd.Parameters.Add("@EventsError", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr4"];
-                    cmd.Parameters.Add("@EventsWarning", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr5"];
-                    cmd.Parameters.Add("@EventsNotice", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr6"];
-                    cmd.Parameters.Add("@EventsInfo", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr7"];
-                    cmd.Parameters.Add("@EventsDebug", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr8"];
-                    cmd.ExecuteNonQuery();
+                    using (SqlConnection conn = new SqlConnection())
+                    {
+                        conn.ConnectionString = AppProperties.ConnectionString;
+                        conn.Open();
+                        SqlCommand cmd = new SqlCommand(@tableStmt, conn);
+                        cmd.Parameters.Add("@EventStatisticTimeStamp", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                        cmd.Parameters.Add("@EventsEmerg", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr1"];
+                        cmd.Parameters.Add("@EventsAlert", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr2"];
+                        cmd.Parameters.Add("@EventsCritical", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr3"];
+                        cmd.Parameters.Add("@EventsError", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr4"];
+                        cmd.Parameters.Add("@EventsWarning", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr5"];
+                        cmd.Parameters.Add("@EventsNotice", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr6"];
+                        cmd.Parameters.Add("@EventsInfo", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr7"];
+                        cmd.Parameters.Add("@EventsDebug", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr8"];
+                        cmd.ExecuteNonQuery();
+                    }
                 }
             }
             catch (Exception e)
@@ -498,20 +512,22 @@ namespace TMService
                 myDA.Fill(myDS);
                 if (myDS.Tables[0].Rows.Count == 1)
                 {
-                    SqlConnection conn = new SqlConnection();
-                    conn.ConnectionString = AppProperties.ConnectionString;
-                    conn.Open();
-                    SqlCommand cmd = new SqlCommand(@tableStmt, conn);
-                    cmd.Parameters.Add("@EventStatisticTimeStamp", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                    cmd.Parameters.Add("@EventsEmerg", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr1"];
-                    cmd.Parameters.Add("@EventsAlert", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr2"];
-                    cmd.Parameters.Add("@EventsCritical", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr3"];
-                    cmd.Parameters.Add("@EventsError", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr4"];
-                    cmd.Parameters.Add("@EventsWarning", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr5"];
-                    cmd.Parameters.Add("@EventsNotice", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr6"];
-                    cmd.Parameters.Add("@EventsInfo", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr7"];
-                    cmd.Parameters.Add("@EventsDebug", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr8"];
-                    cmd.ExecuteNonQuery();
+                    using (SqlConnection conn = new SqlConnection())
+                    {
+                        conn.ConnectionString = AppProperties.ConnectionString;
+                        conn.Open();
+                        SqlCommand cmd = new SqlCommand(@tableStmt, conn);
+                        cmd.Parameters.Add("@EventStatisticTimeStamp", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                        cmd.Parameters.Add("@EventsEmerg", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr1"];
+                        cmd.Parameters.Add("@EventsAlert", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr2"];
+                        cmd.Parameters.Add("@EventsCritical", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr3"];
+                        cmd.Parameters.Add("@EventsError", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr4"];
+                        cmd.Parameters.Add("@EventsWarning", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr5"];
+                        cmd.Parameters.Add("@EventsNotice", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr6"];
+                        cmd.Parameters.Add("@EventsInfo", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr7"];
+                        cmd.Parameters.Add("@EventsDebug", SqlDbType.Int).Value = (int)myDS.Tables[0].Rows[0]["Expr8"];
+                        cmd.ExecuteNonQuery();
+                    }
                 }
             }
             catch (Exception e)
