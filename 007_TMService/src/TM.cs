@@ -375,12 +375,12 @@ namespace TMService
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "ConfigUpdated", Convert.ToString(AppProperties.ConfigUpdated));
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPSenderAdr", Convert.ToString(AppProperties.SMTPSenderAdr));
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPAuthUsername", Convert.ToString(AppProperties.SMTPAuthUsername));
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPAuthPasswort", Convert.ToString(AppProperties.SMTPAuthPasswort));
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPAuthPasswort", "*****");
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPServerAdr", Convert.ToString(AppProperties.SMTPServerAdr));
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPServerPort", (int)AppProperties.SMTPServerPort);
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "Startuptime", Convert.ToString(AppProperties.Startuptime));
 
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMSharedSecret", Convert.ToString(AppProperties.TMSharedSecret));
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMSharedSecret", "*****");
 
                 // the port on which the TM listens for connections 
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMConfigPort", (int)AppProperties.TMConfigPort);
@@ -701,7 +701,6 @@ namespace TMService
                                 if (!objectOneMinuteTimer.isRunningThreadOneMinuteTimer) break;
                             }
                             threadOneMinuteTimer.Abort();	//Abort this thread
-                            Dispose();
                             
                         }
                         catch 
