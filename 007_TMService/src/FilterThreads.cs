@@ -43,52 +43,55 @@ namespace TMService
         static public void setupFilterObjects()
         {
             while (filterLangObjRunning) System.Threading.Thread.Sleep(50);
-            filterLangObjUpdate = true;
-            try
+            lock (FilterLangObj)
             {
-                string DBCommand = "SELECT FilterDetailsID, FilterDetailsName, FilterProgCode, FilterLastChange FROM FilterDetails";
-                FilterSets = Common.FillDataSet(DBCommand);
-                if (FilterSets.Tables[0].Rows.Count >= 1) 
+                filterLangObjUpdate = true;
+                try
                 {
-                    FilterLangObj.Initialize();
-                    FilterLangObjPointer = 0;
-                    filterIDIndex = new System.Collections.SortedList(); //cleans also the index
-                    filterIDIndex.Clear();
-                    lastFilterUpdate = DateTime.UtcNow;
-                    int myFilterDefID;
-                    string myName;
-                    string myProgCode;
-                    foreach (DataRow myTableRow in FilterSets.Tables[0].Rows)
+                    string DBCommand = "SELECT FilterDetailsID, FilterDetailsName, FilterProgCode, FilterLastChange FROM FilterDetails";
+                    FilterSets = Common.FillDataSet(DBCommand);
+                    if (FilterSets.Tables[0].Rows.Count >= 1) 
                     {
-                        myFilterDefID = (Convert.IsDBNull(myTableRow["FilterDetailsID"])) ? -1 : (Int32)myTableRow["FilterDetailsID"];
-                        myName = (Convert.IsDBNull(myTableRow["FilterDetailsName"])) ? "" : (String)myTableRow["FilterDetailsName"];
-                        myProgCode = (Convert.IsDBNull(myTableRow["FilterProgCode"])) ? "" : (String)myTableRow["FilterProgCode"];
-                        myName = myName.Trim(' ');
-                        myProgCode = myProgCode.Trim(' ');						
-                        if (myProgCode.Length > 0) //found a filter, save the thing to an object
+                        FilterLangObj.Initialize();
+                        FilterLangObjPointer = 0;
+                        filterIDIndex = new System.Collections.SortedList(); //cleans also the index
+                        filterIDIndex.Clear();
+                        lastFilterUpdate = DateTime.UtcNow;
+                        int myFilterDefID;
+                        string myName;
+                        string myProgCode;
+                        foreach (DataRow myTableRow in FilterSets.Tables[0].Rows)
                         {
-                            filterIDIndex.Add(FilterLangObjPointer, myFilterDefID);
-                            FilterLangObj[FilterLangObjPointer] = new FilterLanguage();
-                            FilterLangObj[FilterLangObjPointer].programCode = myProgCode;
-                            if (FilterLangObj[FilterLangObjPointer].PreProcessMain()) 
-                                Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.TMModuleNames.FilterThreads, "Filter \"" + myName + "\", \"" + myFilterDefID + "\" with ID " + FilterLangObjPointer + " Object started.");
-                            else
+                            myFilterDefID = (Convert.IsDBNull(myTableRow["FilterDetailsID"])) ? -1 : (Int32)myTableRow["FilterDetailsID"];
+                            myName = (Convert.IsDBNull(myTableRow["FilterDetailsName"])) ? "" : (String)myTableRow["FilterDetailsName"];
+                            myProgCode = (Convert.IsDBNull(myTableRow["FilterProgCode"])) ? "" : (String)myTableRow["FilterProgCode"];
+                            myName = myName.Trim(' ');
+                            myProgCode = myProgCode.Trim(' ');						
+                            if (myProgCode.Length > 0) //found a filter, save the thing to an object
                             {
-                                Logging.logMessage(Logging.SyslogSeverityTypes.Warning, Logging.TMModuleNames.FilterThreads, "Filter \"" + myName + "\", no. \"" + myFilterDefID + "\" with ID " + FilterLangObjPointer + " contain(s) syntax error(s) and did not pass the language pre-process! Inserting a blank filter code for passing all!");
-                                FilterLangObj[FilterLangObjPointer].programCode = "";
-                                FilterLangObj[FilterLangObjPointer].PreProcessMain();
+                                filterIDIndex.Add(FilterLangObjPointer, myFilterDefID);
+                                FilterLangObj[FilterLangObjPointer] = new FilterLanguage();
+                                FilterLangObj[FilterLangObjPointer].programCode = myProgCode;
+                                if (FilterLangObj[FilterLangObjPointer].PreProcessMain()) 
+                                    Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.TMModuleNames.FilterThreads, "Filter \"" + myName + "\", \"" + myFilterDefID + "\" with ID " + FilterLangObjPointer + " Object started.");
+                                else
+                                {
+                                    Logging.logMessage(Logging.SyslogSeverityTypes.Warning, Logging.TMModuleNames.FilterThreads, "Filter \"" + myName + "\", no. \"" + myFilterDefID + "\" with ID " + FilterLangObjPointer + " contain(s) syntax error(s) and did not pass the language pre-process! Inserting a blank filter code for passing all!");
+                                    FilterLangObj[FilterLangObjPointer].programCode = "";
+                                    FilterLangObj[FilterLangObjPointer].PreProcessMain();
+                                }
+                                ++FilterLangObjPointer;
                             }
-                            ++FilterLangObjPointer;
                         }
                     }
                 }
+                catch (Exception errExp)
+                {
+                         AppProperties.ErrorCountStoringEventsInDB++;
+                         Logging.logMessage(Logging.SyslogSeverityTypes.Alert, Logging.TMModuleNames.FilterThreads, "Error in starting FilterLanguageObjects! " + errExp.ToString());
+                }
+                filterLangObjUpdate = false;
             }
-            catch (Exception errExp)
-            {
-                     AppProperties.ErrorCountStoringEventsInDB++;
-                     Logging.logMessage(Logging.SyslogSeverityTypes.Alert, Logging.TMModuleNames.FilterThreads, "Error in starting FilterLanguageObjects! " + errExp.ToString());
-            }
-            filterLangObjUpdate = false;
         }
         
         static private FilterLanguage[] FilterLangObj = new FilterLanguage[128]; 
@@ -101,28 +104,31 @@ namespace TMService
         static public bool runMessageAgainFilterObject(int FilterDefId, ref DefinitionEventMessageList.EventMessageObject msg)
         {
             while (filterLangObjUpdate) System.Threading.Thread.Sleep(50);
-            filterLangObjRunning = true;
-            try
+            lock (FilterLangObj)
             {
-                int myIndex = filterIDIndex.IndexOfValue(FilterDefId);
-                if (myIndex != -1)
+                filterLangObjRunning = true;
+                try
                 {
-                    FilterLangObj[myIndex].msg.FromStringToMsg(msg.ToString());
-                    bool retBool;
-                    retBool = FilterLangObj[myIndex].Process();
-                    msg.FromStringToMsg(FilterLangObj[myIndex].msg.ToString());
-                    filterLangObjRunning = false;
-                    return retBool;
+                    int myIndex = filterIDIndex.IndexOfValue(FilterDefId);
+                    if (myIndex != -1)
+                    {
+                        FilterLangObj[myIndex].msg.FromStringToMsg(msg.ToString());
+                        bool retBool;
+                        retBool = FilterLangObj[myIndex].Process();
+                        msg.FromStringToMsg(FilterLangObj[myIndex].msg.ToString());
+                        filterLangObjRunning = false;
+                        return retBool;
+                    }
+                    else
+                        Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.FilterThreads, "Can not find filter object to run! Will message pass!");
                 }
-                else
-                    Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.FilterThreads, "Can not find filter object to run! Will message pass!");
+                catch (Exception errExp)
+                {
+                    Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.FilterThreads, "Error in run filter against a message. Message passed! " + errExp.ToString());
+                }
+                filterLangObjRunning = false;
+                return true;
             }
-            catch (Exception errExp)
-            {
-                Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.FilterThreads, "Error in run filter against a message. Message passed! " + errExp.ToString());
-            }
-            filterLangObjRunning = false;
-            return true;
 
         }
 
