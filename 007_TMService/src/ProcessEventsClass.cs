@@ -118,7 +118,7 @@ namespace TMService
                             ActionExecute.actionShowTextInQVP6("DESEncryt", "Emergency", message.EventHostName, message.EventMessage, "Message has invalid hash value! ");
                         }
                     }
-                    if ((message.EventTLPPNo == 0) || FilterThreads.runMessageAgainFilterObject((int)TLPPGroupFilterIDIndex[message.EventTLPPNo], ref message))
+                    if ((message.EventTLPPNo == 0) || !TLPPGroupFilterIDIndex.ContainsKey(message.EventTLPPNo) || FilterThreads.runMessageAgainFilterObject((int)TLPPGroupFilterIDIndex[message.EventTLPPNo], ref message))
                     {
                         if (flag)
                         {
@@ -282,7 +282,7 @@ namespace TMService
                         {
                             if (index < (num - 1))
                             {
-                                filterAndOr[index] = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str + "Active"]) || ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str + "Active"]);
+                                filterAndOr[index] = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetailsAnd" + str]) || ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetailsAnd" + str]);
                             }
                             while (FilterThreads.filterLangObjRunning)
                             {
@@ -320,7 +320,10 @@ namespace TMService
                     {
                         flag2 &= filterReturns[i + 1];
                     }
-                    flag2 |= filterReturns[i + 1];
+                    else
+                    {
+                        flag2 |= filterReturns[i + 1];
+                    }
                 }
                 return flag2;
             }

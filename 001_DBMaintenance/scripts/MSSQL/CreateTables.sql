@@ -156,9 +156,9 @@ CREATE TABLE RTVFilterDefinitions (
     RTVFilterID int NOT NULL PRIMARY KEY,
     RTVFromDateTime datetime,
     RTVToDateTime datetime,
-    RTVFilterDetails1Active bit, RTVFilterDetails1 int,
-    RTVFilterDetails2Active bit, RTVFilterDetails2 int,
-    RTVFilterDetails3Active bit, RTVFilterDetails3 int,
+    RTVFilterDetails1Active bit, RTVFilterDetails1 int, RTVFilterDetailsAnd1 bit,
+    RTVFilterDetails2Active bit, RTVFilterDetails2 int, RTVFilterDetailsAnd2 bit,
+    RTVFilterDetails3Active bit, RTVFilterDetails3 int, RTVFilterDetailsAnd3 bit,
     RTVFilterDetails4Active bit, RTVFilterDetails4 int
     )
 GO
