@@ -141,10 +141,11 @@ namespace TMService
 			DefinitionEventMessageList.EventMessageObject msg = new DefinitionEventMessageList.EventMessageObject();
 
 			DateTime timeStamp = DateTime.Now;
+			System.IO.StreamReader sr = null;
 				
 			try
 			{
-				System.IO.StreamReader sr = new StreamReader(fileName , true);
+				sr = new StreamReader(fileName , true);
 
 				// bypass those lines that we already imported before
 				int linesImported = 0;
@@ -253,6 +254,12 @@ namespace TMService
 				Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.EventRescue, "Error in restoring event(s) from event rescue file. " + E.ToString());
 				disableRescueFileRecovery = true;
 				disableRescueFileRecoveryForTime = 10;
+			}
+			finally
+			{
+				// close input file also when the import stopped with an error
+				if(sr != null)
+					sr.Close();
 			}
 		}
 
