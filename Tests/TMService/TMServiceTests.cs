@@ -11,6 +11,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
 using Messages;
+using Microsoft.Win32;
 using TMService;
 using Xunit;
 
@@ -404,6 +405,102 @@ namespace Tests
         }
 
         [Fact]
+        public void DatabaseJobsGiveTheirConnectionsBack()
+        {
+            object timer = typeof(TM).GetField("objectOneMinuteTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tm.Tm);
+            string connectionString = AppProperties.ConnectionString;
+            // a pool of two connections: a job that keeps its connection open makes the third call wait for one in vain
+            AppProperties.ConnectionString = connectionString + "Pooling=true;Max Pool Size=2;Connect Timeout=3;";
+            try
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    Logging.logToDatabase(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.Common, "pool test " + i);
+                    Logging.logTLPPErrorsToDatabase(new TLPPService.DefinitionErrorMessageList.ErrorMessageObject("TLPP00001", DateTime.UtcNow, 3, "pool test TLPP " + i));
+                    Assert.NotNull(Common.FillDataSet("SELECT TMStatus FROM TMConfig"));
+                    Assert.True(Common.UpdateTLPPStatusInfo("Down", 1));
+                    Assert.True(Common.ClearTLPPStatictics(1));
+                    AppProperties.TMHostsObject[0].TotalSinceMidnight = 1;
+                    RunningTM.Call(timer, "writeHostStatistics");
+                    RunningTM.Call(timer, "writeEventStatisticsByMin");
+                }
+                Assert.Equal(3, tm.Count("ModuleErrors", "ModuleErrorText LIKE 'Error in module Common: pool test %'"));
+                Assert.Equal(3, tm.Count("ModuleErrors", "ModuleErrorText LIKE 'pool test TLPP %'"));
+                Assert.True(tm.Count("Hosts", "HostName = 'localhost' AND TotalSinceMidnight >= 3") == 1);
+            }
+            finally
+            {
+                AppProperties.ConnectionString = connectionString;
+            }
+        }
+
+        [Fact]
+        public void RegistryMirrorHoldsNoSecrets()
+        {
+            RegistryKey registry = Registry.CurrentUser.CreateSubKey("DalleTraTest" + Guid.NewGuid().ToString("N"));
+            registry.CreateSubKey("SOFTWARE");
+            string mailPassword = AppProperties.SMTPAuthPasswort;
+            AppProperties.SMTPAuthPasswort = "mail password";
+            TMService.RegistryOperation.RegKey = registry;
+            try
+            {
+                // Debug above 4 for the event log: the TM mirrors its settings at run level 1
+                RunningTM.Call(tm.Tm, "writeProperiesToRegistry");
+                RegistryKey mirror = registry.OpenSubKey("SOFTWARE\\DalleTra\\TM");
+                Assert.Equal(tm.ConfigPort, mirror.GetValue("TMConfigPort"));
+                Assert.DoesNotContain("mail password", (string)mirror.GetValue("SMTPAuthPasswort"));
+                Assert.DoesNotContain(Secret, (string)mirror.GetValue("TMSharedSecret"));
+            }
+            finally
+            {
+                TMService.RegistryOperation.RegKey = null;
+                AppProperties.SMTPAuthPasswort = mailPassword;
+                Registry.CurrentUser.DeleteSubKeyTree(registry.Name.Substring(registry.Name.IndexOf('\\') + 1));
+            }
+        }
+
+        [Fact]
+        public void EventsOfATLPPWithoutAGroupFilterAreStoredAndTheTMStaysUp()
+        {
+            RunningTM.OddMinute();
+            // TLPP 99 is in no TLPP group (not in the index of group filters)
+            AppProperties.EventBuffer.AddMessage(DateTime.UtcNow, 1, 4, 1, "host-a", "app", "", "", "", "from a TLPP without group", "", "", "", "", "", "", 0, 0, 0, 0, 0, 99, DateTime.UtcNow.AddDays(30), "", "", 0);
+            Assert.True(RunningTM.Wait(() => tm.Count("Events", "EventMessage = 'from a TLPP without group'") == 1, 10));
+            Assert.Equal(9, TM.currentRunLevel);
+            Assert.True(AppProperties.SaveEventsToDBSQLConnectionSatus);
+        }
+
+        [Fact]
+        public void RTVFiltersAreChainedByTheirAndOrFlags()
+        {
+            tm.Sql("INSERT INTO FilterDetails (FilterDetailsID, FilterDetailsName, FilterProgCode, FilterLastChange) VALUES (9, 'Warnings', " +
+                "'if(level, <=, \"4\")\n{\nexit(true)\n}\nexit(false)', '2000-01-01 00:00:00')");
+            ProcessEventsClass process = new ProcessEventsClass();
+            DefinitionEventMessageList.EventMessageObject info = new DefinitionEventMessageList.EventMessageObject(DateTime.UtcNow, 1, 6, 1, "host-a", "app", "", "", "",
+                "rtv: info", "", "", "", "", "", "", 0, 0, 0, 0, 0, 1, DateTime.UtcNow.AddDays(30), "", "", 0);
+            try
+            {
+                FilterThreads.setupFilterObjects();
+                // RTV session 0: 'Warnings' (drops the info event) and/or 'Pass all' (passes it)
+                foreach (bool and in new[] { true, false })
+                {
+                    tm.Sql("UPDATE RTVFilterDefinitions SET RTVFilterDetails1Active = 'true', RTVFilterDetails1 = 9, RTVFilterDetailsAnd1 = '" + and.ToString().ToLower() +
+                        "', RTVFilterDetails2Active = 'true', RTVFilterDetails2 = 1 WHERE RTVFilterID = 0");
+                    ProcessEventsClass.updateEventProcessRelatedTables();
+                    AppProperties.EventBufferForRTV[0].ClearMessages();
+                    RunningTM.Call(process, "saveMessageInOutgoingRTVBuffer", 0, info);
+                    Assert.Equal(and ? 0 : 1, AppProperties.EventBufferForRTV[0].Count);
+                }
+            }
+            finally
+            {
+                tm.Sql("UPDATE RTVFilterDefinitions SET RTVFilterDetails1Active = 'false', RTVFilterDetails1 = 0, RTVFilterDetailsAnd1 = NULL, RTVFilterDetails2Active = 'false', RTVFilterDetails2 = 0 WHERE RTVFilterID = 0");
+                ProcessEventsClass.updateEventProcessRelatedTables();
+                AppProperties.EventBufferForRTV[0].ClearMessages();
+            }
+        }
+
+        [Fact]
         public void StopGoesDownToRunLevel0AndStartComesBack()
         {
             tm.Stop();
@@ -450,6 +547,29 @@ namespace Tests
             {
                 rescue.StopThreadEventRescueLoop = true;
                 tmRescue.StopThreadEventRescueLoopPreAlert = false;
+            }
+        }
+
+        [Fact]
+        public void ARescueFileThatDoesNotParseIsLeftFreeForTheNextRescue()
+        {
+            string file = Environment.GetFolderPath(Environment.SpecialFolder.System) + "/LogFiles/TMRescuedEvents.txt";
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "not an event\n");
+            EventRescue tmRescue = (EventRescue)typeof(TM).GetField("objectEventRescue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tm.Tm);
+            tmRescue.StopThreadEventRescueLoopPreAlert = true;   // only this test reads the file
+            try
+            {
+                RunningTM.Call(new EventRescue(), "restoreEventsToBuffer");
+                // the next rescue appends the buffer to the file
+                using (StreamWriter w = new StreamWriter(file, true))
+                    w.WriteLine("appended");
+                Assert.Equal(2, File.ReadAllLines(file).Length);
+            }
+            finally
+            {
+                tmRescue.StopThreadEventRescueLoopPreAlert = false;
+                File.Delete(file);
             }
         }
 
