@@ -41,15 +41,25 @@ namespace TMService
       int tlppID = 0;
 
       running = true;
-      IPEndPoint remoteEP = ((IPEndPoint)connection.Client.RemoteEndPoint);
-      connection.ReceiveTimeout = 500;
-      connection.SendTimeout = 500;
-      NetworkStream stream = connection.GetStream();
+      IPEndPoint remoteEP = null;
+      NetworkStream stream = null;
       bool connState = true;
+      try
+      {
+        remoteEP = ((IPEndPoint)connection.Client.RemoteEndPoint);
+        connection.ReceiveTimeout = 500;
+        connection.SendTimeout = 500;
+        stream = connection.GetStream();
 
-      // send the connect pattern
-      sendBytes = System.Text.Encoding.ASCII.GetBytes("CONN:");
-      stream.Write(sendBytes, 0, 5);
+        // send the connect pattern
+        sendBytes = System.Text.Encoding.ASCII.GetBytes("CONN:");
+        stream.Write(sendBytes, 0, 5);
+      }
+      catch
+      {
+        // the TLPP is gone before the connect pattern: no session, close and count down below
+        connState = false;
+      }
 
       while ((connState == true) && (stop == false) && ((DateTime.Now.Subtract(lastRxMessage)).TotalSeconds < 90))
       {
@@ -139,6 +149,13 @@ namespace TMService
 
               case "EVNT:":  // sending event information to TM
                 Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TMModuleNames.ServerThreadData, "Event buffer send request from TLPP client received " + remoteEP.Address + ":" + remoteEP.Port);
+
+                // events only from a TLPP authenticated in this session (AUTH: sets tlppID)
+                if (tlppID == 0)
+                {
+                  stop = true;
+                  break;
+                }
 
                 Byte[] eventData;
 
@@ -337,7 +354,10 @@ namespace TMService
 
 
       // Close everything.
-      stream.Close();
+      if (stream != null)
+      {
+        stream.Close();
+      }
       connection.Close();
 
       // decrease counter
