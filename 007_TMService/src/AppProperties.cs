@@ -35,6 +35,7 @@ namespace TMService
         private static DefinitionEventMessageList.EventMessageList _EventBuffer;
         private static DefinitionEventMessageList.EventMessageList _EventBufferForActionFilter;
         private static DefinitionEventMessageList.EventMessageList[] _EventBufferForRTV;
+        [ThreadStatic]   // each config session thread (ServerThread.cs, FLTR:) builds and sends its own
         private static Messages.FilterDetailsObject[] _TLPPFilterDetailsObject;
         private static Messages.TMStaticticsObject _TMStatictics;
         private static SortedList _TMHostsObjectIndex;

@@ -47,33 +47,43 @@ namespace TMService
             bool[] filterDetailsAnds;
             int validFilters;
             string filterDetailIDStr;
+            int authenticatedTLPPID = 0;   // TLPPID of this session's AUTH:, 0 = not authenticated
 
 
             DateTime connectionLastActivityTimeStamp = DateTime.Now;
 
             running = true;
 
-            // get IP address
-            IPEndPoint remoteEndPoint = (IPEndPoint)connection.Client.RemoteEndPoint;
-
-            // set timeout values for NS acess
-            connection.ReceiveTimeout = 500;
-            connection.SendTimeout = 500;
-
-            //get the network stream for sending and receiving of data in this class instance
-            NetworkStream networkStream = connection.GetStream();
-
-
+            IPEndPoint remoteEndPoint = null;
+            NetworkStream networkStream = null;
             bool stayInLoop = true;   // controls the looping for the config session loop
 
+            try
+            {
+                // get IP address
+                remoteEndPoint = (IPEndPoint)connection.Client.RemoteEndPoint;
 
-            Assembly a = Assembly.GetExecutingAssembly();
-            AssemblyName an = a.GetName();
-            Version v = an.Version;
+                // set timeout values for NS acess
+                connection.ReceiveTimeout = 500;
+                connection.SendTimeout = 500;
 
-            string connectionT = "CONN:" + v.Major.ToString() + "." + v.Minor.ToString();
-            readBuffer = ASCIIEncoding.ASCII.GetBytes(connectionT);
-            networkStream.Write(readBuffer, 0, connectionT.Length);
+                //get the network stream for sending and receiving of data in this class instance
+                networkStream = connection.GetStream();
+
+
+                Assembly a = Assembly.GetExecutingAssembly();
+                AssemblyName an = a.GetName();
+                Version v = an.Version;
+
+                string connectionT = "CONN:" + v.Major.ToString() + "." + v.Minor.ToString();
+                readBuffer = ASCIIEncoding.ASCII.GetBytes(connectionT);
+                networkStream.Write(readBuffer, 0, connectionT.Length);
+            }
+            catch
+            {
+                // the client is gone before the welcome message: no session, close below
+                stayInLoop = false;
+            }
 
 
             while (((stayInLoop) && (!stop) && ((DateTime.Now.Subtract(connectionLastActivityTimeStamp)).TotalSeconds < 90)))
@@ -88,6 +98,9 @@ namespace TMService
                     {
                         String controlToken = Common.GetControlToken(readBuffer, bytes, 5);
 
+                        // before AUTH: (006 ConfigNetworkClient sends it first) every request is a protocol error
+                        if ((authenticatedTLPPID == 0) && (controlToken != "AUTH:"))
+                            controlToken = String.Empty;
 
                         switch (controlToken)
                         {
@@ -110,6 +123,7 @@ namespace TMService
                                     readBuffer = Common.StringToByte(TLPPFilterDetailsXML);
                                     Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TMModuleNames.ServerThreadConfig, "New TLPP client authenticated (Config Session) from " + remoteEndPoint.Address + ":" + remoteEndPoint.Port + ".");
 
+                                    authenticatedTLPPID = (int)tlppDataSet.Tables[0].Rows[0]["TLPPID"];
                                     checkDateTimeDiff(DateTime.Parse(TLPPAuthenticationXML["TimeStamp"].ToString()), Convert.ToInt32(TLPPAuthenticationXML["TLPPID"]));
                                 }
                                 else
@@ -141,7 +155,7 @@ namespace TMService
 
 
                                 tlppDataSet = FillDataSetWithParameters(queryUpdate, new System.Data.SqlClient.SqlParameter("@TLPPID", tLPPID));
-                                if (tlppDataSet.Tables[0].Rows.Count == 1)
+                                if ((tlppDataSet.Tables[0].Rows.Count == 1) && ((int)tlppDataSet.Tables[0].Rows[0]["TLPPID"] == authenticatedTLPPID))
                                 {
                                     if ((DateTime)tlppDataSet.Tables[0].Rows[0]["TLPPChangeInTLPPConfig"] > changeInTLPPConfig)
                                     {
@@ -187,7 +201,7 @@ namespace TMService
 
 
                                 tlppDataSet = FillDataSetWithParameters(queryFilterUpdate, new System.Data.SqlClient.SqlParameter("@TLPPID", tLPPID));
-                                if (tlppDataSet.Tables[0].Rows.Count == 1)
+                                if ((tlppDataSet.Tables[0].Rows.Count == 1) && ((int)tlppDataSet.Tables[0].Rows[0]["TLPPID"] == authenticatedTLPPID))
                                 {
                                     // here we have the ids for the filter details
                                     int filterAnzahl = 4;
@@ -328,7 +342,8 @@ namespace TMService
 
 
 
-            networkStream.Close();
+            if (networkStream != null)
+                networkStream.Close();
             connection.Close();
             running = false;
         }
@@ -377,28 +392,30 @@ namespace TMService
 
                 try
                 {
-                    System.Data.SqlClient.SqlConnection myConnection = new System.Data.SqlClient.SqlConnection();
-                    myConnection.ConnectionString = AppProperties.ConnectionString;
-                    myConnection.Open();
-                    System.Data.SqlClient.SqlCommand myCommand = new System.Data.SqlClient.SqlCommand(TLPPStatCodeString, myConnection);
+                    using (System.Data.SqlClient.SqlConnection myConnection = new System.Data.SqlClient.SqlConnection())
+                    {
+                        myConnection.ConnectionString = AppProperties.ConnectionString;
+                        myConnection.Open();
+                        System.Data.SqlClient.SqlCommand myCommand = new System.Data.SqlClient.SqlCommand(TLPPStatCodeString, myConnection);
 
 
 
-                    myCommand.Parameters.Add("@TLPPLastStaticticalUpdate", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow;
-                    myCommand.Parameters.Add("@TLPPEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPEventsReceivedLastMin;
-                    myCommand.Parameters.Add("@TLPPEventsDroppedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPEventsDroppedLastMin;
-                    myCommand.Parameters.Add("@TLPPEventsForwardedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPEventsForwardedLastMin;
-                    myCommand.Parameters.Add("@TLPPDebugEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPDebugEventsReceivedLastMin;
-                    myCommand.Parameters.Add("@TLPPInfoEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPInfoEventsReceivedLastMin;
-                    myCommand.Parameters.Add("@TLPPNoticeEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPNoticeEventsReceivedLastMin;
-                    myCommand.Parameters.Add("@TLPPWarningEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPWarningEventsReceivedLastMin;
-                    myCommand.Parameters.Add("@TLPPErrorEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPErrorEventsReceivedLastMin;
-                    myCommand.Parameters.Add("@TLPPCriticalEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPCriticalEventsReceivedLastMin;
-                    myCommand.Parameters.Add("@TLPPAlertEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPAlertEventsReceivedLastMin;
-                    myCommand.Parameters.Add("@TLPPEmergEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPEmergEventsReceivedLastMin;
+                        myCommand.Parameters.Add("@TLPPLastStaticticalUpdate", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow;
+                        myCommand.Parameters.Add("@TLPPEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPEventsReceivedLastMin;
+                        myCommand.Parameters.Add("@TLPPEventsDroppedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPEventsDroppedLastMin;
+                        myCommand.Parameters.Add("@TLPPEventsForwardedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPEventsForwardedLastMin;
+                        myCommand.Parameters.Add("@TLPPDebugEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPDebugEventsReceivedLastMin;
+                        myCommand.Parameters.Add("@TLPPInfoEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPInfoEventsReceivedLastMin;
+                        myCommand.Parameters.Add("@TLPPNoticeEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPNoticeEventsReceivedLastMin;
+                        myCommand.Parameters.Add("@TLPPWarningEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPWarningEventsReceivedLastMin;
+                        myCommand.Parameters.Add("@TLPPErrorEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPErrorEventsReceivedLastMin;
+                        myCommand.Parameters.Add("@TLPPCriticalEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPCriticalEventsReceivedLastMin;
+                        myCommand.Parameters.Add("@TLPPAlertEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPAlertEventsReceivedLastMin;
+                        myCommand.Parameters.Add("@TLPPEmergEventsReceivedLastMin", System.Data.SqlDbType.Int).Value = TLPPStatistics.TLPPEmergEventsReceivedLastMin;
 
 
-                    myCommand.ExecuteNonQuery();
+                        myCommand.ExecuteNonQuery();
+                    }
 
                 }
                 catch (Exception e)
@@ -425,12 +442,14 @@ namespace TMService
         {
             DataSet FilterDataSet;
             int ii = 0;
+            int slot = -1;   // index of fid in filterDetailIDs and filterDetailsAnds
 
 
             AppProperties.TLPPFilterDetailsObject = new FilterDetailsObject[_validFilters];
 
             foreach (int fid in filterDetailIDs)
             {
+                slot++;
                 if (fid > 0)
                 {
                     try
@@ -445,7 +464,7 @@ namespace TMService
                             AppProperties.TLPPFilterDetailsObject[ii].FilterDetailsName = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterDetailsName"])) ? "" : (string)FilterDataSet.Tables[0].Rows[0]["FilterDetailsName"];
                             AppProperties.TLPPFilterDetailsObject[ii].FilterLastChange = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterLastChange"])) ? DateTime.Parse("01/01/2000 00:00:00") : (DateTime)FilterDataSet.Tables[0].Rows[0]["FilterLastChange"];
                             AppProperties.TLPPFilterDetailsObject[ii].FilterProgCode = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterProgCode"])) ? "" : (string)FilterDataSet.Tables[0].Rows[0]["FilterProgCode"];
-                            AppProperties.TLPPFilterDetailsObject[ii].FilterDetailsAnd = filterDetailsAnds[ii];
+                            AppProperties.TLPPFilterDetailsObject[ii].FilterDetailsAnd = filterDetailsAnds[slot];
                             ii++;
                         }
 
