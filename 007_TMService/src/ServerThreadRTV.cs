@@ -43,7 +43,7 @@ namespace TMService
                         Common.UpdateTMConfigTMRTVRealIP(AppProperties.TMRTVBindToIP);
                     }
 
-                    ServerRTVConfig = new TcpListener(IPAddress.Parse(AppProperties.TMRTVBindToIP), AppProperties.TMRTVConfigPort);
+                    ServerRTVConfig = new TcpListener(IPAddress.Parse(AppProperties.TMRTVBindToIP == "localhost" ? "127.0.0.1" : AppProperties.TMRTVBindToIP), AppProperties.TMRTVConfigPort);
                     ServerRTVConfig.Start();
                     Thread thread_listen = new Thread(new ThreadStart(RunServerRTVConfigListener));
                     thread_listen.Name = "ServerThreadRTVListner";
@@ -125,17 +125,25 @@ namespace TMService
             short SessionID = -1;
 
             runningServerThreadRTVOneTCPSession = true;
-            IPEndPoint remoteEndPoint = (IPEndPoint)connection.Client.RemoteEndPoint;
-            connection.ReceiveTimeout = 500;
-            connection.SendTimeout = 500;
-            NetworkStream stream = connection.GetStream();
+            IPEndPoint remoteEndPoint = null;
+            NetworkStream stream = null;
             bool keepRunning = true;
             byte[] sendBytes;
 
             //send "CONN:" to request for "AUTH:"
+            try
             {
+                remoteEndPoint = (IPEndPoint)connection.Client.RemoteEndPoint;
+                connection.ReceiveTimeout = 500;
+                connection.SendTimeout = 500;
+                stream = connection.GetStream();
                 sendBytes = Encoding.ASCII.GetBytes("CONN:");
                 stream.Write(sendBytes, 0, 5);
+            }
+            catch
+            {
+                // the RTV client is gone before "CONN:": no session, close below
+                keepRunning = false;
             }
 
             while (keepRunning && !stopServerThreadRTVOneTCPSession && System.DateTime.Now.Subtract(timeout).TotalSeconds < 90)
@@ -277,12 +285,18 @@ namespace TMService
                                 break;
                         }
                     }
+                    else
+                    {
+                        // the RTV client closed the connection
+                        keepRunning = false;
+                    }
                 }
                 catch { }
                 Thread.Sleep(50);
             }
 
-            stream.Close();
+            if (stream != null)
+                stream.Close();
             connection.Close();
             runningServerThreadRTVOneTCPSession = false;
         }
