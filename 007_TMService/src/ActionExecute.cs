@@ -42,7 +42,8 @@ namespace TMService
 
           SmtpServer = new SmtpClient(AppProperties.SMTPServerAdr, AppProperties.SMTPServerPort);
           SmtpServer.Credentials = new NetworkCredential(AppProperties.SMTPAuthUsername, AppProperties.SMTPAuthPasswort);
-          SmtpServer.EnableSsl = false;
+          // the user name and password go only over TLS (STARTTLS); without a user name the mail goes unencrypted
+          SmtpServer.EnableSsl = (AppProperties.SMTPAuthUsername.Length > 0);
 
           SmtpServer.Send(mail);
         }
@@ -128,24 +129,26 @@ namespace TMService
         SQLQuery = "INSERT INTO QVP6 (QVP6InfoDate, QVP6Acknowlege, QVP6Info, QVP6Sound) VALUES (@QVP6InfoDate, 'false', @QVP6Info, @QVP6Sound)";
 
         // open connection..
-        mscon = new SqlConnection();
-        mscon.ConnectionString = AppProperties.ConnectionString;
-        mscon.Open();
-
-        // SQL command object
-        sqlcmd = new SqlCommand(SQLQuery, mscon);
-
-        // set parameters
-        sqlcmd.Parameters.Add("@QVP6InfoDate", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow;
-        emInfoText = "Play Action Sound (autom. ack!), original message: " + Fac + ", " + Prio + ", " + sIP + ", " + MessageText;
-        if (emInfoText.Length > 2045) emInfoText = emInfoText.Substring(0, 2045) + "...";
-        sqlcmd.Parameters.Add("@QVP6Info", System.Data.SqlDbType.NVarChar, 2048).Value = emInfoText;
-        sqlcmd.Parameters.Add("@QVP6Sound", System.Data.SqlDbType.Int).Value = playActionSound;
-
-        // execute SQL write message command
-        if (sqlcmd.ExecuteNonQuery() > 0)
+        using (mscon = new SqlConnection())
         {
-          return true;
+          mscon.ConnectionString = AppProperties.ConnectionString;
+          mscon.Open();
+
+          // SQL command object
+          sqlcmd = new SqlCommand(SQLQuery, mscon);
+
+          // set parameters
+          sqlcmd.Parameters.Add("@QVP6InfoDate", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow;
+          emInfoText = "Play Action Sound (autom. ack!), original message: " + Fac + ", " + Prio + ", " + sIP + ", " + MessageText;
+          if (emInfoText.Length > 2045) emInfoText = emInfoText.Substring(0, 2045) + "...";
+          sqlcmd.Parameters.Add("@QVP6Info", System.Data.SqlDbType.NVarChar, 2048).Value = emInfoText;
+          sqlcmd.Parameters.Add("@QVP6Sound", System.Data.SqlDbType.Int).Value = playActionSound;
+
+          // execute SQL write message command
+          if (sqlcmd.ExecuteNonQuery() > 0)
+          {
+            return true;
+          }
         }
 
         return false;
@@ -172,21 +175,23 @@ namespace TMService
         string SQLQuery = "INSERT INTO QVP6 (QVP6InfoDate, QVP6Acknowlege, QVP6Info, QVP6Sound) VALUES (@QVP6InfoDate, 'false', @QVP6Info, '0')";
 
         // open connection..
-        SqlConnection mscon = new SqlConnection();
-        mscon.ConnectionString = AppProperties.ConnectionString;
-        mscon.Open();
-
-        // SQL command object
-        SqlCommand sqlcmd = new SqlCommand(SQLQuery, mscon);
-
-        // set parameters
-        sqlcmd.Parameters.Add("@QVP6InfoDate", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow;
-        sqlcmd.Parameters.Add("@QVP6Info", System.Data.SqlDbType.NVarChar, 2048).Value = message;
-
-        // execute SQL write message command
-        if (sqlcmd.ExecuteNonQuery() > 0)
+        using (SqlConnection mscon = new SqlConnection())
         {
-          return true;
+          mscon.ConnectionString = AppProperties.ConnectionString;
+          mscon.Open();
+
+          // SQL command object
+          SqlCommand sqlcmd = new SqlCommand(SQLQuery, mscon);
+
+          // set parameters
+          sqlcmd.Parameters.Add("@QVP6InfoDate", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow;
+          sqlcmd.Parameters.Add("@QVP6Info", System.Data.SqlDbType.NVarChar, 2048).Value = message;
+
+          // execute SQL write message command
+          if (sqlcmd.ExecuteNonQuery() > 0)
+          {
+            return true;
+          }
         }
       }
       catch (Exception e)
