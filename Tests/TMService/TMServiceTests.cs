@@ -253,6 +253,53 @@ namespace Tests
         }
 
         [Fact]
+        public void RequestsBeforeAuthenticationEndTheSessionOnBothPorts()
+        {
+            using (TLPPClient c = new TLPPClient(tm.ConfigPort))
+                Assert.Equal("", c.Send("UPDT:1," + new DateTime(1999, 1, 1)));
+            using (TLPPClient c = new TLPPClient(tm.EventPort))
+                Assert.Equal("", c.Send(TLPPClient.Event("host-a", 4, "sent before authentication", null, Secret)));
+        }
+
+        [Fact]
+        public void EachFilterDetailGoesToTheTLPPWithTheAndOfItsOwnSlot()
+        {
+            tm.Sql("UPDATE TLPPFilterDefinitions SET TLPPFilterDetails1Active = 'false', TLPPFilterDetails2Active = 'true', TLPPFilterDetails2 = 1, TLPPFilterDetailsAnd2 = 'false' WHERE TLPPFilterID = 1");
+            try
+            {
+                using (TLPPClient c = new TLPPClient(tm.ConfigPort))
+                {
+                    c.Send(TLPPClient.Auth(Password));
+                    FilterDetailsObject[] filters = (FilterDetailsObject[])new BinaryFormatter().Deserialize(new MemoryStream(
+                        c.SendRaw(Encoding.ASCII.GetBytes("FLTR:1," + DateTime.UtcNow))));
+                    Assert.Equal("Pass all", filters.Single().FilterDetailsName);
+                    Assert.False(filters.Single().FilterDetailsAnd);
+                }
+            }
+            finally
+            {
+                tm.Sql("UPDATE TLPPFilterDefinitions SET TLPPFilterDetails2Active = 'false', TLPPFilterDetails2 = 0, TLPPFilterDetailsAnd2 = 'true' WHERE TLPPFilterID = 1");
+            }
+        }
+
+        [Fact]
+        public void AClientGoneBeforeTheWelcomeLeavesBothPortsServing()
+        {
+            foreach (int port in new[] { tm.ConfigPort, tm.EventPort })
+            {
+                TcpClient gone = new TcpClient("127.0.0.1", port);
+                gone.LingerState = new LingerOption(true, 0);
+                gone.Close();
+            }
+            // the listeners take both first (the data listener counts the TLPP); the new TLPPClient waits until it is counted off
+            Thread.Sleep(1000);
+            using (TLPPClient c = new TLPPClient(tm.ConfigPort))
+                Assert.StartsWith("<?xml version=\"1.0\"?><TLPP_Information>", c.Send(TLPPClient.Auth(Password)));
+            using (TLPPClient c = new TLPPClient(tm.EventPort))
+                Assert.Equal("AUOK:", c.Send(TLPPClient.Auth(Password)));
+        }
+
+        [Fact]
         public void DataListenerStoresEventsAndKeepsTheHostAndTLPPLimits()
         {
             using (TLPPClient wrong = new TLPPClient(tm.EventPort))
