@@ -423,6 +423,38 @@ namespace Tests
         }
 
         [Fact]
+        public void MailWithAnSMTPUserNameSendsNoPasswordOverAPlainConnection()
+        {
+            // an SMTP server that offers AUTH without STARTTLS and prints what it is given
+            string script = Path.Combine(Path.GetTempPath(), "dalletra-smtp-" + Guid.NewGuid().ToString("N") + ".py");
+            File.WriteAllText(script, "import sys, time\nfrom aiosmtpd.controller import Controller\nfrom aiosmtpd.smtp import AuthResult\n" +
+                "class H:\n    async def handle_DATA(self, server, session, envelope): return '250 OK'\n" +
+                "def auth(server, session, envelope, mechanism, data):\n    print('AUTH', data.login, data.password, flush=True)\n    return AuthResult(success=True)\n" +
+                "Controller(H(), hostname='127.0.0.1', port=int(sys.argv[1]), authenticator=auth, auth_require_tls=False).start()\nprint('ready', flush=True)\ntime.sleep(60)\n");
+            Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-u " + script + " " + tm.SmtpPort) { UseShellExecute = false, RedirectStandardOutput = true });
+            StringBuilder output = new StringBuilder();
+            smtp.OutputDataReceived += (o, e) => { lock (output) output.AppendLine(e.Data); };
+            smtp.BeginOutputReadLine();
+            string user = AppProperties.SMTPAuthUsername, password = AppProperties.SMTPAuthPasswort;
+            try
+            {
+                Assert.True(RunningTM.Wait(() => { lock (output) return output.ToString().Contains("ready"); }, 20));
+                AppProperties.SMTPAuthUsername = "alice";
+                AppProperties.SMTPAuthPasswort = "alice's password";
+                ActionExecute.actionSentEMailToUser("Page ops", "Critical to ops", "User", "Critical", "host-a", "mail with a user name", "ops@localhost");
+                RunningTM.Wait(() => { lock (output) return output.ToString().Contains("AUTH"); }, 2);
+                lock (output) Assert.DoesNotContain("alice's password", output.ToString());
+            }
+            finally
+            {
+                AppProperties.SMTPAuthUsername = user;
+                AppProperties.SMTPAuthPasswort = password;
+                smtp.Kill();
+                File.Delete(script);
+            }
+        }
+
+        [Fact]
         public void RTVIsRefusedWithoutLicenceBit512()
         {
             Assert.Equal(9, TM.currentRunLevel);
