@@ -254,6 +254,53 @@ namespace Tests
         }
 
         [Fact]
+        public void RequestsBeforeAuthenticationEndTheSessionOnBothPorts()
+        {
+            using (TLPPClient c = new TLPPClient(tm.ConfigPort))
+                Assert.Equal("", c.Send("UPDT:1," + new DateTime(1999, 1, 1)));
+            using (TLPPClient c = new TLPPClient(tm.EventPort))
+                Assert.Equal("", c.Send(TLPPClient.Event("host-a", 4, "sent before authentication", null, Secret)));
+        }
+
+        [Fact]
+        public void EachFilterDetailGoesToTheTLPPWithTheAndOfItsOwnSlot()
+        {
+            tm.Sql("UPDATE TLPPFilterDefinitions SET TLPPFilterDetails1Active = 'false', TLPPFilterDetails2Active = 'true', TLPPFilterDetails2 = 1, TLPPFilterDetailsAnd2 = 'false' WHERE TLPPFilterID = 1");
+            try
+            {
+                using (TLPPClient c = new TLPPClient(tm.ConfigPort))
+                {
+                    c.Send(TLPPClient.Auth(Password));
+                    FilterDetailsObject[] filters = (FilterDetailsObject[])new BinaryFormatter().Deserialize(new MemoryStream(
+                        c.SendRaw(Encoding.ASCII.GetBytes("FLTR:1," + DateTime.UtcNow))));
+                    Assert.Equal("Pass all", filters.Single().FilterDetailsName);
+                    Assert.False(filters.Single().FilterDetailsAnd);
+                }
+            }
+            finally
+            {
+                tm.Sql("UPDATE TLPPFilterDefinitions SET TLPPFilterDetails2Active = 'false', TLPPFilterDetails2 = 0, TLPPFilterDetailsAnd2 = 'true' WHERE TLPPFilterID = 1");
+            }
+        }
+
+        [Fact]
+        public void AClientGoneBeforeTheWelcomeLeavesBothPortsServing()
+        {
+            foreach (int port in new[] { tm.ConfigPort, tm.EventPort })
+            {
+                TcpClient gone = new TcpClient("127.0.0.1", port);
+                gone.LingerState = new LingerOption(true, 0);
+                gone.Close();
+            }
+            // the listeners take both first (the data listener counts the TLPP); the new TLPPClient waits until it is counted off
+            Thread.Sleep(1000);
+            using (TLPPClient c = new TLPPClient(tm.ConfigPort))
+                Assert.StartsWith("<?xml version=\"1.0\"?><TLPP_Information>", c.Send(TLPPClient.Auth(Password)));
+            using (TLPPClient c = new TLPPClient(tm.EventPort))
+                Assert.Equal("AUOK:", c.Send(TLPPClient.Auth(Password)));
+        }
+
+        [Fact]
         public void DataListenerStoresEventsAndKeepsTheHostAndTLPPLimits()
         {
             using (TLPPClient wrong = new TLPPClient(tm.EventPort))
@@ -373,6 +420,38 @@ namespace Tests
                 tm.Sql("DELETE FROM ActionFilterDefinitions");
                 TMService.Action.updateActionRelatedTables();
                 smtp.Kill();
+            }
+        }
+
+        [Fact]
+        public void MailWithAnSMTPUserNameSendsNoPasswordOverAPlainConnection()
+        {
+            // an SMTP server that offers AUTH without STARTTLS and prints what it is given
+            string script = Path.Combine(Path.GetTempPath(), "dalletra-smtp-" + Guid.NewGuid().ToString("N") + ".py");
+            File.WriteAllText(script, "import sys, time\nfrom aiosmtpd.controller import Controller\nfrom aiosmtpd.smtp import AuthResult\n" +
+                "class H:\n    async def handle_DATA(self, server, session, envelope): return '250 OK'\n" +
+                "def auth(server, session, envelope, mechanism, data):\n    print('AUTH', data.login, data.password, flush=True)\n    return AuthResult(success=True)\n" +
+                "Controller(H(), hostname='127.0.0.1', port=int(sys.argv[1]), authenticator=auth, auth_require_tls=False).start()\nprint('ready', flush=True)\ntime.sleep(60)\n");
+            Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-u " + script + " " + tm.SmtpPort) { UseShellExecute = false, RedirectStandardOutput = true });
+            StringBuilder output = new StringBuilder();
+            smtp.OutputDataReceived += (o, e) => { lock (output) output.AppendLine(e.Data); };
+            smtp.BeginOutputReadLine();
+            string user = AppProperties.SMTPAuthUsername, password = AppProperties.SMTPAuthPasswort;
+            try
+            {
+                Assert.True(RunningTM.Wait(() => { lock (output) return output.ToString().Contains("ready"); }, 20));
+                AppProperties.SMTPAuthUsername = "alice";
+                AppProperties.SMTPAuthPasswort = "alice's password";
+                ActionExecute.actionSentEMailToUser("Page ops", "Critical to ops", "User", "Critical", "host-a", "mail with a user name", "ops@localhost");
+                RunningTM.Wait(() => { lock (output) return output.ToString().Contains("AUTH"); }, 2);
+                lock (output) Assert.DoesNotContain("alice's password", output.ToString());
+            }
+            finally
+            {
+                AppProperties.SMTPAuthUsername = user;
+                AppProperties.SMTPAuthPasswort = password;
+                smtp.Kill();
+                File.Delete(script);
             }
         }
 
