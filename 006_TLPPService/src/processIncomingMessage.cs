@@ -63,9 +63,9 @@ namespace TLPPService
                     string msgMsg = "";
 
                     // check if no structured message available
-                    if (stringMsg[pos5 + 1] == '-')
+                    if (pos5 + 1 < stringMsg.Length && stringMsg[pos5 + 1] == '-')
                     {
-                        msgMsg = stringMsg.Substring(pos5 + 3);
+                        msgMsg = stringMsg.Substring(Math.Min(pos5 + 3, stringMsg.Length));
                     }
                     else
                     {
@@ -77,13 +77,13 @@ namespace TLPPService
                         
                         // get structured data: meta tags
                         int pos0 = 0, startCut = 0, endCut = 0;
-                        while (findBrakets(stringMsg, pos0, ref startCut, ref endCut))
+                        while (findBrakets(stringMsg, pos0, ref startCut, ref endCut) && (posMsg == -1 || startCut < posMsg))
                         {
-                            switch (stringMsg.Substring(startCut + 1, 4))
+                            switch (stringMsg.Substring(startCut + 1, endCut - startCut - 1).Split(' ')[0])
                             {
-                                case "time": metaTime = stringMsg.Substring(startCut + 13, endCut - startCut - 13); break;
-                                case "orig": metaOrigin = stringMsg.Substring(startCut + 8, endCut - startCut - 8); break;
-                                case "meta": metaMeta = stringMsg.Substring(startCut + 6, endCut - startCut - 6); break;
+                                case "timeQuality": metaTime = stringMsg.Substring(startCut + 12, endCut - startCut - 12).TrimStart(' '); break;
+                                case "origin": metaOrigin = stringMsg.Substring(startCut + 7, endCut - startCut - 7).TrimStart(' '); break;
+                                case "meta": metaMeta = stringMsg.Substring(startCut + 5, endCut - startCut - 5).TrimStart(' '); break;
                                 default:
                                    // store custom tags or unknown meta and orig tags in tag
                                     metaTag = stringMsg.Substring(startCut + 1, endCut - startCut - 1);
@@ -148,6 +148,7 @@ namespace TLPPService
                 {
                     TLPPProperties.IncomingEventBuffer.AddMessage(msg);
                     TLPPProperties.TLPPStatictics.TLPPEventsReceivedLastMin += 1;
+                    incomingEventBufferOverflowCount = 0;
                 }
                 else
                 {
