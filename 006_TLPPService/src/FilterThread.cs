@@ -106,11 +106,12 @@ namespace TLPPService
             jobExecutingEventFilter = true;
             try
             {
-                if (FilterDefId != -1)
+                int filterObjIndex = filterIDIndex.IndexOfValue(FilterDefId);
+                if (filterObjIndex != -1)
                 {
-                    FilterLangObj[FilterDefId].msg = msg;
-                    bool result = FilterLangObj[FilterDefId].Process();
-                    msg = FilterLangObj[FilterDefId].msg;
+                    FilterLangObj[filterObjIndex].msg = msg;
+                    bool result = FilterLangObj[filterObjIndex].Process();
+                    msg = FilterLangObj[filterObjIndex].msg;
 
                     jobExecutingEventFilter = false;
                     return result;
@@ -145,9 +146,10 @@ namespace TLPPService
                 filterIDIndex = new SortedList();
                 filterIDIndex.Clear();
 
+                int filterDefIndex = 0;
                 foreach (Messages.FilterDetailsObject fdo in TLPPProperties.TLPPFilterDetailsObject)
                 {
-                    int curFilterIDIndex = FilterLangObjPointer;
+                    int curFilterIDIndex = filterDefIndex++;
                     String curFilterName = fdo.FilterDetailsName.Trim(' ');
                     String curFilterCode = fdo.FilterProgCode.Trim(' ');
 
