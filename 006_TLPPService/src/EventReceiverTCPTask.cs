@@ -44,6 +44,8 @@ namespace TLPPService
                 connection.GetStream(), false);
 
             DateTime LastMessageTime = DateTime.Now;
+            Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
+            string rest = "";
 
             try
             {
@@ -51,7 +53,7 @@ namespace TLPPService
                 sslStream.AuthenticateAsServer(
                     TLPPProperties.SSLCertificate,
                     TLPPProperties.TLPPtcpTLSClientCertRequired,
-                    SslProtocols.Tls,
+                    SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12,
                     TLPPProperties.TLPPtcpTLSClientCertCheckRevocation);
 
                 // Display the properties and settings for the authenticated stream.
@@ -65,11 +67,14 @@ namespace TLPPService
                     {
                         byte[] recvBuf = new byte[connection.ReceiveBufferSize];
                         int bytesRead = sslStream.Read(recvBuf, 0, recvBuf.Length);
-                        LastMessageTime = DateTime.Now;
                         if (bytesRead > 0)
                         {
-                            string message = processIncomingMessage.ByteToStringUTF8(recvBuf, bytesRead).Trim('\n');
-                            string[] msgs = message.Split('\n');
+                            LastMessageTime = DateTime.Now;
+                            // messages end with a line feed, an unfinished one waits for its rest in the next read
+                            char[] recvChars = new char[bytesRead];
+                            string message = rest + new string(recvChars, 0, utf8Decoder.GetChars(recvBuf, 0, bytesRead, recvChars, 0));
+                            rest = message.Substring(message.LastIndexOf('\n') + 1);
+                            string[] msgs = message.Substring(0, message.Length - rest.Length).Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                             foreach (string m in msgs)
                             {
                                 string tmpCmdText = m.Trim('\n').Trim('\r');
@@ -78,6 +83,15 @@ namespace TLPPService
                                     processIncomingMessage.processIncomingMsg(tmpCmdText, ip.Address.ToString());
                                 }
                             }
+                        }
+                        else
+                        {
+                            // the client closed the connection, its last message may end without a line feed
+                            if (rest.Trim('\r').Length > 0 && rest[0] == '<')
+                            {
+                                processIncomingMessage.processIncomingMsg(rest.Trim('\r'), ip.Address.ToString());
+                            }
+                            break;
                         }
                     }
                     catch
@@ -113,6 +127,8 @@ namespace TLPPService
             connection.SendTimeout = 500;
 
             NetworkStream netStream = connection.GetStream();
+            Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
+            string rest = "";
 
             try
             {
@@ -124,13 +140,25 @@ namespace TLPPService
                         int bytesRead = netStream.Read(recvBuf, 0, recvBuf.Length);
                         if (bytesRead > 0)
                         {
-                            string message = processIncomingMessage.ByteToStringUTF8(recvBuf, bytesRead).Trim('\n');
-                            string[] msgs = message.Split('\n');
+                            // messages end with a line feed, an unfinished one waits for its rest in the next read
+                            char[] recvChars = new char[bytesRead];
+                            string message = rest + new string(recvChars, 0, utf8Decoder.GetChars(recvBuf, 0, bytesRead, recvChars, 0));
+                            rest = message.Substring(message.LastIndexOf('\n') + 1);
+                            string[] msgs = message.Substring(0, message.Length - rest.Length).Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                             foreach (string m in msgs)
                             {
                                 string tmpCmdText = m.Trim('\n').Trim('\r');
                                 processIncomingMessage.processIncomingMsg(tmpCmdText, ip.Address.ToString());
                             }
+                        }
+                        else
+                        {
+                            // the client closed the connection, its last message may end without a line feed
+                            if (rest.Trim('\r').Length > 0)
+                            {
+                                processIncomingMessage.processIncomingMsg(rest.Trim('\r'), ip.Address.ToString());
+                            }
+                            break;
                         }
                     }
                     catch
