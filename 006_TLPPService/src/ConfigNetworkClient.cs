@@ -89,6 +89,7 @@ namespace TLPPService
 			try
 			{
 				this.configClientTCPClient = new TcpClient(TLPPProperties.TMDestinationIP.ToString(), TLPPProperties.TMConfigPort);
+				this.configClientTCPClient.ReceiveTimeout = 30000;
 
 				if (this.DetectServer())
 				{
@@ -184,8 +185,12 @@ namespace TLPPService
 			this.nwDataStream.Write(sendBytes, 0, sendBytes.Length);
 			this.nwDataStream.Flush();
 
+			// wait up to 30 sec. for the TM's answer, it may have closed the connection
+			DateTime answerDeadline = DateTime.Now.AddSeconds(30);
 			while (!this.nwDataStream.DataAvailable)
 			{
+				if (DateTime.Now > answerDeadline)
+					return false;
 				System.Threading.Thread.Sleep(100);
 			}
 
