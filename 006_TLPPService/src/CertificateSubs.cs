@@ -65,7 +65,7 @@ namespace TLPPService
                 // create certificate from byte array
                 X509Store store = new X509Store(StoreName.My);
                 store.Open(OpenFlags.ReadWrite);
-                X509Certificate2 cert = new X509Certificate2(certificateInByteArray, certificatePassword);
+                X509Certificate2 cert = new X509Certificate2(certificateInByteArray, certificatePassword, X509KeyStorageFlags.PersistKeySet);
                 store.Add(cert);
                 store.Close();
             }
@@ -89,7 +89,7 @@ namespace TLPPService
                 X509Certificate2 cert = null;
                 try
                 {
-                    cert = new X509Certificate2(certificatePath, certificatePassword);
+                    cert = new X509Certificate2(certificatePath, certificatePassword, X509KeyStorageFlags.PersistKeySet);
                 }
                 catch (Exception ex)
                 { 
