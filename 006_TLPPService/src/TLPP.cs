@@ -5,6 +5,7 @@ using System.Threading;
 using System.ServiceProcess;
 using System.ComponentModel;
 using System.Collections;
+using System.Runtime.CompilerServices;
 
 namespace TLPPService
 {
@@ -354,6 +355,7 @@ namespace TLPPService
 		//  1	statisticTimer - Controls out statistics
 		//      Start EventRescue
 		//
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void goUpToRunLevel(int requestedRunLevel)
 		{
 
@@ -458,6 +460,7 @@ namespace TLPPService
 			}
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void goDownToRunLevel(int requestedRunLevel)
 		{
 			Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TLPPModuleNames.TLPP, "Run level control requested down from " + currentRunLevel.ToString() + " to " + requestedRunLevel.ToString());
@@ -931,7 +934,7 @@ namespace TLPPService
 		{
 			ServiceController sc = new ServiceController("DalleTra TLPP");
                  
-			if (sc.ServiceName == "TLPPService.exe")
+			if (sc.ServiceName == "DalleTra TLPP")
 			{
 				Thread.Sleep(2000);
 				sc.Stop();
