@@ -77,6 +77,48 @@ namespace Tests
         }
 
         [Fact]
+        public void Rfc5424LineWithoutMessageOrWithBracketsInTheMessageIsTaken()
+        {
+            // nil structured data and no message text, the line ending at the dash or right after the header
+            var m = Received("<14>1 2003-10-11T22:14:15Z host app - ID1 -");
+            Assert.Equal(new[] { "host", "ID1", "", "" }, new[] { m.EventHostName, m.EventMsgID, m.EventSDother, m.EventMessage });
+            m = Received("<14>1 2003-10-11T22:14:15Z host app - ID1 ");
+            Assert.Equal(new[] { "host", "ID1", "" }, new[] { m.EventHostName, m.EventMsgID, m.EventMessage });
+
+            // brackets in the message text are no structured data; timeQuality without parameters
+            m = Received("<14>1 2003-10-11T22:14:15Z host app - - [timeQuality][exampleSDID@32473 iut=\"3\"] see [time] and [meta x] in [orig]");
+            Assert.Equal(new[] { "", "", "exampleSDID@32473 iut=\"3\"", "see [time] and [meta x] in [orig]" },
+                new[] { m.EventSDtimeQuality, m.EventSDmeta, m.EventSDother, m.EventMessage });
+        }
+
+        [Fact]
+        public void ShortIncomingBufferOverflowsNowAndThenDoNotStopTheTlpp()
+        {
+            FieldInfo requested = typeof(TLPP).GetField("threadRequestedRunLevel", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo ongoing = typeof(TLPP).GetField("goDownToRunLevelIsOngoing", BindingFlags.NonPublic | BindingFlags.Static);
+            for (int i = 0; i < 16384; i++)
+                TLPPProperties.IncomingEventBuffer.AddMessage(DateTime.UtcNow, 1, 5, 0, "host", "", "", "", "", "full", "", "", "", "", "", "", 0, 0, 0, 0, 0, 1, DateTime.UtcNow, "", "", 0);
+            try
+            {
+                // ten times: one event dropped on a full buffer, then the buffer has room again
+                for (int i = 0; i < 10; i++)
+                {
+                    processIncomingMessage.processIncomingMsg("<12>dropped " + i, "127.0.0.1");
+                    TLPPProperties.IncomingEventBuffer.GetMessage();
+                    processIncomingMessage.processIncomingMsg("<12>taken " + i, "127.0.0.1");
+                }
+                Assert.Equal((short)-1, requested.GetValue(null));
+                Assert.Equal(16384, TLPPProperties.IncomingEventBuffer.Count);
+            }
+            finally
+            {
+                requested.SetValue(null, (short)-1);
+                ongoing.SetValue(null, false);
+                TLPPProperties.IncomingEventBuffer.ClearMessages();
+            }
+        }
+
+        [Fact]
         public void Rfc3164LineKeepsTheWholeMessageAndTakesTheHostFromTheSender()
         {
             var m = Received("<13>Oct 11 22:14:15 mymachine su: 'su root' failed");
@@ -122,6 +164,37 @@ namespace Tests
                 Thread.Sleep(100);
                 Assert.Equal(forwarded ? 1 : 0, TLPPProperties.OutgoingEventBuffer.Count);
                 Assert.Equal(forwarded ? 0 : 1, TLPPProperties.TLPPStatictics.TLPPEventsDroppedLastMin);
+            }
+            finally
+            {
+                filter.StopThreadEventFilter = true;
+            }
+        }
+
+        // a definition without program code passes; the filters after it keep their own place in the chain
+        [Theory]
+        [InlineData(5, "bad", false)]   // (pass AND level below 4) OR host good
+        [InlineData(3, "bad", true)]
+        [InlineData(5, "good", true)]
+        public void FilterDefinitionWithoutCodeKeepsTheFollowingFiltersInPlace(byte level, string host, bool forwarded)
+        {
+            string[] code = { "", "if(level, >, \"3\")\r\n{\r\nexit(false)\r\n}\r\nexit(true)\r\n", "if(hostname, =, \"good\")\r\n{\r\nexit(true)\r\n}\r\nexit(false)\r\n" };
+            TLPPProperties.TLPPFilterDetailsObject = new Messages.FilterDetailsObject[3];
+            for (int i = 0; i < 3; i++)
+            {
+                TLPPProperties.TLPPFilterDetailsObject[i].FilterDetailsName = "f" + i;
+                TLPPProperties.TLPPFilterDetailsObject[i].FilterDetailsAnd = i == 0;
+                TLPPProperties.TLPPFilterDetailsObject[i].FilterProgCode = code[i];
+            }
+            FilterThread.setupFilterObjects();
+            FilterThread filter = new FilterThread();
+            new Thread(filter.startThreadFilterLoop).Start();
+            try
+            {
+                TLPPProperties.IncomingEventBuffer.AddMessage(DateTime.UtcNow, 1, level, 0, host, "", "", "", "", "text", "", "", "", "", "", "", 0, 0, 0, 0, 0, 1, DateTime.UtcNow, "", "", 0);
+                Assert.True(WaitFor(() => TLPPProperties.IncomingEventBuffer.Count == 0 && !FilterThread.jobExecutingEventFilter));
+                Thread.Sleep(100);
+                Assert.Equal(forwarded ? 1 : 0, TLPPProperties.OutgoingEventBuffer.Count);
             }
             finally
             {
@@ -219,6 +292,145 @@ namespace Tests
             {
                 receiver.StopThreadEventReceiverClient = true;
                 WaitFor(() => !receiver.isRunningThreadEventReceiverClient);
+            }
+        }
+
+        static Stream ConnectToTcpReceiver(EventReceiverTCP receiver, TcpClient client, bool tls, SslProtocols protocols)
+        {
+            Assert.True(WaitFor(() => receiver.isRunningThreadEventReceiverClient, 60));
+            client.Connect("127.0.0.1", TLPPProperties.TLPPtcpReceiverPort);
+            client.ReceiveTimeout = 5000;
+            if (!tls)
+                return client.GetStream();
+            SslStream ssl = new SslStream(client.GetStream(), false, (s, c, ch, e) => true);
+            ssl.AuthenticateAsClient("localhost", null, protocols, false);
+            return ssl;
+        }
+
+        static EventReceiverTCP StartTcpReceiver(bool tls)
+        {
+            TLPPProperties.TLPPtcpReceiverPort = FreePort();
+            TLPPProperties.TLPPtcpTLSOn = tls;
+            TLPPProperties.TLPPtcpTLSCertSelfSigned = tls;
+            EventReceiverTCP receiver = new EventReceiverTCP();
+            new Thread(receiver.startThreadServerTCPMesssagesLoop).Start();
+            return receiver;
+        }
+
+        [Fact]
+        public void TlsReceiverTakesTls12Clients()
+        {
+            EventReceiverTCP receiver = StartTcpReceiver(true);
+            try
+            {
+                using (TcpClient client = new TcpClient())
+                {
+                    SslStream ssl = (SslStream)ConnectToTcpReceiver(receiver, client, true, SslProtocols.Tls12);
+                    Assert.Equal(SslProtocols.Tls12, ssl.SslProtocol);
+                    byte[] data = Encoding.UTF8.GetBytes("<13>over tls 1.2\n");
+                    ssl.Write(data, 0, data.Length);
+                    Assert.True(WaitFor(() => TLPPProperties.IncomingEventBuffer.Count == 1));
+                }
+            }
+            finally
+            {
+                receiver.StopThreadEventReceiverClient = true;
+                WaitFor(() => !receiver.isRunningThreadEventReceiverClient);
+            }
+        }
+
+        // syslog over TCP: each message ends with a line feed, however the reads cut the stream
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TcpReceiverJoinsMessagesSplitAcrossReads(bool tls)
+        {
+            EventReceiverTCP receiver = StartTcpReceiver(tls);
+            try
+            {
+                using (TcpClient client = new TcpClient())
+                {
+                    Stream stream = ConnectToTcpReceiver(receiver, client, tls, SslProtocols.Tls);
+                    foreach (string part in new[] { "<13>1 2024-01-02T03:04:05Z host2 app2 7 M2 - first ", "half\n<14>second\n<15>thi", "rd\n" })
+                    {
+                        byte[] data = Encoding.UTF8.GetBytes(part);
+                        stream.Write(data, 0, data.Length);
+                        stream.Flush();
+                        Thread.Sleep(300);
+                    }
+                    Assert.True(WaitFor(() => TLPPProperties.IncomingEventBuffer.Count >= 3));
+                    Thread.Sleep(300);
+                    Assert.Equal(new[] { "first half", "second", "third" },
+                        new[] { TLPPProperties.IncomingEventBuffer.GetMessage().EventMessage, TLPPProperties.IncomingEventBuffer.GetMessage().EventMessage, TLPPProperties.IncomingEventBuffer.GetMessage().EventMessage });
+                    Assert.Equal(0, TLPPProperties.IncomingEventBuffer.Count);
+                }
+            }
+            finally
+            {
+                receiver.StopThreadEventReceiverClient = true;
+                WaitFor(() => !receiver.isRunningThreadEventReceiverClient);
+            }
+        }
+
+        // the client sends its last message and closes: the receiver takes it and closes its side at once
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TcpReceiverClosesTheConnectionWhenTheClientCloses(bool tls)
+        {
+            EventReceiverTCP receiver = StartTcpReceiver(tls);
+            try
+            {
+                using (TcpClient client = new TcpClient())
+                {
+                    Stream stream = ConnectToTcpReceiver(receiver, client, tls, SslProtocols.Tls);
+                    byte[] data = Encoding.UTF8.GetBytes("<13>last line");
+                    stream.Write(data, 0, data.Length);
+                    stream.Flush();
+                    if (tls)
+                        ((SslStream)stream).ShutdownAsync().Wait();
+                    client.Client.Shutdown(SocketShutdown.Send);
+                    Assert.True(WaitFor(() => TLPPProperties.IncomingEventBuffer.Count == 1));
+                    Assert.Equal("last line", TLPPProperties.IncomingEventBuffer.GetMessage().EventMessage);
+                    // what the receiver still sends (its TLS close) up to its end of the stream; a timeout throws
+                    while (client.Client.Receive(new byte[64]) > 0) { }
+                }
+            }
+            finally
+            {
+                receiver.StopThreadEventReceiverClient = true;
+                WaitFor(() => !receiver.isRunningThreadEventReceiverClient);
+            }
+        }
+
+        // a TM that greets, takes the AUTH request and closes the connection without an answer: the config session ends
+        [Fact]
+        public void ConfigSessionEndsWhenTheTmClosesWithoutAnsweringAuth()
+        {
+            TcpListener tm = new TcpListener(IPAddress.Loopback, 0);
+            tm.Start();
+            TLPPProperties.TMDestinationIP = IPAddress.Loopback;
+            TLPPProperties.TMConfigPort = ((IPEndPoint)tm.LocalEndpoint).Port;
+            TLPPProperties.TLPPCommunicationPassword = "DalleTraTLPP";
+            ConfigNetworkClient configClient = new ConfigNetworkClient();
+            Thread session = new Thread(() => typeof(ConfigNetworkClient).GetMethod("startConfigNetworkClientMain", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(configClient, null));
+            session.IsBackground = true;
+            session.Start();
+            try
+            {
+                using (TcpClient connection = tm.AcceptTcpClient())
+                {
+                    Version v = typeof(TLPP).Assembly.GetName().Version;
+                    byte[] conn = Encoding.ASCII.GetBytes("CONN:" + v.Major + "." + v.Minor);
+                    connection.GetStream().Write(conn, 0, conn.Length);
+                    connection.GetStream().Read(new byte[4096], 0, 4096);
+                }
+                Assert.True(session.Join(45000));
+                Assert.False((bool)typeof(ConfigNetworkClient).GetField("jobExecutingConfigClientLoop", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configClient));
+            }
+            finally
+            {
+                tm.Stop();
             }
         }
 
