@@ -392,8 +392,11 @@ namespace Tests
                     client.Client.Shutdown(SocketShutdown.Send);
                     Assert.True(WaitFor(() => TLPPProperties.IncomingEventBuffer.Count == 1));
                     Assert.Equal("last line", TLPPProperties.IncomingEventBuffer.GetMessage().EventMessage);
-                    // what the receiver still sends (its TLS close) up to its end of the stream; a timeout throws
-                    while (client.Client.Receive(new byte[64]) > 0) { }
+                    // what the receiver still sends (its TLS close) up to its end of the stream
+                    int received = 1;
+                    while (received > 0 && client.Client.Poll(10000000, SelectMode.SelectRead))
+                        received = client.Client.Receive(new byte[64]);
+                    Assert.Equal(0, received);
                 }
             }
             finally
@@ -432,6 +435,22 @@ namespace Tests
             {
                 tm.Stop();
             }
+        }
+
+        // the service stops while the main thread waits for its first configuration (no TM): one run down to level 0
+        [Fact]
+        public void StopWhileGoingUpRunsTheLevelsDownOnceToZero()
+        {
+            TLPPProperties.TMDestinationIP = IPAddress.Loopback;
+            TLPPProperties.TMConfigPort = FreePort();
+            TLPPProperties.DebugLevelToEventLog = TLPPProperties.DebugLevelToDatabase = 0;
+            TLPP service = new TLPP();
+            new Thread(() => typeof(TLPP).GetMethod("workingThreadLoop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null)).Start();
+            Assert.True(WaitFor(() => TLPP.currentRunLevel == 2, 30));
+            typeof(TLPP).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            Assert.True(WaitFor(() => TLPP.currentRunLevel <= 0, 30));
+            Thread.Sleep(3000);
+            Assert.Equal(0, TLPP.currentRunLevel);
         }
 
         [Fact]
