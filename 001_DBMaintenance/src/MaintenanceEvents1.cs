@@ -160,7 +160,8 @@ namespace DBMaintenance
             {
                 Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.DBMModuleNames.MaintenanceEvents1, "Error deleting events according event-level and event-date/time. "+e.Message);
             } finally {
-                myConnection.Close();
+                if (myConnection != null)
+                    myConnection.Close();
             }
 
             DateTime dtEnd = DateTime.UtcNow;

@@ -112,7 +112,8 @@ namespace DBMaintenance
             finally
             {
                 // close connection
-                myConnection.Close(); 
+                if (myConnection != null)
+                    myConnection.Close(); 
             }
 
 

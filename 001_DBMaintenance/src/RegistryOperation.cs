@@ -25,7 +25,9 @@ namespace DBMaintenance
         public static string RetrivedFromRegistry(string baseKey, string key)
         {
             RegistryKey rsubKey = RegKey.OpenSubKey(baseKey, false);
-            return rsubKey.GetValue(key, null).ToString();
+            // null when the key or the value does not exist
+            object value = (rsubKey == null) ? null : rsubKey.GetValue(key, null);
+            return (value == null) ? null : value.ToString();
         }
 
         public static void SendToRegistryKey(string baseKey, string key, string val)

@@ -188,9 +188,9 @@ namespace DBMaintenance
             strContent = strContent.Replace("ON PRIMARY", "");
             strContent = strContent.Replace("ON [PRIMARY]", "");
 
-            //replace GOs and empty lines
+            //replace GOs, the other line breaks separate words
             strContent = strContent.Replace("\r\nGO\r\n", "|||");
-            strContent = strContent.Replace("\r\n", "");
+            strContent = strContent.Replace("\r\n", " ");
 
             string[] strDelimeter = { "|||" };
 

@@ -78,6 +78,14 @@ namespace DBMaintenance
 
                 }
             }
+            else if (DateTime.UtcNow.Hour == (maintenanceHour + 1) % 24)
+            {
+                // the 5 minutes after a purge time late in the hour run into the next hour
+                if (DateTime.UtcNow.Minute < (maintenanceMinute + 5 - 60))
+                {
+                    maintananceJob = true;
+                }
+            }
 
             if (AppProperties.DBMaintenanceStartProcessRunning == false)
             {
@@ -88,25 +96,30 @@ namespace DBMaintenance
                 AppProperties.DBMaintenanceStartProcessRunning = true;
                 AppProperties.LogErrorCountToDBPerMinute = 0;
                 AppProperties.LogErrorCountToEventLogPerMinute = 0;
-                DBMaintenance5MinutesJobs();
-
-                if (midnightJob)
+                try
                 {
-                    DBMaintenanceMidnightJobs();
-                    midnightJob = false;
-                }
+                    DBMaintenance5MinutesJobs();
 
-                if (maintananceJob)
+                    if (midnightJob)
+                    {
+                        DBMaintenanceMidnightJobs();
+                        midnightJob = false;
+                    }
+
+                    if (maintananceJob)
+                    {
+                        DBMaintenancePurgeTimeJobs();
+                        maintananceJob = false;
+                    }
+                }
+                finally
                 {
-                    DBMaintenancePurgeTimeJobs();
-                    maintananceJob = false;
+                    this.jobExecutingMinuteTimer = false;
+                    AppProperties.timerProcessRunning = false;
+                    Common.UpdateDBMaintananceStatus("Waiting ...");
+                    Common.UpdateDBMaintananceLastRun();
+                    AppProperties.DBMaintenanceStartProcessRunning = false;
                 }
-
-                this.jobExecutingMinuteTimer = false;
-                AppProperties.timerProcessRunning = false;
-                Common.UpdateDBMaintananceStatus("Waiting ...");
-                Common.UpdateDBMaintananceLastRun();
-                AppProperties.DBMaintenanceStartProcessRunning = false;
             }
 
             //Watchdog things

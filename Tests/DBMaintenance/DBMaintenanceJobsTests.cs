@@ -162,6 +162,28 @@ namespace Tests
         }
 
         [Fact]
+        public void ATickWhoseJobThrowsLeavesTheNextTickItsJobs()
+        {
+            // without the key SOFTWARE the registry mirror of the 5-minute job throws
+            RegistryOperation.RegKey = registry.CreateSubKey("NoSoftware");
+            AppProperties.DebugLevelToEventLog = 5;
+            try
+            {
+                try { TimerTick(); } catch (TargetInvocationException) { }   // the timer swallows what a tick throws
+                RegistryOperation.RegKey = registry;
+                Sql("UPDATE DBMaintanance SET DBMLastRun = '2000-01-01 00:00:00' WHERE DBMID = 1");
+                TimerTick();
+                Assert.True(DateTime.UtcNow - (DateTime)Sql("SELECT DBMLastRun FROM DBMaintanance WHERE DBMID = 1") < TimeSpan.FromMinutes(1));
+                Assert.False(AppProperties.timerProcessRunning);
+            }
+            finally
+            {
+                AppProperties.DBMaintenanceStartProcessRunning = false;
+                AppProperties.timerProcessRunning = false;
+            }
+        }
+
+        [Fact]
         public void PurgeBySeverityKeepsEachLevelForItsOwnDays()
         {
             // level n is kept n+1 days: a row one hour past its age goes, one hour before stays
@@ -193,6 +215,18 @@ namespace Tests
 
             Assert.Equal(0, Count("Events", "EventMessage = 'passed'"));
             Assert.Equal(2, Count("Events", "EventMessage <> 'passed'"));
+        }
+
+        [Theory]
+        [InlineData(typeof(MaintenanceEvents1), "PurgeAccordingDBMConfig", "Error deleting events according event-level and event-date/time.")]
+        [InlineData(typeof(MaintenanceEvents2), "PurgeAccordingEventDeletionDate", "Error purging events according tag event-deletion-date.")]
+        public void PurgeWithAMalformedConnectionStringIsLoggedNotThrown(Type purge, string method, string logged)
+        {
+            AppProperties.ConnectionString = "Data Source=127.0.0.1;Initial Catalog";
+
+            Call(Activator.CreateInstance(purge), method);
+
+            Assert.Contains(logged, EventLogText());
         }
 
         [Theory]
@@ -351,6 +385,35 @@ namespace Tests
             Assert.Contains("flood 19", log);
             Assert.DoesNotContain("flood 20", log);
             Assert.Contains("Further event log entries are surpressed because of reaching threashold of 20 messages/minute.", log);
+        }
+
+        [Fact]
+        public void UpdateScriptStatementsMaySpanLines()
+        {
+            string updates = Path.Combine(Path.GetDirectoryName(typeof(SQLConnect).Assembly.Location), "updates", "MSSQL");
+            Directory.CreateDirectory(updates);
+            AppProperties.databaseVersion = "0.9.test";
+            File.WriteAllText(Path.Combine(updates, "update.for.0.9.test.sql"), "/* a statement over three lines */\nUPDATE DBMaintanance\nSET DBMStatus = 'updated'\nWHERE DBMID = 1\nGO\n");
+            try
+            {
+                Assert.True(SQLConnect.checkForDBUpdates());
+                Assert.DoesNotContain("Error in executing sql script", EventLogText());
+                Assert.Equal("updated", Sql("SELECT DBMStatus FROM DBMaintanance WHERE DBMID = 1"));
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(updates), true);
+            }
+        }
+
+        [Fact]
+        public void RegistryReadOfAMissingKeyOrValueGivesNull()
+        {
+            registry.CreateSubKey("SOFTWARE\\DalleTra\\DBMaintenance").SetValue("DBMDailyPurgeTime", "02:00");
+
+            Assert.Equal("02:00", RegistryOperation.RetrivedFromRegistry("SOFTWARE\\DalleTra\\DBMaintenance", "DBMDailyPurgeTime"));
+            Assert.Null(RegistryOperation.RetrivedFromRegistry("SOFTWARE\\DalleTra\\DBMaintenance", "NoSuchValue"));
+            Assert.Null(RegistryOperation.RetrivedFromRegistry("SOFTWARE\\DalleTra\\NoSuchKey", "DBMDailyPurgeTime"));
         }
     }
 }
