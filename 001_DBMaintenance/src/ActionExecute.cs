@@ -33,18 +33,20 @@ namespace DBMaintenance
                 DbCommand = "INSERT INTO QVP6 (QVP6InfoDate, QVP6Acknowlege, QVP6Info, QVP6Sound)" +
                     " VALUES (@QVP6InfoDate, 'false', @QVP6Info, '0')";
 
-                myConnection = new SqlConnection();
-                myConnection.ConnectionString = AppProperties.ConnectionString;
-                myConnection.Open();
-                SqlCommand Cmd;
-                Cmd = new SqlCommand(DbCommand, myConnection);
-                Cmd.Parameters.Add("@QVP6InfoDate", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                Cmd.Parameters.Add("@QVP6Info", SqlDbType.NVarChar, 2048).Value = message;
-                int countUpdated;
-                countUpdated = Cmd.ExecuteNonQuery();
-                if (countUpdated > 0)
+                using (myConnection = new SqlConnection())
                 {
-                    return true;
+                    myConnection.ConnectionString = AppProperties.ConnectionString;
+                    myConnection.Open();
+                    SqlCommand Cmd;
+                    Cmd = new SqlCommand(DbCommand, myConnection);
+                    Cmd.Parameters.Add("@QVP6InfoDate", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                    Cmd.Parameters.Add("@QVP6Info", SqlDbType.NVarChar, 2048).Value = message;
+                    int countUpdated;
+                    countUpdated = Cmd.ExecuteNonQuery();
+                    if (countUpdated > 0)
+                    {
+                        return true;
+                    }
                 }
 
             }

@@ -15,12 +15,14 @@ namespace DBMaintenance
             try
             {
                 SqlDataAdapter adapter;
-                SqlConnection myConnection = new SqlConnection(AppProperties.ConnectionString);
-                myConnection.Open();
-                adapter = new SqlDataAdapter(query, myConnection);
-                adapter.Fill(dataSet);
+                using (SqlConnection myConnection = new SqlConnection(AppProperties.ConnectionString))
+                {
+                    myConnection.Open();
+                    adapter = new SqlDataAdapter(query, myConnection);
+                    adapter.Fill(dataSet);
 
-                return dataSet;
+                    return dataSet;
+                }
             }
             catch (SqlException e)
             {
@@ -172,22 +174,24 @@ namespace DBMaintenance
                 // --------
 
                 // This should be fine as we are already connected
-                SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString);
-                myConnectionModulInfo.Open();
+                using (SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString))
+                {
+                    myConnectionModulInfo.Open();
 
-                SqlCommand scModulInfo = new SqlCommand(queryInfoTmp, myConnectionModulInfo);
-                scModulInfo.Parameters.Add("@ModuleInfoVersionInstalled", SqlDbType.NVarChar, 256).Value = assemblyStringTmp;
-                scModulInfo.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 256).Value = dbmStatus;
-                scModulInfo.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                // MSSQL cannot hold a port value for its SERVERPROPERTY("MachineName") option, so we derive the DBM state from what we figured out ...
-                scModulInfo.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = dbmStateTmp;
-                if (scModulInfo.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    SqlCommand scModulInfo = new SqlCommand(queryInfoTmp, myConnectionModulInfo);
+                    scModulInfo.Parameters.Add("@ModuleInfoVersionInstalled", SqlDbType.NVarChar, 256).Value = assemblyStringTmp;
+                    scModulInfo.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 256).Value = dbmStatus;
+                    scModulInfo.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                    // MSSQL cannot hold a port value for its SERVERPROPERTY("MachineName") option, so we derive the DBM state from what we figured out ...
+                    scModulInfo.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = dbmStateTmp;
+                    if (scModulInfo.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception e)
@@ -255,33 +259,35 @@ namespace DBMaintenance
                     String queryInsertTmp = "INSERT INTO ModuleInfo (ModuleInfoID, ModuleInfoModule, ModuleInfoVersionInstalled, ModuleInfoVersionInternet, ModuleInfoUpdateLinkInternet, ModuleInfoUpdateLinkLocal, ModulInfoAutoUpdateToken, ModuleInfoStatus, ModuleInfoLastContact, ModulInfoLicenceLastChange, ModulInfoLicenceCode, ModulInfoLicencedCompanyName, ModulInfoLicencedPointOfContact, ModulInfoLicencedSN, ModulInfoLicencedCustomerID, ModulInfoLicencedValidFrom, ModulInfoLicencedValidTo, ModulInfoMaintananceValidFrom, ModulInfoMaintananceValidTo,ModulInfoActiveFunctionCode)  VALUES(@ModuleInfoID,'DB-Maintanance',@ModuleInfoVersionInstalled,'','http://www.dalletra.eu/download','http://localhost/download',@ModulInfoAutoUpdateToken,'Up',@ModuleInfoLastContact,@ModulInfoLicenceLastChange,@ModulInfoLicenceCode,@ModulInfoLicencedCompanyName,@ModulInfoLicencedPointOfContact,@ModulInfoLicencedSN,@ModulInfoLicencedCustomerID,@ModulInfoLicencedValidFrom,@ModulInfoLicencedValidTo,@ModulInfoMaintananceValidFrom,@ModulInfoMaintananceValidTo,@ModulInfoActiveFunctionCode)";
 
                     // This should be fine as we are already connected
-                    SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString);
-                    myConnectionModulInfo.Open();
-
-                    SqlCommand scModulInfo = new SqlCommand(queryInsertTmp, myConnectionModulInfo);
-                    scModulInfo.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = dbmStateTmp;
-                    scModulInfo.Parameters.Add("@ModuleInfoVersionInstalled", SqlDbType.NVarChar, 256).Value = assemblyStringTmp;
-                    scModulInfo.Parameters.Add("@ModulInfoLicenceLastChange", SqlDbType.DateTime).Value = (DateTime)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicenceLastChange"];
-                    scModulInfo.Parameters.Add("@ModulInfoLicenceCode", SqlDbType.NVarChar, 2048).Value = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicenceCode"];
-                    scModulInfo.Parameters.Add("@ModulInfoLicencedCompanyName", SqlDbType.NVarChar, 256).Value = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedCompanyName"];
-                    scModulInfo.Parameters.Add("@ModulInfoLicencedPointOfContact", SqlDbType.NVarChar, 256).Value = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedPointOfContact"];
-                    scModulInfo.Parameters.Add("@ModulInfoLicencedSN", SqlDbType.NVarChar, 256).Value = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedSN"];
-                    scModulInfo.Parameters.Add("@ModulInfoLicencedCustomerID", SqlDbType.NVarChar, 32).Value = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedCustomerID"];
-                    scModulInfo.Parameters.Add("@ModulInfoLicencedValidFrom", SqlDbType.DateTime).Value = (DateTime)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedValidFrom"];
-                    scModulInfo.Parameters.Add("@ModulInfoLicencedValidTo", SqlDbType.DateTime).Value = (DateTime)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedValidTo"];
-                    scModulInfo.Parameters.Add("@ModulInfoMaintananceValidFrom", SqlDbType.DateTime).Value = (DateTime)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoMaintananceValidFrom"];
-                    scModulInfo.Parameters.Add("@ModulInfoMaintananceValidTo", SqlDbType.DateTime).Value = (DateTime)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoMaintananceValidTo"];
-                    scModulInfo.Parameters.Add("@ModulInfoActiveFunctionCode", SqlDbType.Int).Value = (Int32)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoActiveFunctionCode"];
-                    scModulInfo.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                    scModulInfo.Parameters.Add("@ModulInfoAutoUpdateToken", SqlDbType.Bit).Value = false;
-
-                    AppProperties.LicenseCode = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicenceCode"];
-                    AppProperties.ModuleInfoUpdateLinkLocal = ("http://www.dalletra.eu/download");
-                    AppProperties.ModulInfoAutoUpdateToken = false;
-
-                    if (scModulInfo.ExecuteNonQuery() > 0)
+                    using (SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString))
                     {
-                        return true;
+                        myConnectionModulInfo.Open();
+
+                        SqlCommand scModulInfo = new SqlCommand(queryInsertTmp, myConnectionModulInfo);
+                        scModulInfo.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = dbmStateTmp;
+                        scModulInfo.Parameters.Add("@ModuleInfoVersionInstalled", SqlDbType.NVarChar, 256).Value = assemblyStringTmp;
+                        scModulInfo.Parameters.Add("@ModulInfoLicenceLastChange", SqlDbType.DateTime).Value = (DateTime)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicenceLastChange"];
+                        scModulInfo.Parameters.Add("@ModulInfoLicenceCode", SqlDbType.NVarChar, 2048).Value = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicenceCode"];
+                        scModulInfo.Parameters.Add("@ModulInfoLicencedCompanyName", SqlDbType.NVarChar, 256).Value = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedCompanyName"];
+                        scModulInfo.Parameters.Add("@ModulInfoLicencedPointOfContact", SqlDbType.NVarChar, 256).Value = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedPointOfContact"];
+                        scModulInfo.Parameters.Add("@ModulInfoLicencedSN", SqlDbType.NVarChar, 256).Value = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedSN"];
+                        scModulInfo.Parameters.Add("@ModulInfoLicencedCustomerID", SqlDbType.NVarChar, 32).Value = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedCustomerID"];
+                        scModulInfo.Parameters.Add("@ModulInfoLicencedValidFrom", SqlDbType.DateTime).Value = (DateTime)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedValidFrom"];
+                        scModulInfo.Parameters.Add("@ModulInfoLicencedValidTo", SqlDbType.DateTime).Value = (DateTime)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicencedValidTo"];
+                        scModulInfo.Parameters.Add("@ModulInfoMaintananceValidFrom", SqlDbType.DateTime).Value = (DateTime)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoMaintananceValidFrom"];
+                        scModulInfo.Parameters.Add("@ModulInfoMaintananceValidTo", SqlDbType.DateTime).Value = (DateTime)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoMaintananceValidTo"];
+                        scModulInfo.Parameters.Add("@ModulInfoActiveFunctionCode", SqlDbType.Int).Value = (Int32)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoActiveFunctionCode"];
+                        scModulInfo.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                        scModulInfo.Parameters.Add("@ModulInfoAutoUpdateToken", SqlDbType.Bit).Value = false;
+
+                        AppProperties.LicenseCode = (String)dataSetModulInfo.Tables[0].Rows[0]["ModulInfoLicenceCode"];
+                        AppProperties.ModuleInfoUpdateLinkLocal = ("http://www.dalletra.eu/download");
+                        AppProperties.ModulInfoAutoUpdateToken = false;
+
+                        if (scModulInfo.ExecuteNonQuery() > 0)
+                        {
+                            return true;
+                        }
                     }
                 }
             }
@@ -299,21 +305,23 @@ namespace DBMaintenance
             try
             {
                 // This should be fine as we are already connected
-                SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString);
-                myConnectionModulInfo.Open();
+                using (SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString))
+                {
+                    myConnectionModulInfo.Open();
 
-                // Update DBMaintanance table
-                // --------
-                SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionModulInfo);
-                scDBMaintanance.Parameters.Add("@DBMStatus", SqlDbType.NVarChar, 256).Value = DBMStatus;
-                scDBMaintanance.Parameters.Add("@DBMID", SqlDbType.Int).Value = 1;
-                if (scDBMaintanance.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    // Update DBMaintanance table
+                    // --------
+                    SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionModulInfo);
+                    scDBMaintanance.Parameters.Add("@DBMStatus", SqlDbType.NVarChar, 256).Value = DBMStatus;
+                    scDBMaintanance.Parameters.Add("@DBMID", SqlDbType.Int).Value = 1;
+                    if (scDBMaintanance.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception e)
@@ -330,21 +338,23 @@ namespace DBMaintenance
             try
             {
                 // This should be fine as we are already connected
-                SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString);
-                myConnectionModulInfo.Open();
+                using (SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString))
+                {
+                    myConnectionModulInfo.Open();
 
-                // Update DBMaintanance table
-                // --------
-                SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionModulInfo);
-                scDBMaintanance.Parameters.Add("@DBMLastRun", SqlDbType.DateTime, 256).Value = DateTime.UtcNow;
-                scDBMaintanance.Parameters.Add("@DBMID", SqlDbType.Int).Value = 1;
-                if (scDBMaintanance.ExecuteNonQuery() > 0)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    // Update DBMaintanance table
+                    // --------
+                    SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionModulInfo);
+                    scDBMaintanance.Parameters.Add("@DBMLastRun", SqlDbType.DateTime, 256).Value = DateTime.UtcNow;
+                    scDBMaintanance.Parameters.Add("@DBMID", SqlDbType.Int).Value = 1;
+                    if (scDBMaintanance.ExecuteNonQuery() > 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception e)

@@ -100,15 +100,17 @@ namespace DBMaintenance
 
                 try
                 {
-                    SqlConnection conn = new SqlConnection();
-                    conn.ConnectionString = AppProperties.ConnectionString;
-                    conn.Open();
-                    SqlCommand cmd = new SqlCommand(sSQL, conn);
-                    cmd.Parameters.Add("@ModuleErrorSource", SqlDbType.NVarChar, 256).Value = strModuleSource;
-                    cmd.Parameters.Add("@ModuleErrorDateTime", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                    cmd.Parameters.Add("@ModuleErrorSeverity", SqlDbType.TinyInt).Value = (byte)severityType;
-                    cmd.Parameters.Add("@ModuleErrorText", SqlDbType.NVarChar, 256).Value = strSeverityType + " in module " + strModuleNr + ": " + logMsg;
-                    cmd.ExecuteNonQuery();
+                    using (SqlConnection conn = new SqlConnection())
+                    {
+                        conn.ConnectionString = AppProperties.ConnectionString;
+                        conn.Open();
+                        SqlCommand cmd = new SqlCommand(sSQL, conn);
+                        cmd.Parameters.Add("@ModuleErrorSource", SqlDbType.NVarChar, 256).Value = strModuleSource;
+                        cmd.Parameters.Add("@ModuleErrorDateTime", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                        cmd.Parameters.Add("@ModuleErrorSeverity", SqlDbType.TinyInt).Value = (byte)severityType;
+                        cmd.Parameters.Add("@ModuleErrorText", SqlDbType.NVarChar, 256).Value = strSeverityType + " in module " + strModuleNr + ": " + logMsg;
+                        cmd.ExecuteNonQuery();
+                    }
                 }
                 catch {}
             }

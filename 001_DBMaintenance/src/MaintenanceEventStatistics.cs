@@ -15,13 +15,15 @@ namespace DBMaintenance
             string sSQL = "DELETE FROM EventStatisticsByMin WHERE EventStatisticTimeStamp < @EventStatisticTimeStamp ";
             try
             {
-                SqlConnection conn = new SqlConnection(AppProperties.ConnectionString);
-                conn.Open();
-                SqlCommand cmd = new SqlCommand(sSQL, conn);
+                using (SqlConnection conn = new SqlConnection(AppProperties.ConnectionString))
+                {
+                    conn.Open();
+                    SqlCommand cmd = new SqlCommand(sSQL, conn);
 
-                cmd.Parameters.Add("@EventStatisticTimeStamp", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow.AddDays(-14);
-                cmd.CommandTimeout = 3600;
-                cmd.ExecuteNonQuery();
+                    cmd.Parameters.Add("@EventStatisticTimeStamp", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow.AddDays(-14);
+                    cmd.CommandTimeout = 3600;
+                    cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception exp)
             { Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.DBMModuleNames.MaintenanceEventStatistics, "Error in deleting statistics older then 14 days in EventStatisticsByMin from db: " + exp.Message); }
@@ -38,13 +40,15 @@ namespace DBMaintenance
             string sSQL = "DELETE FROM EventStatisticsByHour WHERE EventStatisticTimeStamp < @EventStatisticTimeStamp ";
             try
             {
-                SqlConnection conn = new SqlConnection(AppProperties.ConnectionString);
-                conn.Open();
-                SqlCommand cmd = new SqlCommand(sSQL, conn);
+                using (SqlConnection conn = new SqlConnection(AppProperties.ConnectionString))
+                {
+                    conn.Open();
+                    SqlCommand cmd = new SqlCommand(sSQL, conn);
 
-                cmd.Parameters.Add("@EventStatisticTimeStamp", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow.AddDays(-365);
-                cmd.CommandTimeout = 3600;
-                cmd.ExecuteNonQuery();
+                    cmd.Parameters.Add("@EventStatisticTimeStamp", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow.AddDays(-365);
+                    cmd.CommandTimeout = 3600;
+                    cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception exp)
             { Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.DBMModuleNames.MaintenanceEventStatistics, "Error in deleting statistics older then 365 days in EventStatisticsByHour from db: " + exp.Message); }
@@ -61,13 +65,15 @@ namespace DBMaintenance
             string sSQL = "DELETE FROM EventStatisticsByDay WHERE EventStatisticTimeStamp < @EventStatisticTimeStamp ";
             try
             {
-                SqlConnection conn = new SqlConnection(AppProperties.ConnectionString);
-                conn.Open();
-                SqlCommand cmd = new SqlCommand(sSQL, conn);
+                using (SqlConnection conn = new SqlConnection(AppProperties.ConnectionString))
+                {
+                    conn.Open();
+                    SqlCommand cmd = new SqlCommand(sSQL, conn);
 
-                cmd.Parameters.Add("@EventStatisticTimeStamp", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow.AddYears(-4);
-                cmd.CommandTimeout = 3600;
-                cmd.ExecuteNonQuery();
+                    cmd.Parameters.Add("@EventStatisticTimeStamp", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow.AddYears(-4);
+                    cmd.CommandTimeout = 3600;
+                    cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception exp)
             { Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.DBMModuleNames.MaintenanceEventStatistics, "Error in deleting statistics older then 4 years in EventStatisticsByDay from db: " + exp.Message); }

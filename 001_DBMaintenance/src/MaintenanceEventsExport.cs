@@ -149,31 +149,35 @@ namespace DBMaintenance
             {
                 SqlConnection myConnection2;
 
-                myConnection2 = new SqlConnection(AppProperties.ConnectionString);
-                myConnection2.Open();
+                using (myConnection2 = new SqlConnection(AppProperties.ConnectionString))
+                {
+                    myConnection2.Open();
 
-                // select data to export
-                String DbCommand2;
-                DbCommand2 = "SELECT EventDateTime,EventFacility,EventLevel,EventVersion,EventHostName,EventAppName,EventProgID,EventMsgID,EventUser,EventMessage,EventSDtimeQuality,EventSDorigin,EventSDmeta,EventSDother,EventURL,FWEvent,FWSourceIP,FWSourcePort,FWProtocol,FWDestinationIP,FWDestinationPort from Events with (nolock) "
-                    + "WHERE (EventDateTime >= @fromEventDateTime) and (EventDateTime < @toEventDateTime)";
+                    // select data to export
+                    String DbCommand2;
+                    DbCommand2 = "SELECT EventDateTime,EventFacility,EventLevel,EventVersion,EventHostName,EventAppName,EventProgID,EventMsgID,EventUser,EventMessage,EventSDtimeQuality,EventSDorigin,EventSDmeta,EventSDother,EventURL,FWEvent,FWSourceIP,FWSourcePort,FWProtocol,FWDestinationIP,FWDestinationPort from Events with (nolock) "
+                        + "WHERE (EventDateTime >= @fromEventDateTime) and (EventDateTime < @toEventDateTime)";
 
 
-                SqlCommand Command2;
+                    SqlCommand Command2;
               
-                    Command2 = new SqlCommand(DbCommand2, myConnection2);
-                    Command2.CommandTimeout = 3600;
-                    Command2.Parameters.Add("@fromEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateFrom;
-                    Command2.Parameters.Add("@toEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateTo;
+                        Command2 = new SqlCommand(DbCommand2, myConnection2);
+                        Command2.CommandTimeout = 3600;
+                        Command2.Parameters.Add("@fromEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateFrom;
+                        Command2.Parameters.Add("@toEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateTo;
                     
-                    SqlDataAdapter Adapter;
-                    Adapter = new SqlDataAdapter(Command2);
-                    Adapter.Fill(dataSet);
+                        SqlDataAdapter Adapter;
+                        Adapter = new SqlDataAdapter(Command2);
+                        Adapter.Fill(dataSet);
+                }
 
             }
             catch (Exception ex)
             {
                 Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.DBMModuleNames.MaintenanceEventsExport, 
                     "Error selecting events for export as " + fileName + ": " + ex.Message);
+                // rows read before the error are not all of the range: export and delete nothing
+                return;
             }
             #endregion
 
@@ -196,21 +200,23 @@ namespace DBMaintenance
 
                         SqlConnection myConnection2;
 
-                        myConnection2 = new SqlConnection(AppProperties.ConnectionString);
-                        myConnection2.Open();
+                        using (myConnection2 = new SqlConnection(AppProperties.ConnectionString))
+                        {
+                            myConnection2.Open();
 
-                        // delete data
-                        String DbCommand2; // for deletion
-                        DbCommand2 = "DELETE from Events WHERE (EventDateTime >= @fromEventDateTime) and (EventDateTime < @toEventDateTime) ";
+                            // delete data
+                            String DbCommand2; // for deletion
+                            DbCommand2 = "DELETE from Events WHERE (EventDateTime >= @fromEventDateTime) and (EventDateTime < @toEventDateTime) ";
 
 
-                        SqlCommand Command2;
+                            SqlCommand Command2;
                     
-                        Command2 = new SqlCommand(DbCommand2, myConnection2);
-                        Command2.CommandTimeout = 3600;
-                        Command2.Parameters.Add("@fromEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateFrom;
-                        Command2.Parameters.Add("@toEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateTo;
-                        Command2.ExecuteNonQuery();
+                            Command2 = new SqlCommand(DbCommand2, myConnection2);
+                            Command2.CommandTimeout = 3600;
+                            Command2.Parameters.Add("@fromEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateFrom;
+                            Command2.Parameters.Add("@toEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateTo;
+                            Command2.ExecuteNonQuery();
+                        }
                         
 
                     }

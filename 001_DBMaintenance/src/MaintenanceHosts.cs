@@ -19,12 +19,14 @@ namespace DBMaintenance
             try
             {
 
-                SqlConnection myConnection = new SqlConnection(AppProperties.ConnectionString);
-                myConnection.Open();
+                using (SqlConnection myConnection = new SqlConnection(AppProperties.ConnectionString))
+                {
+                    myConnection.Open();
 
-                SqlCommand sc = new SqlCommand(queryDeleteFromHosts, myConnection);
-                sc.Parameters.Add("@sDate", SqlDbType.DateTime).Value = DateTime.UtcNow.Subtract(new TimeSpan((int)AppProperties.DBMEPurgeHostsEntriesOlderThen, 0, 0, 0));
-                sc.ExecuteNonQuery();
+                    SqlCommand sc = new SqlCommand(queryDeleteFromHosts, myConnection);
+                    sc.Parameters.Add("@sDate", SqlDbType.DateTime).Value = DateTime.UtcNow.Subtract(new TimeSpan((int)AppProperties.DBMEPurgeHostsEntriesOlderThen, 0, 0, 0));
+                    sc.ExecuteNonQuery();
+                }
 
             }
             catch (Exception e)

@@ -13,12 +13,14 @@ namespace DBMaintenance
 
             try
             {
-                SqlConnection conn = new SqlConnection(AppProperties.ConnectionString);
-                conn.Open();
-                SqlCommand cmd = new SqlCommand(sSQL, conn);
-                cmd.Parameters.Add("@sDate", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow.Subtract(new TimeSpan(7, 0, 0, 0));
-                cmd.CommandTimeout = 3600;
-                cmd.ExecuteNonQuery();
+                using (SqlConnection conn = new SqlConnection(AppProperties.ConnectionString))
+                {
+                    conn.Open();
+                    SqlCommand cmd = new SqlCommand(sSQL, conn);
+                    cmd.Parameters.Add("@sDate", System.Data.SqlDbType.DateTime).Value = DateTime.UtcNow.Subtract(new TimeSpan(7, 0, 0, 0));
+                    cmd.CommandTimeout = 3600;
+                    cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception exp)
             { Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.DBMModuleNames.MaintenanceModuleErrors, "Error deleting old ModuleErrors entries: - " + exp.Message); }

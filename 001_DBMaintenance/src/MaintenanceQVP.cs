@@ -26,18 +26,20 @@ namespace DBMaintenance
             try
             {
                 SqlConnection myConnection;
-                myConnection = new SqlConnection(AppProperties.ConnectionString);
+                using (myConnection = new SqlConnection(AppProperties.ConnectionString))
+                {
 
-                myConnection.Open();
+                    myConnection.Open();
 
 
-                SqlCommand Command;
-                TimeStampPast = DateTime.UtcNow.Subtract(timeSpan);
+                    SqlCommand Command;
+                    TimeStampPast = DateTime.UtcNow.Subtract(timeSpan);
 
-                Command = new SqlCommand(DbCommand, myConnection);
-                Command.Parameters.Add("@sDate", SqlDbType.DateTime).Value = TimeStampPast;
-                Command.CommandTimeout = 3600; // 60 Minutes
-                Command.ExecuteNonQuery();
+                    Command = new SqlCommand(DbCommand, myConnection);
+                    Command.Parameters.Add("@sDate", SqlDbType.DateTime).Value = TimeStampPast;
+                    Command.CommandTimeout = 3600; // 60 Minutes
+                    Command.ExecuteNonQuery();
+                }
                 
             }
             catch (Exception ex)
@@ -73,15 +75,17 @@ namespace DBMaintenance
                 DbCommand = "INSERT INTO QVP6 (QVP6InfoDate, QVP6Acknowlege, QVP6Info, QVP6Sound)" +
                     " VALUES (@QVP6InfoDate, 'false', @QVP6Info, '0')";
 
-                myConnection = new SqlConnection();
-                myConnection.ConnectionString = AppProperties.ConnectionString;
-                myConnection.Open();
-                SqlCommand Cmd;
-                Cmd = new SqlCommand(DbCommand, myConnection);
-                Cmd.Parameters.Add("@QVP6InfoDate", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                Cmd.Parameters.Add("@QVP6Info", SqlDbType.NVarChar, 2048).Value = noteToWriteInDB;
+                using (myConnection = new SqlConnection())
+                {
+                    myConnection.ConnectionString = AppProperties.ConnectionString;
+                    myConnection.Open();
+                    SqlCommand Cmd;
+                    Cmd = new SqlCommand(DbCommand, myConnection);
+                    Cmd.Parameters.Add("@QVP6InfoDate", SqlDbType.DateTime).Value = DateTime.UtcNow;
+                    Cmd.Parameters.Add("@QVP6Info", SqlDbType.NVarChar, 2048).Value = noteToWriteInDB;
 
-                Cmd.ExecuteNonQuery();
+                    Cmd.ExecuteNonQuery();
+                }
 
             }
             catch (Exception ex)
