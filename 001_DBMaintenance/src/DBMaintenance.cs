@@ -137,6 +137,9 @@ namespace DBMaintenance
                         {
                             Logging.logMessage(Logging.SyslogSeverityTypes.Alert, Logging.DBMModuleNames.DBMaintenance, "Error in creating DalleTra database. Stopping service now!");
                             DBMaintenance.DBMServiceStopEmergenycRequest = true;
+                            // the loop below handles the emergency stop; run level 0 keeps it from going up
+                            threadRequestedRunLevel = 0;
+                            DBMaintenanceStopRequest = false;
                             
                         }
                     }
@@ -156,6 +159,9 @@ namespace DBMaintenance
             {
                 Logging.logMessage(Logging.SyslogSeverityTypes.Alert, Logging.DBMModuleNames.DBMaintenance, "Error in connecting to SQL server. Stopping service now!");
                 DBMaintenance.DBMServiceStopEmergenycRequest = true;
+                // the loop below handles the emergency stop; run level 0 keeps it from going up
+                threadRequestedRunLevel = 0;
+                DBMaintenanceStopRequest = false;
             }
 
             while (DBMaintenanceStopRequest == false)
