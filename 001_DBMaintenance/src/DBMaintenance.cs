@@ -751,8 +751,8 @@ namespace DBMaintenance
 
         private static void initiateStopOfDBMService()
         {
-            ServiceController sc = new ServiceController("DalleTra DBM");
-            if (sc.ServiceName == "DBMaintenance.exe")
+            ServiceController sc = new ServiceController("DalleTra DBMaintenance");
+            if (sc.ServiceName == "DalleTra DBMaintenance")
             {
                 Thread.Sleep(2000);
                 sc.Stop();

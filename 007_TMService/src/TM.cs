@@ -1265,7 +1265,7 @@ namespace TMService
             {
                 ServiceController service = new ServiceController("DalleTra TM");
 
-                if (service.ServiceName == "TMService.exe")
+                if (service.ServiceName == "DalleTra TM")
                 {
                     Thread.Sleep(2000);
                     service.Stop();
