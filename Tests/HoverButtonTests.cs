@@ -14,7 +14,7 @@ namespace Tests
         [Fact]
         public void HostedPageResolvesImageUrlsAndPostsClickToHandler()
         {
-            string dir = Path.GetFullPath(Path.Combine(SourceDir(), "../004_ExtendedWebControls/example"));
+            string dir = Path.GetFullPath(Path.Combine(SourceDir(), "../ExtendedWebControls/example"));
             Host host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/demo", dir);
             string html = host.Get("Default.aspx");
             Assert.Contains("src=\"/demo/img/base.png\"", html);
