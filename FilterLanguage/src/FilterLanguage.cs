@@ -1277,60 +1277,60 @@ namespace FilterLanguage
                                         }
                                         else
                                         {
-                                            string ref1 = source.PadRight(FoundAfterPosition + 15).Substring(FoundAfterPosition, 15);
-                                            string ref2 = "";
+                                            string textAfterFind = source.PadRight(FoundAfterPosition + 15).Substring(FoundAfterPosition, 15);
+                                            string ipString = "";
 
                                             for (int pos = 0; pos < 15; pos++)
                                             { 
-                                                switch (ref1[pos])
+                                                switch (textAfterFind[pos])
                                                 {
                                                     case '0' :
-                                                        ref2 = ref2 + "0";
+                                                        ipString = ipString + "0";
                                                         break;
                                                     case '1':
-                                                        ref2 = ref2 + "1";
+                                                        ipString = ipString + "1";
                                                         break;
                                                     case '2':
-                                                        ref2 = ref2 + "2";
+                                                        ipString = ipString + "2";
                                                         break;
                                                     case '3':
-                                                        ref2 = ref2 + "3";
+                                                        ipString = ipString + "3";
                                                         break;
                                                     case '4':
-                                                        ref2 = ref2 + "4";
+                                                        ipString = ipString + "4";
                                                         break;
                                                     case '5':
-                                                        ref2 = ref2 + "5";
+                                                        ipString = ipString + "5";
                                                         break;
                                                     case '6':
-                                                        ref2 = ref2 + "6";
+                                                        ipString = ipString + "6";
                                                         break;
                                                     case '7':
-                                                        ref2 = ref2 + "7";
+                                                        ipString = ipString + "7";
                                                         break;
                                                     case '8':
-                                                        ref2 = ref2 + "8";
+                                                        ipString = ipString + "8";
                                                         break;
                                                     case '9':
-                                                        ref2 = ref2 + "9";
+                                                        ipString = ipString + "9";
                                                         break;
                                                     case '.':
-                                                        ref2 = ref2 + ".";
+                                                        ipString = ipString + ".";
                                                         break;
                                                     default:
-                                                        ref2 = ref2 + " ";
+                                                        ipString = ipString + " ";
                                                         break;
                                                 }                                                
                                             }
 
-                                            ref2 = ref2.TrimStart(new char[] { ' ' });
+                                            ipString = ipString.TrimStart(new char[] { ' ' });
 
-                                            if (ref2.IndexOf(' ') != -1)
+                                            if (ipString.IndexOf(' ') != -1)
                                             {
-                                                ref2 = ref2.Substring(0, ref2.IndexOf(' '));
+                                                ipString = ipString.Substring(0, ipString.IndexOf(' '));
                                             }
 
-                                            switch (moveValueToVariable(CommandsArray[arrayPos].Para3, ref2))
+                                            switch (moveValueToVariable(CommandsArray[arrayPos].Para3, ipString))
                                             {
                                                 case 0: //OK
                                                     return 0;
@@ -1529,57 +1529,57 @@ namespace FilterLanguage
                                         }
                                         else
                                         {
-                                            string ref1 = source.PadRight(FoundAfterPosition + 5).Substring(FoundAfterPosition, 5);
-                                            string ref2 = "";
+                                            string textAfterFind = source.PadRight(FoundAfterPosition + 5).Substring(FoundAfterPosition, 5);
+                                            string portString = "";
 
                                             for (int pos = 0; pos < 5; pos++)
                                             {
-                                                switch (ref1[pos])
+                                                switch (textAfterFind[pos])
                                                 {
                                                     case '0':
-                                                        ref2 = ref2 + "0";
+                                                        portString = portString + "0";
                                                         break;
                                                     case '1':
-                                                        ref2 = ref2 + "1";
+                                                        portString = portString + "1";
                                                         break;
                                                     case '2':
-                                                        ref2 = ref2 + "2";
+                                                        portString = portString + "2";
                                                         break;
                                                     case '3':
-                                                        ref2 = ref2 + "3";
+                                                        portString = portString + "3";
                                                         break;
                                                     case '4':
-                                                        ref2 = ref2 + "4";
+                                                        portString = portString + "4";
                                                         break;
                                                     case '5':
-                                                        ref2 = ref2 + "5";
+                                                        portString = portString + "5";
                                                         break;
                                                     case '6':
-                                                        ref2 = ref2 + "6";
+                                                        portString = portString + "6";
                                                         break;
                                                     case '7':
-                                                        ref2 = ref2 + "7";
+                                                        portString = portString + "7";
                                                         break;
                                                     case '8':
-                                                        ref2 = ref2 + "8";
+                                                        portString = portString + "8";
                                                         break;
                                                     case '9':
-                                                        ref2 = ref2 + "9";
+                                                        portString = portString + "9";
                                                         break;
                                                     default:
-                                                        ref2 = ref2 + " ";
+                                                        portString = portString + " ";
                                                         break;
                                                 }
                                             }
 
-                                            ref2 = ref2.TrimStart(new char[] { ' ' });
+                                            portString = portString.TrimStart(new char[] { ' ' });
 
-                                            if (ref2.IndexOf(' ') != -1)
+                                            if (portString.IndexOf(' ') != -1)
                                             {
-                                                ref2 = ref2.Substring(0, ref2.IndexOf(' '));
+                                                portString = portString.Substring(0, portString.IndexOf(' '));
                                             }
 
-                                            switch (moveValueToVariable(CommandsArray[arrayPos].Para3, ref2))
+                                            switch (moveValueToVariable(CommandsArray[arrayPos].Para3, portString))
                                             {
                                                 case 0: //OK
                                                     return 0;
