@@ -1400,11 +1400,11 @@ namespace FilterLanguage
                                         int digitsBeforeDot = 0;
                                         if (dotPos < 4)
                                         {
-                                            digitsBeforeDot = getByteFromEndOfString(source.Substring(0, dotPos));
+                                            digitsBeforeDot = countTrailingDigits(source.Substring(0, dotPos));
                                         }
                                         else
                                         {
-                                            digitsBeforeDot = getByteFromEndOfString(source.Substring(dotPos - 3, 3));
+                                            digitsBeforeDot = countTrailingDigits(source.Substring(dotPos - 3, 3));
                                         }
 
                                         if (digitsBeforeDot > 0)
@@ -1438,11 +1438,11 @@ namespace FilterLanguage
                                                                 int portDigits = 0;
                                                                 if (source.Length >= portPos + 6)
                                                                 {
-                                                                    portDigits = getInt16FromStartOfString(source.Substring(portPos + 1, 5));
+                                                                    portDigits = countLeadingDigits(source.Substring(portPos + 1, 5));
                                                                 }
                                                                 else
                                                                 {
-                                                                    portDigits = getInt16FromStartOfString(source.Substring(portPos + 1));
+                                                                    portDigits = countLeadingDigits(source.Substring(portPos + 1));
                                                                 }
 
                                                                 if (portDigits > 0)
@@ -2885,7 +2885,7 @@ namespace FilterLanguage
             return false;
         }
 
-        private int getInt16FromStartOfString(string s)
+        private int countLeadingDigits(string s)
         {
             int retValue;
             int pos;
@@ -2906,7 +2906,7 @@ namespace FilterLanguage
             return retValue;
         }
 
-        private int getByteFromEndOfString(string s)
+        private int countTrailingDigits(string s)
         {
             int retValue;
             int pos;
