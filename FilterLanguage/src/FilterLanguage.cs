@@ -721,9 +721,9 @@ namespace FilterLanguage
 
                                     if (ireturn != -1)
                                     {
-                                        string[] tarr = sValue.Split(customSep, StringSplitOptions.None);
+                                        string[] splitParts = sValue.Split(customSep, StringSplitOptions.None);
 
-                                        switch (moveValueToVariable(CommandsArray[arrayPos].Para4, tarr[iPartToExtract]))
+                                        switch (moveValueToVariable(CommandsArray[arrayPos].Para4, splitParts[iPartToExtract]))
                                         {
                                             case 0: //OK
                                                 return 0;
@@ -2929,7 +2929,7 @@ namespace FilterLanguage
 
         private long getIPFromBeginOfString(string s, ref int digitsIP)
         {
-            string[] tarr;
+            string[] ipParts;
             byte b1;
             byte b2;
             byte b3;
@@ -2943,21 +2943,21 @@ namespace FilterLanguage
 
             try
             {
-                tarr = s.Split(new char[] { '.' });
+                ipParts = s.Split(new char[] { '.' });
 
-                if (tarr.Length >= 4)
+                if (ipParts.Length >= 4)
                 {
-                    b1 = Convert.ToByte(tarr[0]);
-                    b2 = Convert.ToByte(tarr[1]);
-                    b3 = Convert.ToByte(tarr[2]);
-                    tarr[3] = tarr[3] + "   ";
+                    b1 = Convert.ToByte(ipParts[0]);
+                    b2 = Convert.ToByte(ipParts[1]);
+                    b3 = Convert.ToByte(ipParts[2]);
+                    ipParts[3] = ipParts[3] + "   ";
 
                     b4 = 0;
                     b4Lenght = 0;
 
                     for (pos = 0; pos < 3; pos++)
                     {
-                        ch = tarr[3][pos];
+                        ch = ipParts[3][pos];
 
                         if (ch >= '0' && ch <= '9')
                         {
@@ -2971,10 +2971,10 @@ namespace FilterLanguage
 
                     if (b4Lenght > 0)
                     {
-                        b4 = Convert.ToByte(tarr[3].Substring(0, b4Lenght));
+                        b4 = Convert.ToByte(ipParts[3].Substring(0, b4Lenght));
                     }
 
-                    digitsIP = tarr[0].Length + tarr[1].Length + tarr[2].Length + b4Lenght + 3;
+                    digitsIP = ipParts[0].Length + ipParts[1].Length + ipParts[2].Length + b4Lenght + 3;
 
                     longIP = (((long)b1) << 24) + (b2 << 16) + (b3 << 8) + b4;
                 }
