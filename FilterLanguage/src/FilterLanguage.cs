@@ -305,14 +305,14 @@ namespace FilterLanguage
         }
 
         //extract2 from preprocess1
-        private int findClosingBracket(int bracketOpenPos, int hLevel)
+        private int findClosingBracket(int bracketOpenPos, int bracketLevel)
         {
             bracketOpenPos = bracketOpenPos + 1;
             while (CommandsArray[bracketOpenPos].LineNr > 0)
             {
-                if (CommandsArray[bracketOpenPos].Level >= hLevel)
+                if (CommandsArray[bracketOpenPos].Level >= bracketLevel)
                 {
-                    if (CommandsArray[bracketOpenPos].Command == "}" && CommandsArray[bracketOpenPos].Level == hLevel)
+                    if (CommandsArray[bracketOpenPos].Command == "}" && CommandsArray[bracketOpenPos].Level == bracketLevel)
                     {
                         return bracketOpenPos;
                     }
