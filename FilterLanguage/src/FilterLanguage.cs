@@ -2934,7 +2934,7 @@ namespace FilterLanguage
             byte b2;
             byte b3;
             byte b4;
-            byte b4Lenght;
+            byte b4Length;
             int pos;
             char ch;
             long longIP;
@@ -2953,7 +2953,7 @@ namespace FilterLanguage
                     ipParts[3] = ipParts[3] + "   ";
 
                     b4 = 0;
-                    b4Lenght = 0;
+                    b4Length = 0;
 
                     for (pos = 0; pos < 3; pos++)
                     {
@@ -2961,7 +2961,7 @@ namespace FilterLanguage
 
                         if (ch >= '0' && ch <= '9')
                         {
-                            b4Lenght++;
+                            b4Length++;
                         }
                         else
                         {
@@ -2969,12 +2969,12 @@ namespace FilterLanguage
                         }
                     }
 
-                    if (b4Lenght > 0)
+                    if (b4Length > 0)
                     {
-                        b4 = Convert.ToByte(ipParts[3].Substring(0, b4Lenght));
+                        b4 = Convert.ToByte(ipParts[3].Substring(0, b4Length));
                     }
 
-                    digitsIP = ipParts[0].Length + ipParts[1].Length + ipParts[2].Length + b4Lenght + 3;
+                    digitsIP = ipParts[0].Length + ipParts[1].Length + ipParts[2].Length + b4Length + 3;
 
                     longIP = (((long)b1) << 24) + (b2 << 16) + (b3 << 8) + b4;
                 }
