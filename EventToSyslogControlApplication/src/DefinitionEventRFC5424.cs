@@ -40,7 +40,7 @@ namespace EventToSyslogControlApplication
                 lock (_messages.SyncRoot)
                 {
                     EventRFC5424Object msg = new EventRFC5424Object(m.EventDateTime, m.EventFacility, m.EventLevel, m.EventVersion, m.EventHostName, m.EventAppName, m.EventProgID, m.EventMsgID, m.EventUser, m.EventMessage, m.EventSDtimeQuality, m.EventSDorigin, m.EventSDmeta, m.EventSDother, m.EventURL, m.EventHash);
-                    _messages.Enqueue((object)msg);
+                    _messages.Enqueue(msg);
                     Monitor.Pulse(_messages.SyncRoot);
 
                 }
@@ -291,7 +291,7 @@ namespace EventToSyslogControlApplication
 
             public EventRFC5424ObjectEnumerator(Queue messages)
             {
-                Object[] tmp = messages.ToArray() as Object[];
+                Object[] tmp = messages.ToArray();
                 _messages = new EventRFC5424Object[tmp.Length];
                 for(int i = 0; i < tmp.Length; i++)
                 {
