@@ -32,8 +32,7 @@ namespace EventToSyslogControlApplication
 			RegistryKey regBaseKey = RegKey.OpenSubKey(baseKey, true);
 
 			try {
-				string ret = regBaseKey.GetValue(key, null).ToString();
-				return ret;
+				return regBaseKey.GetValue(key, null).ToString();
 			} catch {
 				regBaseKey.SetValue(key, defaultValue, RegistryValueKind.String);
 				regBaseKey.Close();
@@ -46,8 +45,7 @@ namespace EventToSyslogControlApplication
 			RegistryKey regBaseKey = RegKey.OpenSubKey(baseKey, true);
 
 			try {
-				string ret = regBaseKey.GetValue(key, null).ToString();
-				return ret;
+				return regBaseKey.GetValue(key, null).ToString();
 			} catch {
 				regBaseKey.SetValue(key, defaultValue, RegistryValueKind.DWord);
 				regBaseKey.Close();
@@ -61,8 +59,7 @@ namespace EventToSyslogControlApplication
 			RegistryKey regBaseKey = RegKey.OpenSubKey(baseKey, true);
 
 			try {
-				string ret = regBaseKey.GetValue(key, null).ToString();
-				return ret;
+				return regBaseKey.GetValue(key, null).ToString();
 			} catch {
 				regBaseKey.SetValue(key, defaultValue.ToString(), RegistryValueKind.String);
 				regBaseKey.Close();

@@ -71,8 +71,7 @@ namespace EventToSyslogControlApplication
             /// </summary>
             public void ClearMessages()
             {
-                object syncObject = _messages.SyncRoot;
-                lock (syncObject)
+                lock (_messages.SyncRoot)
                 {
                     _messages.Clear();
                 }
