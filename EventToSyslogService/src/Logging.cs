@@ -50,16 +50,16 @@ namespace EventToSyslogService
             string typeString = Enum.GetName(typeof(SyslogSeverityTypes), severityType);
             string moduleString = Enum.GetName(typeof(ETSSModuleNames), moduleNr);
             System.Diagnostics.EventLogEntryType logType = System.Diagnostics.EventLogEntryType.Information;
-            switch ((int)severityType)
+            switch (severityType)
             {
-                case 0: logType = System.Diagnostics.EventLogEntryType.Error; break;
-                case 1: logType = System.Diagnostics.EventLogEntryType.Error; break;
-                case 2: logType = System.Diagnostics.EventLogEntryType.Error; break;
-                case 3: logType = System.Diagnostics.EventLogEntryType.Error; break;
-                case 4: logType = System.Diagnostics.EventLogEntryType.Warning; break;
-                case 5: logType = System.Diagnostics.EventLogEntryType.Warning; break;
-                case 6: logType = System.Diagnostics.EventLogEntryType.Information; break;
-                case 7: logType = System.Diagnostics.EventLogEntryType.Information; break;
+                case SyslogSeverityTypes.Emergency: logType = System.Diagnostics.EventLogEntryType.Error; break;
+                case SyslogSeverityTypes.Alert: logType = System.Diagnostics.EventLogEntryType.Error; break;
+                case SyslogSeverityTypes.Critical: logType = System.Diagnostics.EventLogEntryType.Error; break;
+                case SyslogSeverityTypes.Error: logType = System.Diagnostics.EventLogEntryType.Error; break;
+                case SyslogSeverityTypes.Warning: logType = System.Diagnostics.EventLogEntryType.Warning; break;
+                case SyslogSeverityTypes.Notice: logType = System.Diagnostics.EventLogEntryType.Warning; break;
+                case SyslogSeverityTypes.Info: logType = System.Diagnostics.EventLogEntryType.Information; break;
+                case SyslogSeverityTypes.Debug: logType = System.Diagnostics.EventLogEntryType.Information; break;
             }
             System.Diagnostics.EventLog.WriteEntry(sSource, typeString + " in module " + moduleString + ": " + logMsg, logType);
         }
