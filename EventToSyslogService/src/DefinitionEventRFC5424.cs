@@ -72,17 +72,17 @@ namespace EventToSyslogService
 
             public EventRFC5424Object GetMessage()
             {
-                EventRFC5424Object gMessage;
+                EventRFC5424Object msg;
                 lock (_messages.SyncRoot)
                 {
                     while (_messages.Count == 0)
                         Monitor.Wait(_messages.SyncRoot);
 
-                    gMessage = (EventRFC5424Object)_messages.Dequeue();
+                    msg = (EventRFC5424Object)_messages.Dequeue();
 
                 }
 
-                return gMessage;
+                return msg;
             }
 
             public void ClearMessages()
