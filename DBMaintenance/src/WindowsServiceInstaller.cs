@@ -2,7 +2,7 @@ using System.ServiceProcess;
 using System.Configuration.Install;
 using System.ComponentModel;
 
-namespace NewqwerSer
+namespace DBMaintenance
 {
     [RunInstaller(true)]
     public class WindowsServiceInstaller : Installer
