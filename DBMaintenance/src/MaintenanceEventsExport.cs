@@ -327,7 +327,7 @@ namespace DBMaintenance
         public static bool TestExportToFilePath()
         {
             string fileName;
-            StreamWriter sw1 = null;
+            StreamWriter writer = null;
             string FehlerNachricht;
 
             fileName = AppProperties.DBMExportToTXTPath.TrimEnd(' ', '\\') + Path.DirectorySeparatorChar + "test.log";
@@ -339,16 +339,16 @@ namespace DBMaintenance
                     {
 
                         // testing to open a file
-                        sw1 = new StreamWriter(fileName, false);
+                        writer = new StreamWriter(fileName, false);
 
                         Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.DBMModuleNames.MaintenanceEventsExport,
                         "Testing file export path name now.");
 
 
-                        sw1.Write("testline");
-                        sw1.Flush();
+                        writer.Write("testline");
+                        writer.Flush();
 
-                        sw1.Close();
+                        writer.Close();
 
                         System.IO.File.Delete(fileName);
 
@@ -386,7 +386,7 @@ namespace DBMaintenance
 
             // filename with path...
             string fileNameWithPath = AppProperties.DBMExportToTXTPath.TrimEnd(' ', '\\') + Path.DirectorySeparatorChar + fileName + ".log";
-            System.IO.StreamWriter sw1 = null;
+            System.IO.StreamWriter writer = null;
 
             int countDeleted = 0;
 
@@ -396,7 +396,7 @@ namespace DBMaintenance
                 #region Try block to write the File
                 try
                 {
-                    sw1 = new System.IO.StreamWriter(fileNameWithPath, false);
+                    writer = new System.IO.StreamWriter(fileNameWithPath, false);
 
                     Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.DBMModuleNames.MaintenanceEventsExport,
                             "Start generating " + fileNameWithPath + " ...");
@@ -408,7 +408,7 @@ namespace DBMaintenance
 
                     #region Header
                     // build file header
-                    sw1.Write("EventDateTime\tEventFacility\tEventLevel\tEventVersion\tEventHostName\tEventAppName\tEventProgID\tEventMsgID\tEventUser\tEventMessage" +
+                    writer.Write("EventDateTime\tEventFacility\tEventLevel\tEventVersion\tEventHostName\tEventAppName\tEventProgID\tEventMsgID\tEventUser\tEventMessage" +
                      "\tEventSDtimeQuality\tEventSDorigin\tEventSDmeta\tEventSDother\tEventURL" +
                      "\tFWEvent\tFWSourceIP\tFWSourcePort\tFWProtocol\tFWDestinationIP\tFWDestinationPort");
 
@@ -416,7 +416,7 @@ namespace DBMaintenance
  
 
                     // add linebreak
-                    sw1.Write(sw1.NewLine);
+                    writer.Write(writer.NewLine);
 
                      Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.DBMModuleNames.MaintenanceEventsExport,
                             " - header row written ...");
@@ -431,56 +431,56 @@ namespace DBMaintenance
 
                         // add attributes
                         //EventDateTime
-                        sw1.Write(Common.DateTimeToSQLConformDateString((System.DateTime)dsEventRow["EventDateTime"]) + "\t");
+                        writer.Write(Common.DateTimeToSQLConformDateString((System.DateTime)dsEventRow["EventDateTime"]) + "\t");
                         //EventFacility
-                        sw1.Write(Common.FacilityToString((byte)dsEventRow["EventFacility"]) + "\t");
+                        writer.Write(Common.FacilityToString((byte)dsEventRow["EventFacility"]) + "\t");
                         //EventLevel
-                        sw1.Write(Common.PrioToString((byte)dsEventRow["EventLevel"]) + "\t");
+                        writer.Write(Common.PrioToString((byte)dsEventRow["EventLevel"]) + "\t");
                         // EventVersion
-                        sw1.Write(Convert.ToString((byte)dsEventRow["EventVersion"]) + "\t"); 
+                        writer.Write(Convert.ToString((byte)dsEventRow["EventVersion"]) + "\t"); 
                         //EventHostName
-                        sw1.Write((string)dsEventRow["EventHostName"] + "\t"); 
+                        writer.Write((string)dsEventRow["EventHostName"] + "\t"); 
                         //EventAppName
-                        sw1.Write((string)dsEventRow["EventAppName"] + "\t");  
+                        writer.Write((string)dsEventRow["EventAppName"] + "\t");  
                         //EventProgID
-                        sw1.Write((string)dsEventRow["EventProgID"] + "\t"); 
+                        writer.Write((string)dsEventRow["EventProgID"] + "\t"); 
                         //EventMsgID
-                        sw1.Write((string)dsEventRow["EventMsgID"] + "\t");  
+                        writer.Write((string)dsEventRow["EventMsgID"] + "\t");  
                         //EventUser
-                        sw1.Write((string)dsEventRow["EventUser"] + "\t");  
+                        writer.Write((string)dsEventRow["EventUser"] + "\t");  
                         //EventMessage
-                        sw1.Write((string)dsEventRow["EventMessage"] + "\t");
+                        writer.Write((string)dsEventRow["EventMessage"] + "\t");
                         //EventSDtimeQuality
-                        sw1.Write((string)dsEventRow["EventSDtimeQuality"] + "\t"); 
+                        writer.Write((string)dsEventRow["EventSDtimeQuality"] + "\t"); 
                         //EventSDorigin
-                        sw1.Write((string)dsEventRow["EventSDorigin"] + "\t"); 
+                        writer.Write((string)dsEventRow["EventSDorigin"] + "\t"); 
                         //EventSDmeta
-                        sw1.Write((string)dsEventRow["EventSDmeta"] + "\t"); 
+                        writer.Write((string)dsEventRow["EventSDmeta"] + "\t"); 
                         //EventSDother
-                        sw1.Write((string)dsEventRow["EventSDother"] + "\t"); 
+                        writer.Write((string)dsEventRow["EventSDother"] + "\t"); 
                         //EventURL
-                        sw1.Write((string)dsEventRow["EventURL"] + "\t");  
+                        writer.Write((string)dsEventRow["EventURL"] + "\t");  
                         //FWEvent
-                        sw1.Write((string)dsEventRow["FWEvent"] + "\t"); 
+                        writer.Write((string)dsEventRow["FWEvent"] + "\t"); 
                         //FWSourceIP
-                        sw1.Write(Common.IPToString((long)dsEventRow["FWSourceIP"]) + "\t"); 
+                        writer.Write(Common.IPToString((long)dsEventRow["FWSourceIP"]) + "\t"); 
                         //FWSourcePort
-                        sw1.Write(Convert.ToString((int)dsEventRow["FWSourcePort"]) + "\t"); 
+                        writer.Write(Convert.ToString((int)dsEventRow["FWSourcePort"]) + "\t"); 
                         //FWProtocol
-                        sw1.Write(Convert.ToString((short)dsEventRow["FWProtocol"]) + "\t"); 
+                        writer.Write(Convert.ToString((short)dsEventRow["FWProtocol"]) + "\t"); 
                         //FWDestinationIP
-                        sw1.Write(Common.IPToString((long)dsEventRow["FWDestinationIP"]) + "\t");  
+                        writer.Write(Common.IPToString((long)dsEventRow["FWDestinationIP"]) + "\t");  
                         //FWDestinationPort
-                        sw1.Write(Convert.ToString((int)dsEventRow["FWDestinationPort"]) + "\t"); 
+                        writer.Write(Convert.ToString((int)dsEventRow["FWDestinationPort"]) + "\t"); 
 
 
 
                         // add linebreak
-                        sw1.Write(sw1.NewLine);
+                        writer.Write(writer.NewLine);
 
                         // Flush File Buffer to physical file after writing each record,
                         // so we can check the Last_Write_Time of the file
-                        sw1.Flush();
+                        writer.Flush();
 
 
                         if (countDeleted.ToString().EndsWith(modSpinVariable))
@@ -495,7 +495,7 @@ namespace DBMaintenance
                     Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.DBMModuleNames.MaintenanceEventsExport,
                        " - in total " + countDeleted.ToString() + " lines exported ...");
                     
-                    sw1.Close();
+                    writer.Close();
 
                     Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.DBMModuleNames.MaintenanceEventsExport,
                      " - files closed ...");
