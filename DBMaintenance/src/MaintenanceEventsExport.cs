@@ -388,7 +388,7 @@ namespace DBMaintenance
             string fileNameWithPath = AppProperties.DBMExportToTXTPath.TrimEnd(' ', '\\') + Path.DirectorySeparatorChar + fileName + ".log";
             System.IO.StreamWriter writer = null;
 
-            int countDeleted = 0;
+            int countExported = 0;
 
          
             if ((AppProperties.activeFunctionCode & 1024) != 0)
@@ -427,7 +427,7 @@ namespace DBMaintenance
                     string modSpinVariable = "0";
                     foreach (DataRow dsEventRow in ds.Tables[0].Rows)
                     {
-                        countDeleted++;
+                        countExported++;
 
                         // add attributes
                         //EventDateTime
@@ -483,17 +483,17 @@ namespace DBMaintenance
                         writer.Flush();
 
 
-                        if (countDeleted.ToString().EndsWith(modSpinVariable))
+                        if (countExported.ToString().EndsWith(modSpinVariable))
                         {
                             modSpinVariable = modSpinVariable + "0";
                             Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.DBMModuleNames.MaintenanceEventsExport,
-                            " - up to now " + countDeleted.ToString() + " lines exported ...");
+                            " - up to now " + countExported.ToString() + " lines exported ...");
                         }
 
                     }
 
                     Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.DBMModuleNames.MaintenanceEventsExport,
-                       " - in total " + countDeleted.ToString() + " lines exported ...");
+                       " - in total " + countExported.ToString() + " lines exported ...");
                     
                     writer.Close();
 
