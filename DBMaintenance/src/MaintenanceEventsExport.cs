@@ -147,27 +147,27 @@ namespace DBMaintenance
 
             try
             {
-                SqlConnection myConnection2;
+                SqlConnection myConnection;
 
-                using (myConnection2 = new SqlConnection(AppProperties.ConnectionString))
+                using (myConnection = new SqlConnection(AppProperties.ConnectionString))
                 {
-                    myConnection2.Open();
+                    myConnection.Open();
 
                     // select data to export
-                    String DbCommand2;
-                    DbCommand2 = "SELECT EventDateTime,EventFacility,EventLevel,EventVersion,EventHostName,EventAppName,EventProgID,EventMsgID,EventUser,EventMessage,EventSDtimeQuality,EventSDorigin,EventSDmeta,EventSDother,EventURL,FWEvent,FWSourceIP,FWSourcePort,FWProtocol,FWDestinationIP,FWDestinationPort from Events with (nolock) "
+                    String DbCommand;
+                    DbCommand = "SELECT EventDateTime,EventFacility,EventLevel,EventVersion,EventHostName,EventAppName,EventProgID,EventMsgID,EventUser,EventMessage,EventSDtimeQuality,EventSDorigin,EventSDmeta,EventSDother,EventURL,FWEvent,FWSourceIP,FWSourcePort,FWProtocol,FWDestinationIP,FWDestinationPort from Events with (nolock) "
                         + "WHERE (EventDateTime >= @fromEventDateTime) and (EventDateTime < @toEventDateTime)";
 
 
-                    SqlCommand Command2;
+                    SqlCommand Command;
               
-                        Command2 = new SqlCommand(DbCommand2, myConnection2);
-                        Command2.CommandTimeout = 3600;
-                        Command2.Parameters.Add("@fromEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateFrom;
-                        Command2.Parameters.Add("@toEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateTo;
+                        Command = new SqlCommand(DbCommand, myConnection);
+                        Command.CommandTimeout = 3600;
+                        Command.Parameters.Add("@fromEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateFrom;
+                        Command.Parameters.Add("@toEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateTo;
                     
                         SqlDataAdapter Adapter;
-                        Adapter = new SqlDataAdapter(Command2);
+                        Adapter = new SqlDataAdapter(Command);
                         Adapter.Fill(dataSet);
                 }
 
@@ -198,24 +198,24 @@ namespace DBMaintenance
                     try
                     {
 
-                        SqlConnection myConnection2;
+                        SqlConnection myConnection;
 
-                        using (myConnection2 = new SqlConnection(AppProperties.ConnectionString))
+                        using (myConnection = new SqlConnection(AppProperties.ConnectionString))
                         {
-                            myConnection2.Open();
+                            myConnection.Open();
 
                             // delete data
-                            String DbCommand2; // for deletion
-                            DbCommand2 = "DELETE from Events WHERE (EventDateTime >= @fromEventDateTime) and (EventDateTime < @toEventDateTime) ";
+                            String DbCommand; // for deletion
+                            DbCommand = "DELETE from Events WHERE (EventDateTime >= @fromEventDateTime) and (EventDateTime < @toEventDateTime) ";
 
 
-                            SqlCommand Command2;
+                            SqlCommand Command;
                     
-                            Command2 = new SqlCommand(DbCommand2, myConnection2);
-                            Command2.CommandTimeout = 3600;
-                            Command2.Parameters.Add("@fromEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateFrom;
-                            Command2.Parameters.Add("@toEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateTo;
-                            Command2.ExecuteNonQuery();
+                            Command = new SqlCommand(DbCommand, myConnection);
+                            Command.CommandTimeout = 3600;
+                            Command.Parameters.Add("@fromEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateFrom;
+                            Command.Parameters.Add("@toEventDateTime", System.Data.SqlDbType.DateTime).Value = ExportDateTo;
+                            Command.ExecuteNonQuery();
                         }
                         
 
