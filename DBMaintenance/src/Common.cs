@@ -162,9 +162,9 @@ namespace DBMaintenance
 
             // Get the version of this software:
             System.Reflection.Assembly thisAssemblyTmp = System.Reflection.Assembly.GetExecutingAssembly();
-            AssemblyName assemblyNamesTmp = thisAssemblyTmp.GetName();
-            Version assemblyTmp = assemblyNamesTmp.Version;
-            String assemblyStringTmp = String.Format(System.Convert.ToString(assemblyTmp));
+            AssemblyName assemblyNameTmp = thisAssemblyTmp.GetName();
+            Version versionTmp = assemblyNameTmp.Version;
+            String assemblyStringTmp = String.Format(System.Convert.ToString(versionTmp));
 
             String queryInfoTmp = "UPDATE ModuleInfo set ModuleInfoVersionInstalled = @ModuleInfoVersionInstalled, ModuleInfoUpdateLinkInternet = 'http://www.dalletra.eu/download', ModuleInfoStatus = @ModuleInfoStatus, ModuleInfoLastContact = @ModuleInfoLastContact WHERE ModuleInfoID = @ModuleInfoID ";
 
@@ -252,9 +252,9 @@ namespace DBMaintenance
 
                     // Get the version of this software:
                     System.Reflection.Assembly thisAssemblyTmp = System.Reflection.Assembly.GetExecutingAssembly();
-                    AssemblyName assemblyNamesTmp = thisAssemblyTmp.GetName();
-                    Version assemblyTmp = assemblyNamesTmp.Version;
-                    String assemblyStringTmp = String.Format(System.Convert.ToString(assemblyTmp));
+                    AssemblyName assemblyNameTmp = thisAssemblyTmp.GetName();
+                    Version versionTmp = assemblyNameTmp.Version;
+                    String assemblyStringTmp = String.Format(System.Convert.ToString(versionTmp));
 
                     String queryInsertTmp = "INSERT INTO ModuleInfo (ModuleInfoID, ModuleInfoModule, ModuleInfoVersionInstalled, ModuleInfoVersionInternet, ModuleInfoUpdateLinkInternet, ModuleInfoUpdateLinkLocal, ModulInfoAutoUpdateToken, ModuleInfoStatus, ModuleInfoLastContact, ModulInfoLicenceLastChange, ModulInfoLicenceCode, ModulInfoLicencedCompanyName, ModulInfoLicencedPointOfContact, ModulInfoLicencedSN, ModulInfoLicencedCustomerID, ModulInfoLicencedValidFrom, ModulInfoLicencedValidTo, ModulInfoMaintananceValidFrom, ModulInfoMaintananceValidTo,ModulInfoActiveFunctionCode)  VALUES(@ModuleInfoID,'DB-Maintanance',@ModuleInfoVersionInstalled,'','http://www.dalletra.eu/download','http://localhost/download',@ModulInfoAutoUpdateToken,'Up',@ModuleInfoLastContact,@ModulInfoLicenceLastChange,@ModulInfoLicenceCode,@ModulInfoLicencedCompanyName,@ModulInfoLicencedPointOfContact,@ModulInfoLicencedSN,@ModulInfoLicencedCustomerID,@ModulInfoLicencedValidFrom,@ModulInfoLicencedValidTo,@ModulInfoMaintananceValidFrom,@ModulInfoMaintananceValidTo,@ModulInfoActiveFunctionCode)";
 
