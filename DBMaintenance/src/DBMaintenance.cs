@@ -720,11 +720,11 @@ namespace DBMaintenance
         {
             if (DBVersion.Length > 0)
             {
-                System.Reflection.Assembly ass = System.Reflection.Assembly.GetExecutingAssembly();
-                System.Reflection.AssemblyName assemname = ass.GetName();
-                System.Version versio = assemname.Version;
-                int major = versio.Major;
-                string compareVersion = major.ToString() + "." + versio.Minor.ToString() + ".";
+                System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
+                System.Reflection.AssemblyName assemblyName = assembly.GetName();
+                System.Version version = assemblyName.Version;
+                int major = version.Major;
+                string compareVersion = major.ToString() + "." + version.Minor.ToString() + ".";
                 if (DBVersion.StartsWith(compareVersion))
                 {
                     // expected value implmented
