@@ -44,7 +44,7 @@ namespace DBMaintenance
         /// <summary>
         /// flag to indicate if tasks are running that are not allowed to run twice
         /// </summary>
-        private static bool _fileExportRunning;
+        private static bool _timerProcessRunning;
         /// <summary>
         /// Counter to monitor main thread as heartbeat source
         /// </summary>
@@ -301,11 +301,11 @@ namespace DBMaintenance
         {
             get
             {
-                return _fileExportRunning;
+                return _timerProcessRunning;
             }
             set
             {
-                _fileExportRunning = value;
+                _timerProcessRunning = value;
             }
         }
         
