@@ -131,21 +131,21 @@ namespace DBMaintenance
                 string strSeverityType = Enum.GetName(typeof(SyslogSeverityTypes), severityType);
                 string strModuleNr = Enum.GetName(typeof(DBMModuleNames), moduleNr);
 
-                EventLogEntryType elent = EventLogEntryType.Information;
+                EventLogEntryType entryType = EventLogEntryType.Information;
 
                 switch ((int)severityType)
                 {
-                    case (int)SyslogSeverityTypes.Emergency: elent = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Alert: elent = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Critical: elent = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Error: elent = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Warning: elent = EventLogEntryType.Warning; break;
-                    case (int)SyslogSeverityTypes.Notice: elent = EventLogEntryType.Warning; break;
-                    case (int)SyslogSeverityTypes.Info: elent = EventLogEntryType.Information; break;
-                    case (int)SyslogSeverityTypes.Debug: elent = EventLogEntryType.Information; break;
+                    case (int)SyslogSeverityTypes.Emergency: entryType = EventLogEntryType.Error; break;
+                    case (int)SyslogSeverityTypes.Alert: entryType = EventLogEntryType.Error; break;
+                    case (int)SyslogSeverityTypes.Critical: entryType = EventLogEntryType.Error; break;
+                    case (int)SyslogSeverityTypes.Error: entryType = EventLogEntryType.Error; break;
+                    case (int)SyslogSeverityTypes.Warning: entryType = EventLogEntryType.Warning; break;
+                    case (int)SyslogSeverityTypes.Notice: entryType = EventLogEntryType.Warning; break;
+                    case (int)SyslogSeverityTypes.Info: entryType = EventLogEntryType.Information; break;
+                    case (int)SyslogSeverityTypes.Debug: entryType = EventLogEntryType.Information; break;
                 }
                 
-                EventLog.WriteEntry(sSource, strSeverityType + " in module " + strModuleNr + ": " + logMsg, elent);
+                EventLog.WriteEntry(sSource, strSeverityType + " in module " + strModuleNr + ": " + logMsg, entryType);
             }
         }
 
