@@ -133,16 +133,16 @@ namespace DBMaintenance
 
                 EventLogEntryType entryType = EventLogEntryType.Information;
 
-                switch ((int)severityType)
+                switch (severityType)
                 {
-                    case (int)SyslogSeverityTypes.Emergency: entryType = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Alert: entryType = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Critical: entryType = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Error: entryType = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Warning: entryType = EventLogEntryType.Warning; break;
-                    case (int)SyslogSeverityTypes.Notice: entryType = EventLogEntryType.Warning; break;
-                    case (int)SyslogSeverityTypes.Info: entryType = EventLogEntryType.Information; break;
-                    case (int)SyslogSeverityTypes.Debug: entryType = EventLogEntryType.Information; break;
+                    case SyslogSeverityTypes.Emergency: entryType = EventLogEntryType.Error; break;
+                    case SyslogSeverityTypes.Alert: entryType = EventLogEntryType.Error; break;
+                    case SyslogSeverityTypes.Critical: entryType = EventLogEntryType.Error; break;
+                    case SyslogSeverityTypes.Error: entryType = EventLogEntryType.Error; break;
+                    case SyslogSeverityTypes.Warning: entryType = EventLogEntryType.Warning; break;
+                    case SyslogSeverityTypes.Notice: entryType = EventLogEntryType.Warning; break;
+                    case SyslogSeverityTypes.Info: entryType = EventLogEntryType.Information; break;
+                    case SyslogSeverityTypes.Debug: entryType = EventLogEntryType.Information; break;
                 }
                 
                 EventLog.WriteEntry(sSource, strSeverityType + " in module " + strModuleNr + ": " + logMsg, entryType);
