@@ -89,14 +89,14 @@ namespace DBMaintenance
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeAccordingEventDeletionDate", Convert.ToString(AppProperties.DBMPurgeAccordingEventDeletionDate));
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeAccordingDBMConfig", Convert.ToString(AppProperties.DBMPurgeAccordingDBMConfig));
 
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsEmergOlderThan", (int)AppProperties.DBMPurgeEventsEmergOlderThan);
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsAlertOlderThan", (int)AppProperties.DBMPurgeEventsAlertOlderThan);
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsCriticalOlderThan", (int)AppProperties.DBMPurgeEventsCriticalOlderThan);
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsErrorOlderThan", (int)AppProperties.DBMPurgeEventsErrorOlderThan);
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsWarningOlderThan", (int)AppProperties.DBMPurgeEventsWarningOlderThan);
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsNoticeOlderThan", (int)AppProperties.DBMPurgeEventsNoticeOlderThan);
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsInfoOlderThan", (int)AppProperties.DBMPurgeEventsInfoOlderThan);
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsDebugOlderThan", (int)AppProperties.DBMPurgeEventsDebugOlderThan);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsEmergOlderThan", AppProperties.DBMPurgeEventsEmergOlderThan);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsAlertOlderThan", AppProperties.DBMPurgeEventsAlertOlderThan);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsCriticalOlderThan", AppProperties.DBMPurgeEventsCriticalOlderThan);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsErrorOlderThan", AppProperties.DBMPurgeEventsErrorOlderThan);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsWarningOlderThan", AppProperties.DBMPurgeEventsWarningOlderThan);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsNoticeOlderThan", AppProperties.DBMPurgeEventsNoticeOlderThan);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsInfoOlderThan", AppProperties.DBMPurgeEventsInfoOlderThan);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMPurgeEventsDebugOlderThan", AppProperties.DBMPurgeEventsDebugOlderThan);
 
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMExportToTxtPastDay",  Convert.ToString(AppProperties.DBMExportToTxtPastDay));
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMExportToTxtPastMonth", Convert.ToString(AppProperties.DBMExportToTxtPastMonth));
@@ -108,7 +108,7 @@ namespace DBMaintenance
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMExportToTxtStartProgramAfterExport", Convert.ToString(AppProperties.DBMExportToTxtStartProgramAfterExport));
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMExportToTxtStartProgramName", AppProperties.DBMExportToTxtStartProgramName);
 
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMEPurgeHostsEntriesOlderThen", (int)AppProperties.DBMEPurgeHostsEntriesOlderThen);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "DBMEPurgeHostsEntriesOlderThen", AppProperties.DBMEPurgeHostsEntriesOlderThen);
             }
         }
     }

@@ -66,7 +66,7 @@ namespace DBMaintenance
                     string sqlDeleteString = "DELETE Events WHERE EventID in (SELECT TOP (1500) EventID FROM Events WHERE (EventLevel = '0') and (EventDateTime < @sDate))";
 
                     DateTime dt = DateTime.UtcNow;
-                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan((int)AppProperties.DBMPurgeEventsEmergOlderThan, 0, 0, 0)));
+                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan(AppProperties.DBMPurgeEventsEmergOlderThan, 0, 0, 0)));
                     
                     // Waiting ... but Interruptable
                     threadSleepInterruptable(1);
@@ -78,7 +78,7 @@ namespace DBMaintenance
                     string sqlDeleteString = "DELETE Events WHERE EventID in (SELECT TOP (1500) EventID FROM Events WHERE (EventLevel = '1') and (EventDateTime < @sDate))";
                     
                     DateTime dt = DateTime.UtcNow;
-                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan((int)AppProperties.DBMPurgeEventsAlertOlderThan, 0, 0, 0)));
+                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan(AppProperties.DBMPurgeEventsAlertOlderThan, 0, 0, 0)));
                     
                     // Waiting ... but Interruptable
                     threadSleepInterruptable(1);
@@ -90,7 +90,7 @@ namespace DBMaintenance
                     string sqlDeleteString = "DELETE Events WHERE EventID in (SELECT TOP (1500) EventID FROM Events WHERE (EventLevel = '2') and (EventDateTime < @sDate))";
 
                     DateTime dt = DateTime.UtcNow;
-                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan((int)AppProperties.DBMPurgeEventsCriticalOlderThan, 0, 0, 0)));
+                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan(AppProperties.DBMPurgeEventsCriticalOlderThan, 0, 0, 0)));
                     
                     // Waiting ... but Interruptable
                     threadSleepInterruptable(1);
@@ -102,7 +102,7 @@ namespace DBMaintenance
                     string sqlDeleteString = "DELETE Events WHERE EventID in (SELECT TOP (1500) EventID FROM Events WHERE (EventLevel = '3') and (EventDateTime < @sDate))";
 
                     DateTime dt = DateTime.UtcNow;
-                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan((int)AppProperties.DBMPurgeEventsErrorOlderThan, 0, 0, 0)));
+                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan(AppProperties.DBMPurgeEventsErrorOlderThan, 0, 0, 0)));
                     
                     // Waiting ... but Interruptable
                     threadSleepInterruptable(1);
@@ -114,7 +114,7 @@ namespace DBMaintenance
                     string sqlDeleteString = "DELETE Events WHERE EventID in (SELECT TOP (1500) EventID FROM Events WHERE (EventLevel = '4') and (EventDateTime < @sDate))";
 
                     DateTime dt = DateTime.UtcNow;
-                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan((int)AppProperties.DBMPurgeEventsWarningOlderThan, 0, 0, 0)));
+                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan(AppProperties.DBMPurgeEventsWarningOlderThan, 0, 0, 0)));
                     
                     // Waiting ... but Interruptable
                     threadSleepInterruptable(1);
@@ -126,7 +126,7 @@ namespace DBMaintenance
                     string sqlDeleteString = "DELETE Events WHERE EventID in (SELECT TOP (1500) EventID FROM Events WHERE (EventLevel = '5') and (EventDateTime < @sDate))";
 
                     DateTime dt = DateTime.UtcNow;
-                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan((int)AppProperties.DBMPurgeEventsNoticeOlderThan, 0, 0, 0)));
+                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan(AppProperties.DBMPurgeEventsNoticeOlderThan, 0, 0, 0)));
                     
                     // Waiting ... but Interruptable
                     threadSleepInterruptable(1);
@@ -138,7 +138,7 @@ namespace DBMaintenance
                     string sqlDeleteString = "DELETE Events WHERE EventID in (SELECT TOP (1500) EventID FROM Events WHERE (EventLevel = '6') and (EventDateTime < @sDate))";
 
                     DateTime dt = DateTime.UtcNow;
-                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan((int)AppProperties.DBMPurgeEventsInfoOlderThan, 0, 0, 0)));
+                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan(AppProperties.DBMPurgeEventsInfoOlderThan, 0, 0, 0)));
                     
                     // Waiting ... but Interruptable
                     threadSleepInterruptable(1);
@@ -150,7 +150,7 @@ namespace DBMaintenance
                     string sqlDeleteString = "DELETE Events WHERE EventID in (SELECT TOP (1500) EventID FROM Events WHERE (EventLevel = '7') and (EventDateTime < @sDate))";
 
                     DateTime dt = DateTime.UtcNow;
-                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan((int)AppProperties.DBMPurgeEventsDebugOlderThan, 0, 0, 0)));
+                    PurgeAccordingDBMConfigSub(sqlDeleteString,dt.Subtract(new TimeSpan(AppProperties.DBMPurgeEventsDebugOlderThan, 0, 0, 0)));
                 }
 
                 AppProperties.WatchdogMaintenanceEvents1Count = 0;

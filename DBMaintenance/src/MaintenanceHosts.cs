@@ -24,7 +24,7 @@ namespace DBMaintenance
                     myConnection.Open();
 
                     SqlCommand sc = new SqlCommand(queryDeleteFromHosts, myConnection);
-                    sc.Parameters.Add("@sDate", SqlDbType.DateTime).Value = DateTime.UtcNow.Subtract(new TimeSpan((int)AppProperties.DBMEPurgeHostsEntriesOlderThen, 0, 0, 0));
+                    sc.Parameters.Add("@sDate", SqlDbType.DateTime).Value = DateTime.UtcNow.Subtract(new TimeSpan(AppProperties.DBMEPurgeHostsEntriesOlderThen, 0, 0, 0));
                     sc.ExecuteNonQuery();
                 }
 
