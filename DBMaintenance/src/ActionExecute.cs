@@ -41,9 +41,7 @@ namespace DBMaintenance
                     Cmd = new SqlCommand(DbCommand, myConnection);
                     Cmd.Parameters.Add("@QVP6InfoDate", SqlDbType.DateTime).Value = DateTime.UtcNow;
                     Cmd.Parameters.Add("@QVP6Info", SqlDbType.NVarChar, 2048).Value = message;
-                    int countUpdated;
-                    countUpdated = Cmd.ExecuteNonQuery();
-                    if (countUpdated > 0)
+                    if (Cmd.ExecuteNonQuery() > 0)
                     {
                         return true;
                     }

@@ -33,7 +33,6 @@ namespace DBMaintenance
 
         public static string getDalleTraDBVersion()
         {
-            string ActVersion = "";
             DataSet ds = new DataSet();
 
 
@@ -44,8 +43,7 @@ namespace DBMaintenance
                 da = new SqlDataAdapter("SELECT ModuleInfoVersionInstalled FROM ModuleInfo WHERE (ModuleInfoID = 'DB')", con);
                 da.Fill(ds);
                 con.Close();
-                ActVersion = (string)ds.Tables[0].Rows[0]["ModuleInfoVersionInstalled"];
-                return ActVersion;
+                return (string)ds.Tables[0].Rows[0]["ModuleInfoVersionInstalled"];
             }
             catch (SqlException ex)
             { 
@@ -194,9 +192,7 @@ namespace DBMaintenance
 
             string[] strDelimeter = { "|||" };
 
-            string[] strLines = strContent.Split(strDelimeter, StringSplitOptions.RemoveEmptyEntries);
-
-            return strLines;
+            return strContent.Split(strDelimeter, StringSplitOptions.RemoveEmptyEntries);
         }
     }
 }
