@@ -305,13 +305,13 @@ namespace DBMaintenance
             try
             {
                 // This should be fine as we are already connected
-                using (SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString))
+                using (SqlConnection myConnectionDBMaintanance = new SqlConnection(AppProperties.ConnectionString))
                 {
-                    myConnectionModulInfo.Open();
+                    myConnectionDBMaintanance.Open();
 
                     // Update DBMaintanance table
                     // --------
-                    SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionModulInfo);
+                    SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionDBMaintanance);
                     scDBMaintanance.Parameters.Add("@DBMStatus", SqlDbType.NVarChar, 256).Value = DBMStatus;
                     scDBMaintanance.Parameters.Add("@DBMID", SqlDbType.Int).Value = 1;
                     if (scDBMaintanance.ExecuteNonQuery() > 0)
@@ -338,13 +338,13 @@ namespace DBMaintenance
             try
             {
                 // This should be fine as we are already connected
-                using (SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString))
+                using (SqlConnection myConnectionDBMaintanance = new SqlConnection(AppProperties.ConnectionString))
                 {
-                    myConnectionModulInfo.Open();
+                    myConnectionDBMaintanance.Open();
 
                     // Update DBMaintanance table
                     // --------
-                    SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionModulInfo);
+                    SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionDBMaintanance);
                     scDBMaintanance.Parameters.Add("@DBMLastRun", SqlDbType.DateTime, 256).Value = DateTime.UtcNow;
                     scDBMaintanance.Parameters.Add("@DBMID", SqlDbType.Int).Value = 1;
                     if (scDBMaintanance.ExecuteNonQuery() > 0)
