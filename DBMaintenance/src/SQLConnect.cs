@@ -131,10 +131,10 @@ namespace DBMaintenance
 
                                 try
                                 {
-                                    FileInfo strSourceFile = new FileInfo(path + strFile);
-                                    if (strSourceFile.Exists)
+                                    FileInfo sourceFile = new FileInfo(path + strFile);
+                                    if (sourceFile.Exists)
                                     {
-                                        strSourceFile.MoveTo(path + strFile + "-bak");
+                                        sourceFile.MoveTo(path + strFile + "-bak");
                                     }
                                 }
                                 catch {}
