@@ -162,9 +162,9 @@ namespace DBMaintenance
 
             // Get the version of this software:
             System.Reflection.Assembly thisAssemblyTmp = System.Reflection.Assembly.GetExecutingAssembly();
-            AssemblyName assemblyNamesTmp = thisAssemblyTmp.GetName();
-            Version assemblyTmp = assemblyNamesTmp.Version;
-            String assemblyStringTmp = String.Format(System.Convert.ToString(assemblyTmp));
+            AssemblyName assemblyNameTmp = thisAssemblyTmp.GetName();
+            Version versionTmp = assemblyNameTmp.Version;
+            String assemblyStringTmp = String.Format(System.Convert.ToString(versionTmp));
 
             String queryInfoTmp = "UPDATE ModuleInfo set ModuleInfoVersionInstalled = @ModuleInfoVersionInstalled, ModuleInfoUpdateLinkInternet = 'http://www.dalletra.eu/download', ModuleInfoStatus = @ModuleInfoStatus, ModuleInfoLastContact = @ModuleInfoLastContact WHERE ModuleInfoID = @ModuleInfoID ";
 
@@ -252,9 +252,9 @@ namespace DBMaintenance
 
                     // Get the version of this software:
                     System.Reflection.Assembly thisAssemblyTmp = System.Reflection.Assembly.GetExecutingAssembly();
-                    AssemblyName assemblyNamesTmp = thisAssemblyTmp.GetName();
-                    Version assemblyTmp = assemblyNamesTmp.Version;
-                    String assemblyStringTmp = String.Format(System.Convert.ToString(assemblyTmp));
+                    AssemblyName assemblyNameTmp = thisAssemblyTmp.GetName();
+                    Version versionTmp = assemblyNameTmp.Version;
+                    String assemblyStringTmp = String.Format(System.Convert.ToString(versionTmp));
 
                     String queryInsertTmp = "INSERT INTO ModuleInfo (ModuleInfoID, ModuleInfoModule, ModuleInfoVersionInstalled, ModuleInfoVersionInternet, ModuleInfoUpdateLinkInternet, ModuleInfoUpdateLinkLocal, ModulInfoAutoUpdateToken, ModuleInfoStatus, ModuleInfoLastContact, ModulInfoLicenceLastChange, ModulInfoLicenceCode, ModulInfoLicencedCompanyName, ModulInfoLicencedPointOfContact, ModulInfoLicencedSN, ModulInfoLicencedCustomerID, ModulInfoLicencedValidFrom, ModulInfoLicencedValidTo, ModulInfoMaintananceValidFrom, ModulInfoMaintananceValidTo,ModulInfoActiveFunctionCode)  VALUES(@ModuleInfoID,'DB-Maintanance',@ModuleInfoVersionInstalled,'','http://www.dalletra.eu/download','http://localhost/download',@ModulInfoAutoUpdateToken,'Up',@ModuleInfoLastContact,@ModulInfoLicenceLastChange,@ModulInfoLicenceCode,@ModulInfoLicencedCompanyName,@ModulInfoLicencedPointOfContact,@ModulInfoLicencedSN,@ModulInfoLicencedCustomerID,@ModulInfoLicencedValidFrom,@ModulInfoLicencedValidTo,@ModulInfoMaintananceValidFrom,@ModulInfoMaintananceValidTo,@ModulInfoActiveFunctionCode)";
 
@@ -305,13 +305,13 @@ namespace DBMaintenance
             try
             {
                 // This should be fine as we are already connected
-                using (SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString))
+                using (SqlConnection myConnectionDBMaintanance = new SqlConnection(AppProperties.ConnectionString))
                 {
-                    myConnectionModulInfo.Open();
+                    myConnectionDBMaintanance.Open();
 
                     // Update DBMaintanance table
                     // --------
-                    SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionModulInfo);
+                    SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionDBMaintanance);
                     scDBMaintanance.Parameters.Add("@DBMStatus", SqlDbType.NVarChar, 256).Value = DBMStatus;
                     scDBMaintanance.Parameters.Add("@DBMID", SqlDbType.Int).Value = 1;
                     if (scDBMaintanance.ExecuteNonQuery() > 0)
@@ -338,13 +338,13 @@ namespace DBMaintenance
             try
             {
                 // This should be fine as we are already connected
-                using (SqlConnection myConnectionModulInfo = new SqlConnection(AppProperties.ConnectionString))
+                using (SqlConnection myConnectionDBMaintanance = new SqlConnection(AppProperties.ConnectionString))
                 {
-                    myConnectionModulInfo.Open();
+                    myConnectionDBMaintanance.Open();
 
                     // Update DBMaintanance table
                     // --------
-                    SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionModulInfo);
+                    SqlCommand scDBMaintanance = new SqlCommand(queryDBMaintananceTmp, myConnectionDBMaintanance);
                     scDBMaintanance.Parameters.Add("@DBMLastRun", SqlDbType.DateTime, 256).Value = DateTime.UtcNow;
                     scDBMaintanance.Parameters.Add("@DBMID", SqlDbType.Int).Value = 1;
                     if (scDBMaintanance.ExecuteNonQuery() > 0)

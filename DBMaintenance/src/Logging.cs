@@ -62,21 +62,21 @@ namespace DBMaintenance
             }
         }
 
-        public static void logMessage(SyslogSeverityTypes severityType,DBMModuleNames moduleNr, string logMsg)
+        public static void logMessage(SyslogSeverityTypes severityType,DBMModuleNames moduleName, string logMsg)
         {
             if (severityType <= (SyslogSeverityTypes)AppProperties.DebugLevelToDatabase)
             {
-                logToDatabase(severityType, moduleNr, logMsg);
+                logToDatabase(severityType, moduleName, logMsg);
             }
 
             if (severityType <= (SyslogSeverityTypes)AppProperties.DebugLevelToEventLog)
             {
-                logToEventLog(severityType, moduleNr, logMsg);
+                logToEventLog(severityType, moduleName, logMsg);
             }
 
         }
 
-        public static void logToDatabase(SyslogSeverityTypes severityType, DBMModuleNames moduleNr,string logMsg)
+        public static void logToDatabase(SyslogSeverityTypes severityType, DBMModuleNames moduleName,string logMsg)
         {
             AppProperties.LogErrorCountToDBPerMinute++;
             Int32 loglimit = ((AppProperties.DebugLevelToDatabase + 1) * 20);
@@ -89,7 +89,7 @@ namespace DBMaintenance
             {
                 //prepare values for log message
                 string strSeverityType = Enum.GetName(typeof(SyslogSeverityTypes), severityType);
-                string strModuleNr = Enum.GetName(typeof(DBMModuleNames), moduleNr);
+                string strModuleName = Enum.GetName(typeof(DBMModuleNames), moduleName);
 
                 string strModuleSource = "DBM-" + Environment.MachineName;
                 if (strModuleSource.Length > 256)
@@ -108,7 +108,7 @@ namespace DBMaintenance
                         cmd.Parameters.Add("@ModuleErrorSource", SqlDbType.NVarChar, 256).Value = strModuleSource;
                         cmd.Parameters.Add("@ModuleErrorDateTime", SqlDbType.DateTime).Value = DateTime.UtcNow;
                         cmd.Parameters.Add("@ModuleErrorSeverity", SqlDbType.TinyInt).Value = (byte)severityType;
-                        cmd.Parameters.Add("@ModuleErrorText", SqlDbType.NVarChar, 256).Value = strSeverityType + " in module " + strModuleNr + ": " + logMsg;
+                        cmd.Parameters.Add("@ModuleErrorText", SqlDbType.NVarChar, 256).Value = strSeverityType + " in module " + strModuleName + ": " + logMsg;
                         cmd.ExecuteNonQuery();
                     }
                 }
@@ -116,7 +116,7 @@ namespace DBMaintenance
             }
         }
 
-        private static void logToEventLog(SyslogSeverityTypes severityType, DBMModuleNames moduleNr, string logMsg)
+        private static void logToEventLog(SyslogSeverityTypes severityType, DBMModuleNames moduleName, string logMsg)
         {
             AppProperties.LogErrorCountToEventLogPerMinute++;
             Int32 loglimit = ((AppProperties.DebugLevelToEventLog + 1) * 20);
@@ -129,23 +129,23 @@ namespace DBMaintenance
             {
                 //prepare values for log message
                 string strSeverityType = Enum.GetName(typeof(SyslogSeverityTypes), severityType);
-                string strModuleNr = Enum.GetName(typeof(DBMModuleNames), moduleNr);
+                string strModuleName = Enum.GetName(typeof(DBMModuleNames), moduleName);
 
-                EventLogEntryType elent = EventLogEntryType.Information;
+                EventLogEntryType entryType = EventLogEntryType.Information;
 
-                switch ((int)severityType)
+                switch (severityType)
                 {
-                    case (int)SyslogSeverityTypes.Emergency: elent = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Alert: elent = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Critical: elent = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Error: elent = EventLogEntryType.Error; break;
-                    case (int)SyslogSeverityTypes.Warning: elent = EventLogEntryType.Warning; break;
-                    case (int)SyslogSeverityTypes.Notice: elent = EventLogEntryType.Warning; break;
-                    case (int)SyslogSeverityTypes.Info: elent = EventLogEntryType.Information; break;
-                    case (int)SyslogSeverityTypes.Debug: elent = EventLogEntryType.Information; break;
+                    case SyslogSeverityTypes.Emergency: entryType = EventLogEntryType.Error; break;
+                    case SyslogSeverityTypes.Alert: entryType = EventLogEntryType.Error; break;
+                    case SyslogSeverityTypes.Critical: entryType = EventLogEntryType.Error; break;
+                    case SyslogSeverityTypes.Error: entryType = EventLogEntryType.Error; break;
+                    case SyslogSeverityTypes.Warning: entryType = EventLogEntryType.Warning; break;
+                    case SyslogSeverityTypes.Notice: entryType = EventLogEntryType.Warning; break;
+                    case SyslogSeverityTypes.Info: entryType = EventLogEntryType.Information; break;
+                    case SyslogSeverityTypes.Debug: entryType = EventLogEntryType.Information; break;
                 }
                 
-                EventLog.WriteEntry(sSource, strSeverityType + " in module " + strModuleNr + ": " + logMsg, elent);
+                EventLog.WriteEntry(sSource, strSeverityType + " in module " + strModuleName + ": " + logMsg, entryType);
             }
         }
 
