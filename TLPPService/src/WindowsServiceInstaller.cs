@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.Configuration.Install;
 using System.ServiceProcess;
 
-namespace NewqwerSer
+namespace TLPPService
 {
     [RunInstaller(true)]
     public class WindowsServiceInstaller : Installer
