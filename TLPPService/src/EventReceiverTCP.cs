@@ -27,7 +27,7 @@ namespace TLPPService
             try
             {
 
-                // c: Similar with using TCP IOCP
+                // Similar with using TCP IOCP
                 IPEndPoint ipEP = new IPEndPoint(TLPPProperties.InterfaceBindTo, TLPPProperties.TLPPtcpReceiverPort);
                 ServerData = new TcpListener(ipEP);
                 ServerData.Start();
@@ -36,10 +36,10 @@ namespace TLPPService
                 Thread threadServerData = new Thread(RunServerMessageTCPListener);
                 threadServerData.Start();
 
-                // g: log if syslog server is startet
+                // log if syslog server is startet
                 Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TLPPModuleNames.EventReceiverTCP, "Tcp listener startet on tcp port " + Convert.ToString(TLPPProperties.TLPPtcpReceiverPort));
 
-                // e: Generate self signed cert, if no certificate was generated before
+                // Generate self signed cert, if no certificate was generated before
                 if (TLPPProperties.TLPPtcpTLSCertSelfSigned)
                 {
                     CertificateSubs.generateSelfSignedCertificate();
@@ -47,13 +47,13 @@ namespace TLPPService
 
                 isRunningThreadEventReceiverClient = true;
 
-                // c: In loop until service kill thread, not like the old ThreadPool open new senddata thread for each just incomming message                  
+                // In loop until service kill thread, not like the old ThreadPool open new senddata thread for each just incomming message                  
                 while (!StopThreadEventReceiverClient)
                 {
                         System.Threading.Thread.Sleep(500);
                 }
 
-                // b: stop and wait until all communication between the server and all client is stopped
+                // stop and wait until all communication between the server and all client is stopped
                 threadServerData.Abort();
 
                 foreach (EventReceiverTCPTask task in threadsData)
@@ -73,7 +73,7 @@ namespace TLPPService
             isRunningThreadEventReceiverClient = false;
         }
 
-        // f server listen thread
+        // server listen thread
         public void RunServerMessageTCPListener()
         {
             while (true)

@@ -19,14 +19,14 @@ namespace TLPPService
         {
             try
             {
-                // a: Start UDP listen
+                // Start UDP listen
                 IPEndPoint ipEP = new IPEndPoint(TLPPProperties.InterfaceBindTo, TLPPProperties.TLPPupdReceiverPort);
                 UdpClient udpClient = new UdpClient(ipEP);
 
-                // a: Establish endpoint for IP and port info about received message
+                // Establish endpoint for IP and port info about received message
                 IPEndPoint senderipEP = new IPEndPoint(IPAddress.Any, 0);
 
-                // a: Set timeout for evaluating is called thread should stop
+                // Set timeout for evaluating is called thread should stop
                 Socket s = udpClient.Client;
                 s.ReceiveTimeout = 500;
 
@@ -34,20 +34,20 @@ namespace TLPPService
 
                 TLPPProperties.TLPPStatictics.TLPPEventsReceivedLastMin = 0;
 
-                // g: log if syslog server is startet
+                // log if syslog server is startet
                 Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TLPPModuleNames.EventReceiverUDP, "Udp listener startet on udp port " + Convert.ToString(TLPPProperties.TLPPupdReceiverPort));
 
                 // via thread message loop
                 while (!StopThreadEventReceiverClient)
                 {
-                                // d: Check for message to listen on loop
+                                // Check for message to listen on loop
                                 try
                                 {
                                     byte[] rec = udpClient.Receive(ref senderipEP);
 
                                     if (rec.Length > 0)
                                     {
-                                        // g: concatenate message should be removed from end and separated in messages at each "\n" as final sign in function processIncomingMessage
+                                        // concatenate message should be removed from end and separated in messages at each "\n" as final sign in function processIncomingMessage
                                         string returnData = processIncomingMessage.ByteToStringUTF8(rec, rec.Length).Trim('\n');
                                         foreach (string message in returnData.Split('\n'))
                                         {
@@ -57,7 +57,7 @@ namespace TLPPService
                                 }
                                 catch (SocketException e)
                                 {
-                                    // d: Error with other than timeout detected, send command
+                                    // Error with other than timeout detected, send command
                                     if (e.ErrorCode != 10060)
                                     {
                                         Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TLPPModuleNames.EventReceiverUDP, "Error in udp listener, retry to establish udp listener in 30 sec.! " + e.ToString());

@@ -40,7 +40,7 @@ namespace TLPPService
 
         public static void logToDatabase(SyslogSeverityTypes severityType, TLPPModuleNames moduleNr, string logMsg)
         {
-            // h: Check if number of events are not too high to debug it from TLPPServices itself
+            // Check if number of events are not too high to debug it from TLPPServices itself
             TLPPProperties.LogErrorCountToDBPerMinute++;
             int thresholdSevMessagesDB = (TLPPProperties.DebugLevelToDatabase + 1) * 75;
             if (TLPPProperties.LogErrorCountToDBPerMinute == (thresholdSevMessagesDB))
@@ -51,7 +51,7 @@ namespace TLPPService
                         EventLogEntryType.Error);
             }
 
-            // b: if /DebugToDatabase, write event to cyclicBufferErrorMessages and send it to TLPPService/TM to store in in database
+            // if /DebugToDatabase, write event to cyclicBufferErrorMessages and send it to TLPPService/TM to store in in database
             if (TLPPProperties.LogErrorCountToDBPerMinute <= thresholdSevMessagesDB)
             {
                 if (TLPPProperties.ErrorMessagesBuffer.Count < 8192)
@@ -69,7 +69,7 @@ namespace TLPPService
 
         private static void logToEventLog(SyslogSeverityTypes severityType, TLPPModuleNames moduleNr, string logMsg)
         {
-            // h: Check if number of events are not too high to debug it from TLPPServices itself
+            // Check if number of events are not too high to debug it from TLPPServices itself
             TLPPProperties.LogErrorCountToEventLogPerMinute++;
             int thresholdSevMessagesEventLog = (TLPPProperties.DebugLevelToEventLog + 1) * 75;
             if (TLPPProperties.LogErrorCountToEventLogPerMinute == (thresholdSevMessagesEventLog))
@@ -80,7 +80,7 @@ namespace TLPPService
                         EventLogEntryType.Warning);
             }
 
-            // d: if /DebugToEventLog, print message to event log
+            // if /DebugToEventLog, print message to event log
             if (TLPPProperties.LogErrorCountToEventLogPerMinute <= thresholdSevMessagesEventLog)
             {
                 string severityTypeStr = Enum.GetName(typeof(SyslogSeverityTypes), severityType);
@@ -157,12 +157,12 @@ namespace TLPPService
             Common = 0,
 
             /// <summary>
-            /// d: Client establishing config connection
+            /// Client establishing config connection
             /// </summary>
             ConfigNetworkClient = 1,
 
             /// <summary>
-            /// d: Client establishing data connection
+            /// Client establishing data connection
             /// </summary>
             DataNetworkClient = 2,
 
@@ -172,7 +172,7 @@ namespace TLPPService
             DESEncryption = 3,
 
             /// <summary>
-            /// d: Client listening to incomming messages via UDP port
+            /// Client listening to incomming messages via UDP port
             /// </summary>
             EventReceiverUDP = 4,
 
@@ -182,7 +182,7 @@ namespace TLPPService
             FilterLanguage = 5,
 
             /// <summary>
-            /// d: Filter Threads part
+            /// Filter Threads part
             /// </summary>
             FilterThreads = 6,
 
@@ -227,7 +227,7 @@ namespace TLPPService
             WindowsServiceInstaller = 14,
 
             /// <summary>
-            /// d: Client listening to incomming messages via TCP (IOCP) port
+            /// Client listening to incomming messages via TCP (IOCP) port
             /// </summary>
             EventReceiverTCP = 15,
 

@@ -11,17 +11,17 @@ namespace TLPPService
         private static int incomingEventBufferOverflowCount = 0;
         public static void processIncomingMsg(string stringMsg, string ipEndpoint)
         {
-            // d: Analyse incomming message and store it in message receive buffer_
+            // Analyse incomming message and store it in message receive buffer_
             Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TLPPModuleNames.ProcessIncomingMessage, "Analyse incomming message and store it in the message receive buffer. " + stringMsg + " from " + ipEndpoint);
 
-            // b: remove TABs to avoid problems with CSV logs
+            // remove TABs to avoid problems with CSV logs
             stringMsg = stringMsg.Replace('\t', ' ');
 
             byte facility = 0, severity = 0, rfc5424 = 0;
 
             try
             {
-                // b: parse severity and facility by RFC 3164 and RFC 5434
+                // parse severity and facility by RFC 3164 and RFC 5434
                 int iPosStart = stringMsg.IndexOf("<");
                 int iPosEnd = stringMsg.IndexOf(">");
                 Byte priority = Byte.Parse(stringMsg.Substring(iPosStart + 1, iPosEnd - iPosStart - 1));
@@ -35,7 +35,7 @@ namespace TLPPService
             {
             }
 
-            // b: detect format: RFC5424forced or RFC5424auto and message type is 5424
+            // detect format: RFC5424forced or RFC5424auto and message type is 5424
             if ((TLPPProperties.TLPPSyslogFormatAuto && rfc5424 == 1) || TLPPProperties.TLPPSyslogFormatRfc5424only)
             {                
                 // 5424: ID TIMESTAMP HOSTNAME TAG META ORIGIN MSG
@@ -153,7 +153,7 @@ namespace TLPPService
                 else
                 {
                     incomingEventBufferOverflowCount++;
-                    // f: message buffer is full, wait until it is EmptyBuffer
+                    // message buffer is full, wait until it is EmptyBuffer
                     if (incomingEventBufferOverflowCount == 1)
                     {
                         Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TLPPModuleNames.ProcessIncomingMessage,
@@ -201,12 +201,12 @@ namespace TLPPService
             int j = TLPPProperties.DNSNamesCacheIndex.Count;
             TLPPProperties.DNSNamesCacheIndex.Add(j, ip);                    
 
-            // f: create host cache entry
+            // create host cache entry
             TLPPProperties.DNSNamesInfo[j] = new DefinitionHostInfoList.HostInfoObject();
             TLPPProperties.DNSNamesInfo[j].HostName = ip;
             TLPPProperties.DNSNamesInfo[j].DNSName = ip;
 
-            // f: create DNS name    
+            // create DNS name    
             try
             {
                 TLPPProperties.DNSNamesInfo[j].HostName = System.Net.Dns.GetHostEntry(ip).HostName;
