@@ -315,7 +315,7 @@ namespace TLPPService
 		// run levels as goUpToRunLevel describes them
 		public static class RunLevel
 		{
-			public const short LossyStartup = 0;
+			public const short Stopped = 0;
 			public const short GettingTLPPConfig = 3;
 		}
 
