@@ -84,7 +84,7 @@ namespace TLPPService
                 else
                 {
                     Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TLPPModuleNames.DataNetworkClient, "Error: Connetion to TM was not possible (Data Session).");
-                    TLPP.requestedRunLevelDown(0);
+                    TLPP.requestedRunLevelDown(TLPP.RunLevel.Stopped);
                     TLPPProperties.eventRescueMode = true;
 
                 }
@@ -271,7 +271,7 @@ namespace TLPPService
                 Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TLPPModuleNames.DataNetworkClient, "Error - no heardbeat from TM.");
                 TLPPProperties.lostDataConnectionToTM = true;
                 TLPPProperties.eventRescueMode = true;
-                TLPP.requestedRunLevelDown(0);
+                TLPP.requestedRunLevelDown(TLPP.RunLevel.Stopped);
             }   
 
         }

@@ -68,7 +68,7 @@ namespace TLPPService
             catch (Exception ex)
             {
                 Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TLPPModuleNames.EventReceiverTCP, "Error in tcp listener, closing port now! " + ex.Message);
-                TLPP.requestedRunLevelDown(3);
+                TLPP.requestedRunLevelDown(TLPP.RunLevel.GettingTLPPConfig);
             }
             isRunningThreadEventReceiverClient = false;
         }

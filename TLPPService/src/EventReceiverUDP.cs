@@ -77,7 +77,7 @@ namespace TLPPService
             catch (Exception ex)
             {
                 Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TLPPModuleNames.EventReceiverUDP, "Error in udp listener, closing port/thread now! " + ex.Message);
-                TLPP.requestedRunLevelDown(3);
+                TLPP.requestedRunLevelDown(TLPP.RunLevel.GettingTLPPConfig);
 
             }
             isRunningThreadEventReceiverClient = false;

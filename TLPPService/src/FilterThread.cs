@@ -68,7 +68,7 @@ namespace TLPPService
                                 {
                                     TLPPProperties.eventRescueMode = true;
                                     System.Threading.Thread.Sleep(1000);
-                                    TLPP.requestedRunLevelDown(0);
+                                    TLPP.requestedRunLevelDown(TLPP.RunLevel.Stopped);
                                 }
                                 else
                                 {

@@ -136,7 +136,7 @@ namespace TLPPService
 			Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.TLPPModuleNames.TLPP, "TLPP shutdown requested.");
 			TLPPServiceStopRequest = true;
 			Thread.Sleep(1000);
-			goDownToRunLevel(0);
+			goDownToRunLevel(RunLevel.Stopped);
 			Thread.Sleep(2000);
 			try
 			{
@@ -180,7 +180,7 @@ namespace TLPPService
 
 				if (TLPPServiceStopRequest)
 				{
-					goDownToRunLevel(0);
+					goDownToRunLevel(RunLevel.Stopped);
 				}
 
 				for (int i=0; i<120; i++)
