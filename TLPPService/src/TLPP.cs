@@ -206,7 +206,7 @@ namespace TLPPService
 			
 			try
 			{
-				TLPPProperties.TMDestinationIP = IPAddress.Parse((string)ConfigurationSettings.AppSettings["TMDestinationIP"]);
+				TLPPProperties.TMDestinationIP = IPAddress.Parse(ConfigurationSettings.AppSettings["TMDestinationIP"]);
 				TLPPProperties.TMConfigPort = Convert.ToInt32(ConfigurationSettings.AppSettings["TMConfigPort"]);
 
 				TLPPProperties.TLPPId = Convert.ToInt32(ConfigurationSettings.AppSettings["TLPPId"]);

@@ -104,7 +104,7 @@ namespace TLPPService
                         "" /*Message 5424 timestamp*/, msgMsg /*Log message*/, metaTime /*Modified RFC5454 timestamp*/,
                         metaOrigin /*Modified RFC5454 origin*/, metaMeta /*Modified RFC5454 meta*/, metaTag /*Modified RFC5454 custom tags*/, "" /*Status code (tld7.8)*/, "" /*Category name lua file (tld7.8)*/, 
                         0 /*number of threat ups (tld7.8)*/, 0 /*processing time (tld7.8)*/, 
-                        (byte)0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12), 
+                        0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12), 
                         "", "", 0));
                     return; // stored as rfc5424
                 }
@@ -117,7 +117,7 @@ namespace TLPPService
                         stringMsg /*Log message*/, "" /*Modified RFC5454 timestamp*/,
                         "" /*Modified RFC5454 origin*/, "" /*Modified RFC5454 meta*/, "" /*Modified RFC5454 custom tags*/, "" /*Status code (tld7.8)*/, "" /*Category name lua file (tld7.8)*/, 
                         0 /*number of threat ups (tld7.8)*/, 0 /*processing time (tld7.8)*/, 
-                        (byte)0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
+                        0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
                         "", "", 0
                         ));
                     return; // stored as unstructured message
@@ -132,7 +132,7 @@ namespace TLPPService
                     stringMsg /*Log message*/, "" /*Modified RFC5454 timestamp*/,
                     "" /*Modified RFC5454 origin*/, "" /*Modified RFC5454 meta*/, "" /*Modified RFC5454 custom tags*/, "" /*Status code (tld7.8)*/, "" /*Category name lua file (tld7.8)*/, 
                     0 /*number of threat ups (tld7.8)*/, 0 /*processing time (tld7.8)*/, 
-                    (byte)0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
+                    0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
                      "", "", 0
                     ));
 
