@@ -100,11 +100,11 @@ namespace TLPPService
                     }
 
                     storeEventInIncomingEventBuffer(new DefinitionEventMessageList.EventMessageObject  (
-                        timeStamp /*Timestamp*/, facility /*Facility*/, severity /*Severity*/, 1 /*RCF5424*/, hostName /*Host*/, appName /*Application*/, procId /*Systolic*/, msgId /*Message ID*/,
-                        "" /*Message 5424 timestamp*/, msgMsg /*Log message*/, metaTime /*Modified RFC5454 timestamp*/,
-                        metaOrigin /*Modified RFC5454 origin*/, metaMeta /*Modified RFC5454 meta*/, metaTag /*Modified RFC5454 custom tags*/, "" /*Status code (tld7.8)*/, "" /*Category name lua file (tld7.8)*/, 
-                        0 /*number of threat ups (tld7.8)*/, 0 /*processing time (tld7.8)*/, 
-                        0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12), 
+                        timeStamp /*Timestamp*/, facility /*Facility*/, severity /*Severity*/, 1 /*RCF5424*/, hostName /*Host*/, appName /*Application*/, procId /*Process ID*/, msgId /*Message ID*/,
+                        "" /*User*/, msgMsg /*Log message*/, metaTime /*Modified RFC5454 timestamp*/,
+                        metaOrigin /*Modified RFC5454 origin*/, metaMeta /*Modified RFC5454 meta*/, metaTag /*Modified RFC5454 custom tags*/, "" /*URL*/, "" /*Firewall event*/, 
+                        0 /*Firewall source IP*/, 0 /*Firewall source port*/, 
+                        0 /*Firewall protocol*/, 0 /*Firewall destination IP*/, 0 /*Firewall destination port*/, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12), 
                         "", "", 0));
                     return; // stored as rfc5424
                 }
@@ -113,11 +113,11 @@ namespace TLPPService
                     // store without header, because perhabs not parsable syslog, so message part of complete message
                     storeEventInIncomingEventBuffer(new DefinitionEventMessageList.EventMessageObject(
                         DateTime.UtcNow /*UTOccurr*/, facility /*Facility*/, severity /*Severity*/, 0 /*RCF5424*/, 
-                        returnDNSNameFromIP(ipEndpoint) /*IP*/, "-" /*Host*/, "-" /*Application*/, "-" /*Systolic*/, "" /*Message ID*/,
+                        returnDNSNameFromIP(ipEndpoint) /*Host*/, "-" /*Application*/, "-" /*Process ID*/, "-" /*Message ID*/, "" /*User*/,
                         stringMsg /*Log message*/, "" /*Modified RFC5454 timestamp*/,
-                        "" /*Modified RFC5454 origin*/, "" /*Modified RFC5454 meta*/, "" /*Modified RFC5454 custom tags*/, "" /*Status code (tld7.8)*/, "" /*Category name lua file (tld7.8)*/, 
-                        0 /*number of threat ups (tld7.8)*/, 0 /*processing time (tld7.8)*/, 
-                        0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
+                        "" /*Modified RFC5454 origin*/, "" /*Modified RFC5454 meta*/, "" /*Modified RFC5454 custom tags*/, "" /*URL*/, "" /*Firewall event*/, 
+                        0 /*Firewall source IP*/, 0 /*Firewall source port*/, 
+                        0 /*Firewall protocol*/, 0 /*Firewall destination IP*/, 0 /*Firewall destination port*/, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
                         "", "", 0
                         ));
                     return; // stored as unstructured message
@@ -128,11 +128,11 @@ namespace TLPPService
                 // store message, keep it as complete message due to backward compatibility
                 storeEventInIncomingEventBuffer(new DefinitionEventMessageList.EventMessageObject(
                     DateTime.UtcNow /*UTOccurr*/, facility /*Facility*/, severity /*Severity*/, 0 /*RCF5424*/,
-                    returnDNSNameFromIP(ipEndpoint) /*IP*/, "" /*Host*/, "" /*Application*/, "" /*Systolic*/, "" /*Message ID*/,
+                    returnDNSNameFromIP(ipEndpoint) /*Host*/, "" /*Application*/, "" /*Process ID*/, "" /*Message ID*/, "" /*User*/,
                     stringMsg /*Log message*/, "" /*Modified RFC5454 timestamp*/,
-                    "" /*Modified RFC5454 origin*/, "" /*Modified RFC5454 meta*/, "" /*Modified RFC5454 custom tags*/, "" /*Status code (tld7.8)*/, "" /*Category name lua file (tld7.8)*/, 
-                    0 /*number of threat ups (tld7.8)*/, 0 /*processing time (tld7.8)*/, 
-                    0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
+                    "" /*Modified RFC5454 origin*/, "" /*Modified RFC5454 meta*/, "" /*Modified RFC5454 custom tags*/, "" /*URL*/, "" /*Firewall event*/, 
+                    0 /*Firewall source IP*/, 0 /*Firewall source port*/, 
+                    0 /*Firewall protocol*/, 0 /*Firewall destination IP*/, 0 /*Firewall destination port*/, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
                      "", "", 0
                     ));
 
