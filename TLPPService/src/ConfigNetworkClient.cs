@@ -270,9 +270,9 @@ namespace TLPPService
             {
                 byte[] sendBytes;
                 
-                String temp = "FLTR:" + TLPPProperties.TLPPId.ToString() + "," + TLPPProperties.receivedLastFilterDef.ToString();
-                sendBytes = Common.StringToByte(temp);
-                this.nwDataStream.Write(sendBytes, 0, (temp.Length));
+                String request = "FLTR:" + TLPPProperties.TLPPId.ToString() + "," + TLPPProperties.receivedLastFilterDef.ToString();
+                sendBytes = Common.StringToByte(request);
+                this.nwDataStream.Write(sendBytes, 0, (request.Length));
                 this.nwDataStream.Flush();
 
                 sendBytes = new byte[this.configClientTCPClient.ReceiveBufferSize];

@@ -190,8 +190,8 @@ namespace TLPPService
 
                 buffer = new byte[32];
 
-                int i = nwDataStream.Read(buffer, 0, buffer.Length);
-                string controlToken = Common.ByteToString(buffer, i);
+                int bytecount = nwDataStream.Read(buffer, 0, buffer.Length);
+                string controlToken = Common.ByteToString(buffer, bytecount);
                 buffer = null;
 
                 if (controlToken.StartsWith("EVOK:"))

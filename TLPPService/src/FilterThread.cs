@@ -22,7 +22,7 @@ namespace TLPPService
         //------------------------------------------------------------------------------------
         public void startThreadFilterLoop()
         {
-            bool isTrue = true;
+            bool passesFilter = true;
             Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TLPPModuleNames.FilterThreads, "Detailed event filter thread started ...");
 
             isRunningThreadEventFilter = true;
@@ -34,7 +34,7 @@ namespace TLPPService
                     {
                         DefinitionEventMessageList.EventMessageObject msg = TLPPProperties.IncomingEventBuffer.GetMessage();
 
-                        isTrue = true;
+                        passesFilter = true;
                         if (TLPPProperties.TLPPFilterDetailsObject.Length > 0)
                         {
                             bool[] FilterReturnObject = new bool[TLPPProperties.TLPPFilterDetailsObject.Length];
@@ -47,10 +47,10 @@ namespace TLPPService
                                     FilterAndOR[i] = TLPPProperties.TLPPFilterDetailsObject[i].FilterDetailsAnd;
                                 }
                             }
-                            isTrue = checkBooleanChain(FilterReturnObject, FilterAndOR);
+                            passesFilter = checkBooleanChain(FilterReturnObject, FilterAndOR);
                         }
 
-                        if (isTrue)
+                        if (passesFilter)
                         {
                             if (TLPPProperties.OutgoingEventBuffer.Count < 16384)
                             {

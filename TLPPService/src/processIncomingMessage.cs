@@ -218,13 +218,13 @@ namespace TLPPService
             }
         }
 
-        private static bool findBrakets(string s, int pos, ref int sb, ref int eb)
+        private static bool findBrakets(string s, int pos, ref int startBracket, ref int endBracket)
         {
             try
             {
-                sb = s.IndexOf('[', pos);
-                eb = s.IndexOf(']', sb);
-                if (sb > 0 && eb > 0 && sb < eb)
+                startBracket = s.IndexOf('[', pos);
+                endBracket = s.IndexOf(']', startBracket);
+                if (startBracket > 0 && endBracket > 0 && startBracket < endBracket)
                 {
                     return true;
                 }
