@@ -7,11 +7,11 @@ namespace TLPPService
 {
     public class DESEncryption
     {
-        private static readonly Aes des;
+        private static readonly Aes aes;
 
         static DESEncryption()
         {
-            des = Aes.Create();
+            aes = Aes.Create();
         }
 
         public static byte[] Decrypt(byte[] dataToDecrypt, byte[] key)
@@ -20,7 +20,7 @@ namespace TLPPService
             byte[] passBytes = key;
             PasswordDeriveBytes secret = new PasswordDeriveBytes(key, passBytes);
 
-            ICryptoTransform decryptor = des.CreateDecryptor(secret.GetBytes(32), secret.GetBytes(16));
+            ICryptoTransform decryptor = aes.CreateDecryptor(secret.GetBytes(32), secret.GetBytes(16));
             MemoryStream memStreamIn = new MemoryStream(originalBuffer);
             CryptoStream decStream = new CryptoStream(memStreamIn, decryptor, CryptoStreamMode.Read);
 
@@ -42,7 +42,7 @@ namespace TLPPService
             byte[] passBytes = key;
             PasswordDeriveBytes secret = new PasswordDeriveBytes(key, passBytes);
 
-            ICryptoTransform encryptor = des.CreateEncryptor(secret.GetBytes(32), secret.GetBytes(16));
+            ICryptoTransform encryptor = aes.CreateEncryptor(secret.GetBytes(32), secret.GetBytes(16));
             MemoryStream memStreamOut = new MemoryStream();
             CryptoStream encStream = new CryptoStream(memStreamOut, encryptor, CryptoStreamMode.Write);
 
