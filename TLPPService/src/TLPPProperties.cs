@@ -83,7 +83,7 @@ namespace TLPPService
         {
             XmlDocument document = new XmlDocument();
             document.AppendChild(document.CreateNode(XmlNodeType.XmlDeclaration, "", ""));
-            XmlElement element = document.CreateElement("TLPP_Authentication");
+            XmlElement rootElement = document.CreateElement("TLPP_Authentication");
             string[,] values = {
                 { "IPAddress", Convert.ToString(LocalIP) },
                 { "TLPPID", TLPPId.ToString() },
@@ -91,11 +91,11 @@ namespace TLPPService
                 { "TimeStamp", DateTime.UtcNow.ToString() } };
             for (int i = 0; i < values.GetLength(0); i++)
             {
-                XmlElement element2 = document.CreateElement(values[i, 0]);
-                element2.AppendChild(document.CreateCDataSection(values[i, 1]));
-                element.AppendChild(element2);
+                XmlElement valueElement = document.CreateElement(values[i, 0]);
+                valueElement.AppendChild(document.CreateCDataSection(values[i, 1]));
+                rootElement.AppendChild(valueElement);
             }
-            document.AppendChild(element);
+            document.AppendChild(rootElement);
             return document.InnerXml;
         }
 
