@@ -136,7 +136,7 @@ namespace TLPPService
 			Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.TLPPModuleNames.TLPP, "TLPP shutdown requested.");
 			TLPPServiceStopRequest = true;
 			Thread.Sleep(1000);
-			goDownToRunLevel(0);
+			goDownToRunLevel(RunLevel.Stopped);
 			Thread.Sleep(2000);
 			try
 			{
@@ -180,7 +180,7 @@ namespace TLPPService
 
 				if (TLPPServiceStopRequest)
 				{
-					goDownToRunLevel(0);
+					goDownToRunLevel(RunLevel.Stopped);
 				}
 
 				for (int i=0; i<120; i++)
@@ -206,7 +206,7 @@ namespace TLPPService
 			
 			try
 			{
-				TLPPProperties.TMDestinationIP = IPAddress.Parse((string)ConfigurationSettings.AppSettings["TMDestinationIP"]);
+				TLPPProperties.TMDestinationIP = IPAddress.Parse(ConfigurationSettings.AppSettings["TMDestinationIP"]);
 				TLPPProperties.TMConfigPort = Convert.ToInt32(ConfigurationSettings.AppSettings["TMConfigPort"]);
 
 				TLPPProperties.TLPPId = Convert.ToInt32(ConfigurationSettings.AppSettings["TLPPId"]);
@@ -315,7 +315,7 @@ namespace TLPPService
 		// run levels as goUpToRunLevel describes them
 		public static class RunLevel
 		{
-			public const short LossyStartup = 0;
+			public const short Stopped = 0;
 			public const short GettingTLPPConfig = 3;
 		}
 

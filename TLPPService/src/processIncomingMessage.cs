@@ -11,17 +11,17 @@ namespace TLPPService
         private static int incomingEventBufferOverflowCount = 0;
         public static void processIncomingMsg(string stringMsg, string ipEndpoint)
         {
-            // d: Analyse incomming message and store it in message receive buffer_
+            // Analyse incomming message and store it in message receive buffer_
             Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TLPPModuleNames.ProcessIncomingMessage, "Analyse incomming message and store it in the message receive buffer. " + stringMsg + " from " + ipEndpoint);
 
-            // b: remove TABs to avoid problems with CSV logs
+            // remove TABs to avoid problems with CSV logs
             stringMsg = stringMsg.Replace('\t', ' ');
 
             byte facility = 0, severity = 0, rfc5424 = 0;
 
             try
             {
-                // b: parse severity and facility by RFC 3164 and RFC 5434
+                // parse severity and facility by RFC 3164 and RFC 5434
                 int iPosStart = stringMsg.IndexOf("<");
                 int iPosEnd = stringMsg.IndexOf(">");
                 Byte priority = Byte.Parse(stringMsg.Substring(iPosStart + 1, iPosEnd - iPosStart - 1));
@@ -35,7 +35,7 @@ namespace TLPPService
             {
             }
 
-            // b: detect format: RFC5424forced or RFC5424auto and message type is 5424
+            // detect format: RFC5424forced or RFC5424auto and message type is 5424
             if ((TLPPProperties.TLPPSyslogFormatAuto && rfc5424 == 1) || TLPPProperties.TLPPSyslogFormatRfc5424only)
             {                
                 // 5424: ID TIMESTAMP HOSTNAME TAG META ORIGIN MSG
@@ -100,11 +100,11 @@ namespace TLPPService
                     }
 
                     storeEventInIncomingEventBuffer(new DefinitionEventMessageList.EventMessageObject  (
-                        timeStamp /*Timestamp*/, facility /*Facility*/, severity /*Severity*/, 1 /*RCF5424*/, hostName /*Host*/, appName /*Application*/, procId /*Systolic*/, msgId /*Message ID*/,
-                        "" /*Message 5424 timestamp*/, msgMsg /*Log message*/, metaTime /*Modified RFC5454 timestamp*/,
-                        metaOrigin /*Modified RFC5454 origin*/, metaMeta /*Modified RFC5454 meta*/, metaTag /*Modified RFC5454 custom tags*/, "" /*Status code (tld7.8)*/, "" /*Category name lua file (tld7.8)*/, 
-                        0 /*number of threat ups (tld7.8)*/, 0 /*processing time (tld7.8)*/, 
-                        (byte)0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12), 
+                        timeStamp /*Timestamp*/, facility /*Facility*/, severity /*Severity*/, 1 /*RCF5424*/, hostName /*Host*/, appName /*Application*/, procId /*Process ID*/, msgId /*Message ID*/,
+                        "" /*User*/, msgMsg /*Log message*/, metaTime /*Modified RFC5454 timestamp*/,
+                        metaOrigin /*Modified RFC5454 origin*/, metaMeta /*Modified RFC5454 meta*/, metaTag /*Modified RFC5454 custom tags*/, "" /*URL*/, "" /*Firewall event*/, 
+                        0 /*Firewall source IP*/, 0 /*Firewall source port*/, 
+                        0 /*Firewall protocol*/, 0 /*Firewall destination IP*/, 0 /*Firewall destination port*/, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12), 
                         "", "", 0));
                     return; // stored as rfc5424
                 }
@@ -113,11 +113,11 @@ namespace TLPPService
                     // store without header, because perhabs not parsable syslog, so message part of complete message
                     storeEventInIncomingEventBuffer(new DefinitionEventMessageList.EventMessageObject(
                         DateTime.UtcNow /*UTOccurr*/, facility /*Facility*/, severity /*Severity*/, 0 /*RCF5424*/, 
-                        returnDNSNameFromIP(ipEndpoint) /*IP*/, "-" /*Host*/, "-" /*Application*/, "-" /*Systolic*/, "" /*Message ID*/,
+                        returnDNSNameFromIP(ipEndpoint) /*Host*/, "-" /*Application*/, "-" /*Process ID*/, "-" /*Message ID*/, "" /*User*/,
                         stringMsg /*Log message*/, "" /*Modified RFC5454 timestamp*/,
-                        "" /*Modified RFC5454 origin*/, "" /*Modified RFC5454 meta*/, "" /*Modified RFC5454 custom tags*/, "" /*Status code (tld7.8)*/, "" /*Category name lua file (tld7.8)*/, 
-                        0 /*number of threat ups (tld7.8)*/, 0 /*processing time (tld7.8)*/, 
-                        (byte)0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
+                        "" /*Modified RFC5454 origin*/, "" /*Modified RFC5454 meta*/, "" /*Modified RFC5454 custom tags*/, "" /*URL*/, "" /*Firewall event*/, 
+                        0 /*Firewall source IP*/, 0 /*Firewall source port*/, 
+                        0 /*Firewall protocol*/, 0 /*Firewall destination IP*/, 0 /*Firewall destination port*/, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
                         "", "", 0
                         ));
                     return; // stored as unstructured message
@@ -128,11 +128,11 @@ namespace TLPPService
                 // store message, keep it as complete message due to backward compatibility
                 storeEventInIncomingEventBuffer(new DefinitionEventMessageList.EventMessageObject(
                     DateTime.UtcNow /*UTOccurr*/, facility /*Facility*/, severity /*Severity*/, 0 /*RCF5424*/,
-                    returnDNSNameFromIP(ipEndpoint) /*IP*/, "" /*Host*/, "" /*Application*/, "" /*Systolic*/, "" /*Message ID*/,
+                    returnDNSNameFromIP(ipEndpoint) /*Host*/, "" /*Application*/, "" /*Process ID*/, "" /*Message ID*/, "" /*User*/,
                     stringMsg /*Log message*/, "" /*Modified RFC5454 timestamp*/,
-                    "" /*Modified RFC5454 origin*/, "" /*Modified RFC5454 meta*/, "" /*Modified RFC5454 custom tags*/, "" /*Status code (tld7.8)*/, "" /*Category name lua file (tld7.8)*/, 
-                    0 /*number of threat ups (tld7.8)*/, 0 /*processing time (tld7.8)*/, 
-                    (byte)0 /*inserted by*/, 0 /* processed by */, 0, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
+                    "" /*Modified RFC5454 origin*/, "" /*Modified RFC5454 meta*/, "" /*Modified RFC5454 custom tags*/, "" /*URL*/, "" /*Firewall event*/, 
+                    0 /*Firewall source IP*/, 0 /*Firewall source port*/, 
+                    0 /*Firewall protocol*/, 0 /*Firewall destination IP*/, 0 /*Firewall destination port*/, TLPPProperties.TLPPId, DateTime.UtcNow.AddMonths(12),
                      "", "", 0
                     ));
 
@@ -153,7 +153,7 @@ namespace TLPPService
                 else
                 {
                     incomingEventBufferOverflowCount++;
-                    // f: message buffer is full, wait until it is EmptyBuffer
+                    // message buffer is full, wait until it is EmptyBuffer
                     if (incomingEventBufferOverflowCount == 1)
                     {
                         Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TLPPModuleNames.ProcessIncomingMessage,
@@ -164,7 +164,7 @@ namespace TLPPService
                     else if (incomingEventBufferOverflowCount >= 10)
                     {
                         // Stop the TLPP!
-                        TLPP.requestedRunLevelDown(0);
+                        TLPP.requestedRunLevelDown(TLPP.RunLevel.Stopped);
                     }
                     else
                     {
@@ -201,12 +201,12 @@ namespace TLPPService
             int j = TLPPProperties.DNSNamesCacheIndex.Count;
             TLPPProperties.DNSNamesCacheIndex.Add(j, ip);                    
 
-            // f: create host cache entry
+            // create host cache entry
             TLPPProperties.DNSNamesInfo[j] = new DefinitionHostInfoList.HostInfoObject();
             TLPPProperties.DNSNamesInfo[j].HostName = ip;
             TLPPProperties.DNSNamesInfo[j].DNSName = ip;
 
-            // f: create DNS name    
+            // create DNS name    
             try
             {
                 TLPPProperties.DNSNamesInfo[j].HostName = System.Net.Dns.GetHostEntry(ip).HostName;
@@ -218,13 +218,13 @@ namespace TLPPService
             }
         }
 
-        private static bool findBrakets(string s, int pos, ref int sb, ref int eb)
+        private static bool findBrakets(string s, int pos, ref int startBracket, ref int endBracket)
         {
             try
             {
-                sb = s.IndexOf('[', pos);
-                eb = s.IndexOf(']', sb);
-                if (sb > 0 && eb > 0 && sb < eb)
+                startBracket = s.IndexOf('[', pos);
+                endBracket = s.IndexOf(']', startBracket);
+                if (startBracket > 0 && endBracket > 0 && startBracket < endBracket)
                 {
                     return true;
                 }
