@@ -2,7 +2,7 @@ using System.Configuration.Install;
 using System.ServiceProcess;
 using System.ComponentModel;
 
-namespace NewqwerSer
+namespace TMService
 {
     [RunInstaller(true)]
     public class WindowsServiceInstaller : Installer
