@@ -92,7 +92,7 @@ namespace TMService
 
         public void ProcessEvents()
         {
-            bool flag = false;
+            bool hashValid = false;
             try
             {
                 if (AppProperties.SaveEventsToDBSQLConnectionSatus)
@@ -104,23 +104,23 @@ namespace TMService
                         {
                             if (message.EventMessageHash == DESEncryption.GetMd5Sum(message.EventHostName + message.EventFacility.ToString() + message.EventLevel.ToString() + message.EventMessage))
                             {
-                                flag = true;
+                                hashValid = true;
                             }
                             else
                             {
-                                flag = false;
+                                hashValid = false;
                                 ActionExecute.actionShowTextInQVP6("Compare", "Emergency", message.EventHostName, message.EventMessage, "Message has invalid hash value! ");
                             }
                         }
                         catch
                         {
-                            flag = false;
+                            hashValid = false;
                             ActionExecute.actionShowTextInQVP6("DESEncryt", "Emergency", message.EventHostName, message.EventMessage, "Message has invalid hash value! ");
                         }
                     }
                     if ((message.EventTLPPNo == 0) || !TLPPGroupFilterIDIndex.ContainsKey(message.EventTLPPNo) || FilterThreads.runMessageAgainFilterObject((int)TLPPGroupFilterIDIndex[message.EventTLPPNo], ref message))
                     {
-                        if (flag)
+                        if (hashValid)
                         {
                             message.EventMessageHash = DESEncryption.GetMd5Sum(message.EventHostName + message.EventFacility.ToString() + message.EventLevel.ToString() + message.EventMessage);
                             if (this.previousChainHash.Length == 0)
@@ -249,47 +249,47 @@ namespace TMService
 
         private void saveMessageInOutgoingRTVBuffer(int RTVsessionID, DefinitionEventMessageList.EventMessageObject msg)
         {
-            DateTime time = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFromDateTime"]) ? DateTime.Parse("2000-01-01 00:00:00") : ((DateTime)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFromDateTime"]);
-            DateTime time2 = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVToDateTime"]) ? DateTime.Parse("2099-12-31 00:00:00") : ((DateTime)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVToDateTime"]);
-            if ((time < DateTime.UtcNow) && (time2 > DateTime.UtcNow))
+            DateTime fromDateTime = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFromDateTime"]) ? DateTime.Parse("2000-01-01 00:00:00") : ((DateTime)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFromDateTime"]);
+            DateTime toDateTime = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVToDateTime"]) ? DateTime.Parse("2099-12-31 00:00:00") : ((DateTime)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVToDateTime"]);
+            if ((fromDateTime < DateTime.UtcNow) && (toDateTime > DateTime.UtcNow))
             {
-                int num = 0;
+                int activeFilterCount = 0;
                 if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails1Active"])
                 {
-                    num++;
+                    activeFilterCount++;
                 }
                 if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails2Active"])
                 {
-                    num++;
+                    activeFilterCount++;
                 }
                 if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails3Active"])
                 {
-                    num++;
+                    activeFilterCount++;
                 }
                 if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails4Active"])
                 {
-                    num++;
+                    activeFilterCount++;
                 }
-                if (num > 0)
+                if (activeFilterCount > 0)
                 {
-                    bool[] filterReturns = new bool[num];
-                    bool[] filterAndOr = new bool[num - 1];
+                    bool[] filterReturns = new bool[activeFilterCount];
+                    bool[] filterAndOr = new bool[activeFilterCount - 1];
                     int index = 0;
                     for (int i = 0; i < 4; i++)
                     {
-                        string str = Convert.ToString((int)(i + 1));
-                        if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str + "Active"])
+                        string filterNumber = Convert.ToString(i + 1);
+                        if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + filterNumber + "Active"])
                         {
-                            if (index < (num - 1))
+                            if (index < (activeFilterCount - 1))
                             {
-                                filterAndOr[index] = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetailsAnd" + str]) || ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetailsAnd" + str]);
+                                filterAndOr[index] = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetailsAnd" + filterNumber]) || ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetailsAnd" + filterNumber]);
                             }
                             while (FilterThreads.filterLangObjRunning)
                             {
                                 Thread.Sleep(50);
                             }
-                            int lStorageID = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str]) ? -1 : ((int)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str]);
-                            filterReturns[index] = FilterThreads.runMessageAgainFilterObject(lStorageID, ref msg);
+                            int filterDefID = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + filterNumber]) ? -1 : ((int)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + filterNumber]);
+                            filterReturns[index] = FilterThreads.runMessageAgainFilterObject(filterDefID, ref msg);
                             index++;
                         }
                     }
@@ -313,29 +313,29 @@ namespace TMService
         {
             if (filterAndOr.Length > 0)
             {
-                bool flag2 = filterReturns[0];
+                bool result = filterReturns[0];
                 for (int i = 0; i < filterAndOr.Length; i++)
                 {
                     if (filterAndOr[i])
                     {
-                        flag2 &= filterReturns[i + 1];
+                        result &= filterReturns[i + 1];
                     }
                     else
                     {
-                        flag2 |= filterReturns[i + 1];
+                        result |= filterReturns[i + 1];
                     }
                 }
-                return flag2;
+                return result;
             }
             return filterReturns[0];
         }
 
         private void insertTMStartupMessage()
         {
-            DefinitionEventMessageList.EventMessageObject obj2 = new DefinitionEventMessageList.EventMessageObject(DateTime.UtcNow, 1, 4, 1, "localhost", "TM-Service", "", "", "System", "Thread Process Events started, ", "", "", "", "", "", "", 0L, 0, 0, 0L, 0, 1, DateTime.UtcNow.AddDays(10.0), "", "", 0);
-            obj2.EventMessageHash = DESEncryption.GetMd5Sum(obj2.EventHostName + obj2.EventFacility.ToString() + obj2.EventLevel.ToString() + obj2.EventMessage);
-            obj2.EventMessageChainHash = "";
-            AppProperties.EventBuffer.AddMessage(obj2);
+            DefinitionEventMessageList.EventMessageObject startupMessage = new DefinitionEventMessageList.EventMessageObject(DateTime.UtcNow, 1, 4, 1, "localhost", "TM-Service", "", "", "System", "Thread Process Events started, ", "", "", "", "", "", "", 0L, 0, 0, 0L, 0, 1, DateTime.UtcNow.AddDays(10.0), "", "", 0);
+            startupMessage.EventMessageHash = DESEncryption.GetMd5Sum(startupMessage.EventHostName + startupMessage.EventFacility.ToString() + startupMessage.EventLevel.ToString() + startupMessage.EventMessage);
+            startupMessage.EventMessageChainHash = "";
+            AppProperties.EventBuffer.AddMessage(startupMessage);
         }
     }
 }
