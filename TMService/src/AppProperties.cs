@@ -669,7 +669,7 @@ namespace TMService
         internal static Hashtable ReadTLPPAuthonticationXml(string stringAuthDetails)
         {
             StringReader input = new StringReader(stringAuthDetails);
-            Hashtable hashtable1 = new Hashtable();
+            Hashtable authDetails = new Hashtable();
             XmlDocument document1 = new XmlDocument();
             XmlTextReader reader = new XmlTextReader(input);
             reader.XmlResolver = null;
@@ -679,23 +679,23 @@ namespace TMService
                 {
                     if (reader.LocalName.Equals("IPAddress"))
                     {
-                        hashtable1.Add("IPAddress", reader.ReadString());
+                        authDetails.Add("IPAddress", reader.ReadString());
                     }
                     else if (reader.LocalName.Equals("TLPPID"))
                     {
-                        hashtable1.Add("TLPPID", reader.ReadString());
+                        authDetails.Add("TLPPID", reader.ReadString());
                     }
                     else if (reader.LocalName.Equals("Password"))
                     {
-                        hashtable1.Add("Password", reader.ReadString());
+                        authDetails.Add("Password", reader.ReadString());
                     }
                     else if (reader.LocalName.Equals("TimeStamp"))
                     {
-                        hashtable1.Add("TimeStamp", reader.ReadString());
+                        authDetails.Add("TimeStamp", reader.ReadString());
                     }
                 }
             }
-            return hashtable1;
+            return authDetails;
         }
 
         internal static string GenerateTLPPInformationXml(DataSet dsTLPPInformation)
@@ -704,118 +704,118 @@ namespace TMService
             XmlNode newChild = document.CreateNode(XmlNodeType.XmlDeclaration, "", "");
             document.AppendChild(newChild);
             XmlElement element = document.CreateElement("TLPP_Information");
-            XmlElement element2 = document.CreateElement("TLPPChangeInTLPPConfig");
+            XmlElement fieldElement = document.CreateElement("TLPPChangeInTLPPConfig");
             XmlCDataSection section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPChangeInTLPPConfig"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPName");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPName");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPName"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPGroup");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPGroup");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPGroup"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPFilterDetails");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPFilterDetails");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPFilterDetails"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPSessionPassword");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPSessionPassword");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPSessionPassword"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPSyslogFormatRfc5424only");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPSyslogFormatRfc5424only");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPSyslogFormatRfc5424only"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPSyslogFormatRfc3164only");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPSyslogFormatRfc3164only");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPSyslogFormatRfc3164only"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPSyslogFormatAuto");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPSyslogFormatAuto");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPSyslogFormatAuto"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPTransmitHashOn");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPTransmitHashOn");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPTransmitHashOn"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPTransmitEncrytionOn");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPTransmitEncrytionOn");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPTransmitEncrytionOn"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPTransmitCompressOn");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPTransmitCompressOn");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPTransmitCompressOn"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPudpActive");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPudpActive");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPudpActive"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPudpReceiverIP");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPudpReceiverIP");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPudpReceiverIP"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPupdReceiverPort");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPupdReceiverPort");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPupdReceiverPort"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPtcpActive");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPtcpActive");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPtcpActive"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPtcpReceiverIP");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPtcpReceiverIP");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPtcpReceiverIP"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPtcpReceiverPort");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPtcpReceiverPort");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPtcpReceiverPort"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPtcpTLSOn");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPtcpTLSOn");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPtcpTLSOn"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPtcpTLSCertLocalMachineStore");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPtcpTLSCertLocalMachineStore");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPtcpTLSCertLocalMachineStore"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPtcpTLSCertSelfSigned");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPtcpTLSCertSelfSigned");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPtcpTLSCertSelfSigned"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPtcpTLSClientCertRequired");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPtcpTLSClientCertRequired");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPtcpTLSClientCertRequired"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPtcpTLSClientCertCheckRevocation");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPtcpTLSClientCertCheckRevocation");
             section = document.CreateCDataSection(MySQLBoolHelper(dsTLPPInformation.Tables[0].Rows[0]["TLPPtcpTLSClientCertCheckRevocation"].ToString()));
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPEventMinAlarm");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPEventMinAlarm");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPEventMinAlarm"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPEventMaxAlarm");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPEventMaxAlarm");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPEventMaxAlarm"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPEventDOSAttack");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPEventDOSAttack");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPEventDOSAttack"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TLPPAutomaticDeletionOffset");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TLPPAutomaticDeletionOffset");
             section = document.CreateCDataSection(dsTLPPInformation.Tables[0].Rows[0]["TLPPAutomaticDeletionOffset"].ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TMEventPort");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TMEventPort");
             section = document.CreateCDataSection(TMEventPort.ToString());
-            element2.AppendChild(section);
-            element.AppendChild(element2);
-            element2 = document.CreateElement("TMSharedSecret");
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
+            fieldElement = document.CreateElement("TMSharedSecret");
             section = document.CreateCDataSection(TMSharedSecret);
-            element2.AppendChild(section);
-            element.AppendChild(element2);
+            fieldElement.AppendChild(section);
+            element.AppendChild(fieldElement);
             document.AppendChild(element);
             return document.InnerXml;
         }
@@ -857,7 +857,7 @@ namespace TMService
 
         internal static object DeserializeBytes(byte[] byteData)
         {
-            object obj2;
+            object deserializedObject;
             bool lockTaken = false;
             try
             {
@@ -865,7 +865,7 @@ namespace TMService
                 BinaryFormatter formatter = new BinaryFormatter();
                 formatter.Binder = new Messages.MessagesBinder();
                 MemoryStream serializationStream = new MemoryStream(byteData);
-                obj2 = formatter.Deserialize(serializationStream);
+                deserializedObject = formatter.Deserialize(serializationStream);
             }
             finally
             {
@@ -874,7 +874,7 @@ namespace TMService
                     Monitor.Exit(byteData);
                 }
             }
-            return obj2;
+            return deserializedObject;
         }
     }
 }
