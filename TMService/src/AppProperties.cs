@@ -670,7 +670,6 @@ namespace TMService
         {
             StringReader input = new StringReader(stringAuthDetails);
             Hashtable authDetails = new Hashtable();
-            XmlDocument document1 = new XmlDocument();
             XmlTextReader reader = new XmlTextReader(input);
             reader.XmlResolver = null;
             while (reader.Read())
@@ -842,7 +841,7 @@ namespace TMService
                 Monitor.Enter(obj, ref lockTaken);
                 BinaryFormatter formatter = new BinaryFormatter();
                 MemoryStream serializationStream = new MemoryStream();
-                formatter.Serialize((Stream) serializationStream, obj);
+                formatter.Serialize(serializationStream, obj);
                 buffer = serializationStream.GetBuffer();
             }
             finally

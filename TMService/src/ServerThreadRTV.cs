@@ -177,17 +177,17 @@ namespace TMService
                                 if (dsTMConfig.Tables[0].Rows.Count == 1)
                                 {
                                     ConfigPasswordStr = (string)dsTMConfig.Tables[0].Rows[0]["TMRTVConfigSessionPW"];
-                                    ConfigPasswordStr = ConfigPasswordStr.Trim((Char)' ');
+                                    ConfigPasswordStr = ConfigPasswordStr.Trim(' ');
 
                                     {
                                         string RequestedStr = Common.GetRequestedString(bytesReceived, bytesReceivedSize);
                                         int CommaPos = RequestedStr.IndexOf(",");
-                                        ClientPasswordStr = RequestedStr.Substring(0, CommaPos).Trim((Char)' ');
+                                        ClientPasswordStr = RequestedStr.Substring(0, CommaPos).Trim(' ');
                                         int CommaPos2 = RequestedStr.IndexOf(",", CommaPos + 1);
                                         try
                                         {
                                             string RequestedMultiStreamStr = RequestedStr.Substring(CommaPos + 1, CommaPos2 - CommaPos - 1);
-                                            if (RequestedMultiStreamStr.Trim((Char)' ') == "on")
+                                            if (RequestedMultiStreamStr.Trim(' ') == "on")
                                             {
                                                 MultiCastStream = true;
                                             }
@@ -197,7 +197,7 @@ namespace TMService
                                         try
                                         {
                                             string SessionIDStr = RequestedStr.Substring(CommaPos2 + 1);
-                                            SessionID = Convert.ToInt16(SessionIDStr.Trim((Char)' '));
+                                            SessionID = Convert.ToInt16(SessionIDStr.Trim(' '));
                                         }
                                         catch { }
                                     }
@@ -219,7 +219,7 @@ namespace TMService
                                         {
                                             sendBytes = Encoding.ASCII.GetBytes("AUOK:" + TMRTVPort.ToString() + "," + remoteEndPoint.Address.ToString());
                                             stream.Write(sendBytes, 0, sendBytes.Length);
-                                            UpdateSessionTable((short)SessionID, true, false, TMRTVPort, TMRTVIPs, TMSessionStatusStr, TMMCStatusStr);
+                                            UpdateSessionTable(SessionID, true, false, TMRTVPort, TMRTVIPs, TMSessionStatusStr, TMMCStatusStr);
                                             StartUPDSenderThread(remoteEndPoint.Address.ToString(), TMRTVPort, false, SessionID);
                                         }
 
@@ -236,7 +236,7 @@ namespace TMService
                                             Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TMModuleNames.ServerThreadRTV, "RTV Auth reply, case new multicast session: AUOK:" + TMRTVPort.ToString() + "," + TMRTVIPs);
                                             sendBytes = Encoding.ASCII.GetBytes("AUOK:" + TMRTVPort.ToString() + "," + TMRTVIPs);
                                             stream.Write(sendBytes, 0, sendBytes.Length);
-                                            UpdateSessionTable((short)SessionID, true, true, TMRTVPort, TMRTVIPs, TMSessionStatusStr, TMMCStatusStr);
+                                            UpdateSessionTable(SessionID, true, true, TMRTVPort, TMRTVIPs, TMSessionStatusStr, TMMCStatusStr);
                                             StartUPDSenderThread(TMRTVIPs, TMRTVPort, true, SessionID);
                                         }
 

@@ -377,23 +377,23 @@ namespace TMService
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPAuthUsername", Convert.ToString(AppProperties.SMTPAuthUsername));
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPAuthPasswort", "*****");
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPServerAdr", Convert.ToString(AppProperties.SMTPServerAdr));
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPServerPort", (int)AppProperties.SMTPServerPort);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPServerPort", AppProperties.SMTPServerPort);
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "Startuptime", Convert.ToString(AppProperties.Startuptime));
 
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMSharedSecret", "*****");
 
                 // the port on which the TM listens for connections 
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMConfigPort", (int)AppProperties.TMConfigPort);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMConfigPort", AppProperties.TMConfigPort);
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMConfigBindToIP", Convert.ToString(AppProperties.TMConfigBindToIP));
 
                 // the port on which the TM listens for connections 
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMEventPort", (int)AppProperties.TMEventPort);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMEventPort", AppProperties.TMEventPort);
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMEventBindToIP", Convert.ToString(AppProperties.TMEventBindToIP));
 
                 // the port on which the TM listens for connections 
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMRTVConfigPort", (int)AppProperties.TMRTVConfigPort);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMRTVConfigPort", AppProperties.TMRTVConfigPort);
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMRTVBindToIP", Convert.ToString(AppProperties.TMRTVBindToIP));
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMRTVAppletPort", (int)AppProperties.TMRTVAppletPort);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMRTVAppletPort", AppProperties.TMRTVAppletPort);
             }
         }
 
