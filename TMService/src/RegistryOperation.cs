@@ -24,32 +24,32 @@ namespace TMService
 
         static public string RetrivedFromRegistry(String baseKey, String key)
         {
-            RegistryKey blah = RegKey.OpenSubKey(baseKey, false);
-            return blah.GetValue(key, null).ToString();
+            RegistryKey registryKey = RegKey.OpenSubKey(baseKey, false);
+            return registryKey.GetValue(key, null).ToString();
         }
 
         static public void SendToRegistryKey(String baseKey, String key, String val)
         {
-            RegistryKey blah = RegKey.OpenSubKey(baseKey, true);
-            blah.SetValue(key, val, RegistryValueKind.String);
+            RegistryKey registryKey = RegKey.OpenSubKey(baseKey, true);
+            registryKey.SetValue(key, val, RegistryValueKind.String);
         }
 
         static public void SendToRegistryKey(String baseKey, String key, int val)
         {
-            RegistryKey blah = RegKey.OpenSubKey(baseKey, true);
-            blah.SetValue(key, val, RegistryValueKind.DWord);
+            RegistryKey registryKey = RegKey.OpenSubKey(baseKey, true);
+            registryKey.SetValue(key, val, RegistryValueKind.DWord);
         }
 
         static public bool testIfKeyExistsAndCreate(String baseKey, String key)
         {
-            RegistryKey blah = RegKey;
-            blah = blah.OpenSubKey(baseKey, true);
-            if (blah != null)
+            RegistryKey registryKey = RegKey;
+            registryKey = registryKey.OpenSubKey(baseKey, true);
+            if (registryKey != null)
             {
                 try
                 {
-                    blah.CreateSubKey(key);
-                    blah.Close();
+                    registryKey.CreateSubKey(key);
+                    registryKey.Close();
                 }
                 catch
                 {
