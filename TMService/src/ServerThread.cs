@@ -71,13 +71,13 @@ namespace TMService
                 networkStream = connection.GetStream();
 
 
-                Assembly a = Assembly.GetExecutingAssembly();
-                AssemblyName an = a.GetName();
-                Version v = an.Version;
+                Assembly assembly = Assembly.GetExecutingAssembly();
+                AssemblyName assemblyName = assembly.GetName();
+                Version version = assemblyName.Version;
 
-                string connectionT = "CONN:" + v.Major.ToString() + "." + v.Minor.ToString();
-                readBuffer = ASCIIEncoding.ASCII.GetBytes(connectionT);
-                networkStream.Write(readBuffer, 0, connectionT.Length);
+                string connectMessage = "CONN:" + version.Major.ToString() + "." + version.Minor.ToString();
+                readBuffer = ASCIIEncoding.ASCII.GetBytes(connectMessage);
+                networkStream.Write(readBuffer, 0, connectMessage.Length);
             }
             catch
             {
@@ -112,8 +112,8 @@ namespace TMService
 
                                 requestedStr = Common.GetRequestedString(readBuffer, bytes);
                                 TLPPAuthenticationXML = AppProperties.ReadTLPPAuthonticationXml(requestedStr);
-                                string tstr = "SELECT * FROM TLPPs WHERE TLPPID = @TLPPID AND TLPPSessionPassword = @Password";
-                                tlppDataSet = FillDataSetWithParameters(tstr,
+                                string authQuery = "SELECT * FROM TLPPs WHERE TLPPID = @TLPPID AND TLPPSessionPassword = @Password";
+                                tlppDataSet = FillDataSetWithParameters(authQuery,
                                     new System.Data.SqlClient.SqlParameter("@TLPPID", Convert.ToString(TLPPAuthenticationXML["TLPPID"])),
                                     new System.Data.SqlClient.SqlParameter("@Password", Convert.ToString(TLPPAuthenticationXML["Password"])));
 
@@ -441,7 +441,7 @@ namespace TMService
         private bool getFilterDetails(int[] filterDetailIDs, bool[] filterDetailsAnds, int _validFilters)
         {
             DataSet FilterDataSet;
-            int ii = 0;
+            int filterObjectIndex = 0;
             int slot = -1;   // index of fid in filterDetailIDs and filterDetailsAnds
 
 
@@ -460,12 +460,12 @@ namespace TMService
                         if (FilterDataSet.Tables[0].Rows.Count == 1)
                         {
                             //create only for the volumne that are actual active
-                            AppProperties.TLPPFilterDetailsObject[ii] = new FilterDetailsObject();
-                            AppProperties.TLPPFilterDetailsObject[ii].FilterDetailsName = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterDetailsName"])) ? "" : (string)FilterDataSet.Tables[0].Rows[0]["FilterDetailsName"];
-                            AppProperties.TLPPFilterDetailsObject[ii].FilterLastChange = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterLastChange"])) ? DateTime.Parse("01/01/2000 00:00:00") : (DateTime)FilterDataSet.Tables[0].Rows[0]["FilterLastChange"];
-                            AppProperties.TLPPFilterDetailsObject[ii].FilterProgCode = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterProgCode"])) ? "" : (string)FilterDataSet.Tables[0].Rows[0]["FilterProgCode"];
-                            AppProperties.TLPPFilterDetailsObject[ii].FilterDetailsAnd = filterDetailsAnds[slot];
-                            ii++;
+                            AppProperties.TLPPFilterDetailsObject[filterObjectIndex] = new FilterDetailsObject();
+                            AppProperties.TLPPFilterDetailsObject[filterObjectIndex].FilterDetailsName = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterDetailsName"])) ? "" : (string)FilterDataSet.Tables[0].Rows[0]["FilterDetailsName"];
+                            AppProperties.TLPPFilterDetailsObject[filterObjectIndex].FilterLastChange = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterLastChange"])) ? DateTime.Parse("01/01/2000 00:00:00") : (DateTime)FilterDataSet.Tables[0].Rows[0]["FilterLastChange"];
+                            AppProperties.TLPPFilterDetailsObject[filterObjectIndex].FilterProgCode = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterProgCode"])) ? "" : (string)FilterDataSet.Tables[0].Rows[0]["FilterProgCode"];
+                            AppProperties.TLPPFilterDetailsObject[filterObjectIndex].FilterDetailsAnd = filterDetailsAnds[slot];
+                            filterObjectIndex++;
                         }
 
                     }
