@@ -418,7 +418,7 @@ namespace TMService
                 Logging.TMModuleNames.Tm,
                 "Run level control requested up from " + currentRunLevel.ToString() + " to " + requestedRunLevel.ToString());
                         
-            String sqlConnectionError;
+            String dbVersion;
             int j;
             while ( (currentRunLevel < requestedRunLevel) && 
                     (!TMServiceStopRequest) && 
@@ -428,10 +428,10 @@ namespace TMService
                 switch (currentRunLevel + 1)
                 {
                     case 1:
-                        sqlConnectionError = Common.testSQLConnection();
-                        if (sqlConnectionError.Length != 0)
+                        dbVersion = Common.testSQLConnection();
+                        if (dbVersion.Length != 0)
                         {
-                            if (checkDatabaseAgaintTMVersion(sqlConnectionError))
+                            if (checkDatabaseAgaintTMVersion(dbVersion))
                             {
                                 if (readProperiesFromDB())
                                 {
@@ -613,12 +613,12 @@ namespace TMService
                         { // first send all events in EventRescueBuffer to DB
                             AppProperties.eventRescueMode = true;
 
-                            int x = 30;
+                            int secondsLeft = 30;
                             while (AppProperties.EventBuffer.Count > 0) 
                             {
                                 Thread.Sleep(1000);
-                                x--;
-                                if (x == 0) break;
+                                secondsLeft--;
+                                if (secondsLeft == 0) break;
                             }
                         }
                         if (runLevelControlEventRescue("stop") == "ok")
@@ -1224,9 +1224,9 @@ namespace TMService
             if (DBVersion.Length != 0)
             {
                 Assembly thisExe = System.Reflection.Assembly.GetExecutingAssembly();
-                System.Reflection.AssemblyName file = thisExe.GetName();
+                System.Reflection.AssemblyName assemblyName = thisExe.GetName();
 
-                Version TMVersion = file.Version;
+                Version TMVersion = assemblyName.Version;
 
 
                 if (DBVersion.StartsWith(TMVersion.Major.ToString() + "." + TMVersion.Minor.ToString() + "."))
