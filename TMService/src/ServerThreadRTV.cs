@@ -28,12 +28,12 @@ namespace TMService
                     }
                     else if (AppProperties.TMRTVBindToIP == "0.0.0.0")
                     {
-                        IPAddress[] desi_ips = Dns.GetHostAddresses(Dns.GetHostName());
-                        foreach (IPAddress dip in desi_ips)
+                        IPAddress[] hostAddresses = Dns.GetHostAddresses(Dns.GetHostName());
+                        foreach (IPAddress hostAddress in hostAddresses)
                         {
-                            if (dip.AddressFamily != AddressFamily.InterNetworkV6)
+                            if (hostAddress.AddressFamily != AddressFamily.InterNetworkV6)
                             {
-                                Common.UpdateTMConfigTMRTVRealIP(dip.ToString());
+                                Common.UpdateTMConfigTMRTVRealIP(hostAddress.ToString());
                                 break;
                             }
                         }
@@ -220,7 +220,7 @@ namespace TMService
                                             sendBytes = Encoding.ASCII.GetBytes("AUOK:" + TMRTVPort.ToString() + "," + remoteEndPoint.Address.ToString());
                                             stream.Write(sendBytes, 0, sendBytes.Length);
                                             UpdateSessionTable(SessionID, true, false, TMRTVPort, TMRTVIPs, TMSessionStatusStr, TMMCStatusStr);
-                                            StartUPDSenderThread(remoteEndPoint.Address.ToString(), TMRTVPort, false, SessionID);
+                                            StartUDPSenderThread(remoteEndPoint.Address.ToString(), TMRTVPort, false, SessionID);
                                         }
 
                                         if (MultiCastStream == false && TMSessionStatus == true) //close connection, only one unicast
@@ -237,7 +237,7 @@ namespace TMService
                                             sendBytes = Encoding.ASCII.GetBytes("AUOK:" + TMRTVPort.ToString() + "," + TMRTVIPs);
                                             stream.Write(sendBytes, 0, sendBytes.Length);
                                             UpdateSessionTable(SessionID, true, true, TMRTVPort, TMRTVIPs, TMSessionStatusStr, TMMCStatusStr);
-                                            StartUPDSenderThread(TMRTVIPs, TMRTVPort, true, SessionID);
+                                            StartUDPSenderThread(TMRTVIPs, TMRTVPort, true, SessionID);
                                         }
 
                                         if (MultiCastStream == true && TMSessionStatus == true)
@@ -275,7 +275,7 @@ namespace TMService
                                 if (AppProperties.RTVConfigBlock[SessionID].Multicast == false) //only for unicast close threads, on multicast keep sender and rtv packages running
                                 {
                                     AppProperties.RTVConfigBlock[SessionID].RTVTimer = -1;
-                                    stopUPDSenderThread();
+                                    stopUDPSenderThread();
                                 }
                                 break;
 
@@ -313,7 +313,7 @@ namespace TMService
             Common.UpdateSessionStatusInTMTable(SessionStatus, MCStatus, FieldSessionStatus, FilesMCStatus);
         }
 
-        private void StartUPDSenderThread(string destiIP, int destiPort, bool multicast, int SID)
+        private void StartUDPSenderThread(string destiIP, int destiPort, bool multicast, int SID)
         {
             threadProcessRTVThreadLoop = new Thread(new ThreadStart(RTVSenderObj.ProcessRTVThreadLoop));
             threadProcessRTVThreadLoop.Name = "ServerThreadRTVUDPSender";
@@ -325,7 +325,7 @@ namespace TMService
             threadProcessRTVThreadLoop.Start();
         }
 
-        private void stopUPDSenderThread()
+        private void stopUDPSenderThread()
         {
             try
             {
