@@ -40,7 +40,7 @@ namespace TMService
             #region Constructor
             public EventMessageList()
             {
-                _messages = new Queue(16384);
+                _messages = new Queue(AppProperties.bufferSizeL);
             }
             #endregion
 

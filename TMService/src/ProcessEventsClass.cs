@@ -166,13 +166,13 @@ namespace TMService
                         }
                         if (!AppProperties.BlockActionMessagesOneMinute)
                         {
-                            if (AppProperties.EventBufferForActionFilter.Count < 0x200)
+                            if (AppProperties.EventBufferForActionFilter.Count < AppProperties.bufferSizeM)
                             {
                                 AppProperties.EventBufferForActionFilter.AddMessage(message);
                             }
                             else
                             {
-                                Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.ProcessEvents, "Limit of message queue (" + 0x200 + " waiting messages) for action filtering reached. Incoming messages to be checked for an action will be dropped, thread for one minute suppended!");
+                                Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.ProcessEvents, "Limit of message queue (" + AppProperties.bufferSizeM + " waiting messages) for action filtering reached. Incoming messages to be checked for an action will be dropped, thread for one minute suppended!");
                                 AppProperties.BlockActionMessagesOneMinute = true;
                             }
                         }
@@ -295,7 +295,7 @@ namespace TMService
                     }
                     if (this.checkBooleanChain(filterReturns, filterAndOr))
                     {
-                        if (AppProperties.EventBufferForRTV[RTVsessionID].Count < 0x200)
+                        if (AppProperties.EventBufferForRTV[RTVsessionID].Count < AppProperties.bufferSizeM)
                         {
                             AppProperties.EventBufferForRTV[RTVsessionID].AddMessage(msg);
                         }

@@ -185,7 +185,7 @@ namespace TMService
                   // convert event data into EventMessageObject
                   newLogMessage.FromStringToMsg(eventDataString);
 
-                  if (AppProperties.EventBuffer.Count < 16384)
+                  if (AppProperties.EventBuffer.Count < AppProperties.bufferSizeL)
                   {
                     Boolean isHostSupervisionAllowed = true;
 

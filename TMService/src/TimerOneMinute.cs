@@ -180,7 +180,7 @@ namespace TMService
             }
             if (AppProperties.BlockActionMessagesOneMinute == true)
             {
-                if (AppProperties.EventBufferForActionFilter.Count < 512)
+                if (AppProperties.EventBufferForActionFilter.Count < AppProperties.bufferSizeM)
                 {
                     AppProperties.BlockActionMessagesOneMinute = false;
                     Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.TMModuleNames.minuteTimerThread, "Action filter thread (event queue) active again.");
