@@ -98,7 +98,7 @@ namespace TMService
                     {
                         String controlToken = Common.GetControlToken(readBuffer, bytes, 5);
 
-                        // before AUTH: (006 ConfigNetworkClient sends it first) every request is a protocol error
+                        // before AUTH: (the TLPP's ConfigNetworkClient sends it first) every request is a protocol error
                         if ((authenticatedTLPPID == 0) && (controlToken != "AUTH:"))
                             controlToken = String.Empty;
 
@@ -128,7 +128,7 @@ namespace TMService
                                 }
                                 else
                                 {
-                                    // the answer the TLPP waits for (006 ConfigNetworkClient.AuthenticateWithTM)
+                                    // the answer the TLPP waits for (TLPPService ConfigNetworkClient.AuthenticateWithTM)
                                     readBuffer = Common.StringToByte("WRONG INFORMATION");
                                 }
                                 networkStream.Write(readBuffer, 0, readBuffer.Length);
@@ -543,7 +543,7 @@ namespace TMService
 
 
     /// <summary>
-    /// ported RTVSender thread and methods, now all in one class
+    /// RTV sender thread: sends the events of one RTV session over UDP
     /// </summary>
     class RTVSender
     {
