@@ -11,9 +11,9 @@ namespace TMService
 
     public static class AppProperties
     {
-        public const int bufferSizeS = 0x40;
-        public const int bufferSizeM = 0x200;
-        public const int bufferSizeL = 0x4000;
+        public const int bufferSizeS = 64;
+        public const int bufferSizeM = 512;
+        public const int bufferSizeL = 16384;
         private static string _connectionString;
         private static short _DebugLevelToDatabase;
         private static short _DebugLevelToEventLog;
@@ -268,7 +268,7 @@ namespace TMService
             {
                 if (_EventBufferForRTV == null)
                 {
-                    EventBufferForRTV = new DefinitionEventMessageList.EventMessageList[0x200];
+                    EventBufferForRTV = new DefinitionEventMessageList.EventMessageList[512];
                 }
                 return _EventBufferForRTV;
             }
@@ -282,7 +282,7 @@ namespace TMService
             {
                 if (_TLPPFilterDetailsObject == null)
                 {
-                    TLPPFilterDetailsObject = new Messages.FilterDetailsObject[0x10];
+                    TLPPFilterDetailsObject = new Messages.FilterDetailsObject[16];
                 }
                 return _TLPPFilterDetailsObject;
             }
@@ -332,7 +332,7 @@ namespace TMService
             {
                 if (_TMHostsObject == null)
                 {
-                    TMHostsObject = new DefinitionHostsStatisticObject.TMHostsStatisticObject[0x4000];
+                    TMHostsObject = new DefinitionHostsStatisticObject.TMHostsStatisticObject[16384];
                 }
                 return _TMHostsObject;
             }
@@ -346,7 +346,7 @@ namespace TMService
             {
                 if (_RTVConfigBlock == null)
                 {
-                    RTVConfigBlock = new Messages.RTVConfigObject[0x10];
+                    RTVConfigBlock = new Messages.RTVConfigObject[16];
                 }
                 return _RTVConfigBlock;
             }

@@ -22,7 +22,7 @@ namespace TMService
         {
             this.insertTMStartupMessage();
             AppProperties.EventBufferForActionFilter.ClearMessages();
-            for (int i = 0; i < 0x10; i++)
+            for (int i = 0; i < 16; i++)
             {
                 AppProperties.EventBufferForRTV[i].ClearMessages();
             }
@@ -138,19 +138,19 @@ namespace TMService
                             if (!this.saveMessagesInDB(message))
                             {
                                 Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 1st time - will retry again!");
-                                Thread.Sleep(0x3e8);
+                                Thread.Sleep(1000);
                                 if (!this.saveMessagesInDB(message))
                                 {
                                     Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 2nd time - will retry again!");
-                                    Thread.Sleep(0x1388);
+                                    Thread.Sleep(5000);
                                     if (!this.saveMessagesInDB(message))
                                     {
                                         Logging.logMessage(Logging.SyslogSeverityTypes.Notice, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 3rd time - will retry again!");
-                                        Thread.Sleep(0x2710);
+                                        Thread.Sleep(10000);
                                         if (!this.saveMessagesInDB(message))
                                         {
                                             Logging.logMessage(Logging.SyslogSeverityTypes.Warning, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 4th time - will retry again!");
-                                            Thread.Sleep(0xea60);
+                                            Thread.Sleep(60000);
                                             if (!this.saveMessagesInDB(message))
                                             {
                                                 Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 5th time - giving up! Going down to run level 0 to restart service.");
@@ -201,9 +201,9 @@ namespace TMService
         public bool saveMessagesInDB(DefinitionEventMessageList.EventMessageObject msg)
         {
             string cmdText = "INSERT INTO Events (EventDateTime, EventFacility, EventLevel, EventVersion, EventHostName, EventAppName, EventProgID, EventMsgID, EventUser, EventMessage, EventSDtimeQuality, EventSDorigin, EventSDmeta, EventSDother, EventURL, FWEvent, FWSourceIP, FWSourcePort, FWProtocol, FWDestinationIP, FWDestinationPort, EventTLPPNo, EventDeletionDate, EventMessageHash, EventMessageChainHash, EventManipulationBits) VALUES (@EventDateTime,@EventFacility,@EventLevel,@EventVersion,@EventHostName,@EventAppName,@EventProgID,@EventMsgID,@EventUser,@EventMessage,@EventSDtimeQuality,@EventSDorigin,@EventSDmeta,@EventSDother,@EventURL,@FWEvent,@FWSourceIP,@FWSourcePort,@FWProtocol,@FWDestinationIP,@FWDestinationPort,@EventTLPPNo,@EventDeletionDate,@EventMessageHash,@EventMessageChainHash,@EventManipulationBits) ";
-            if (msg.EventMessage.Length > 0xfa0)
+            if (msg.EventMessage.Length > 4000)
             {
-                msg.EventMessage = msg.EventMessage.Substring(0, 0xfa0);
+                msg.EventMessage = msg.EventMessage.Substring(0, 4000);
             }
             try
             {
@@ -214,18 +214,18 @@ namespace TMService
                 command.Parameters.Add("@EventFacility", System.Data.SqlDbType.TinyInt).Value = msg.EventFacility;
                 command.Parameters.Add("@EventLevel", System.Data.SqlDbType.TinyInt).Value = msg.EventLevel;
                 command.Parameters.Add("@EventVersion", System.Data.SqlDbType.TinyInt).Value = msg.EventVersion;
-                command.Parameters.Add("@EventHostName", System.Data.SqlDbType.NVarChar, 0xff).Value = msg.EventHostName;
-                command.Parameters.Add("@EventAppName", System.Data.SqlDbType.NVarChar, 0x30).Value = msg.EventAppName;
-                command.Parameters.Add("@EventProgID", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventProgID;
-                command.Parameters.Add("@EventMsgID", System.Data.SqlDbType.NVarChar, 0x20).Value = msg.EventMsgID;
-                command.Parameters.Add("@EventUser", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.EventUser;
-                command.Parameters.Add("@EventMessage", System.Data.SqlDbType.NVarChar, 0xfa0).Value = msg.EventMessage;
-                command.Parameters.Add("@EventSDtimeQuality", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDtimeQuality;
-                command.Parameters.Add("@EventSDorigin", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDorigin;
-                command.Parameters.Add("@EventSDmeta", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDmeta;
-                command.Parameters.Add("@EventSDother", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDother;
-                command.Parameters.Add("@EventURL", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventURL;
-                command.Parameters.Add("@FWEvent", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.FWEvent;
+                command.Parameters.Add("@EventHostName", System.Data.SqlDbType.NVarChar, 255).Value = msg.EventHostName;
+                command.Parameters.Add("@EventAppName", System.Data.SqlDbType.NVarChar, 48).Value = msg.EventAppName;
+                command.Parameters.Add("@EventProgID", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventProgID;
+                command.Parameters.Add("@EventMsgID", System.Data.SqlDbType.NVarChar, 32).Value = msg.EventMsgID;
+                command.Parameters.Add("@EventUser", System.Data.SqlDbType.NVarChar, 64).Value = msg.EventUser;
+                command.Parameters.Add("@EventMessage", System.Data.SqlDbType.NVarChar, 4000).Value = msg.EventMessage;
+                command.Parameters.Add("@EventSDtimeQuality", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventSDtimeQuality;
+                command.Parameters.Add("@EventSDorigin", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventSDorigin;
+                command.Parameters.Add("@EventSDmeta", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventSDmeta;
+                command.Parameters.Add("@EventSDother", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventSDother;
+                command.Parameters.Add("@EventURL", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventURL;
+                command.Parameters.Add("@FWEvent", System.Data.SqlDbType.NVarChar, 64).Value = msg.FWEvent;
                 command.Parameters.Add("@FWSourceIP", System.Data.SqlDbType.BigInt).Value = msg.FWSourceIP;
                 command.Parameters.Add("@FWSourcePort", System.Data.SqlDbType.Int).Value = msg.FWSourcePort;
                 command.Parameters.Add("@FWProtocol", System.Data.SqlDbType.SmallInt).Value = msg.FWProtocol;
@@ -233,8 +233,8 @@ namespace TMService
                 command.Parameters.Add("@FWDestinationPort", System.Data.SqlDbType.Int).Value = msg.FWDestinationPort;
                 command.Parameters.Add("@EventTLPPNo", System.Data.SqlDbType.Int).Value = msg.EventTLPPNo;
                 command.Parameters.Add("@EventDeletionDate", System.Data.SqlDbType.DateTime).Value = msg.EventDeletionDate;
-                command.Parameters.Add("@EventMessageHash", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.EventMessageHash;
-                command.Parameters.Add("@EventMessageChainHash", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.EventMessageChainHash;
+                command.Parameters.Add("@EventMessageHash", System.Data.SqlDbType.NVarChar, 64).Value = msg.EventMessageHash;
+                command.Parameters.Add("@EventMessageChainHash", System.Data.SqlDbType.NVarChar, 64).Value = msg.EventMessageChainHash;
                 command.Parameters.Add("@EventManipulationBits", System.Data.SqlDbType.Int).Value = msg.EventManipulationBits;
                 command.ExecuteNonQuery();
                 AppProperties.TMStatictics.TMEventsStoredLastMin++;
