@@ -332,7 +332,7 @@ namespace TMService
         }
 
         // reset the per-minute event counters of a TLPP
-        public static bool ClearTLPPStatictics(int logSource)
+        public static bool ClearTLPPStatictics(int tlppID)
         {
             string insertStr = "UPDATE TLPPs set TLPPLastStaticticalUpdate = @TLPPLastStaticticalUpdate, TLPPEventsReceivedLastMin = 0, TLPPEventsDroppedLastMin = 0, TLPPEventsForwardedLastMin = 0, TLPPDebugEventsReceivedLastMin = 0, TLPPInfoEventsReceivedLastMin = 0, TLPPNoticeEventsReceivedLastMin = 0, TLPPWarningEventsReceivedLastMin = 0, TLPPErrorEventsReceivedLastMin = 0, TLPPCriticalEventsReceivedLastMin = 0, TLPPAlertEventsReceivedLastMin = 0, TLPPEmergEventsReceivedLastMin = 0 WHERE TLPPID = @TLPPID ";
 
@@ -344,7 +344,7 @@ namespace TMService
                     DBConnection.Open();
                     SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
                     myCommand.Parameters.Add("TLPPLastStaticticalUpdate", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                    myCommand.Parameters.Add("@TLPPID", SqlDbType.Int).Value = logSource;
+                    myCommand.Parameters.Add("@TLPPID", SqlDbType.Int).Value = tlppID;
 
                     if (myCommand.ExecuteNonQuery() > 0)
                     {
@@ -367,11 +367,11 @@ namespace TMService
 
 
         // Save modul info
-        public static bool UpdateModulTLPPInfo(string dbmStatus, string logSource)
+        public static bool UpdateModulTLPPInfo(string moduleStatus, string moduleInfoID)
         {
-            if (logSource.Length > 250)
+            if (moduleInfoID.Length > 250)
             {
-                logSource = logSource.Substring(0, 250);
+                moduleInfoID = moduleInfoID.Substring(0, 250);
             }
 
             string insertStr = "UPDATE ModuleInfo set ModuleInfoUpdateLinkInternet = 'http://www.logvendor.example/download', ModuleInfoStatus = @ModuleInfoStatus, ModuleInfoLastContact = @ModuleInfoLastContact WHERE ModuleInfoID = @ModuleInfoID ";
@@ -384,9 +384,9 @@ namespace TMService
                     DBConnection.ConnectionString = AppProperties.ConnectionString;
                     DBConnection.Open();
                     SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
-                    myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 256).Value = dbmStatus;
+                    myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 256).Value = moduleStatus;
                     myCommand.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                    myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = logSource;
+                    myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = moduleInfoID;
 
                     if (myCommand.ExecuteNonQuery() > 0)
                     {
@@ -411,11 +411,11 @@ namespace TMService
 
 
         // function updates all information in the modul info table
-        public static bool UpdateModulTLPPInfo(string dbmStatus, string logSource, string version)
+        public static bool UpdateModulTLPPInfo(string moduleStatus, string moduleInfoID, string version)
         {
-            if (logSource.Length > 250)
+            if (moduleInfoID.Length > 250)
             {
-                logSource = logSource.Substring(0, 250);
+                moduleInfoID = moduleInfoID.Substring(0, 250);
             }
 
             string insertStr = "UPDATE ModuleInfo set ModuleInfoVersionInstalled = @ModuleInfoVersionInstalled, ModuleInfoUpdateLinkInternet = 'http://www.logvendor.example/download', ModuleInfoStatus = @ModuleInfoStatus, ModuleInfoLastContact = @ModuleInfoLastContact WHERE ModuleInfoID = @ModuleInfoID ";
@@ -429,9 +429,9 @@ namespace TMService
                     DBConnection.Open();
                     SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
                     myCommand.Parameters.Add("@ModuleInfoVersionInstalled", SqlDbType.NVarChar, 265).Value = version;               
-                    myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 32).Value = dbmStatus;
+                    myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 32).Value = moduleStatus;
                     myCommand.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
-                    myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = logSource;
+                    myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = moduleInfoID;
 
                     if (myCommand.ExecuteNonQuery() > 0)
                     {
@@ -455,7 +455,7 @@ namespace TMService
         }
 
         // CreateModulInfoForTLPP
-        public static bool CreateModulInfoForTLPP(string logSource)
+        public static bool CreateModulInfoForTLPP(string moduleInfoID)
         {
             try
             {
@@ -468,7 +468,7 @@ namespace TMService
                     DBConnection.ConnectionString = AppProperties.ConnectionString;
                     DBConnection.Open();
                     SqlCommand myCommand = new SqlCommand(query, DBConnection);
-                    myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = logSource;
+                    myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = moduleInfoID;
                     myCommand.Parameters.Add("@ModuleInfoVersionInstalled", SqlDbType.NVarChar, 256).Value = "x.x.x.x";
                     myCommand.Parameters.Add("@ModulInfoLicenceLastChange", SqlDbType.DateTime).Value = (DateTime)moduleInfoDB.Tables[0].Rows[0]["ModulInfoLicenceLastChange"];
                     myCommand.Parameters.Add("@ModulInfoLicenceCode", SqlDbType.NVarChar, 2048).Value = (string)moduleInfoDB.Tables[0].Rows[0]["ModulInfoLicenceCode"];
@@ -598,7 +598,7 @@ namespace TMService
 
 
         // function updates all information in the modul info table
-        public static bool UpdateModulTMInfo(string dbmStatus)
+        public static bool UpdateModulTMInfo(string moduleStatus)
         {
             // TM-MachineName
             string tmString = "TM-" + Environment.MachineName;
@@ -624,7 +624,7 @@ namespace TMService
                     DBConnection.Open();
                     SqlCommand myCommand = new SqlCommand(insertStr, DBConnection);
                     myCommand.Parameters.Add("@ModuleInfoVersionInstalled", SqlDbType.NVarChar, 256).Value = version;
-                    myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 256).Value = dbmStatus;
+                    myCommand.Parameters.Add("@ModuleInfoStatus", SqlDbType.NVarChar, 256).Value = moduleStatus;
                     myCommand.Parameters.Add("@ModuleInfoLastContact", SqlDbType.DateTime).Value = DateTime.UtcNow;
                     myCommand.Parameters.Add("@ModuleInfoID", SqlDbType.NVarChar, 250).Value = tmString;
 
