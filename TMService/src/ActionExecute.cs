@@ -206,13 +206,9 @@ namespace TMService
 
     public static Boolean actionShowTextInQVP6(String Fac, String Prio, String hostName, String MessageText, String message)
     {
-      Boolean ret;
-      
       String logInformation = message.Trim(' ') + " Original Msg: " + Fac + ", " + Prio + ", " + hostName + ", " + MessageText;
 
-      ret = actionShowTextInQVP6(logInformation);
-
-      return ret;
+      return actionShowTextInQVP6(logInformation);
     }
 
     // execute an defined action about syslog sending
