@@ -17,8 +17,8 @@ namespace TMService
                 {
                     if (FilterSets.Tables[0].Rows.Count > 0)
                     {
-                        DateTime dtTemp = (DateTime)FilterSets.Tables[0].Rows[0]["FilterLastChange"]; 
-                        if (lastFilterUpdate.CompareTo(dtTemp) < 0) //retrieved filter definition is newer than the ones ran
+                        DateTime lastFilterChange = (DateTime)FilterSets.Tables[0].Rows[0]["FilterLastChange"]; 
+                        if (lastFilterUpdate.CompareTo(lastFilterChange) < 0) //retrieved filter definition is newer than the ones ran
                         {
                              Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TMModuleNames.FilterThreads, "Filter definition updates needed and started.");
                              setupFilterObjects();

@@ -561,7 +561,7 @@ namespace TMService
         /// </summary>
         public void ProcessRTVThreadLoop()
         {
-            Byte[] TLVData;
+            Byte[] eventBytes;
 
             DefinitionEventMessageList.EventMessageObject eventMessage;
             string eventStr;
@@ -592,8 +592,8 @@ namespace TMService
                                 eventMessage.EventHostName + "|" +
                                 eventMessage.EventMessage + "\n";
 
-                            TLVData = ASCIIEncoding.ASCII.GetBytes(eventStr);
-                            destSocket.Send(TLVData, eventStr.Length);
+                            eventBytes = ASCIIEncoding.ASCII.GetBytes(eventStr);
+                            destSocket.Send(eventBytes, eventStr.Length);
                             System.Threading.Thread.Sleep(10);
                         }
                         else

@@ -131,7 +131,7 @@ namespace TMService
         }
 
 
-        void TimerEventReceiverProcedure(object ob, ElapsedEventArgs e)
+        void TimerEventReceiverProcedure(object sender, ElapsedEventArgs e)
         {
             jobExecutingOneMinuteTimer = true;
 
