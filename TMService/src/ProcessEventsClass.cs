@@ -22,7 +22,7 @@ namespace TMService
         {
             this.insertTMStartupMessage();
             AppProperties.EventBufferForActionFilter.ClearMessages();
-            for (int i = 0; i < 0x10; i++)
+            for (int i = 0; i < 16; i++)
             {
                 AppProperties.EventBufferForRTV[i].ClearMessages();
             }
@@ -92,7 +92,7 @@ namespace TMService
 
         public void ProcessEvents()
         {
-            bool flag = false;
+            bool hashValid = false;
             try
             {
                 if (AppProperties.SaveEventsToDBSQLConnectionSatus)
@@ -104,23 +104,23 @@ namespace TMService
                         {
                             if (message.EventMessageHash == DESEncryption.GetMd5Sum(message.EventHostName + message.EventFacility.ToString() + message.EventLevel.ToString() + message.EventMessage))
                             {
-                                flag = true;
+                                hashValid = true;
                             }
                             else
                             {
-                                flag = false;
+                                hashValid = false;
                                 ActionExecute.actionShowTextInQVP6("Compare", "Emergency", message.EventHostName, message.EventMessage, "Message has invalid hash value! ");
                             }
                         }
                         catch
                         {
-                            flag = false;
+                            hashValid = false;
                             ActionExecute.actionShowTextInQVP6("DESEncryt", "Emergency", message.EventHostName, message.EventMessage, "Message has invalid hash value! ");
                         }
                     }
                     if ((message.EventTLPPNo == 0) || !TLPPGroupFilterIDIndex.ContainsKey(message.EventTLPPNo) || FilterThreads.runMessageAgainFilterObject((int)TLPPGroupFilterIDIndex[message.EventTLPPNo], ref message))
                     {
-                        if (flag)
+                        if (hashValid)
                         {
                             message.EventMessageHash = DESEncryption.GetMd5Sum(message.EventHostName + message.EventFacility.ToString() + message.EventLevel.ToString() + message.EventMessage);
                             if (this.previousChainHash.Length == 0)
@@ -138,19 +138,19 @@ namespace TMService
                             if (!this.saveMessagesInDB(message))
                             {
                                 Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 1st time - will retry again!");
-                                Thread.Sleep(0x3e8);
+                                Thread.Sleep(1000);
                                 if (!this.saveMessagesInDB(message))
                                 {
                                     Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 2nd time - will retry again!");
-                                    Thread.Sleep(0x1388);
+                                    Thread.Sleep(5000);
                                     if (!this.saveMessagesInDB(message))
                                     {
                                         Logging.logMessage(Logging.SyslogSeverityTypes.Notice, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 3rd time - will retry again!");
-                                        Thread.Sleep(0x2710);
+                                        Thread.Sleep(10000);
                                         if (!this.saveMessagesInDB(message))
                                         {
                                             Logging.logMessage(Logging.SyslogSeverityTypes.Warning, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 4th time - will retry again!");
-                                            Thread.Sleep(0xea60);
+                                            Thread.Sleep(60000);
                                             if (!this.saveMessagesInDB(message))
                                             {
                                                 Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.ProcessEvents, "Failed to store event in DB, 5th time - giving up! Going down to run level 0 to restart service.");
@@ -166,13 +166,13 @@ namespace TMService
                         }
                         if (!AppProperties.BlockActionMessagesOneMinute)
                         {
-                            if (AppProperties.EventBufferForActionFilter.Count < 0x200)
+                            if (AppProperties.EventBufferForActionFilter.Count < AppProperties.bufferSizeM)
                             {
                                 AppProperties.EventBufferForActionFilter.AddMessage(message);
                             }
                             else
                             {
-                                Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.ProcessEvents, "Limit of message queue (" + 0x200 + " waiting messages) for action filtering reached. Incoming messages to be checked for an action will be dropped, thread for one minute suppended!");
+                                Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TMModuleNames.ProcessEvents, "Limit of message queue (" + AppProperties.bufferSizeM + " waiting messages) for action filtering reached. Incoming messages to be checked for an action will be dropped, thread for one minute suppended!");
                                 AppProperties.BlockActionMessagesOneMinute = true;
                             }
                         }
@@ -201,9 +201,9 @@ namespace TMService
         public bool saveMessagesInDB(DefinitionEventMessageList.EventMessageObject msg)
         {
             string cmdText = "INSERT INTO Events (EventDateTime, EventFacility, EventLevel, EventVersion, EventHostName, EventAppName, EventProgID, EventMsgID, EventUser, EventMessage, EventSDtimeQuality, EventSDorigin, EventSDmeta, EventSDother, EventURL, FWEvent, FWSourceIP, FWSourcePort, FWProtocol, FWDestinationIP, FWDestinationPort, EventTLPPNo, EventDeletionDate, EventMessageHash, EventMessageChainHash, EventManipulationBits) VALUES (@EventDateTime,@EventFacility,@EventLevel,@EventVersion,@EventHostName,@EventAppName,@EventProgID,@EventMsgID,@EventUser,@EventMessage,@EventSDtimeQuality,@EventSDorigin,@EventSDmeta,@EventSDother,@EventURL,@FWEvent,@FWSourceIP,@FWSourcePort,@FWProtocol,@FWDestinationIP,@FWDestinationPort,@EventTLPPNo,@EventDeletionDate,@EventMessageHash,@EventMessageChainHash,@EventManipulationBits) ";
-            if (msg.EventMessage.Length > 0xfa0)
+            if (msg.EventMessage.Length > 4000)
             {
-                msg.EventMessage = msg.EventMessage.Substring(0, 0xfa0);
+                msg.EventMessage = msg.EventMessage.Substring(0, 4000);
             }
             try
             {
@@ -214,18 +214,18 @@ namespace TMService
                 command.Parameters.Add("@EventFacility", System.Data.SqlDbType.TinyInt).Value = msg.EventFacility;
                 command.Parameters.Add("@EventLevel", System.Data.SqlDbType.TinyInt).Value = msg.EventLevel;
                 command.Parameters.Add("@EventVersion", System.Data.SqlDbType.TinyInt).Value = msg.EventVersion;
-                command.Parameters.Add("@EventHostName", System.Data.SqlDbType.NVarChar, 0xff).Value = msg.EventHostName;
-                command.Parameters.Add("@EventAppName", System.Data.SqlDbType.NVarChar, 0x30).Value = msg.EventAppName;
-                command.Parameters.Add("@EventProgID", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventProgID;
-                command.Parameters.Add("@EventMsgID", System.Data.SqlDbType.NVarChar, 0x20).Value = msg.EventMsgID;
-                command.Parameters.Add("@EventUser", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.EventUser;
-                command.Parameters.Add("@EventMessage", System.Data.SqlDbType.NVarChar, 0xfa0).Value = msg.EventMessage;
-                command.Parameters.Add("@EventSDtimeQuality", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDtimeQuality;
-                command.Parameters.Add("@EventSDorigin", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDorigin;
-                command.Parameters.Add("@EventSDmeta", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDmeta;
-                command.Parameters.Add("@EventSDother", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventSDother;
-                command.Parameters.Add("@EventURL", System.Data.SqlDbType.NVarChar, 0x80).Value = msg.EventURL;
-                command.Parameters.Add("@FWEvent", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.FWEvent;
+                command.Parameters.Add("@EventHostName", System.Data.SqlDbType.NVarChar, 255).Value = msg.EventHostName;
+                command.Parameters.Add("@EventAppName", System.Data.SqlDbType.NVarChar, 48).Value = msg.EventAppName;
+                command.Parameters.Add("@EventProgID", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventProgID;
+                command.Parameters.Add("@EventMsgID", System.Data.SqlDbType.NVarChar, 32).Value = msg.EventMsgID;
+                command.Parameters.Add("@EventUser", System.Data.SqlDbType.NVarChar, 64).Value = msg.EventUser;
+                command.Parameters.Add("@EventMessage", System.Data.SqlDbType.NVarChar, 4000).Value = msg.EventMessage;
+                command.Parameters.Add("@EventSDtimeQuality", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventSDtimeQuality;
+                command.Parameters.Add("@EventSDorigin", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventSDorigin;
+                command.Parameters.Add("@EventSDmeta", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventSDmeta;
+                command.Parameters.Add("@EventSDother", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventSDother;
+                command.Parameters.Add("@EventURL", System.Data.SqlDbType.NVarChar, 128).Value = msg.EventURL;
+                command.Parameters.Add("@FWEvent", System.Data.SqlDbType.NVarChar, 64).Value = msg.FWEvent;
                 command.Parameters.Add("@FWSourceIP", System.Data.SqlDbType.BigInt).Value = msg.FWSourceIP;
                 command.Parameters.Add("@FWSourcePort", System.Data.SqlDbType.Int).Value = msg.FWSourcePort;
                 command.Parameters.Add("@FWProtocol", System.Data.SqlDbType.SmallInt).Value = msg.FWProtocol;
@@ -233,8 +233,8 @@ namespace TMService
                 command.Parameters.Add("@FWDestinationPort", System.Data.SqlDbType.Int).Value = msg.FWDestinationPort;
                 command.Parameters.Add("@EventTLPPNo", System.Data.SqlDbType.Int).Value = msg.EventTLPPNo;
                 command.Parameters.Add("@EventDeletionDate", System.Data.SqlDbType.DateTime).Value = msg.EventDeletionDate;
-                command.Parameters.Add("@EventMessageHash", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.EventMessageHash;
-                command.Parameters.Add("@EventMessageChainHash", System.Data.SqlDbType.NVarChar, 0x40).Value = msg.EventMessageChainHash;
+                command.Parameters.Add("@EventMessageHash", System.Data.SqlDbType.NVarChar, 64).Value = msg.EventMessageHash;
+                command.Parameters.Add("@EventMessageChainHash", System.Data.SqlDbType.NVarChar, 64).Value = msg.EventMessageChainHash;
                 command.Parameters.Add("@EventManipulationBits", System.Data.SqlDbType.Int).Value = msg.EventManipulationBits;
                 command.ExecuteNonQuery();
                 AppProperties.TMStatictics.TMEventsStoredLastMin++;
@@ -249,53 +249,53 @@ namespace TMService
 
         private void saveMessageInOutgoingRTVBuffer(int RTVsessionID, DefinitionEventMessageList.EventMessageObject msg)
         {
-            DateTime time = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFromDateTime"]) ? DateTime.Parse("2000-01-01 00:00:00") : ((DateTime)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFromDateTime"]);
-            DateTime time2 = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVToDateTime"]) ? DateTime.Parse("2099-12-31 00:00:00") : ((DateTime)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVToDateTime"]);
-            if ((time < DateTime.UtcNow) && (time2 > DateTime.UtcNow))
+            DateTime fromDateTime = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFromDateTime"]) ? DateTime.Parse("2000-01-01 00:00:00") : ((DateTime)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFromDateTime"]);
+            DateTime toDateTime = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVToDateTime"]) ? DateTime.Parse("2099-12-31 00:00:00") : ((DateTime)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVToDateTime"]);
+            if ((fromDateTime < DateTime.UtcNow) && (toDateTime > DateTime.UtcNow))
             {
-                int num = 0;
+                int activeFilterCount = 0;
                 if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails1Active"])
                 {
-                    num++;
+                    activeFilterCount++;
                 }
                 if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails2Active"])
                 {
-                    num++;
+                    activeFilterCount++;
                 }
                 if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails3Active"])
                 {
-                    num++;
+                    activeFilterCount++;
                 }
                 if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails4Active"])
                 {
-                    num++;
+                    activeFilterCount++;
                 }
-                if (num > 0)
+                if (activeFilterCount > 0)
                 {
-                    bool[] filterReturns = new bool[num];
-                    bool[] filterAndOr = new bool[num - 1];
+                    bool[] filterReturns = new bool[activeFilterCount];
+                    bool[] filterAndOr = new bool[activeFilterCount - 1];
                     int index = 0;
                     for (int i = 0; i < 4; i++)
                     {
-                        string str = Convert.ToString((int)(i + 1));
-                        if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str + "Active"])
+                        string filterNumber = Convert.ToString(i + 1);
+                        if ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + filterNumber + "Active"])
                         {
-                            if (index < (num - 1))
+                            if (index < (activeFilterCount - 1))
                             {
-                                filterAndOr[index] = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetailsAnd" + str]) || ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetailsAnd" + str]);
+                                filterAndOr[index] = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetailsAnd" + filterNumber]) || ((bool)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetailsAnd" + filterNumber]);
                             }
                             while (FilterThreads.filterLangObjRunning)
                             {
                                 Thread.Sleep(50);
                             }
-                            int lStorageID = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str]) ? -1 : ((int)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + str]);
-                            filterReturns[index] = FilterThreads.runMessageAgainFilterObject(lStorageID, ref msg);
+                            int filterDefID = Convert.IsDBNull(RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + filterNumber]) ? -1 : ((int)RTVFilterDefinitions.Tables[0].Rows[RTVsessionID]["RTVFilterDetails" + filterNumber]);
+                            filterReturns[index] = FilterThreads.runMessageAgainFilterObject(filterDefID, ref msg);
                             index++;
                         }
                     }
                     if (this.checkBooleanChain(filterReturns, filterAndOr))
                     {
-                        if (AppProperties.EventBufferForRTV[RTVsessionID].Count < 0x200)
+                        if (AppProperties.EventBufferForRTV[RTVsessionID].Count < AppProperties.bufferSizeM)
                         {
                             AppProperties.EventBufferForRTV[RTVsessionID].AddMessage(msg);
                         }
@@ -313,29 +313,29 @@ namespace TMService
         {
             if (filterAndOr.Length > 0)
             {
-                bool flag2 = filterReturns[0];
+                bool result = filterReturns[0];
                 for (int i = 0; i < filterAndOr.Length; i++)
                 {
                     if (filterAndOr[i])
                     {
-                        flag2 &= filterReturns[i + 1];
+                        result &= filterReturns[i + 1];
                     }
                     else
                     {
-                        flag2 |= filterReturns[i + 1];
+                        result |= filterReturns[i + 1];
                     }
                 }
-                return flag2;
+                return result;
             }
             return filterReturns[0];
         }
 
         private void insertTMStartupMessage()
         {
-            DefinitionEventMessageList.EventMessageObject obj2 = new DefinitionEventMessageList.EventMessageObject(DateTime.UtcNow, 1, 4, 1, "localhost", "TM-Service", "", "", "System", "Thread Process Events started, ", "", "", "", "", "", "", 0L, 0, 0, 0L, 0, 1, DateTime.UtcNow.AddDays(10.0), "", "", 0);
-            obj2.EventMessageHash = DESEncryption.GetMd5Sum(obj2.EventHostName + obj2.EventFacility.ToString() + obj2.EventLevel.ToString() + obj2.EventMessage);
-            obj2.EventMessageChainHash = "";
-            AppProperties.EventBuffer.AddMessage(obj2);
+            DefinitionEventMessageList.EventMessageObject startupMessage = new DefinitionEventMessageList.EventMessageObject(DateTime.UtcNow, 1, 4, 1, "localhost", "TM-Service", "", "", "System", "Thread Process Events started, ", "", "", "", "", "", "", 0L, 0, 0, 0L, 0, 1, DateTime.UtcNow.AddDays(10.0), "", "", 0);
+            startupMessage.EventMessageHash = DESEncryption.GetMd5Sum(startupMessage.EventHostName + startupMessage.EventFacility.ToString() + startupMessage.EventLevel.ToString() + startupMessage.EventMessage);
+            startupMessage.EventMessageChainHash = "";
+            AppProperties.EventBuffer.AddMessage(startupMessage);
         }
     }
 }

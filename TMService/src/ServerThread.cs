@@ -71,13 +71,13 @@ namespace TMService
                 networkStream = connection.GetStream();
 
 
-                Assembly a = Assembly.GetExecutingAssembly();
-                AssemblyName an = a.GetName();
-                Version v = an.Version;
+                Assembly assembly = Assembly.GetExecutingAssembly();
+                AssemblyName assemblyName = assembly.GetName();
+                Version version = assemblyName.Version;
 
-                string connectionT = "CONN:" + v.Major.ToString() + "." + v.Minor.ToString();
-                readBuffer = ASCIIEncoding.ASCII.GetBytes(connectionT);
-                networkStream.Write(readBuffer, 0, connectionT.Length);
+                string connectMessage = "CONN:" + version.Major.ToString() + "." + version.Minor.ToString();
+                readBuffer = ASCIIEncoding.ASCII.GetBytes(connectMessage);
+                networkStream.Write(readBuffer, 0, connectMessage.Length);
             }
             catch
             {
@@ -98,7 +98,7 @@ namespace TMService
                     {
                         String controlToken = Common.GetControlToken(readBuffer, bytes, 5);
 
-                        // before AUTH: (006 ConfigNetworkClient sends it first) every request is a protocol error
+                        // before AUTH: (the TLPP's ConfigNetworkClient sends it first) every request is a protocol error
                         if ((authenticatedTLPPID == 0) && (controlToken != "AUTH:"))
                             controlToken = String.Empty;
 
@@ -112,8 +112,8 @@ namespace TMService
 
                                 requestedStr = Common.GetRequestedString(readBuffer, bytes);
                                 TLPPAuthenticationXML = AppProperties.ReadTLPPAuthonticationXml(requestedStr);
-                                string tstr = "SELECT * FROM TLPPs WHERE TLPPID = @TLPPID AND TLPPSessionPassword = @Password";
-                                tlppDataSet = FillDataSetWithParameters(tstr,
+                                string authQuery = "SELECT * FROM TLPPs WHERE TLPPID = @TLPPID AND TLPPSessionPassword = @Password";
+                                tlppDataSet = FillDataSetWithParameters(authQuery,
                                     new System.Data.SqlClient.SqlParameter("@TLPPID", Convert.ToString(TLPPAuthenticationXML["TLPPID"])),
                                     new System.Data.SqlClient.SqlParameter("@Password", Convert.ToString(TLPPAuthenticationXML["Password"])));
 
@@ -128,7 +128,7 @@ namespace TMService
                                 }
                                 else
                                 {
-                                    // the answer the TLPP waits for (006 ConfigNetworkClient.AuthenticateWithTM)
+                                    // the answer the TLPP waits for (TLPPService ConfigNetworkClient.AuthenticateWithTM)
                                     readBuffer = Common.StringToByte("WRONG INFORMATION");
                                 }
                                 networkStream.Write(readBuffer, 0, readBuffer.Length);
@@ -441,7 +441,7 @@ namespace TMService
         private bool getFilterDetails(int[] filterDetailIDs, bool[] filterDetailsAnds, int _validFilters)
         {
             DataSet FilterDataSet;
-            int ii = 0;
+            int filterObjectIndex = 0;
             int slot = -1;   // index of fid in filterDetailIDs and filterDetailsAnds
 
 
@@ -460,12 +460,12 @@ namespace TMService
                         if (FilterDataSet.Tables[0].Rows.Count == 1)
                         {
                             //create only for the volumne that are actual active
-                            AppProperties.TLPPFilterDetailsObject[ii] = new FilterDetailsObject();
-                            AppProperties.TLPPFilterDetailsObject[ii].FilterDetailsName = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterDetailsName"])) ? "" : (string)FilterDataSet.Tables[0].Rows[0]["FilterDetailsName"];
-                            AppProperties.TLPPFilterDetailsObject[ii].FilterLastChange = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterLastChange"])) ? DateTime.Parse("01/01/2000 00:00:00") : (DateTime)FilterDataSet.Tables[0].Rows[0]["FilterLastChange"];
-                            AppProperties.TLPPFilterDetailsObject[ii].FilterProgCode = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterProgCode"])) ? "" : (string)FilterDataSet.Tables[0].Rows[0]["FilterProgCode"];
-                            AppProperties.TLPPFilterDetailsObject[ii].FilterDetailsAnd = filterDetailsAnds[slot];
-                            ii++;
+                            AppProperties.TLPPFilterDetailsObject[filterObjectIndex] = new FilterDetailsObject();
+                            AppProperties.TLPPFilterDetailsObject[filterObjectIndex].FilterDetailsName = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterDetailsName"])) ? "" : (string)FilterDataSet.Tables[0].Rows[0]["FilterDetailsName"];
+                            AppProperties.TLPPFilterDetailsObject[filterObjectIndex].FilterLastChange = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterLastChange"])) ? DateTime.Parse("01/01/2000 00:00:00") : (DateTime)FilterDataSet.Tables[0].Rows[0]["FilterLastChange"];
+                            AppProperties.TLPPFilterDetailsObject[filterObjectIndex].FilterProgCode = (Convert.IsDBNull(FilterDataSet.Tables[0].Rows[0]["FilterProgCode"])) ? "" : (string)FilterDataSet.Tables[0].Rows[0]["FilterProgCode"];
+                            AppProperties.TLPPFilterDetailsObject[filterObjectIndex].FilterDetailsAnd = filterDetailsAnds[slot];
+                            filterObjectIndex++;
                         }
 
                     }
@@ -543,7 +543,7 @@ namespace TMService
 
 
     /// <summary>
-    /// ported RTVSender thread and methods, now all in one class
+    /// RTV sender thread: sends the events of one RTV session over UDP
     /// </summary>
     class RTVSender
     {
@@ -561,7 +561,7 @@ namespace TMService
         /// </summary>
         public void ProcessRTVThreadLoop()
         {
-            Byte[] TLVData;
+            Byte[] eventBytes;
 
             DefinitionEventMessageList.EventMessageObject eventMessage;
             string eventStr;
@@ -592,8 +592,8 @@ namespace TMService
                                 eventMessage.EventHostName + "|" +
                                 eventMessage.EventMessage + "\n";
 
-                            TLVData = ASCIIEncoding.ASCII.GetBytes(eventStr);
-                            destSocket.Send(TLVData, eventStr.Length);
+                            eventBytes = ASCIIEncoding.ASCII.GetBytes(eventStr);
+                            destSocket.Send(eventBytes, eventStr.Length);
                             System.Threading.Thread.Sleep(10);
                         }
                         else

@@ -28,12 +28,12 @@ namespace TMService
                     }
                     else if (AppProperties.TMRTVBindToIP == "0.0.0.0")
                     {
-                        IPAddress[] desi_ips = Dns.GetHostAddresses(Dns.GetHostName());
-                        foreach (IPAddress dip in desi_ips)
+                        IPAddress[] hostAddresses = Dns.GetHostAddresses(Dns.GetHostName());
+                        foreach (IPAddress hostAddress in hostAddresses)
                         {
-                            if (dip.AddressFamily != AddressFamily.InterNetworkV6)
+                            if (hostAddress.AddressFamily != AddressFamily.InterNetworkV6)
                             {
-                                Common.UpdateTMConfigTMRTVRealIP(dip.ToString());
+                                Common.UpdateTMConfigTMRTVRealIP(hostAddress.ToString());
                                 break;
                             }
                         }
@@ -177,17 +177,17 @@ namespace TMService
                                 if (dsTMConfig.Tables[0].Rows.Count == 1)
                                 {
                                     ConfigPasswordStr = (string)dsTMConfig.Tables[0].Rows[0]["TMRTVConfigSessionPW"];
-                                    ConfigPasswordStr = ConfigPasswordStr.Trim((Char)' ');
+                                    ConfigPasswordStr = ConfigPasswordStr.Trim(' ');
 
                                     {
                                         string RequestedStr = Common.GetRequestedString(bytesReceived, bytesReceivedSize);
                                         int CommaPos = RequestedStr.IndexOf(",");
-                                        ClientPasswordStr = RequestedStr.Substring(0, CommaPos).Trim((Char)' ');
+                                        ClientPasswordStr = RequestedStr.Substring(0, CommaPos).Trim(' ');
                                         int CommaPos2 = RequestedStr.IndexOf(",", CommaPos + 1);
                                         try
                                         {
                                             string RequestedMultiStreamStr = RequestedStr.Substring(CommaPos + 1, CommaPos2 - CommaPos - 1);
-                                            if (RequestedMultiStreamStr.Trim((Char)' ') == "on")
+                                            if (RequestedMultiStreamStr.Trim(' ') == "on")
                                             {
                                                 MultiCastStream = true;
                                             }
@@ -197,7 +197,7 @@ namespace TMService
                                         try
                                         {
                                             string SessionIDStr = RequestedStr.Substring(CommaPos2 + 1);
-                                            SessionID = Convert.ToInt16(SessionIDStr.Trim((Char)' '));
+                                            SessionID = Convert.ToInt16(SessionIDStr.Trim(' '));
                                         }
                                         catch { }
                                     }
@@ -219,8 +219,8 @@ namespace TMService
                                         {
                                             sendBytes = Encoding.ASCII.GetBytes("AUOK:" + TMRTVPort.ToString() + "," + remoteEndPoint.Address.ToString());
                                             stream.Write(sendBytes, 0, sendBytes.Length);
-                                            UpdateSessionTable((short)SessionID, true, false, TMRTVPort, TMRTVIPs, TMSessionStatusStr, TMMCStatusStr);
-                                            StartUPDSenderThread(remoteEndPoint.Address.ToString(), TMRTVPort, false, SessionID);
+                                            UpdateSessionTable(SessionID, true, false, TMRTVPort, TMRTVIPs, TMSessionStatusStr, TMMCStatusStr);
+                                            StartUDPSenderThread(remoteEndPoint.Address.ToString(), TMRTVPort, false, SessionID);
                                         }
 
                                         if (MultiCastStream == false && TMSessionStatus == true) //close connection, only one unicast
@@ -236,8 +236,8 @@ namespace TMService
                                             Logging.logMessage(Logging.SyslogSeverityTypes.Debug, Logging.TMModuleNames.ServerThreadRTV, "RTV Auth reply, case new multicast session: AUOK:" + TMRTVPort.ToString() + "," + TMRTVIPs);
                                             sendBytes = Encoding.ASCII.GetBytes("AUOK:" + TMRTVPort.ToString() + "," + TMRTVIPs);
                                             stream.Write(sendBytes, 0, sendBytes.Length);
-                                            UpdateSessionTable((short)SessionID, true, true, TMRTVPort, TMRTVIPs, TMSessionStatusStr, TMMCStatusStr);
-                                            StartUPDSenderThread(TMRTVIPs, TMRTVPort, true, SessionID);
+                                            UpdateSessionTable(SessionID, true, true, TMRTVPort, TMRTVIPs, TMSessionStatusStr, TMMCStatusStr);
+                                            StartUDPSenderThread(TMRTVIPs, TMRTVPort, true, SessionID);
                                         }
 
                                         if (MultiCastStream == true && TMSessionStatus == true)
@@ -275,7 +275,7 @@ namespace TMService
                                 if (AppProperties.RTVConfigBlock[SessionID].Multicast == false) //only for unicast close threads, on multicast keep sender and rtv packages running
                                 {
                                     AppProperties.RTVConfigBlock[SessionID].RTVTimer = -1;
-                                    stopUPDSenderThread();
+                                    stopUDPSenderThread();
                                 }
                                 break;
 
@@ -313,7 +313,7 @@ namespace TMService
             Common.UpdateSessionStatusInTMTable(SessionStatus, MCStatus, FieldSessionStatus, FilesMCStatus);
         }
 
-        private void StartUPDSenderThread(string destiIP, int destiPort, bool multicast, int SID)
+        private void StartUDPSenderThread(string destiIP, int destiPort, bool multicast, int SID)
         {
             threadProcessRTVThreadLoop = new Thread(new ThreadStart(RTVSenderObj.ProcessRTVThreadLoop));
             threadProcessRTVThreadLoop.Name = "ServerThreadRTVUDPSender";
@@ -325,7 +325,7 @@ namespace TMService
             threadProcessRTVThreadLoop.Start();
         }
 
-        private void stopUPDSenderThread()
+        private void stopUDPSenderThread()
         {
             try
             {

@@ -377,23 +377,23 @@ namespace TMService
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPAuthUsername", Convert.ToString(AppProperties.SMTPAuthUsername));
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPAuthPasswort", "*****");
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPServerAdr", Convert.ToString(AppProperties.SMTPServerAdr));
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPServerPort", (int)AppProperties.SMTPServerPort);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "SMTPServerPort", AppProperties.SMTPServerPort);
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "Startuptime", Convert.ToString(AppProperties.Startuptime));
 
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMSharedSecret", "*****");
 
                 // the port on which the TM listens for connections 
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMConfigPort", (int)AppProperties.TMConfigPort);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMConfigPort", AppProperties.TMConfigPort);
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMConfigBindToIP", Convert.ToString(AppProperties.TMConfigBindToIP));
 
                 // the port on which the TM listens for connections 
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMEventPort", (int)AppProperties.TMEventPort);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMEventPort", AppProperties.TMEventPort);
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMEventBindToIP", Convert.ToString(AppProperties.TMEventBindToIP));
 
                 // the port on which the TM listens for connections 
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMRTVConfigPort", (int)AppProperties.TMRTVConfigPort);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMRTVConfigPort", AppProperties.TMRTVConfigPort);
                 RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMRTVBindToIP", Convert.ToString(AppProperties.TMRTVBindToIP));
-                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMRTVAppletPort", (int)AppProperties.TMRTVAppletPort);
+                RegistryOperation.SendToRegistryKey(BASEREGISTRY, "TMRTVAppletPort", AppProperties.TMRTVAppletPort);
             }
         }
 
@@ -418,7 +418,7 @@ namespace TMService
                 Logging.TMModuleNames.Tm,
                 "Run level control requested up from " + currentRunLevel.ToString() + " to " + requestedRunLevel.ToString());
                         
-            String sqlConnectionError;
+            String dbVersion;
             int j;
             while ( (currentRunLevel < requestedRunLevel) && 
                     (!TMServiceStopRequest) && 
@@ -428,10 +428,10 @@ namespace TMService
                 switch (currentRunLevel + 1)
                 {
                     case 1:
-                        sqlConnectionError = Common.testSQLConnection();
-                        if (sqlConnectionError.Length != 0)
+                        dbVersion = Common.testSQLConnection();
+                        if (dbVersion.Length != 0)
                         {
-                            if (checkDatabaseAgaintTMVersion(sqlConnectionError))
+                            if (checkDatabaseAgaintTMVersion(dbVersion))
                             {
                                 if (readProperiesFromDB())
                                 {
@@ -613,12 +613,12 @@ namespace TMService
                         { // first send all events in EventRescueBuffer to DB
                             AppProperties.eventRescueMode = true;
 
-                            int x = 30;
+                            int secondsLeft = 30;
                             while (AppProperties.EventBuffer.Count > 0) 
                             {
                                 Thread.Sleep(1000);
-                                x--;
-                                if (x == 0) break;
+                                secondsLeft--;
+                                if (secondsLeft == 0) break;
                             }
                         }
                         if (runLevelControlEventRescue("stop") == "ok")
@@ -1224,9 +1224,9 @@ namespace TMService
             if (DBVersion.Length != 0)
             {
                 Assembly thisExe = System.Reflection.Assembly.GetExecutingAssembly();
-                System.Reflection.AssemblyName file = thisExe.GetName();
+                System.Reflection.AssemblyName assemblyName = thisExe.GetName();
 
-                Version TMVersion = file.Version;
+                Version TMVersion = assemblyName.Version;
 
 
                 if (DBVersion.StartsWith(TMVersion.Major.ToString() + "." + TMVersion.Minor.ToString() + "."))
