@@ -62,21 +62,21 @@ namespace DBMaintenance
             }
         }
 
-        public static void logMessage(SyslogSeverityTypes severityType,DBMModuleNames moduleName, string logMsg)
+        public static void logMessage(SyslogSeverityTypes severityType,DBMModuleNames moduleNr, string logMsg)
         {
             if (severityType <= (SyslogSeverityTypes)AppProperties.DebugLevelToDatabase)
             {
-                logToDatabase(severityType, moduleName, logMsg);
+                logToDatabase(severityType, moduleNr, logMsg);
             }
 
             if (severityType <= (SyslogSeverityTypes)AppProperties.DebugLevelToEventLog)
             {
-                logToEventLog(severityType, moduleName, logMsg);
+                logToEventLog(severityType, moduleNr, logMsg);
             }
 
         }
 
-        public static void logToDatabase(SyslogSeverityTypes severityType, DBMModuleNames moduleName,string logMsg)
+        public static void logToDatabase(SyslogSeverityTypes severityType, DBMModuleNames moduleNr,string logMsg)
         {
             AppProperties.LogErrorCountToDBPerMinute++;
             Int32 loglimit = ((AppProperties.DebugLevelToDatabase + 1) * 20);
@@ -89,7 +89,7 @@ namespace DBMaintenance
             {
                 //prepare values for log message
                 string strSeverityType = Enum.GetName(typeof(SyslogSeverityTypes), severityType);
-                string strModuleName = Enum.GetName(typeof(DBMModuleNames), moduleName);
+                string strModuleNr = Enum.GetName(typeof(DBMModuleNames), moduleNr);
 
                 string strModuleSource = "DBM-" + Environment.MachineName;
                 if (strModuleSource.Length > 256)
@@ -108,7 +108,7 @@ namespace DBMaintenance
                         cmd.Parameters.Add("@ModuleErrorSource", SqlDbType.NVarChar, 256).Value = strModuleSource;
                         cmd.Parameters.Add("@ModuleErrorDateTime", SqlDbType.DateTime).Value = DateTime.UtcNow;
                         cmd.Parameters.Add("@ModuleErrorSeverity", SqlDbType.TinyInt).Value = (byte)severityType;
-                        cmd.Parameters.Add("@ModuleErrorText", SqlDbType.NVarChar, 256).Value = strSeverityType + " in module " + strModuleName + ": " + logMsg;
+                        cmd.Parameters.Add("@ModuleErrorText", SqlDbType.NVarChar, 256).Value = strSeverityType + " in module " + strModuleNr + ": " + logMsg;
                         cmd.ExecuteNonQuery();
                     }
                 }
@@ -116,7 +116,7 @@ namespace DBMaintenance
             }
         }
 
-        private static void logToEventLog(SyslogSeverityTypes severityType, DBMModuleNames moduleName, string logMsg)
+        private static void logToEventLog(SyslogSeverityTypes severityType, DBMModuleNames moduleNr, string logMsg)
         {
             AppProperties.LogErrorCountToEventLogPerMinute++;
             Int32 loglimit = ((AppProperties.DebugLevelToEventLog + 1) * 20);
@@ -129,7 +129,7 @@ namespace DBMaintenance
             {
                 //prepare values for log message
                 string strSeverityType = Enum.GetName(typeof(SyslogSeverityTypes), severityType);
-                string strModuleName = Enum.GetName(typeof(DBMModuleNames), moduleName);
+                string strModuleNr = Enum.GetName(typeof(DBMModuleNames), moduleNr);
 
                 EventLogEntryType entryType = EventLogEntryType.Information;
 
@@ -145,7 +145,7 @@ namespace DBMaintenance
                     case SyslogSeverityTypes.Debug: entryType = EventLogEntryType.Information; break;
                 }
                 
-                EventLog.WriteEntry(sSource, strSeverityType + " in module " + strModuleName + ": " + logMsg, entryType);
+                EventLog.WriteEntry(sSource, strSeverityType + " in module " + strModuleNr + ": " + logMsg, entryType);
             }
         }
 
