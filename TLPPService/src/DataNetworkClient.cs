@@ -84,7 +84,7 @@ namespace TLPPService
                 else
                 {
                     Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TLPPModuleNames.DataNetworkClient, "Error: Connetion to TM was not possible (Data Session).");
-                    TLPP.requestedRunLevelDown(TLPP.RunLevel.Stopped);
+                    TLPP.requestedRunLevelDown(0);
                     TLPPProperties.eventRescueMode = true;
 
                 }
@@ -271,7 +271,7 @@ namespace TLPPService
                 Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TLPPModuleNames.DataNetworkClient, "Error - no heardbeat from TM.");
                 TLPPProperties.lostDataConnectionToTM = true;
                 TLPPProperties.eventRescueMode = true;
-                TLPP.requestedRunLevelDown(TLPP.RunLevel.Stopped);
+                TLPP.requestedRunLevelDown(0);
             }   
 
         }

@@ -68,7 +68,7 @@ namespace TLPPService
                                 {
                                     TLPPProperties.eventRescueMode = true;
                                     System.Threading.Thread.Sleep(1000);
-                                    TLPP.requestedRunLevelDown(TLPP.RunLevel.Stopped);
+                                    TLPP.requestedRunLevelDown(0);
                                 }
                                 else
                                 {

@@ -67,7 +67,7 @@ namespace TLPPService
 			catch(Exception ex)
 			{
                 Logging.logMessage(Logging.SyslogSeverityTypes.Error, Logging.TLPPModuleNames.StatisticTimer, "Error in TimerEventReceiverMessageCount: " + ex.Message);
-				TLPP.requestedRunLevelDown(TLPP.RunLevel.Stopped);
+				TLPP.requestedRunLevelDown(TLPP.RunLevel.LossyStartup);
 			}
 		}
 

@@ -136,7 +136,7 @@ namespace TLPPService
 			Logging.logMessage(Logging.SyslogSeverityTypes.Info, Logging.TLPPModuleNames.TLPP, "TLPP shutdown requested.");
 			TLPPServiceStopRequest = true;
 			Thread.Sleep(1000);
-			goDownToRunLevel(RunLevel.Stopped);
+			goDownToRunLevel(0);
 			Thread.Sleep(2000);
 			try
 			{
@@ -180,7 +180,7 @@ namespace TLPPService
 
 				if (TLPPServiceStopRequest)
 				{
-					goDownToRunLevel(RunLevel.Stopped);
+					goDownToRunLevel(0);
 				}
 
 				for (int i=0; i<120; i++)
@@ -315,7 +315,7 @@ namespace TLPPService
 		// run levels as goUpToRunLevel describes them
 		public static class RunLevel
 		{
-			public const short Stopped = 0;
+			public const short LossyStartup = 0;
 			public const short GettingTLPPConfig = 3;
 		}
 

@@ -164,7 +164,7 @@ namespace TLPPService
                     else if (incomingEventBufferOverflowCount >= 10)
                     {
                         // Stop the TLPP!
-                        TLPP.requestedRunLevelDown(TLPP.RunLevel.Stopped);
+                        TLPP.requestedRunLevelDown(0);
                     }
                     else
                     {
