@@ -8,11 +8,11 @@ namespace TMService
 	public class DESEncryption
 	{
 
-		private static readonly Aes des;
+		private static readonly Aes aes;
 
 		static DESEncryption()
 		{
-         des = Aes.Create();
+         aes = Aes.Create();
 		}
 
 		public static byte[] Decrypt(byte[] dataToDecrypt, byte[] key)
@@ -21,7 +21,7 @@ namespace TMService
 			byte[] salt = key;
 			PasswordDeriveBytes pdb= new PasswordDeriveBytes(key, salt);
 
-			ICryptoTransform decryptor= des.CreateDecryptor(pdb.GetBytes(32), pdb.GetBytes(16));
+			ICryptoTransform decryptor= aes.CreateDecryptor(pdb.GetBytes(32), pdb.GetBytes(16));
 
 			MemoryStream inS = new MemoryStream(database);
 			CryptoStream cs= new CryptoStream(inS, decryptor, 
@@ -43,7 +43,7 @@ namespace TMService
 			byte[] salt = key;
 			PasswordDeriveBytes pdb= new PasswordDeriveBytes(key, salt);
 
-			ICryptoTransform encryptor= des.CreateEncryptor(pdb.GetBytes(32), pdb.GetBytes(16));
+			ICryptoTransform encryptor= aes.CreateEncryptor(pdb.GetBytes(32), pdb.GetBytes(16));
 
 			MemoryStream inS = new MemoryStream();
 			CryptoStream cs= new CryptoStream(inS, encryptor, 
